@@ -6,9 +6,6 @@ using Dorvitec.DB;
 using System.Data.SqlClient;
 using System.Collections;
 using Torvoza.Common.Dal;
-using Dorvitec.Business.SPromoEx7;
-using Torvoza.Core.Data;
-using Torvoza.Core.Data.SimpleData;
 
 namespace Dorvitec.Business.ReportBusiness
 {

@@ -3,11 +3,9 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using Dorvitec.DB;
-using Dorvitec.Interface.ReportInterface;
 
 using Torvoza.Common.Dal;
 
-using DorvitecLibDB;
 
 namespace Dorvitec.Business.ReportBusiness
 {

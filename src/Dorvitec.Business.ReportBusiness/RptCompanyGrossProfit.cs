@@ -3,9 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Data;
 
-using DorvitecLibDB;
 using Dorvitec.DB;
-using Dorvitec.Interface.ReportInterface;
 
 using Torvoza.Common.Dal;
 

@@ -3,7 +3,6 @@ using System.Data;
 using System.Text;
 using Dorvitec.DB;
 using Microsoft.Practices.EnterpriseLibrary.Data;
-using Dorvitec.Common.Dal;
 
 namespace Dorvitec.Business.ReportBusiness
 {

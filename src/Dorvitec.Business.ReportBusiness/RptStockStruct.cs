@@ -4,9 +4,7 @@ using System.Text;
 using System.Data;
 using Dorvitec.DB;
 using Microsoft.Practices.EnterpriseLibrary.Data;
-using Dorvitec.Common.Dal;
 using Torvoza.Common.Dal;
-using Dorvitec.Business.SPromoEx7;
 
 namespace Dorvitec.Business.ReportBusiness
 {

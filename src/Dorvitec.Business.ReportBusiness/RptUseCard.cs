@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Data;
-using Dorvitec.Common.Dal;
 using Dorvitec.DB;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Torvoza.Common.Dal;

@@ -157,7 +157,7 @@ namespace Dorvitec.Business.ReportBusiness
                         break;
                     case "posted":
                         sb.AppendLine("     AND ISNULL(a.Posted, 0) =  @Posted");
-                        IDataParameter posted = da.AddParameter("@Posted", DataAccess.DataType.Int32);
+                        IDataParameter posted = da.AddParameter("@Posted", DataAccess.DataType.Int);
                         posted.Value = int.Parse(Data);
                         lstPs.Add(posted);
                         break;

@@ -369,7 +369,7 @@ namespace Dorvitec.Business.ReportBusiness
             IDataParameter[] prams = new IDataParameter[3];
             prams[0] = da.AddParameter("@CustomerTable", DataAccess.DataType.VarChar);
             prams[0].Value = tempCustomerTable;
-            prams[1] = da.AddParameter("@EndDate", DataAccess.DataType.SmallDateTime);
+            prams[1] = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             prams[1].Value = EndDate;
             prams[2] = da.AddParameter("@DataTable", DataAccess.DataType.NVarChar);
             prams[2].Value = tempTable;

@@ -245,74 +245,74 @@ namespace Dorvitec.Business.ReportBusiness
                         if (filterData != "")
                         {
                             sb.AppendLine("     AND ISNULL(a.IsAgent, 0) = @IsAgent");
-                            IDataParameter p9 = da.AddParameter("@IsAgent", DataAccess.DataType.INT);
+                            IDataParameter p9 = da.AddParameter("@IsAgent", DataAccess.DataType.Int);
                             p9.Value = int.Parse(filterData);
                             lstPs.Add(p9);
                         }
                         break;
                     case "datebegin":
                         sb.AppendLine("     AND a.Order_date >= @DateBegin");
-                        IDataParameter p1 = da.AddParameter("@DateBegin", DataAccess.DataType.DATE);
+                        IDataParameter p1 = da.AddParameter("@DateBegin", DataAccess.DataType.DateTime);
                         p1.Value = DateTime.Parse(filterData);
                         lstPs.Add(p1);
                         break;
                     case "dateend":
                         sb.AppendLine("     AND a.Order_date <= @DateEnd");
-                        IDataParameter p2 = da.AddParameter("@DateEnd", DataAccess.DataType.DATE);
+                        IDataParameter p2 = da.AddParameter("@DateEnd", DataAccess.DataType.DateTime);
                         p2.Value = DateTime.Parse(filterData);
                         lstPs.Add(p2);
                         break;
                     case "posteddatebegin":
                         sb.AppendLine("     AND a.PostedDate >= @PostedDateBegin");
-                        IDataParameter p3 = da.AddParameter("@PostedDateBegin", DataAccess.DataType.DATE);
+                        IDataParameter p3 = da.AddParameter("@PostedDateBegin", DataAccess.DataType.DateTime);
                         p3.Value = DateTime.Parse(filterData);
                         lstPs.Add(p3);
                         break;
                     case "posteddateend":
                         sb.AppendLine("     AND a.PostedDate <= @PostedDateEnd");
-                        IDataParameter p4 = da.AddParameter("@PostedDateEnd", DataAccess.DataType.DATE);
+                        IDataParameter p4 = da.AddParameter("@PostedDateEnd", DataAccess.DataType.DateTime);
                         p4.Value = DateTime.Parse(filterData);
                         lstPs.Add(p4);
                         break;
                     case "inputdatebegin":
                         sb.AppendLine("     AND a.Input_Date >= @InputDateBegin");
-                        IDataParameter p5 = da.AddParameter("@InputDateBegin", DataAccess.DataType.DATE);
+                        IDataParameter p5 = da.AddParameter("@InputDateBegin", DataAccess.DataType.DateTime);
                         p5.Value = DateTime.Parse(filterData);
                         lstPs.Add(p5);
                         break;
                     case "inputdateend":
                         sb.AppendLine("     AND a.Input_Date <= @InputDateEnd");
-                        IDataParameter p6 = da.AddParameter("@InputDateEnd", DataAccess.DataType.DATE);
+                        IDataParameter p6 = da.AddParameter("@InputDateEnd", DataAccess.DataType.DateTime);
                         p6.Value = DateTime.Parse(filterData);
                         lstPs.Add(p6);
                         break;
                     case "billid":
                         sb.AppendLine("     AND a.OrderID LIKE @OrderID");
-                        IDataParameter p7 = da.AddParameter("@OrderID", DataAccess.DataType.CHAR);
+                        IDataParameter p7 = da.AddParameter("@OrderID", DataAccess.DataType.String);
                         p7.Value = "%" + filterData + "%";
                         lstPs.Add(p7);
                         break;
                     case "posted":
                         sb.AppendLine("     AND ISNULL(a.Posted, 0) =  @Posted");
-                        IDataParameter p11 = da.AddParameter("@Posted", DataAccess.DataType.INT);
+                        IDataParameter p11 = da.AddParameter("@Posted", DataAccess.DataType.Int);
                         p11.Value = int.Parse(filterData);
                         lstPs.Add(p11);
                         break;
                     case "postuser":
                         sb.AppendLine("     AND ISNULL(a.PostUser, '') LIKE @PostUser");
-                        IDataParameter p12 = da.AddParameter("@PostUser", DataAccess.DataType.CHAR);
+                        IDataParameter p12 = da.AddParameter("@PostUser", DataAccess.DataType.String);
                         p12.Value = "%" + filterData + "%";
                         lstPs.Add(p12);
                         break;
                     case "flag":
                         sb.AppendLine("     AND ISNULL(a.Flag, 0) =  @Flag");
-                        IDataParameter p13 = da.AddParameter("@Flag", DataAccess.DataType.INT);
+                        IDataParameter p13 = da.AddParameter("@Flag", DataAccess.DataType.Int);
                         p13.Value = int.Parse(filterData);
                         lstPs.Add(p13);
                         break;
                     case "mode":
                         sb.AppendLine("     AND ISNULL(a.Mode, '') =  @Mode");
-                        IDataParameter p14 = da.AddParameter("@Mode", DataAccess.DataType.CHAR);
+                        IDataParameter p14 = da.AddParameter("@Mode", DataAccess.DataType.String);
                         p14.Value = filterData;
                         lstPs.Add(p14);
                         break;
@@ -328,7 +328,7 @@ namespace Dorvitec.Business.ReportBusiness
                             for (int i = 0; i < types.Length; i++)
                             {
                                 string paramName = "@Type" + i.ToString();
-                                IDataParameter p15 = da.AddParameter(paramName, DataAccess.DataType.CHAR);
+                                IDataParameter p15 = da.AddParameter(paramName, DataAccess.DataType.String);
                                 p15.Value = types[i].Trim().Trim('\'');
                                 lstPs.Add(p15);
                                 typeParams.Add(paramName);

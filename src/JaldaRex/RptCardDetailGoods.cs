@@ -1,7 +1,7 @@
 using System;
 using System.Data;
 using Dorvitec.DB;
-using Regentsoft.Common.Dal;
+using Torvoza.Common.Dal;
 using System.Text;
 namespace Dorvitec.Business.ReportBusiness
 {

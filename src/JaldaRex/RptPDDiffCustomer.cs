@@ -136,11 +136,11 @@ namespace Dorvitec.Business.ReportBusiness
                 cs = new Dorvitec.DB.DataAccess.CommandStruct();
                 cs.CommandText = "p_GetPriceByRetail";
                 cs.Parameters = new IDataParameter[3];
-                cs.Parameters[0] = da.AddParameter("@customer_id", Dorvitec.DB.DataAccess.DataType.Input);
+                cs.Parameters[0] = da.AddParameter("@customer_id", Dorvitec.DB.DataAccess.DataType.VarChar);
                 cs.Parameters[0].Value = Customer_ID;
-                cs.Parameters[1] = da.AddParameter("@goodstable", Dorvitec.DB.DataAccess.DataType.Input);
+                cs.Parameters[1] = da.AddParameter("@goodstable", Dorvitec.DB.DataAccess.DataType.VarChar);
                 cs.Parameters[1].Value = tbGoodsFilterTemp;
-                cs.Parameters[2] = da.AddParameter("@datatable", Dorvitec.DB.DataAccess.DataType.Input);
+                cs.Parameters[2] = da.AddParameter("@datatable", Dorvitec.DB.DataAccess.DataType.VarChar);
                 cs.Parameters[2].Value = tbRetailPrice;
                 cs.CommandType = CommandType.StoredProcedure;
                 da.ExecuteNonQuery(cs);

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 using Dorvitec.DB;
 using Dorvitec.Business;
-using Torvoza.Common.Dal.Business;
 using Torvoza.Common.Dal;
 
 namespace Dorvitec.Business.ReportBusiness

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Text;
 using Dorvitec.DB;
-using Dorvitec.Model;
  
  
 namespace Dorvitec.Business.ReportBusiness

@@ -325,7 +325,7 @@ namespace Dorvitec.Business.ReportBusiness
                         break;
                     case "posted":
                         sb.AppendLine("     AND ISNULL(a.Posted, 0) =  @Posted");
-                        IDataParameter pPosted = da.AddParameter("@Posted", DataAccess.DataType.Int32);
+                        IDataParameter pPosted = da.AddParameter("@Posted", DataAccess.DataType.Int);
                         pPosted.Value = int.Parse(sData);
                         lstPs.Add(pPosted);
                         break;
@@ -337,7 +337,7 @@ namespace Dorvitec.Business.ReportBusiness
                         break;
                     case "flag":
                         sb.AppendLine("     AND ISNULL(a.Flag, 0) =  @Flag");
-                        IDataParameter pFlag = da.AddParameter("@Flag", DataAccess.DataType.Int32);
+                        IDataParameter pFlag = da.AddParameter("@Flag", DataAccess.DataType.Int);
                         pFlag.Value = int.Parse(sData);
                         lstPs.Add(pFlag);
                         break;

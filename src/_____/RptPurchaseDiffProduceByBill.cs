@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using Dorvitec.DB;
-using Regentsoft.Common.Dal;
+using Torvoza.Common.Dal;
 
 namespace Dorvitec.Business.ReportBusiness
 {

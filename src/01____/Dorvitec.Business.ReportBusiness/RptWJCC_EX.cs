@@ -1,8 +1,6 @@
 namespace Dorvitec.Business.ReportBusiness
 {
-    using Dorvitec.BusinessHelper;
     using Dorvitec.DB;
-    using Dorvitec.Lib;
     using Torvoza.Common.Dal;
     using System;
     using System.Collections.Generic;

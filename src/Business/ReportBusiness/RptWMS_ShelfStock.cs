@@ -5,7 +5,6 @@ using System.Text;
 using System.Data;
 using Dorvitec.DB;
 using Dorvitec.Business;
-using Dorvitec.Business.Report;
 
 namespace Dorvitec.Business.ReportBusiness
 {

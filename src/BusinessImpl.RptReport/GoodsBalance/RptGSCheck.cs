@@ -4,7 +4,6 @@ using System.Data;
 using System.Text;
 using Dorvitec.DB;
 using Torvoza.Common.Dal;
-using Dorvitec.Business.SPromoEx7;
 
 namespace Dorvitec.Business.ReportBusiness
 {
@@ -313,13 +312,13 @@ namespace Dorvitec.Business.ReportBusiness
                 {
                     case "datebegin":
                         sb.AppendLine("     AND a.CheckDate >= @DateBegin");
-                        IDataParameter pDateBegin = da.AddParameter("@DateBegin", DataAccess.DataType.BigDateTime);
+                        IDataParameter pDateBegin = da.AddParameter("@DateBegin", DataAccess.DataType.DateTime);
                         pDateBegin.Value = DateTime.Parse(data);
                         lstPs.Add(pDateBegin);
                         break;
                     case "dateend":
                         sb.AppendLine("     AND a.CheckDate <= @DateEnd");
-                        IDataParameter pDateEnd = da.AddParameter("@DateEnd", DataAccess.DataType.BigDateTime);
+                        IDataParameter pDateEnd = da.AddParameter("@DateEnd", DataAccess.DataType.DateTime);
                         pDateEnd.Value = DateTime.Parse(data);
                         lstPs.Add(pDateEnd);
                         break;

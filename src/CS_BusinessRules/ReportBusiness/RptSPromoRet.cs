@@ -2,9 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Text;
-using Dorvitec.BusinessEntity;
 using Microsoft.Practices.EnterpriseLibrary.Data;
-using Dorvitec.Business.PssPublic;
 using Dorvitec.DB;
 using Torvoza.Common.Dal;
 

@@ -5,7 +5,7 @@ using System.Data.SqlClient;
 using System.Data;
 using Dorvitec;
 using Dorvitec.DB;
-using Regentsoft.Common.Dal;
+using Torvoza.Common.Dal;
 
 namespace Dorvitec.Business.ReportBusiness
 {

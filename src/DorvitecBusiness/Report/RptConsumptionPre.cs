@@ -2,7 +2,7 @@ using System.Data;
 using System.Text;
 
 using Dorvitec.DB;
-using Regentsoft.Core;
+using Torvoza.Core;
 
 namespace Dorvitec.Business.ReportBusiness
 {

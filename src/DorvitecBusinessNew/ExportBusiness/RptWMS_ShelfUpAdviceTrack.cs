@@ -487,13 +487,13 @@ namespace Dorvitec.Business.ReportBusiness
             List<IDataParameter> paramList = new List<IDataParameter>();
             if (BeginDate != DateTime.MaxValue && BeginDate != DateTime.MinValue)
             {
-                IDataParameter pm = da.AddParameter("@BeginDate", DataAccess.DataType.itDate);
+                IDataParameter pm = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
                 pm.Value = BeginDate.Date;
                 paramList.Add(pm);
             }
             if (EndDate != DateTime.MaxValue && EndDate != DateTime.MinValue)
             {
-                IDataParameter pm = da.AddParameter("@EndDate", DataAccess.DataType.itDate);
+                IDataParameter pm = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
                 pm.Value = EndDate.AddDays(1.0).Date;
                 paramList.Add(pm);
             }
@@ -540,13 +540,13 @@ namespace Dorvitec.Business.ReportBusiness
             List<IDataParameter> paramList = new List<IDataParameter>();
             if (BeginDate != DateTime.MaxValue && BeginDate != DateTime.MinValue)
             {
-                IDataParameter pm = da.AddParameter("@BeginDate", DataAccess.DataType.itDate);
+                IDataParameter pm = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
                 pm.Value = BeginDate.Date;
                 paramList.Add(pm);
             }
             if (EndDate != DateTime.MaxValue && EndDate != DateTime.MinValue)
             {
-                IDataParameter pm = da.AddParameter("@EndDate", DataAccess.DataType.itDate);
+                IDataParameter pm = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
                 pm.Value = EndDate.AddDays(1.0).Date;
                 paramList.Add(pm);
             }
@@ -604,13 +604,13 @@ namespace Dorvitec.Business.ReportBusiness
             List<IDataParameter> paramList = new List<IDataParameter>();
             if (BeginDate != DateTime.MaxValue && BeginDate != DateTime.MinValue)
             {
-                IDataParameter pm = da.AddParameter("@BeginDate", DataAccess.DataType.itDate);
+                IDataParameter pm = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
                 pm.Value = BeginDate.Date;
                 paramList.Add(pm);
             }
             if (EndDate != DateTime.MaxValue && EndDate != DateTime.MinValue)
             {
-                IDataParameter pm = da.AddParameter("@EndDate", DataAccess.DataType.itDate);
+                IDataParameter pm = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
                 pm.Value = EndDate.AddDays(1.0).Date;
                 paramList.Add(pm);
             }

@@ -252,13 +252,13 @@ namespace Dorvitec.Business.ReportBusiness
                 {
                     case "datebegin":
                         sb.AppendLine("     AND a.Esti_Date >= @DateBegin");
-                        IDataParameter prm0 = da.AddParameter("@DateBegin", DataAccess.DataType.DATETIME);
+                        IDataParameter prm0 = da.AddParameter("@DateBegin", DataAccess.DataType.DateTime);
                         prm0.Value = DateTime.Parse(strValue);
                         lstPs.Add(prm0);
                         break;
                     case "dateend":
                         sb.AppendLine("     AND a.Esti_Date <= @DateEnd");
-                        IDataParameter prm1 = da.AddParameter("@DateEnd", DataAccess.DataType.DATETIME);
+                        IDataParameter prm1 = da.AddParameter("@DateEnd", DataAccess.DataType.DateTime);
                         prm1.Value = DateTime.Parse(strValue);
                         lstPs.Add(prm1);
 
@@ -272,13 +272,13 @@ namespace Dorvitec.Business.ReportBusiness
                         break;
                     case "posteddatebegin":
                         sb.AppendLine("     AND a.PostedDate >= @PostedDateBegin");
-                        IDataParameter prm2 = da.AddParameter("@PostedDateBegin", DataAccess.DataType.DATETIME);
+                        IDataParameter prm2 = da.AddParameter("@PostedDateBegin", DataAccess.DataType.DateTime);
                         prm2.Value = DateTime.Parse(strValue);
                         lstPs.Add(prm2);
                         break;
                     case "posteddateend":
                         sb.AppendLine("     AND a.PostedDate <= @PostedDateEnd");
-                        IDataParameter prm3 = da.AddParameter("@PostedDateEnd", DataAccess.DataType.DATETIME);
+                        IDataParameter prm3 = da.AddParameter("@PostedDateEnd", DataAccess.DataType.DateTime);
                         prm3.Value = DateTime.Parse(strValue);
                         lstPs.Add(prm3);
 
@@ -292,25 +292,25 @@ namespace Dorvitec.Business.ReportBusiness
                         break;
                     case "billid":
                         sb.AppendLine("     AND a.ApplyoutID LIKE @PuReceiptID");
-                        IDataParameter prm4 = da.AddParameter("@PuReceiptID", DataAccess.DataType.STRING);
+                        IDataParameter prm4 = da.AddParameter("@PuReceiptID", DataAccess.DataType.VarChar);
                         prm4.Value = "%" + strValue + "%";
                         lstPs.Add(prm4);
                         break;
                     case "posted":
                         sb.AppendLine("     AND ISNULL(a.Posted, 0) =  @Posted");
-                        IDataParameter prm5 = da.AddParameter("@Posted", DataAccess.DataType.INTEGER);
+                        IDataParameter prm5 = da.AddParameter("@Posted", DataAccess.DataType.Int);
                         prm5.Value = int.Parse(strValue);
                         lstPs.Add(prm5);
                         break;
                     case "flag":
                         sb.AppendLine("     AND ISNULL(a.Flag, 0) =  @Flag");
-                        IDataParameter prm6 = da.AddParameter("@Flag", DataAccess.DataType.INTEGER);
+                        IDataParameter prm6 = da.AddParameter("@Flag", DataAccess.DataType.Int);
                         prm6.Value = int.Parse(strValue);
                         lstPs.Add(prm6);
                         break;
                     case "postuser":
                         sb.AppendLine("     AND ISNULL(a.PostUser, '') LIKE @PostUser");
-                        IDataParameter prm7 = da.AddParameter("@PostUser", DataAccess.DataType.STRING);
+                        IDataParameter prm7 = da.AddParameter("@PostUser", DataAccess.DataType.String);
                         prm7.Value = "%" + strValue + "%";
                         lstPs.Add(prm7);
                         break;

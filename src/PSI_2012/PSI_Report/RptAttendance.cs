@@ -119,7 +119,7 @@ namespace Dorvitec.Business.ReportBusiness
             if (buisnessManID != "")
             {
                 sb.Append(" AND a.Employee = @Employee");
-                IDataParameter prmEmployee = da.AddParameter("@Employee", DataAccess.DataType.STRING);
+                IDataParameter prmEmployee = da.AddParameter("@Employee", DataAccess.DataType.String);
                 prmEmployee.Value = buisnessManID;
                 lstPs.Add(prmEmployee);
             }

@@ -379,7 +379,7 @@ namespace Dorvitec.Business.ReportBusiness
                         if (strData != "")
                         {
                             sb.AppendLine("     AND ISNULL(a.IsAgent, 0) = @IsAgent");
-                            IDataParameter parIsAgent = da.AddParameter("@IsAgent", DataAccess.DataType.Integer);
+                            IDataParameter parIsAgent = da.AddParameter("@IsAgent", DataAccess.DataType.Int);
                             parIsAgent.Value = int.Parse(strData);
                             lstPs.Add(parIsAgent);
                         }
@@ -437,7 +437,7 @@ namespace Dorvitec.Business.ReportBusiness
                         break;                    
                     case "posted":
                         sb.AppendLine("     AND ISNULL(a.Posted, 0) =  @Posted");
-                        IDataParameter parPosted = da.AddParameter("@Posted", DataAccess.DataType.Integer);
+                        IDataParameter parPosted = da.AddParameter("@Posted", DataAccess.DataType.Int);
                         parPosted.Value = int.Parse(strData);
                         lstPs.Add(parPosted);
                         break;                    
@@ -449,7 +449,7 @@ namespace Dorvitec.Business.ReportBusiness
                         break;                 
                     case "flag":
                         sb.AppendLine("     AND ISNULL(a.Flag, 0) =  @Flag");
-                        IDataParameter parFlag = da.AddParameter("@Flag", DataAccess.DataType.Integer);
+                        IDataParameter parFlag = da.AddParameter("@Flag", DataAccess.DataType.Int);
                         parFlag.Value = int.Parse(strData);
                         lstPs.Add(parFlag);
                         break;

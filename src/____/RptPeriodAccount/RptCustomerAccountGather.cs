@@ -897,13 +897,13 @@ namespace Dorvitec.Business.ReportBusiness
         {
             string happenAmountTable = Generic.GetTmpTableName();
             IDataParameter[] parameters = new IDataParameter[5];
-            parameters[0] = da.AddParameter("@CustomerTable", DataAccess.DataType.ntext);
+            parameters[0] = da.AddParameter("@CustomerTable", DataAccess.DataType.VarChar);
             parameters[0].Value = tempCustomerTable;
             parameters[1] = da.AddParameter("@StartDate", DataAccess.DataType.DateTime);
             parameters[1].Value = BeginDate;
             parameters[2] = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameters[2].Value = EndDate;
-            parameters[3] = da.AddParameter("@HavePayment", DataAccess.DataType.Bit);
+            parameters[3] = da.AddParameter("@HavePayment", DataAccess.DataType.Int);
             parameters[3].Value = 1;
             parameters[4] = da.AddParameter("@DataTable", DataAccess.DataType.VarChar);
             parameters[4].Value = happenAmountTable;

@@ -47,7 +47,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
 
             //尺码数
-            intSizeCount = Regentsoft.Common.Dal.Commons.GetSizeCount();
+            intSizeCount = Torvoza.Common.Dal.Commons.GetSizeCount();
 
             #region 客户权限过滤
             if (_DsCondition.Tables.Contains("CustomerFilter"))

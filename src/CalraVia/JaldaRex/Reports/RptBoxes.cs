@@ -299,7 +299,7 @@ namespace Dorvitec.Business.ReportBusiness
                 {
                     case "boxno":
                         sb.AppendLine("     AND ISNULL(a.BoxNo,'') LIKE @BoxNo");
-                        IDataParameter psBoxNo = da.AddParameter("@BoxNo", DataAccess.DataType.Str);
+                        IDataParameter psBoxNo = da.AddParameter("@BoxNo", DataAccess.DataType.VarChar);
                         psBoxNo.Value = "%" + data + "%";
                         lstPs.Add(psBoxNo);
                         break;
@@ -311,26 +311,26 @@ namespace Dorvitec.Business.ReportBusiness
                         break;
                     case "manual_id":
                         sb.AppendLine("     AND ISNULL(a.Manual_ID,'') LIKE @Manual_ID");
-                        IDataParameter psManual_ID = da.AddParameter("@Manual_ID", DataAccess.DataType.Str);
+                        IDataParameter psManual_ID = da.AddParameter("@Manual_ID", DataAccess.DataType.VarChar);
                         psManual_ID.Value = "%" + data + "%";
                         lstPs.Add(psManual_ID);
                         break;
                     case "shelfid":
                         sb.AppendLine("     AND ISNULL(a.ShelfID,'') LIKE @ShelfID");
-                        IDataParameter psShelfID = da.AddParameter("@ShelfID", DataAccess.DataType.Str);
+                        IDataParameter psShelfID = da.AddParameter("@ShelfID", DataAccess.DataType.VarChar);
                         psShelfID.Value = "%" + data + "%";
                         lstPs.Add(psShelfID);
                         break;
                     //默认按货位编号查询货品
                     case "shelfmanual_id":
                         sb.AppendLine("     AND ISNULL(ws.Manual_ID,'') LIKE @Shelf");
-                        IDataParameter Shelf = da.AddParameter("@Shelf", DataAccess.DataType.Str);
+                        IDataParameter Shelf = da.AddParameter("@Shelf", DataAccess.DataType.VarChar);
                         Shelf.Value = "%" + data + "%";
                         lstPs.Add(Shelf);
                         break;
                     case "shelfno":
                         sb.AppendLine("     AND ISNULL(ws.ShelfNo,'') LIKE @ShelfNo");
-                        IDataParameter psShelfNo = da.AddParameter("@ShelfNo", DataAccess.DataType.Str);
+                        IDataParameter psShelfNo = da.AddParameter("@ShelfNo", DataAccess.DataType.VarChar);
                         psShelfNo.Value = "%" + data + "%";
                         lstPs.Add(psShelfNo);
                         break;
@@ -348,7 +348,7 @@ namespace Dorvitec.Business.ReportBusiness
                         break;
                     case "operator":
                         sb.AppendLine("     AND ISNULL(a.Operator, '') LIKE @Operator");
-                        IDataParameter psOper = da.AddParameter("@Operator", DataAccess.DataType.Str);
+                        IDataParameter psOper = da.AddParameter("@Operator", DataAccess.DataType.String);
                         psOper.Value = "%" + data + "%";
                         lstPs.Add(psOper);
                         break;

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Text;
-using Wms3.Dal.Common;
 using System.Collections.Generic;
 
 

@@ -1,8 +1,6 @@
 using System;
 using System.Text;
 using System.Data;
-using Wms3.Dal.Common;
-using Dorvitec.Business.SPromoEx7;
 using System.Data.SqlClient;
 
 namespace Dorvitec.Business.ReportBusiness

@@ -5,8 +5,6 @@ using System.Text;
 using System.Data;
 using System.Data.SqlClient;
 using Dorvitec.DB;
-using Dorvitec.Business.StockData;
-using Dorvitec.Business.DictLib;
 using Torvoza.Core;
 using Torvoza.Common.Dal;
 

@@ -296,67 +296,67 @@ namespace Dorvitec.Business.ReportBusiness
                 {
                     case "datebegin":
                         strRet.AppendLine("     AND a.Return_Date >= @DateBegin");
-                        parm = da.AddParameter("@DateBegin", DataAccess.DataType.adDBDate);
+                        parm = da.AddParameter("@DateBegin", DataAccess.DataType.DateTime);
                         parm.Value = DateTime.Parse(sData);
                         lstPs.Add(parm);
                         break;
                     case "dateend":
                         strRet.AppendLine("     AND a.Return_Date <= @DateEnd");
-                        parm = da.AddParameter("@DateEnd", DataAccess.DataType.adDBDate);
+                        parm = da.AddParameter("@DateEnd", DataAccess.DataType.DateTime);
                         parm.Value = DateTime.Parse(sData);
                         lstPs.Add(parm);
                         break;
                     case "posteddatebegin":
                         strRet.AppendLine("     AND a.PostedDate >= @PostedDateBegin");
-                        parm = da.AddParameter("@PostedDateBegin", DataAccess.DataType.adDBDate);
+                        parm = da.AddParameter("@PostedDateBegin", DataAccess.DataType.DateTime);
                         parm.Value = DateTime.Parse(sData);
                         lstPs.Add(parm);
                         break;
                     case "posteddateend":
                         strRet.AppendLine("     AND a.PostedDate <= @PostedDateEnd");
-                        parm = da.AddParameter("@PostedDateEnd", DataAccess.DataType.adDBDate);
+                        parm = da.AddParameter("@PostedDateEnd", DataAccess.DataType.DateTime);
                         parm.Value = DateTime.Parse(sData);
                         lstPs.Add(parm);
                         break;
                     case "inputdatebegin":
                         strRet.AppendLine("     AND a.Input_Date >= @InputDateBegin");
-                        parm = da.AddParameter("@InputDateBegin", DataAccess.DataType.adDBDate);
+                        parm = da.AddParameter("@InputDateBegin", DataAccess.DataType.DateTime);
                         parm.Value = DateTime.Parse(sData);
                         lstPs.Add(parm);
                         break;
                     case "inputdateend":
                         strRet.AppendLine("     AND a.Input_Date <= @InputDateEnd");
-                        parm = da.AddParameter("@InputDateEnd", DataAccess.DataType.adDBDate);
+                        parm = da.AddParameter("@InputDateEnd", DataAccess.DataType.DateTime);
                         parm.Value = DateTime.Parse(sData);
                         lstPs.Add(parm);
                         break;
                     case "billid":
                         strRet.AppendLine("     AND a.DealereturnID LIKE @BillID");
-                        parm = da.AddParameter("@BillID", DataAccess.DataType.adDBString);
+                        parm = da.AddParameter("@BillID", DataAccess.DataType.String);
                         parm.Value = "%" + sData + "%";
                         lstPs.Add(parm);
                         break;
                     case "posted":
                         strRet.AppendLine("     AND ISNULL(a.Posted, 0) =  @Posted");
-                        parm = da.AddParameter("@Posted", DataAccess.DataType.adDBInt);
+                        parm = da.AddParameter("@Posted", DataAccess.DataType.Int);
                         parm.Value = int.Parse(sData);
                         lstPs.Add(parm);
                         break;
                     case "postuser":
                         strRet.AppendLine("     AND ISNULL(a.PostUser, '') LIKE @PostUser");
-                        parm = da.AddParameter("@PostUser", DataAccess.DataType.adDBString);
+                        parm = da.AddParameter("@PostUser", DataAccess.DataType.String);
                         parm.Value = "%" + sData + "%";
                         lstPs.Add(parm);
                         break;
                     case "operator":
                         strRet.AppendLine("     AND ISNULL(a.Operator, '') LIKE @Operator");
-                        parm = da.AddParameter("@Operator", DataAccess.DataType.adDBString);
+                        parm = da.AddParameter("@Operator", DataAccess.DataType.String);
                         parm.Value = "%" + sData + "%";
                         lstPs.Add(parm);
                         break;
                     case "flag":
                         strRet.AppendLine("     AND ISNULL(a.Flag, 0) =  @Flag");
-                        parm = da.AddParameter("@Flag", DataAccess.DataType.adDBInt);
+                        parm = da.AddParameter("@Flag", DataAccess.DataType.Int);
                         parm.Value = int.Parse(sData);
                         lstPs.Add(parm);
                         break;

@@ -4,7 +4,6 @@ using System.Text;
 using System.Data;
 
 using Dorvitec.DB;
-using Dorvitec.Business.ReportBusiness.PriceCalculation;
 
 namespace Dorvitec.Business.ReportBusiness
 {

@@ -139,25 +139,25 @@ namespace Dorvitec.Business.ReportBusiness
                 {
                     case "InputDateBegin":
                         sb.AppendLine("     AND a.Input_Date >= @InputDateBegin");
-                        IDataParameter ParameterInputDateBegin = da.AddParameter("@InputDateBegin", DataAccess.DataType.ADDateTime);
+                        IDataParameter ParameterInputDateBegin = da.AddParameter("@InputDateBegin", DataAccess.DataType.DateTime);
                         ParameterInputDateBegin.Value = DateTime.Parse(drData);
                         lstPs.Add(ParameterInputDateBegin);
                         break;
                     case "InputDateEnd":
                         sb.AppendLine("     AND a.Input_Date <= @InputDateEnd");
-                        IDataParameter ParameterInputDateEnd = da.AddParameter("@InputDateEnd", DataAccess.DataType.ADDateTime);
+                        IDataParameter ParameterInputDateEnd = da.AddParameter("@InputDateEnd", DataAccess.DataType.DateTime);
                         ParameterInputDateEnd.Value = DateTime.Parse(drData);
                         lstPs.Add(ParameterInputDateEnd);
                         break;
                     case "AccBillNo":
                         sb.AppendLine("     AND GB.AccBillNo LIKE @AccBillNo");
-                        IDataParameter ParameterAccBillNo = da.AddParameter("@AccBillNo", DataAccess.DataType.ADVarChar);
+                        IDataParameter ParameterAccBillNo = da.AddParameter("@AccBillNo", DataAccess.DataType.VarChar);
                         ParameterAccBillNo.Value = "%" + drData + "%";
                         lstPs.Add(ParameterAccBillNo);
                         break;
                     case "AccBillType":
                         sb.AppendLine("     AND GB.AccBillType LIKE @AccBillType");
-                        IDataParameter ParameterAccBillType = da.AddParameter("@AccBillType", DataAccess.DataType.ADVarChar);
+                        IDataParameter ParameterAccBillType = da.AddParameter("@AccBillType", DataAccess.DataType.VarChar);
                         ParameterAccBillType.Value = "%" + drData + "%";
                         lstPs.Add(ParameterAccBillType);
                         break;

@@ -357,7 +357,7 @@ namespace Dorvitec.Business.ReportBusiness
 
         private IDataParameter CreateVarCharParameter(string name, string value)
         {
-            IDataParameter parameter = da.AddParameter(name, DataAccess.DataType.ADVarChar);
+            IDataParameter parameter = da.AddParameter(name, DataAccess.DataType.VarChar);
             parameter.Value = value;
             return parameter;
         }

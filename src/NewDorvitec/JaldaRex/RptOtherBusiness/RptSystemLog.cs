@@ -134,14 +134,14 @@ namespace Dorvitec.Business.ReportBusiness
             if (beginDate != "")
             {
                 sb.AppendLine(" AND LogTime >= @BeginDate");
-                IDataParameter ParameterBeginDate = da.AddParameter("@BeginDate", DataAccess.DataType.ADVarChar);
+                IDataParameter ParameterBeginDate = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
                 ParameterBeginDate.Value = beginDate;
                 lstPs.Add(ParameterBeginDate);
             }
             if (endDate != DateTime.MaxValue)
             {
                 sb.AppendLine(" AND LogTime <= @EndDate");
-                IDataParameter ParameterEndDate = da.AddParameter("@EndDate", DataAccess.DataType.ADDateTime);
+                IDataParameter ParameterEndDate = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
                 ParameterEndDate.Value = endDate;
                 lstPs.Add(ParameterEndDate);
             }
@@ -149,28 +149,28 @@ namespace Dorvitec.Business.ReportBusiness
             if (ClientHost != "")
             {
                 sb.AppendLine(" AND ClientHost like @ClientHost");
-                IDataParameter ParameterClientHost = da.AddParameter("@ClientHost", DataAccess.DataType.ADVarChar);
+                IDataParameter ParameterClientHost = da.AddParameter("@ClientHost", DataAccess.DataType.VarChar);
                 ParameterClientHost.Value = "%" + ClientHost + "%";
                 lstPs.Add(ParameterClientHost);
             }
             if (User != "")
             {
                 sb.AppendLine("     AND UserNo = @User");
-                IDataParameter ParameterUser = da.AddParameter("@User", DataAccess.DataType.ADVarChar);
+                IDataParameter ParameterUser = da.AddParameter("@User", DataAccess.DataType.VarChar);
                 ParameterUser.Value = User;
                 lstPs.Add(ParameterUser);
             }
             if (Action != "")
             {
                 sb.AppendLine("     AND [Action] like @Action");
-                IDataParameter ParameterAction = da.AddParameter("@Action", DataAccess.DataType.ADVarChar);
+                IDataParameter ParameterAction = da.AddParameter("@Action", DataAccess.DataType.VarChar);
                 ParameterAction.Value = "%" + Action + "%";
                 lstPs.Add(ParameterAction);
             }
             if (ModuleName != "")
             {
                 sb.AppendLine("     AND ModuleName like @ModuleName");
-                IDataParameter ParameterModuleName = da.AddParameter("@ModuleName", DataAccess.DataType.ADVarChar);
+                IDataParameter ParameterModuleName = da.AddParameter("@ModuleName", DataAccess.DataType.VarChar);
                 ParameterModuleName.Value = "%" + ModuleName + "%";
                 lstPs.Add(ParameterModuleName);
             }

@@ -5,7 +5,6 @@ using System.Text;
 using System.Data;
 using Torvoza.Common.Dal;
 using Dorvitec.DB;
-using Dorvitec.Business.SPromoEx7;
 
 namespace Dorvitec.Business.ReportBusiness
 {

@@ -221,8 +221,8 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("GROUP BY a.Customer_ID,b.Goods_No");
 
             IDataParameter[] idp = new IDataParameter[2] {
-				                                             da.AddParameter("@DateBegin", DataAccess.DataType.FtDateTime),
-				                                             da.AddParameter("@DateEnd", DataAccess.DataType.FtDateTime)};
+				                                             da.AddParameter("@DateBegin", DataAccess.DataType.DateTime),
+				                                             da.AddParameter("@DateEnd", DataAccess.DataType.DateTime)};
 
             idp[0].Value = dateBegin;
             idp[1].Value = dateEnd;
@@ -266,8 +266,8 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("GROUP BY a.Customer_ID,ct.Company_ID");
 
             IDataParameter[] idp = new IDataParameter[2] {
-				                                             da.AddParameter("@DateBegin", DataAccess.DataType.FtDateTime),
-				                                             da.AddParameter("@DateEnd", DataAccess.DataType.FtDateTime)};
+				                                             da.AddParameter("@DateBegin", DataAccess.DataType.DateTime),
+				                                             da.AddParameter("@DateEnd", DataAccess.DataType.DateTime)};
 
             idp[0].Value = dateBegin;
             idp[1].Value = dateEnd;
@@ -328,8 +328,8 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("GROUP BY a.Customer_ID, a.Item");
 
             IDataParameter[] idp = new IDataParameter[2] {
-				                                             da.AddParameter("@DateBegin", DataAccess.DataType.FtDateTime),
-				                                             da.AddParameter("@DateEnd", DataAccess.DataType.FtDateTime)};
+				                                             da.AddParameter("@DateBegin", DataAccess.DataType.DateTime),
+				                                             da.AddParameter("@DateEnd", DataAccess.DataType.DateTime)};
 
             idp[0].Value = dateBegin;
             idp[1].Value = dateEnd;

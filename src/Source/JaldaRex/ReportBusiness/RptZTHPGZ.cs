@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Data;
-using Dorvitec.Business.SPromoEx7;
 using Dorvitec.DB;
 
 namespace Dorvitec.Business.ReportBusiness

@@ -538,7 +538,7 @@ namespace Dorvitec.Business.ReportBusiness {
                         break;
                     case "posted":
                         FilterString.AppendLine("     AND ISNULL(a.Posted, 0) =  @Posted");
-                        IDataParameter ps8 = da.AddParameter("@Posted", DataAccess.DataType.Numeric);
+                        IDataParameter ps8 = da.AddParameter("@Posted", DataAccess.DataType.Int);
                         ps8.Value = Int32.Parse(val);
                         lstPs.Add(ps8);
                         break;

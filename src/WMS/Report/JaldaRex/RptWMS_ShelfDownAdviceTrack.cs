@@ -3,7 +3,6 @@ using System.Data;
 using System.Collections.Generic;
 using System.Text;
 using Dorvitec.DB;
-using Dorvitec.Common.SystemFramework;
 
 namespace Dorvitec.Business.ReportBusiness
 {
@@ -502,13 +501,13 @@ namespace Dorvitec.Business.ReportBusiness
             List<IDataParameter> ParaCollection = new List<IDataParameter>();
             if (BeginDate != DateTime.MaxValue && BeginDate != DateTime.MinValue)
             {
-                IDataParameter Para = da.AddParameter("@BeginDate", DataAccess.DataType.TypeDateTime);
+                IDataParameter Para = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
                 Para.Value = BeginDate.Date;
                 ParaCollection.Add(Para);
             }
             if (EndDate != DateTime.MaxValue && EndDate != DateTime.MinValue)
             {
-                IDataParameter Para = da.AddParameter("@EndDate", DataAccess.DataType.TypeDateTime);
+                IDataParameter Para = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
                 Para.Value = EndDate.AddDays(1).Date;
                 ParaCollection.Add(Para);
             }
@@ -558,13 +557,13 @@ namespace Dorvitec.Business.ReportBusiness
             List<IDataParameter> ParaCollection = new List<IDataParameter>();
             if (BeginDate != DateTime.MaxValue && BeginDate != DateTime.MinValue)
             {
-                IDataParameter Para = da.AddParameter("@BeginDate", DataAccess.DataType.TypeDateTime);
+                IDataParameter Para = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
                 Para.Value = BeginDate.Date;
                 ParaCollection.Add(Para);
             }
             if (EndDate != DateTime.MaxValue && EndDate != DateTime.MinValue)
             {
-                IDataParameter Para = da.AddParameter("@EndDate", DataAccess.DataType.TypeDateTime);
+                IDataParameter Para = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
                 Para.Value = EndDate.AddDays(1).Date;
                 ParaCollection.Add(Para);
             }
@@ -625,13 +624,13 @@ namespace Dorvitec.Business.ReportBusiness
             List<IDataParameter> ParaCollection = new List<IDataParameter>();
             if (BeginDate != DateTime.MaxValue && BeginDate != DateTime.MinValue)
             {
-                IDataParameter Para = da.AddParameter("@BeginDate", DataAccess.DataType.TypeDateTime);
+                IDataParameter Para = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
                 Para.Value = BeginDate.Date;
                 ParaCollection.Add(Para);
             }
             if (EndDate != DateTime.MaxValue && EndDate != DateTime.MinValue)
             {
-                IDataParameter Para = da.AddParameter("@EndDate", DataAccess.DataType.TypeDateTime);
+                IDataParameter Para = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
                 Para.Value = EndDate.AddDays(1).Date;
                 ParaCollection.Add(Para);
             }

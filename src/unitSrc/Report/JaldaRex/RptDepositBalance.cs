@@ -3,7 +3,6 @@ using System.Text;
 using System.Data;
 
 using Torvoza.Common.Dal;
-using Torvoza.Common.Dal.Db;
 using Dorvitec.DB;
 
 namespace Dorvitec.Business.ReportBusiness

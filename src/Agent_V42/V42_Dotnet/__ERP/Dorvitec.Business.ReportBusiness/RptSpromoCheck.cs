@@ -67,7 +67,7 @@ namespace Dorvitec.Business.ReportBusiness
         /// <summary>
         /// 尺码个数
         /// </summary>
-        int intSizeCount = Regentsoft.Common.Dal.Commons.GetSizeCount();
+        int intSizeCount = Torvoza.Common.Dal.Commons.GetSizeCount();
 
         OutItemHelper outItemHelper = new OutItemHelper();
 

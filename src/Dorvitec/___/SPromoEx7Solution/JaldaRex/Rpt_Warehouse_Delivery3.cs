@@ -304,7 +304,7 @@ namespace Dorvitec.Business.ReportBusiness
 
                         sb.AppendLine("     AND a.Delivery_Date >= @DateBegin");
 
-                        IDataParameter sqlPs101 = da.AddParameter("@DateBegin", DataAccess.DataType.DBDateTime);
+                        IDataParameter sqlPs101 = da.AddParameter("@DateBegin", DataAccess.DataType.DateTime);
                         sqlPs101.Value = DateTime.Parse(strData);
                         lstPs.Add(sqlPs101);
 
@@ -313,7 +313,7 @@ namespace Dorvitec.Business.ReportBusiness
                     case "dateend":
                         sb.AppendLine("     AND a.Delivery_Date <= @DateEnd");
 
-                        IDataParameter sqlPs102 = da.AddParameter("@DateEnd", DataAccess.DataType.DBDateTime);
+                        IDataParameter sqlPs102 = da.AddParameter("@DateEnd", DataAccess.DataType.DateTime);
                         sqlPs102.Value = DateTime.Parse(strData);
                         lstPs.Add(sqlPs102);
 
@@ -323,7 +323,7 @@ namespace Dorvitec.Business.ReportBusiness
 
                         sb.AppendLine("     AND a.PostedDate >= @PostedDateBegin");
 
-                        IDataParameter sqlPs103 = da.AddParameter("@PostedDateBegin", DataAccess.DataType.DBDateTime);
+                        IDataParameter sqlPs103 = da.AddParameter("@PostedDateBegin", DataAccess.DataType.DateTime);
                         sqlPs103.Value = DateTime.Parse(strData);
                         lstPs.Add(sqlPs103);
 
@@ -332,7 +332,7 @@ namespace Dorvitec.Business.ReportBusiness
                     case "postdateend":
                         sb.AppendLine("     AND a.PostedDate <= @PostedDateEnd");
 
-                        IDataParameter sqlPs104 = da.AddParameter("@PostedDateEnd", DataAccess.DataType.DBDateTime);
+                        IDataParameter sqlPs104 = da.AddParameter("@PostedDateEnd", DataAccess.DataType.DateTime);
                         sqlPs104.Value = DateTime.Parse(strData);
                         lstPs.Add(sqlPs104);
 
@@ -342,7 +342,7 @@ namespace Dorvitec.Business.ReportBusiness
 
                         sb.AppendLine("     AND a.Input_Date >= @InputDateBegin");
 
-                        IDataParameter sqlPs105 = da.AddParameter("@InputDateBegin", DataAccess.DataType.DBDateTime);
+                        IDataParameter sqlPs105 = da.AddParameter("@InputDateBegin", DataAccess.DataType.DateTime);
                         sqlPs105.Value = DateTime.Parse(strData);
                         lstPs.Add(sqlPs105);
 
@@ -351,7 +351,7 @@ namespace Dorvitec.Business.ReportBusiness
                     case "inputdateend":
                         sb.AppendLine("     AND a.Input_Date <= @InputDateEnd");
 
-                        IDataParameter sqlPs106 = da.AddParameter("@InputDateEnd", DataAccess.DataType.DBDateTime);
+                        IDataParameter sqlPs106 = da.AddParameter("@InputDateEnd", DataAccess.DataType.DateTime);
                         sqlPs106.Value = DateTime.Parse(strData);
                         lstPs.Add(sqlPs106);
 
@@ -361,7 +361,7 @@ namespace Dorvitec.Business.ReportBusiness
 
                         sb.AppendLine("     AND a.DeliveryID LIKE @BillID");
 
-                        IDataParameter sqlPs7 = da.AddParameter("@BillID", DataAccess.DataType.DBVarchar);
+                        IDataParameter sqlPs7 = da.AddParameter("@BillID", DataAccess.DataType.String);
                         sqlPs7.Value = '%' + strData + '%';
                         lstPs.Add(sqlPs7);
 
@@ -369,7 +369,7 @@ namespace Dorvitec.Business.ReportBusiness
                     case "posted":
                         sb.AppendLine("     AND ISNULL(a.Posted, 0) =  @Posted");
 
-                        IDataParameter sqlPs8 = da.AddParameter("@Posted", DataAccess.DataType.DBInt);
+                        IDataParameter sqlPs8 = da.AddParameter("@Posted", DataAccess.DataType.Int);
                         sqlPs8.Value = int.Parse(strData);
                         lstPs.Add(sqlPs8);
 
@@ -378,7 +378,7 @@ namespace Dorvitec.Business.ReportBusiness
                     case "postuser":
                         sb.AppendLine("     AND ISNULL(a.PostUser, '') LIKE @PostUser");
 
-                        IDataParameter sqlPs9 = da.AddParameter("@PostUser", DataAccess.DataType.DBVarchar);
+                        IDataParameter sqlPs9 = da.AddParameter("@PostUser", DataAccess.DataType.String);
                         sqlPs9.Value = '%' + strData + '%';
                         lstPs.Add(sqlPs9);
 
@@ -387,7 +387,7 @@ namespace Dorvitec.Business.ReportBusiness
                     case "operator":
                         sb.AppendLine("     AND ISNULL(a.Operator, '') LIKE @Operator");
 
-                        IDataParameter sqlPs10 = da.AddParameter("@Operator", DataAccess.DataType.DBVarchar);
+                        IDataParameter sqlPs10 = da.AddParameter("@Operator", DataAccess.DataType.String);
                         sqlPs10.Value = '%' + strData + '%';
                         lstPs.Add(sqlPs10);
 

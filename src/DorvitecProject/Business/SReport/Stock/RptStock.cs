@@ -3,9 +3,9 @@ using System.Data;
 using System.Collections.Generic;
 using System.Text;
 using Dorvitec.DB;
-using Regentsoft.Common.Dal;
+using Torvoza.Common.Dal;
 using System.Data.Odbc;
-using Regentsoft.Core;
+using Torvoza.Core;
 using System.Data.SqlClient;
 using Dorvitec.Business;
 

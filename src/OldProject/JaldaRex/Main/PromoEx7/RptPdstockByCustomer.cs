@@ -3,7 +3,6 @@ using System.Data;
 using System.Text;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using Dorvitec.DB.DataAccessHelper;
 using Dorvitec.DB;
 using Torvoza.Common.Dal;
 

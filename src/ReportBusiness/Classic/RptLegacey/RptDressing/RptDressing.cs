@@ -4,10 +4,8 @@ using System.Data;
 using System.Text;
 
 using Dorvitec.DB;
-using Dorvitec.BasicInfo;
 
 using Torvoza.Common.Dal;
-using Torvoza.Common.Enums;
 
 namespace Dorvitec.Business.ReportBusiness
 {

@@ -2,10 +2,8 @@ using System;
 using System.Text;
 using System.Data;
 
-using Dorvitec.BasicInfo;
 using Dorvitec.DB;
 using Torvoza.Common.Dal;
-using Torvoza.Common.Enums;
 using System.Text.RegularExpressions;
 
 namespace Dorvitec.Business.ReportBusiness

@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using Dorvitec.DB;
-using Dorvitec.Business.SPromoEx7;
 
 namespace Dorvitec.Business.ReportBusiness
 {

@@ -635,13 +635,13 @@ namespace Dorvitec.Business.ReportBusiness
                 {
                     case "datebegin":
                         sb.AppendLine("     AND a.Receipt_Date >= @DateBegin");
-                        IDataParameter dateBegin = da.AddParameter("@DateBegin", DataAccess.DataType.SQLDATETIME);
+                        IDataParameter dateBegin = da.AddParameter("@DateBegin", DataAccess.DataType.DateTime);
                         dateBegin.Value = DateTime.Parse(val);
                         lstPs.Add(dateBegin);
                         break;
                     case "dateend":
                         sb.AppendLine("     AND a.Receipt_Date <= @DateEnd");
-                        IDataParameter dateEnd = da.AddParameter("@DateEnd", DataAccess.DataType.SQLDATETIME);
+                        IDataParameter dateEnd = da.AddParameter("@DateEnd", DataAccess.DataType.DateTime);
                         dateEnd.Value = DateTime.Parse(val);
                         lstPs.Add(dateEnd);
 
@@ -653,13 +653,13 @@ namespace Dorvitec.Business.ReportBusiness
                         break;
                     case "posteddatebegin":
                         sb.AppendLine("     AND a.PostedDate >= @PostedDateBegin");
-                        IDataParameter postedDateBegin = da.AddParameter("@PostedDateBegin", DataAccess.DataType.SQLDATETIME);
+                        IDataParameter postedDateBegin = da.AddParameter("@PostedDateBegin", DataAccess.DataType.DateTime);
                         postedDateBegin.Value = DateTime.Parse(val);
                         lstPs.Add(postedDateBegin);
                         break;
                     case "posteddateend":
                         sb.AppendLine("     AND a.PostedDate <= @PostedDateEnd");
-                        IDataParameter postedDateEnd = da.AddParameter("@PostedDateEnd", DataAccess.DataType.SQLDATETIME);
+                        IDataParameter postedDateEnd = da.AddParameter("@PostedDateEnd", DataAccess.DataType.DateTime);
                         postedDateEnd.Value = DateTime.Parse(val);
                         lstPs.Add(postedDateEnd);
 
@@ -671,13 +671,13 @@ namespace Dorvitec.Business.ReportBusiness
                         break;
                     case "inputdatebegin":
                         sb.AppendLine("     AND a.Input_Date >= @InputDateBegin");
-                        IDataParameter inputDateBegin = da.AddParameter("@InputDateBegin", DataAccess.DataType.SQLDATETIME);
+                        IDataParameter inputDateBegin = da.AddParameter("@InputDateBegin", DataAccess.DataType.DateTime);
                         inputDateBegin.Value = DateTime.Parse(val);
                         lstPs.Add(inputDateBegin);
                         break;
                     case "inputdateend":
                         sb.AppendLine("     AND a.Input_Date <= @InputDateEnd");
-                        IDataParameter inputDateEnd = da.AddParameter("@InputDateEnd", DataAccess.DataType.SQLDATETIME);
+                        IDataParameter inputDateEnd = da.AddParameter("@InputDateEnd", DataAccess.DataType.DateTime);
                         inputDateEnd.Value = DateTime.Parse(val);
                         lstPs.Add(inputDateEnd);
 
@@ -689,25 +689,25 @@ namespace Dorvitec.Business.ReportBusiness
                         break;
                     case "billid":
                         sb.AppendLine("     AND a.PuReceiptID LIKE @PuReceiptID");
-                        IDataParameter receiptID = da.AddParameter("@PuReceiptID", DataAccess.DataType.SQLVARCHAR);
+                        IDataParameter receiptID = da.AddParameter("@PuReceiptID", DataAccess.DataType.VarChar);
                         receiptID.Value = "%" + val + "%";
                         lstPs.Add(receiptID);
                         break;
                     case "posted":
                         sb.AppendLine("     AND ISNULL(a.Posted, 0) =  @Posted");
-                        IDataParameter posted = da.AddParameter("@Posted", DataAccess.DataType.SQLBIT);
+                        IDataParameter posted = da.AddParameter("@Posted", DataAccess.DataType.Int);
                         posted.Value = int.Parse(val);
                         lstPs.Add(posted);
                         break;
                     case "postuser":
                         sb.AppendLine("     AND ISNULL(a.PostUser, '') LIKE @PostUser");
-                        IDataParameter postUser = da.AddParameter("@PostUser", DataAccess.DataType.SQLVARCHAR);
+                        IDataParameter postUser = da.AddParameter("@PostUser", DataAccess.DataType.String);
                         postUser.Value = "%" + val + "%";
                         lstPs.Add(postUser);
                         break;
                     case "jizhang"://记账
                         sb.AppendLine("     AND ISNULL(a.JiZhang, 0) =  @JiZhang");
-                        IDataParameter JiZhang = da.AddParameter("@JiZhang", DataAccess.DataType.SQLBIT);
+                        IDataParameter JiZhang = da.AddParameter("@JiZhang", DataAccess.DataType.Int);
                         JiZhang.Value = int.Parse(val);
                         lstPs.Add(JiZhang);
                         break;

@@ -4,11 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using System.Data.SqlClient;
-using Dorvitec.Business.Helper;
-using Dorvitec.Business.DBUtils;
-using Dorvitec.Business.BaseTools;
-using Dorvitec.Business.BasicAccess;
-using Dorvitec.Common.DataAccess;
 using Dorvitec.DB;
 
 namespace Dorvitec.Business.ReportBusiness

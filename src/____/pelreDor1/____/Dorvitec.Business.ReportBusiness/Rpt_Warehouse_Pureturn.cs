@@ -2,9 +2,8 @@ using System;
 using System.Data;
 using Dorvitec.DB;
 using System.Text;
-using Regentsoft.Core;
-using Regentsoft.Common.Dal.Report;
-using Regentsoft.Common.Dal;
+using Torvoza.Core;
+using Torvoza.Common.Dal;
 
 namespace Dorvitec.Business.ReportBusiness
 {

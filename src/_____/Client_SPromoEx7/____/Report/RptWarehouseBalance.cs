@@ -265,7 +265,7 @@ namespace Dorvitec.Business.ReportBusiness
                         break;
                     case "posted":
                         sb.AppendLine("     AND ISNULL(a.Posted, 0) =  @Posted");
-                        var idpPosted = da.AddParameter("@Posted", DataAccess.DataType.Bool);
+                        var idpPosted = da.AddParameter("@Posted", DataAccess.DataType.Int);
                         idpPosted.Value = int.Parse(strData);
                         lstPs.Add(idpPosted);
                         break;

@@ -7,7 +7,6 @@ using Torvoza.Common.Dal;
 
 using Dorvitec.DB;
 using Torvoza.Core;
-using Dorvitec.Business.Helper;
 
 namespace Dorvitec.Business.ReportBusiness
 {
@@ -185,7 +184,7 @@ namespace Dorvitec.Business.ReportBusiness
                 }
 
                 IDataParameter[] pmsTmpWare = new IDataParameter[1];
-                pmsTmpWare[0] = da.AddParameter("@Warehouse_No", DataAccess.DataType.Varchar);
+                pmsTmpWare[0] = da.AddParameter("@Warehouse_No", DataAccess.DataType.VarChar);
                 pmsTmpWare[0].Value = tblWarehouseNo;
 
                 DataAccess.CommandStruct cs;

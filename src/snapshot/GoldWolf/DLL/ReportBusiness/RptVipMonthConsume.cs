@@ -271,7 +271,7 @@ namespace Dorvitec.Business.ReportBusiness
                 {
                     case "year":
                         sb.AppendLine("     AND DATEPART(YEAR,a.CheckDate)=@Year");
-                        IDataParameter p = da.AddParameter("@Year", Dorvitec.DB.DataAccess.DataType.Int32);
+                        IDataParameter p = da.AddParameter("@Year", Dorvitec.DB.DataAccess.DataType.Int);
                         p.Value = int.Parse(str);
                         lstPs.Add(p);
                         break;

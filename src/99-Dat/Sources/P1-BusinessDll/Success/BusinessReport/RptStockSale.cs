@@ -3,7 +3,6 @@ using System.Data;
 using System.Collections.Generic;
 using System.Text;
 
-using Dorvitec.Core.Model.ReportDefine;
 using Dorvitec.DB;
 using Torvoza.Core;
 using Torvoza.Common.Dal;
