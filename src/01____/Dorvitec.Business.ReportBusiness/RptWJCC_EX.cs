@@ -209,7 +209,7 @@ namespace Dorvitec.Business.ReportBusiness
                 sb.Clear();
                 sb.AppendLine("UPDATE A SET A.BarCode = B.BarCode ");
                 sb.AppendLine("FROM " + tbTempResult + " A ");
-                sb.AppendLine("INNER JOIN vGoodsSize GZ ON A.Goods_No = GZ.Goods_No AND A.Size = GZ.Size ");
+                sb.AppendLine("INNER JOIN vGoodsSize GZ ON A.Goods_No = GZ.Goods_No AND A.Size = GZ.FieldName ");
                 sb.AppendLine("INNER JOIN BarCode B ON A.Goods_No = B.Goods_No AND A.ColorID = B.ColorID AND A.Long = B.Long AND GZ.Size = B.Size ");
                 da.ExecuteNonQuery(sb.ToString());
             }
@@ -1033,8 +1033,8 @@ namespace Dorvitec.Business.ReportBusiness
                     sb.AppendLine(",包装拆分$数量,仓库期末库存$数量,包装拆分$实际成本金额,包装拆分$公司成本金额)");
                     sb.AppendLine("select a.Warehouse_No,b.Goods_No,c.ColorID,c.Long");
                     sb.AppendFormat(",'S{0}' AS Size \n", j.ToString());
-                    sb.AppendFormat(",-SUM(c.S{0}) AS 包装拆分$数量 \n", j.ToString());
-                    sb.AppendFormat(",SUM(c.S{0}) AS 仓库期末库存$数量 \n", j.ToString());
+                    sb.AppendFormat(",SUM(c.S{0}) AS 包装拆分$数量 \n", j.ToString());
+                    sb.AppendFormat(",-SUM(c.S{0}) AS 仓库期末库存$数量 \n", j.ToString());
                     sb.AppendFormat(",SUM(c.S{0}*b.CostPrice) AS 包装拆分$实际成本金额 \n", j.ToString());
                     sb.AppendFormat(",SUM(c.S{0}*b.CompanyCostPrice) AS 包装拆分$公司成本金额 \n", j.ToString());
                     sb.AppendLine("from Pack AS a with (nolock)   ");
@@ -1241,8 +1241,8 @@ namespace Dorvitec.Business.ReportBusiness
             outColumn = outColumn.Replace(", ,", ",");
             outColumn = outColumn.Replace("#公司成本金额#", "");
             outColumn = outColumn.Replace(", ,", ",");
-            outColumn = outColumn.Replace("#入库时间段#", " convert(varchar,min(首次入库日期),23) + '--' + convert(varchar,min(末次入库日期),23) AS 入库时间段 ");
-            outColumn = outColumn.Replace("#发货时间段#", " convert(varchar,min(首次出货日期),23) + '--' + convert(varchar,min(末次出货日期),23) AS 发货时间段 ");
+            outColumn = outColumn.Replace("#入库时间段#", " convert(varchar,min(首次入库日期),23) + '--' + convert(varchar,max(末次入库日期),23) AS 入库时间段 ");
+            outColumn = outColumn.Replace("#发货时间段#", " convert(varchar,min(首次出货日期),23) + '--' + convert(varchar,max(末次出货日期),23) AS 发货时间段 ");
 
             outColumn = outColumn.Replace(", ,", ",");
             outColumn = outColumn.Replace(", ,", ",");
