@@ -586,7 +586,7 @@ namespace Dorvitec.Business.ReportBusiness
                     {
                         for (int i = 1; i <= intSizeCount; i++)
                         {
-                            sb.AppendFormat(",SUM({1}S{2}) as [{0}${1}$S{2}] ", Rows["Customer_ID"].ToString().Trim().Replace("]", "]]"), prex, i.ToString()); 
+                            sb.AppendFormat(",SUM(case when t1.Customer_ID='{3}' then isnull({1}S{2},0) else 0 end) as [{0}${1}$S{2}] ", Rows["Customer_ID"].ToString().Trim().Replace("]", "]]"), prex, i.ToString(), customerIdLiteral.Trim()); 
                         }
                     }
                     if (isExistsQuantity)
