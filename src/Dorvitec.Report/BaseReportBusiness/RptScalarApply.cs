@@ -450,6 +450,7 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns></returns>
         public String CalcAssignScalarDelivery(String scalarTable, String dataTable)
         {
+            if (da == null) InitData();
             StringBuilder strSql = new StringBuilder();
             StringBuilder strSizeSql = new StringBuilder();
 
@@ -517,6 +518,7 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns>返回临时空间表,存放各个额度所分配的数据</returns>
         public String CalcAssignScalarBalanceData(String scalarTable, String dataTable, String deliveryScalarTable)
         {
+            if (da == null) InitAccess();
             StringBuilder strSql = new StringBuilder();
             String finialScalarTable = Generic.GetTmpTableName();
             String finialDeliveryScalarTable = Generic.GetTmpTableName();
