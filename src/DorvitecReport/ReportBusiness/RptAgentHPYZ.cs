@@ -140,6 +140,12 @@ namespace Dorvitec.Business.ReportBusiness
                 GetStock(tbTempResult);
             }
 
+            //终端到货日期
+            if (tbOutItem.Contains("终端到货日期"))
+            {
+                GetMinTinDate(tbTempResult);
+            }
+
             DataSet ds = GetResult(tbTempResult);
 
             //取得#SizeClass
@@ -191,7 +197,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("inner join OrderDetail c on b.OrderGoodsID=c.OrderGoodsID");
             sb.AppendLine("where a.Posted=1 ");
             sb.AppendFormat("and Exists(select 1 from {0} where ID=b.Goods_No) \n", tbGoodsFilter);
-            sb.AppendFormat("and a.OrderID = '{0}' \n", SqlText(_ChannelID));
+            sb.AppendFormat("and a.ChannelID = '{0}' \n", SqlText(_ChannelID));
             sb.AppendLine("group by b.Goods_No,c.ColorID,c.Long");
             da.ExecuteNonQuery(sb.ToString());
         }
