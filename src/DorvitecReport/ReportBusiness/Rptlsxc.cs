@@ -179,6 +179,7 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns>客户商品结存数量,Customer_ID,Goods_No,ColorID,CustomerStock</returns>
         public string GetCustomerStockTable(string tbCheck)
         {
+            if (da == null) InitData();
             string CustomerStock = DatabaseService.NewTempTableName();
 
             StockHelper da1 = new StockHelper(da);
