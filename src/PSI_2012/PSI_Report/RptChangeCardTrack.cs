@@ -143,7 +143,7 @@ namespace Dorvitec.Business.ReportBusiness
 
             sb.Length = 0;
 
-            sb.AppendLine(" SELECT v.Input_Date , v.VIP ,v.OldVIP , ti.Integral, ta.Amount,");
+            sb.AppendLine(" SELECT v.Input_Date , v.VIP ,v.OldVIP , ti.IntegralAmount AS Integral, ta.Amount,");
             sb.AppendLine(" v.PostUser,rt.UserName  ");
             sb.AppendLine(" ,ov.LossReportTime");
             sb.AppendLine(" INTO " + tbTmpBillData + " ");
