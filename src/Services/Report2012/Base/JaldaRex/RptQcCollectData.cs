@@ -468,7 +468,7 @@ namespace Dorvitec.Business.ReportBusiness
             sbSql.AppendLine(" INSERT INTO " + tempOutStockTable + "( BillName, OutItem, OutItemName, PreReceiptID, OriginalID, Purchase_ID, PreReceipt_Date, ");
             sbSql.AppendLine("             Goods_No, ColorID, Long" + sField + " , Quantity)");
             sbSql.AppendLine(" SELECT CAST('调出单' AS VARCHAR(40)) As BillName, CAST(A.FmWarehouse_No AS VARCHAR(50)) As OutItem,");
-            sbSql.AppendLine("        CAST(W.Warehouse_Na AS VARCHAR(50)) As OutItemName, A.PreReceiptID, A.DealereturnID As OriginalID,");
+            sbSql.AppendLine("        CAST(W.Warehouse_Na AS VARCHAR(50)) As OutItemName, A.PreReceiptID, A.DeliveryID As OriginalID,");
             sbSql.AppendLine("        CAST('' AS VARCHAR(10)) AS Purchase_ID, A.PreReceipt_Date, B.Goods_No, C.ColorID, C.Long " + sFieldSelect + sFieldSum);
             sbSql.AppendLine(" FROM PreReceipt A");
             sbSql.AppendLine("      INNER JOIN PreReceiptGoods B ON A.PreReceiptID = B.PreReceiptID");
@@ -484,7 +484,7 @@ namespace Dorvitec.Business.ReportBusiness
             sbSql.AppendLine(" INSERT INTO " + tempOutStockTable + "( BillName, OutItem, OutItemName, PreReceiptID, OriginalID, Purchase_ID, PreReceipt_Date, ");
             sbSql.AppendLine("             Goods_No, ColorID, Long" + sField + ", Quantity )");
             sbSql.AppendLine(" SELECT CAST('退货单' AS VARCHAR(40)) As BillName, CAST(A.Customer_ID AS VARCHAR(50)) As OutItem,");
-            sbSql.AppendLine("        CAST(Cust.Abbrev AS VARCHAR(50)) As OutItemName, A.PreReceiptID, A.PreReceiptNotifyID As OriginalID, ");
+            sbSql.AppendLine("        CAST(Cust.Abbrev AS VARCHAR(50)) As OutItemName, A.PreReceiptID, A.DealereturnID As OriginalID, ");
             sbSql.AppendLine("        CAST('' AS VARCHAR(10)) AS Purchase_ID, A.PreReceipt_Date, B.Goods_No, C.ColorID, C.Long " + sFieldSelect + sFieldSum);
             sbSql.AppendLine(" FROM PreReceipt A");
             sbSql.AppendLine("      INNER JOIN PreReceiptGoods B ON A.PreReceiptID = B.PreReceiptID");
