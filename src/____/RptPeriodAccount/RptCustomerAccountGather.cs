@@ -135,6 +135,8 @@ namespace Dorvitec.Business.ReportBusiness
             UpdateDepositBalanceAmount(da, strTableName, EndDate);
             //更新出料
             UpdateMdeliveryAmount(da, strTableName);
+            //更新信用额
+            UpdateCustomerCredit(da, strTableName);
             //更新本期结存金额
             UpdateCurrentHappenAmount(da, strTableName, happenAmountTable);
 
@@ -170,6 +172,7 @@ namespace Dorvitec.Business.ReportBusiness
                 {
                     strSql.AppendLine(" ,a.[零售费用$" + dr["item"] + "] as [零售费用$" + dr["item"] + "]");
                 }
+                strSql.AppendLine(" ,a.[零售费用$合计] as [零售费用$合计]");
                 #endregion
             }
             else
