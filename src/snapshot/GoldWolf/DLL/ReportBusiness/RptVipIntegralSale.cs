@@ -51,10 +51,9 @@ namespace Dorvitec.Business.ReportBusiness
             StringBuilder sb = new StringBuilder();
 
             // 会员权限
-            if (_DsCondition.Tables.Contains("CustomerVip"))
+            if (_DsCondition.Tables.Contains("CustomerVip") && _DsCondition.Tables["CustomerVip"].Rows.Count != 0)
             {
-                if (_DsCondition.Tables["CustomerVip"].Rows.Count != 0)
-                    customerVipTable = da.DataTableToSqlTmpTable(string.Empty, _DsCondition.Tables["CustomerVip"]);
+                customerVipTable = da.DataTableToSqlTmpTable(string.Empty, _DsCondition.Tables["CustomerVip"]);
             }
             else
             {
