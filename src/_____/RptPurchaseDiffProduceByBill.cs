@@ -130,6 +130,7 @@ namespace Dorvitec.Business.ReportBusiness
 
             this.GetArrivalBy1(tbTempResult);
             this.GetPuReceiptBy1Posted(tbTempResult);
+            this.GetPuReceiptBy1UnPosted(tbTempResult);
 
             this.GetPuReturn(tbTempResult);
 

@@ -60,7 +60,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             else
             {
-                tbVipFilter = Generic.GetGoodsFilterByRight(da, null, UserNo);
+                tbVipFilter = Generic.GetCustomerVipFilterByRight(da, null, UserNo);
             }
             
         }
@@ -82,7 +82,7 @@ namespace Dorvitec.Business.ReportBusiness
             string goodsWhere = GetGoodsWhere();
             string vipWhere = GetVipWhere();
             string dateWhere = GetDateWhere();
-            string filterWhere = customerWhere + vipWhere +dateWhere;
+            string filterWhere = customerWhere + goodsWhere + vipWhere +dateWhere;
 
             tbCheckOrder = Generic.GetTmpTableName();
             sb.Length = 0;
@@ -92,6 +92,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("left join CheckOrderGoods b on a.CheckOrderID=b.CheckOrderID");
             sb.AppendLine("where 1=1");
             sb.AppendLine("and exists(select 1 from " + tbGoodsFilter + " a1 where b.Goods_No=a1.ID)");
+            sb.AppendLine("and exists(select 1 from " + tbVipFilter + " v1 where a.Vip_Card=v1.ID)");
             sb.AppendLine(filterWhere);
             da.ExecuteNonQuery(sb.ToString());
             //退补

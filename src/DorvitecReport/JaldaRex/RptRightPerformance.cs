@@ -72,7 +72,8 @@ namespace Dorvitec.Business.ReportBusiness
             }
             else
             {
-                tbRightFilter = Generic.GetGoodsFilterByRight(da, null, _UserNo);
+                tbRightFilter = Generic.GetTmpTableName();
+                da.ExecuteNonQuery(string.Format("SELECT UserNo AS ID INTO [{0}] FROM [Right]", tbRightFilter));
             }
 
             da.ExecuteNonQuery(string.Format("CREATE NONCLUSTERED INDEX [ID] ON [{0}](ID ASC) ON [PRIMARY]",tbRightFilter));
@@ -86,6 +87,7 @@ namespace Dorvitec.Business.ReportBusiness
                 tbWarehouseFilter = Generic.GetWarehouseFilterByRight(da, null, _UserNo);
             }
             da.ExecuteNonQuery(string.Format("CREATE NONCLUSTERED INDEX [ID] ON [{0}](ID ASC) ON [PRIMARY]", tbWarehouseFilter));
+            outItemHelper = Generic.GetOutItem(_DsCondition.Tables["OutItem"]);
         }
 
 

@@ -470,6 +470,7 @@ namespace Dorvitec.Business.ReportBusiness
 					strOrderby += " ORDER BY  vgz.DisplayIndex";
 				}
 			}
+			sb.AppendLine(strOrderby);
 
             da.ExecuteNonQuery(sb.ToString());
 			

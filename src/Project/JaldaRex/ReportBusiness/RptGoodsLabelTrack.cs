@@ -491,7 +491,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" inner join GoodsLabel e on b.LabelNo=e.LabelNo");
             sb.AppendLine(" where 1=1");
             sb.AppendLine(" and a.Type=3");
-            sb.AppendLine(" and b.AccBillType='仓库调出'");
+            sb.AppendLine(" and b.AccBillType='仓库调出单'");
             if (String.IsNullOrWhiteSpace(goodsLabel))
             {
                 sb.AppendLine(" and Exists (Select 1 from " + tbFilterGoods + " Gf where e.goods_No=gf.Id)");
@@ -523,7 +523,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" inner join GoodsLabel e on b.LabelNo=e.LabelNo");
             sb.AppendLine(" where 1=1");
             sb.AppendLine(" and  a.Type=2");
-            sb.AppendLine(" and b.AccBillType='仓库调入'");
+            sb.AppendLine(" and b.AccBillType='仓库调入单'");
             if (String.IsNullOrWhiteSpace(goodsLabel))
             {
                 sb.AppendLine(" and Exists (Select 1 from " + tbFilterGoods + " Gf where e.goods_No=gf.Id)");
@@ -807,7 +807,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" from " + tbTempTable + " a");
             sb.AppendLine(" inner join GoodsLabelBill b on a.LabelNo=b.LabelNo ");
             sb.AppendLine(" inner join GoodsLabel c on b.LabelNo=c.LabelNo");
-            sb.AppendLine(" left join PuReceipt d on b.AccBillNo=d.PuReceiptId and b.AccBillType='厂家到货通知单'");
+            sb.AppendLine(" left join PuReceipt d on b.AccBillNo=d.PuReceiptId and b.AccBillType='厂家收货单'");
             sb.AppendLine(" left join PuReceiptGoods e on d.PuReceiptId=e.PuReceiptId and e.Goods_No=c.Goods_No ");
             sb.AppendLine(" inner join goods f on c.Goods_No=f.Goods_No");
             da.ExecuteNonQuery(sb.ToString());

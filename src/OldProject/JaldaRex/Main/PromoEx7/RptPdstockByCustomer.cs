@@ -363,7 +363,7 @@ namespace Dorvitec.Business.ReportBusiness
                 sb.AppendFormat(" left join {0} ccost on ccost.Company_ID=a.Company_ID and ccost.SaveDate=a.PdStock_Date and ccost.Goods_No=a.Goods_No ", tbCompanyCostPrice);
             }
             //关联零售价
-            if (outItem.Contains("零售价"))
+            if (outItem.Contains("零售价") || outItem.Contains("零售额"))
             {
                 sb.AppendFormat(" left join {0} p on p.Customer_ID=a.Customer_ID and P.Goods_No=a.Goods_No \n", tbPriceTable);
             }

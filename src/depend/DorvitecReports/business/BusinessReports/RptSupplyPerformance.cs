@@ -153,7 +153,7 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 DataRow[] dr = null;
                 //起始日期
-                dr = _DsCondition.Tables["OtherFilter"].Select("ID = 'BillDateBegin'");
+                dr = _DsCondition.Tables["OtherFilter"].Select("ID = 'DateBegin'");
                 if (dr.Length != 0)
                 {
                     strWhere += "and r.Receipt_Date>='" + dr[0]["Data"].ToString().Replace("'", "''") + "' \n";
@@ -227,7 +227,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(string.Format("INNER JOIN {0} g ON d.Goods_NO = g.ID", tbGoodsFilter));
             //供应商过滤条件--根据用户权限过滤
             sb.AppendLine(string.Format("INNER JOIN {0} s ON r.Supply_No = s.ID", tbSupplyFilter));
-            sb.AppendLine("WHERE r.Receipt_Date>=d.Deliver_Date");
+            sb.AppendLine("WHERE r.Receipt_Date<=d.Deliver_Date");
             sb.AppendLine("AND r.Posted=1");
             sb.AppendLine("GROUP BY r.Supply_No,Goods_No,Quantity");
             da.ExecuteNonQuery(sb.ToString());
@@ -247,7 +247,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(string.Format("INNER JOIN {0} g ON d.Goods_NO = g.ID", tbGoodsFilter));
             //供应商过滤条件--根据用户权限过滤
             sb.AppendLine(string.Format("INNER JOIN {0} s ON r.Supply_No = s.ID", tbSupplyFilter));
-            sb.AppendLine("WHERE r.Receipt_Date<d.Deliver_Date");
+            sb.AppendLine("WHERE r.Receipt_Date>d.Deliver_Date");
             sb.AppendLine("AND r.Posted=1");
             sb.AppendLine("GROUP BY r.Supply_No,Goods_No,Quantity");
             da.ExecuteNonQuery(sb.ToString());

@@ -837,7 +837,7 @@ namespace Dorvitec.Business.ReportBusiness
             outItem = outItem.Replace(", #加工成本金额#", ", SUM(A.店铺库存$加工成本金额) As 店铺库存$加工成本金额, SUM(A.仓库在途$加工成本金额) As 仓库在途$加工成本金额, SUM(A.店铺在途$加工成本金额) As 店铺在途$加工成本金额, SUM(A.仓库库存$加工成本金额) As 仓库库存$加工成本金额").Replace("#加工成本金额#", ", SUM(A.店铺库存$加工成本金额) As 店铺库存$加工成本金额, SUM(A.仓库在途$加工成本金额) As 仓库在途$加工成本金额, SUM(A.店铺在途$加工成本金额) As 店铺在途$加工成本金额, SUM(A.仓库库存$加工成本金额) As 仓库库存$加工成本金额");
 
             outItem = outItem.Replace(", #最早发货日期#", ", MIN(T5.MinDeliveryDate) As 最早发货日期").Replace("#最早发货日期#", "MIN(T5.MinDeliveryDate) As 最早发货日期");
-            outItem = outItem.Replace(", #最后发货日期#", ", Max(T5.MaxDeliveryDate) As 最后发货日期").Replace("#最后发货日期#", "MIN(T5.MaxDeliveryDate) As 最后发货日期");
+            outItem = outItem.Replace(", #最后发货日期#", ", Max(T5.MaxDeliveryDate) As 最后发货日期").Replace("#最后发货日期#", "MAX(T5.MaxDeliveryDate) As 最后发货日期");
             outItem = outItem.Replace(", #最早收货日期#", ", MIN(T9.MinShopTinDate) As 最早收货日期").Replace("#最早收货日期#", "MIN(T9.MinShopTinDate) As 最早收货日期");
             outItem = outItem.Replace(", #最后发货方式#", ", T6.Mode As 最后发货方式").Replace("#最后发货方式#", "T6.Mode As 最后发货方式");
             outItem = outItem.Replace(", #最后发货数量#", ", MAX(T6.Quantity) As 最后发货数量").Replace("#最后发货数量#", "MAX(T6.Quantity) As 最后发货数量");
@@ -1245,7 +1245,7 @@ namespace Dorvitec.Business.ReportBusiness
                 }
                 if (!string.IsNullOrEmpty(joinField1))
                 {
-                    joinField1 = joinField1.Substring(4) + " AND " + joinField;
+                    joinField1 = joinField1.Substring(4) + (string.IsNullOrEmpty(joinField) ? "" : " AND " + joinField);
                 }
                 else
                 {

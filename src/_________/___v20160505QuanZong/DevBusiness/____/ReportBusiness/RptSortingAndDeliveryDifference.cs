@@ -304,13 +304,13 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 sb.Length = 0;
                 if (i > 1) sb.AppendLine("INSERT INTO " + tbDeliverySorted);
-                sb.AppendLine("select A.配货单号,A.出货单,A.出货日期,A.出货审核日期,A.出货人,A.出货审核人,A.货号,A.颜色编号,GS.Size AS Size,GS.DisplayIndex,");
+                sb.AppendLine("select A.配货单号,A.出货单,A.出货日期,A.出货审核日期,A.出货人,A.出货审核人,A.货号,A.颜色编号,A.内长,GS.Size AS Size,GS.DisplayIndex,");
                 sb.AppendFormat("SUM(ISNULL(出货数$S{0},0)) AS 出货数",i);
                 if (i == 1) sb.AppendLine(" INTO " + tbDeliverySorted);
                 sb.AppendLine(" FROM " + tbDelivery + " A");
                 sb.AppendLine("      LEFT JOIN vGoodsSize GS ON A.货号 = GS.Goods_No");
                 sb.AppendFormat(" WHERE GS.FieldName = 'S{0}' \n",i);
-                sb.AppendLine(" GROUP BY A.配货单号,A.出货单,A.出货日期,A.出货审核日期,A.出货人,A.出货审核人,A.货号,A.颜色编号,GS.Size,GS.DisplayIndex");
+                sb.AppendLine(" GROUP BY A.配货单号,A.出货单,A.出货日期,A.出货审核日期,A.出货人,A.出货审核人,A.货号,A.颜色编号,A.内长,GS.Size,GS.DisplayIndex");
                 da.ExecuteNonQuery(sb.ToString());
             }
             #endregion
@@ -328,11 +328,11 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendFormat("FROM {0} A \n", tbSotingSorted);
             if (IsComplete)
             {
-                sb.AppendFormat("INNER JOIN {0} B ON A.配货单号=B.配货单号 AND A.货号=B.货号 AND A.颜色编号=B.颜色编号 AND A.Size=B.Size AND A.DisplayIndex=B.DisplayIndex \n", tbDeliverySorted);
+                sb.AppendFormat("INNER JOIN {0} B ON A.配货单号=B.配货单号 AND A.货号=B.货号 AND A.颜色编号=B.颜色编号 AND A.内长=B.内长 AND A.Size=B.Size AND A.DisplayIndex=B.DisplayIndex \n", tbDeliverySorted);
             }
             else
             {
-                sb.AppendFormat("LEFT JOIN {0} B ON A.配货单号=B.配货单号 AND A.货号=B.货号 AND A.颜色编号=B.颜色编号 AND A.Size=B.Size AND A.DisplayIndex=B.DisplayIndex \n", tbDeliverySorted);
+                sb.AppendFormat("LEFT JOIN {0} B ON A.配货单号=B.配货单号 AND A.货号=B.货号 AND A.颜色编号=B.颜色编号 AND A.内长=B.内长 AND A.Size=B.Size AND A.DisplayIndex=B.DisplayIndex \n", tbDeliverySorted);
             }
             sb.AppendLine("INNER JOIN Goods G ON G.GOODS_NO=A.货号");
             sb.AppendLine("INNER JOIN vGoodsColor VG ON VG.Goods_No=A.货号 and VG.ColorID=A.颜色编号");
