@@ -94,6 +94,8 @@ namespace Dorvitec.Business.ReportBusiness
       CreateTable(tbReport);//创建报表结果表
       string tbCheckID = GetCheckIDTable();//满足结算方式的单据号
       InsertCheckData(tbReport, tbCheckID);//插入销售数据
+      InsertDepositCard(tbReport);//插入卡增提数据
+      InsertDepositCardUse(tbReport, tbCheckID);//插入提货数据
 
       InsertCheckPayLJ(tbReport, tbCheckID);//插入礼金券
       InsertCheckPayDJ(tbReport, tbCheckID);//插入抵减积分

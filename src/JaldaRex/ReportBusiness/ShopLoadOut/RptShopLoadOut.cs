@@ -266,7 +266,7 @@ namespace Dorvitec.Business.ReportBusiness
             if (outItem.Contains("零售价") || outItem.Contains("零售额"))
             {
                 PriceHelper ph = new PriceHelper(da);
-                ph.GetCustomerGoodsRetailPrice(tbCustomerFilterOut, "ID", tbGoodsFilter, "ID", ref tbGoodsDpPrice);
+                ph.GetCustomerGoodsRetailPrice(tbBillData, "ToutShop", tbGoodsFilter, "ID", ref tbGoodsDpPrice);
                 sb.Length = 0;
                 sb.AppendLine("UPDATE A SET UnitPrice=B.Price FROM ");
                 sb.AppendFormat("{0} A LEFT JOIN {1} B ON A.ToutShop=B.Customer_ID AND A.Goods_No=B.Goods_No", tbBillData, tbGoodsDpPrice);
