@@ -201,7 +201,8 @@ namespace SqlServer.StandIn
 
         #region Results
 
-        /// <summary>An empty result with unique column names; one row when all items are aggregates and there is no GROUP BY.</summary>
+        /// <summary>An empty result with unique column names; one row when all items are aggregates and there is no GROUP BY,
+        /// or when there is no FROM (as SQL Server computes it; the stand-in computes nothing: NULL).</summary>
         private static DataTable Result(QuerySpecification spec, List<string> names)
         {
             DataTable table = new DataTable();
@@ -210,6 +211,7 @@ namespace SqlServer.StandIn
             {
                 aggregate = Aggregate(spec.SelectElements[i]) != null;
             }
+            bool single = aggregate || (spec != null && spec.FromClause == null);
             object[] row = new object[names.Count];
             for (int i = 0; i < names.Count; i++)
             {
@@ -222,7 +224,7 @@ namespace SqlServer.StandIn
                 }
                 table.Columns.Add(name, row[i] == DBNull.Value ? typeof(object) : row[i].GetType());
             }
-            if (aggregate)
+            if (single)
             {
                 table.Rows.Add(row);
             }
