@@ -121,9 +121,11 @@ namespace SqlServer.StandIn
             CommandText = command.CommandText;
             CommandType = command.CommandType;
             Parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            ParameterTypes = new Dictionary<string, DbType>(StringComparer.OrdinalIgnoreCase);
             foreach (DbParameter parameter in command.Parameters)
             {
                 Parameters[parameter.ParameterName ?? string.Empty] = parameter.Value;
+                ParameterTypes[parameter.ParameterName ?? string.Empty] = parameter.DbType;
             }
         }
 
@@ -132,6 +134,9 @@ namespace SqlServer.StandIn
 
         /// <summary>The parameters' names and their values at call time.</summary>
         public Dictionary<string, object> Parameters { get; private set; }
+
+        /// <summary>The parameters' names and the types the caller gave them.</summary>
+        public Dictionary<string, DbType> ParameterTypes { get; private set; }
     }
 
     /// <summary>The error the stand-in raises where SQL Server would refuse a batch.</summary>
