@@ -216,26 +216,28 @@ namespace Dorvitec.Business.ReportBusiness
 
             if (!(_QH && _BH && _PH && _MD))
             {
+                string strType = "";
                 if (_QH)
                 {
 
-                    sb.AppendLine("AND a.Type = N'期货'");
+                    strType += ",N'期货'";
                 }
 
                 if (_BH)
                 {
-                    sb.AppendLine("AND a.Type = N'补货'");
+                    strType += ",N'补货'";
                 }
 
                 if (_PH)
                 {
-                    sb.AppendLine("AND a.Type = N'铺货'");
+                    strType += ",N'铺货'";
                 }
 
                 if (_MD)
                 {
-                    sb.AppendLine("AND a.Type = N'买断'");
+                    strType += ",N'买断'";
                 }
+                if (strType.Length > 0) sb.AppendLine("AND a.Type IN (" + strType.Substring(1) + ")");
             }
 
             sb.AppendLine("GROUP BY a.Customer_ID, a.Warehouse_NO, a.SortingID, a.Manual_ID, Sorting_Date");
@@ -273,7 +275,7 @@ namespace Dorvitec.Business.ReportBusiness
 
             if (!string.IsNullOrEmpty(_SortingID.Trim()))
             {
-                IDataParameter para = da.AddParameter("@SortingID", DB.DataAccess.DataType.DateTime);
+                IDataParameter para = da.AddParameter("@SortingID", DB.DataAccess.DataType.VarChar);
                 para.Value = "%" + _SortingID + "%";
                 parameter.Add(para);
             }

@@ -71,8 +71,8 @@ namespace Dorvitec.Business.ReportBusiness
             beginBillDate = new DateTime(1900, 1, 1);
             endBillDate = new DateTime(2900, 1, 1);
             //  处理日期
-            beginPostedDate = new DateTime(1900, 1, 1);
-            endPostedDate = new DateTime(2900, 1, 1);
+            beginPostedDate = DateTime.MinValue;
+            endPostedDate = DateTime.MaxValue;
             //  状态
             posted = -1;
 

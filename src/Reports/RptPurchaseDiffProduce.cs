@@ -356,7 +356,7 @@ namespace Dorvitec.Business.ReportBusiness
                 string UnitPriceOut = "";
                 UnitPriceOut += "sum(t1.采购$数量*g.UnitPrice) as 采购$吊牌额,sum(t1.到货通知$数量*g.UnitPrice) as 到货通知$吊牌额";
                 UnitPriceOut += ",sum(t1.厂家来货$数量*g.UnitPrice) as 厂家来货$吊牌额,sum(t1.采购退货$数量*g.UnitPrice) as 采购退货$吊牌额";
-                UnitPriceOut += ",sum(t1.净收货$数量*g.UnitPrice) as 净收货$吊牌额, (sum(t1.采购$数量)-sum(t1.净收货$数量))*g.UnitPrice as 欠数$吊牌额";
+                UnitPriceOut += ",sum(t1.净收货$数量*g.UnitPrice) as 净收货$吊牌额, sum(t1.采购$数量*g.UnitPrice)-sum(t1.净收货$数量*g.UnitPrice) as 欠数$吊牌额";
                 UnitPriceOut += ",sum(t1.渠道采购收货$数量*g.UnitPrice) as 渠道采购收货$吊牌额,sum(t1.渠道采购退货$数量*g.UnitPrice) as 渠道采购退货$吊牌额";
                 outItem = outItem.Replace("#吊牌额#", UnitPriceOut);
             }

@@ -863,7 +863,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb_Step2.AppendLine("        线上销售$生意额 = ( CASE WHEN ISNULL(线上销售$数量,0) = 0 THEN 0 ELSE ISNULL(线上销售$生意额,0) / ISNULL(线上销售$数量,0) END ) * ISNULL(线上销售$Quantity,0) , ");
             sb_Step2.AppendLine("        线上销售$实际成本金额 = ( CASE WHEN ISNULL(线上销售$数量,0) = 0 THEN 0 ELSE ISNULL(线上销售$实际成本金额,0) / ISNULL(线上销售$数量,0) END ) * ISNULL(线上销售$Quantity,0) , ");
             sb_Step2.AppendLine("        线上退货$生意额 = ( CASE WHEN ISNULL(线上退货$数量,0) = 0 THEN 0 ELSE ISNULL(线上退货$生意额,0) / ISNULL(线上退货$数量,0) END ) * ISNULL(线上退货$Quantity,0) , ");
-            sb_Step2.AppendLine("        线上退货$实际成本金额 = ( CASE WHEN ISNULL(线上退货$数量,0) = 0 THEN 0 ELSE ISNULL(线上退货$生意额,0) / ISNULL(线上退货$数量,0) END ) * ISNULL(线上退货$Quantity,0) , ");
+            sb_Step2.AppendLine("        线上退货$实际成本金额 = ( CASE WHEN ISNULL(线上退货$数量,0) = 0 THEN 0 ELSE ISNULL(线上退货$实际成本金额,0) / ISNULL(线上退货$数量,0) END ) * ISNULL(线上退货$Quantity,0) , ");
             sb_Step2.AppendLine("        合计$金额 = ( CASE WHEN ISNULL(合计$数量,0) = 0 THEN 0 ELSE ISNULL(合计$金额,0) / ISNULL(合计$数量,0) END ) * ISNULL(合计$Quantity,0) , ");
             sb_Step2.AppendLine("        合计$生意额 = ( CASE WHEN ISNULL(合计$数量,0) = 0 THEN 0 ELSE ISNULL(合计$生意额,0) / ISNULL(合计$数量,0) END ) * ISNULL(合计$Quantity,0) , ");
             sb_Step2.AppendLine("        合计$实际成本额 = ( CASE WHEN ISNULL(合计$数量,0) = 0 THEN 0 ELSE ISNULL(合计$实际成本额,0) / ISNULL(合计$数量,0) END ) * ISNULL(合计$Quantity,0) , ");

@@ -511,6 +511,18 @@ namespace Dorvitec.Business.ReportBusiness
                 outItem = outItem.Replace("#数量#", "");
                 outItem = outItem.Replace(", ,", ",");
             }
+            if (outItem.Contains("#仓库库存#"))
+            {
+                hasStock = true;
+                outItem = outItem.Replace("#仓库库存#", "");
+                outItem = outItem.Replace(", ,", ",");
+            }
+            if (outItem.Contains("#仓库可用库存#"))
+            {
+                hasUsableStock = true;
+                outItem = outItem.Replace("#仓库可用库存#", "");
+                outItem = outItem.Replace(", ,", ",");
+            }
 
             if (outItem.Contains("#订货价#"))
             {

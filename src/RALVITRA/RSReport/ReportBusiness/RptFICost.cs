@@ -304,8 +304,8 @@ namespace Dorvitec.Business.ReportBusiness
             SB.AppendLine(" WHERE A.Type = 1 AND A.BillType = 1");
             SB.AppendLine("   AND A.CostAccountNo = @CostAccountNo");
 
-            if (this.beginDate != DateTime.MinValue || this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
-            if (this.endDate != DateTime.MinValue || this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
 
             IDataParameter parameter = null;
             List<IDataParameter> paramList = new List<IDataParameter>();
@@ -317,11 +317,11 @@ namespace Dorvitec.Business.ReportBusiness
 
             parameter = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
             parameter.Value = this.beginDate.Date;
-            paramList.Add(parameter);
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) paramList.Add(parameter);
 
             parameter = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameter.Value = this.endDate.AddDays(1).Date;
-            paramList.Add(parameter);
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) paramList.Add(parameter);
 
 
             DataAccess.CommandStruct cmdDataStruct = new DataAccess.CommandStruct();
@@ -358,8 +358,8 @@ namespace Dorvitec.Business.ReportBusiness
             SB.AppendLine(" WHERE A.Type = 1 AND A.BillType = 2");
             SB.AppendLine("   AND A.CostAccountNo = @CostAccountNo");
 
-            if (this.beginDate != DateTime.MinValue || this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
-            if (this.endDate != DateTime.MinValue || this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
 
             IDataParameter parameter = null;
             List<IDataParameter> paramList = new List<IDataParameter>();
@@ -371,11 +371,11 @@ namespace Dorvitec.Business.ReportBusiness
 
             parameter = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
             parameter.Value = this.beginDate.Date;
-            paramList.Add(parameter);
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) paramList.Add(parameter);
 
             parameter = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameter.Value = this.endDate.AddDays(1).Date;
-            paramList.Add(parameter);
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) paramList.Add(parameter);
 
 
             DataAccess.CommandStruct cmdDataStruct = new DataAccess.CommandStruct();
@@ -412,8 +412,8 @@ namespace Dorvitec.Business.ReportBusiness
             SB.AppendLine(" WHERE A.Type = 1 AND A.BillType = 3 ");
             SB.AppendLine("   AND A.CostAccountNo = @CostAccountNo");
 
-            if (this.beginDate != DateTime.MinValue || this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
-            if (this.endDate != DateTime.MinValue || this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
 
             IDataParameter parameter = null;
             List<IDataParameter> paramList = new List<IDataParameter>();
@@ -425,11 +425,11 @@ namespace Dorvitec.Business.ReportBusiness
 
             parameter = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
             parameter.Value = this.beginDate.Date;
-            paramList.Add(parameter);
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) paramList.Add(parameter);
 
             parameter = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameter.Value = this.endDate.AddDays(1).Date;
-            paramList.Add(parameter);
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) paramList.Add(parameter);
 
 
             DataAccess.CommandStruct cmdDataStruct = new DataAccess.CommandStruct();
@@ -465,8 +465,8 @@ namespace Dorvitec.Business.ReportBusiness
             SB.AppendLine(" WHERE A.Type = 1 AND A.BillType = 4 ");
             SB.AppendLine("   AND A.CostAccountNo = @CostAccountNo");
 
-            if (this.beginDate != DateTime.MinValue || this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
-            if (this.endDate != DateTime.MinValue || this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
 
             IDataParameter parameter = null;
             List<IDataParameter> paramList = new List<IDataParameter>();
@@ -478,11 +478,11 @@ namespace Dorvitec.Business.ReportBusiness
 
             parameter = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
             parameter.Value = this.beginDate.Date;
-            paramList.Add(parameter);
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) paramList.Add(parameter);
 
             parameter = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameter.Value = this.endDate.AddDays(1).Date;
-            paramList.Add(parameter);
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) paramList.Add(parameter);
 
 
             DataAccess.CommandStruct cmdDataStruct = new DataAccess.CommandStruct();
@@ -519,8 +519,8 @@ namespace Dorvitec.Business.ReportBusiness
             SB.AppendLine(" WHERE A.Type = 1 AND A.BillType = 5 ");
             SB.AppendLine("   AND A.CostAccountNo = @CostAccountNo");
 
-            if (this.beginDate != DateTime.MinValue || this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
-            if (this.endDate != DateTime.MinValue || this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
 
             IDataParameter parameter = null;
             List<IDataParameter> paramList = new List<IDataParameter>();
@@ -532,11 +532,11 @@ namespace Dorvitec.Business.ReportBusiness
 
             parameter = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
             parameter.Value = this.beginDate.Date;
-            paramList.Add(parameter);
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) paramList.Add(parameter);
 
             parameter = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameter.Value = this.endDate.AddDays(1).Date;
-            paramList.Add(parameter);
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) paramList.Add(parameter);
 
 
             DataAccess.CommandStruct cmdDataStruct = new DataAccess.CommandStruct();
@@ -574,8 +574,8 @@ namespace Dorvitec.Business.ReportBusiness
             SB.AppendLine(" WHERE A.Type = 2 AND A.BillType = 1");
             SB.AppendLine("   AND A.CostAccountNo = @CostAccountNo");
 
-            if (this.beginDate != DateTime.MinValue || this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
-            if (this.endDate != DateTime.MinValue || this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
 
             IDataParameter parameter = null;
             List<IDataParameter> paramList = new List<IDataParameter>();
@@ -587,11 +587,11 @@ namespace Dorvitec.Business.ReportBusiness
 
             parameter = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
             parameter.Value = this.beginDate.Date;
-            paramList.Add(parameter);
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) paramList.Add(parameter);
 
             parameter = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameter.Value = this.endDate.AddDays(1).Date;
-            paramList.Add(parameter);
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) paramList.Add(parameter);
 
 
             DataAccess.CommandStruct cmdDataStruct = new DataAccess.CommandStruct();
@@ -628,8 +628,8 @@ namespace Dorvitec.Business.ReportBusiness
             SB.AppendLine(" WHERE A.Type = 2 AND A.BillType = 2 ");
             SB.AppendLine("   AND A.CostAccountNo = @CostAccountNo");
 
-            if (this.beginDate != DateTime.MinValue || this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
-            if (this.endDate != DateTime.MinValue || this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
 
             IDataParameter parameter = null;
             List<IDataParameter> paramList = new List<IDataParameter>();
@@ -641,11 +641,11 @@ namespace Dorvitec.Business.ReportBusiness
 
             parameter = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
             parameter.Value = this.beginDate.Date;
-            paramList.Add(parameter);
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) paramList.Add(parameter);
 
             parameter = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameter.Value = this.endDate.AddDays(1).Date;
-            paramList.Add(parameter);
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) paramList.Add(parameter);
 
 
             DataAccess.CommandStruct cmdDataStruct = new DataAccess.CommandStruct();
@@ -682,8 +682,8 @@ namespace Dorvitec.Business.ReportBusiness
             SB.AppendLine(" WHERE A.Type = 3 AND A.BillType = 1");
             SB.AppendLine("   AND A.CostAccountNo = @CostAccountNo");
 
-            if (this.beginDate != DateTime.MinValue || this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
-            if (this.endDate != DateTime.MinValue || this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
 
             IDataParameter parameter = null;
             List<IDataParameter> paramList = new List<IDataParameter>();
@@ -695,11 +695,11 @@ namespace Dorvitec.Business.ReportBusiness
 
             parameter = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
             parameter.Value = this.beginDate.Date;
-            paramList.Add(parameter);
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) paramList.Add(parameter);
 
             parameter = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameter.Value = this.endDate.AddDays(1).Date;
-            paramList.Add(parameter);
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) paramList.Add(parameter);
 
 
             DataAccess.CommandStruct cmdDataStruct = new DataAccess.CommandStruct();
@@ -736,8 +736,8 @@ namespace Dorvitec.Business.ReportBusiness
             SB.AppendLine(" WHERE A.Type = 3 AND A.BillType = 2");
             SB.AppendLine("   AND A.CostAccountNo = @CostAccountNo");
 
-            if (this.beginDate != DateTime.MinValue || this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
-            if (this.endDate != DateTime.MinValue || this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
 
             IDataParameter parameter = null;
             List<IDataParameter> paramList = new List<IDataParameter>();
@@ -749,11 +749,11 @@ namespace Dorvitec.Business.ReportBusiness
 
             parameter = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
             parameter.Value = this.beginDate.Date;
-            paramList.Add(parameter);
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) paramList.Add(parameter);
 
             parameter = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameter.Value = this.endDate.AddDays(1).Date;
-            paramList.Add(parameter);
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) paramList.Add(parameter);
 
 
             DataAccess.CommandStruct cmdDataStruct = new DataAccess.CommandStruct();
@@ -790,8 +790,8 @@ namespace Dorvitec.Business.ReportBusiness
             SB.AppendLine(" WHERE A.Type = 3 AND A.BillType = 3 ");
             SB.AppendLine("   AND A.CostAccountNo = @CostAccountNo");
 
-            if (this.beginDate != DateTime.MinValue || this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
-            if (this.endDate != DateTime.MinValue || this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
 
             IDataParameter parameter = null;
             List<IDataParameter> paramList = new List<IDataParameter>();
@@ -803,11 +803,11 @@ namespace Dorvitec.Business.ReportBusiness
 
             parameter = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
             parameter.Value = this.beginDate.Date;
-            paramList.Add(parameter);
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) paramList.Add(parameter);
 
             parameter = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameter.Value = this.endDate.AddDays(1).Date;
-            paramList.Add(parameter);
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) paramList.Add(parameter);
 
 
             DataAccess.CommandStruct cmdDataStruct = new DataAccess.CommandStruct();
@@ -844,8 +844,8 @@ namespace Dorvitec.Business.ReportBusiness
             SB.AppendLine(" WHERE A.Type = 3 AND A.BillType = 4 ");
             SB.AppendLine("   AND A.CostAccountNo = @CostAccountNo");
 
-            if (this.beginDate != DateTime.MinValue || this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
-            if (this.endDate != DateTime.MinValue || this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
 
             IDataParameter parameter = null;
             List<IDataParameter> paramList = new List<IDataParameter>();
@@ -857,11 +857,11 @@ namespace Dorvitec.Business.ReportBusiness
 
             parameter = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
             parameter.Value = this.beginDate.Date;
-            paramList.Add(parameter);
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) paramList.Add(parameter);
 
             parameter = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameter.Value = this.endDate.AddDays(1).Date;
-            paramList.Add(parameter);
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) paramList.Add(parameter);
 
 
             DataAccess.CommandStruct cmdDataStruct = new DataAccess.CommandStruct();
@@ -897,8 +897,8 @@ namespace Dorvitec.Business.ReportBusiness
             SB.AppendLine(" WHERE A.Type = 3 AND A.BillType = 5 ");
             SB.AppendLine("   AND A.CostAccountNo = @CostAccountNo");
 
-            if (this.beginDate != DateTime.MinValue || this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
-            if (this.endDate != DateTime.MinValue || this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
 
             IDataParameter parameter = null;
             List<IDataParameter> paramList = new List<IDataParameter>();
@@ -910,11 +910,11 @@ namespace Dorvitec.Business.ReportBusiness
 
             parameter = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
             parameter.Value = this.beginDate.Date;
-            paramList.Add(parameter);
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) paramList.Add(parameter);
 
             parameter = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameter.Value = this.endDate.AddDays(1).Date;
-            paramList.Add(parameter);
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) paramList.Add(parameter);
 
 
             DataAccess.CommandStruct cmdDataStruct = new DataAccess.CommandStruct();
@@ -951,8 +951,8 @@ namespace Dorvitec.Business.ReportBusiness
             SB.AppendLine(" WHERE A.Type = 3 AND A.BillType = 6 ");
             SB.AppendLine("   AND A.CostAccountNo = @CostAccountNo");
 
-            if (this.beginDate != DateTime.MinValue || this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
-            if (this.endDate != DateTime.MinValue || this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
 
             IDataParameter parameter = null;
             List<IDataParameter> paramList = new List<IDataParameter>();
@@ -964,11 +964,11 @@ namespace Dorvitec.Business.ReportBusiness
 
             parameter = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
             parameter.Value = this.beginDate.Date;
-            paramList.Add(parameter);
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) paramList.Add(parameter);
 
             parameter = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameter.Value = this.endDate.AddDays(1).Date;
-            paramList.Add(parameter);
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) paramList.Add(parameter);
 
 
 
@@ -1005,8 +1005,8 @@ namespace Dorvitec.Business.ReportBusiness
             SB.AppendLine(" WHERE A.Type = 4 AND A.BillType = 1 ");
             SB.AppendLine("   AND A.CostAccountNo = @CostAccountNo");
 
-            if (this.beginDate != DateTime.MinValue || this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
-            if (this.endDate != DateTime.MinValue || this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
 
             IDataParameter parameter = null;
             List<IDataParameter> paramList = new List<IDataParameter>();
@@ -1018,11 +1018,11 @@ namespace Dorvitec.Business.ReportBusiness
 
             parameter = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
             parameter.Value = this.beginDate.Date;
-            paramList.Add(parameter);
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) paramList.Add(parameter);
 
             parameter = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameter.Value = this.endDate.AddDays(1).Date;
-            paramList.Add(parameter);
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) paramList.Add(parameter);
 
 
             DataAccess.CommandStruct cmdDataStruct = new DataAccess.CommandStruct();
@@ -1057,8 +1057,8 @@ namespace Dorvitec.Business.ReportBusiness
             SB.AppendLine(" WHERE A.Type = 4 AND A.BillType = 2 ");
             SB.AppendLine("   AND A.CostAccountNo = @CostAccountNo");
 
-            if (this.beginDate != DateTime.MinValue || this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
-            if (this.endDate != DateTime.MinValue || this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate >= @BeginDate");
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) SB.AppendLine("   AND A.CostIODate < @EndDate");
 
             IDataParameter parameter = null;
             List<IDataParameter> paramList = new List<IDataParameter>();
@@ -1070,11 +1070,11 @@ namespace Dorvitec.Business.ReportBusiness
 
             parameter = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
             parameter.Value = this.beginDate.Date;
-            paramList.Add(parameter);
+            if (this.beginDate != DateTime.MinValue && this.beginDate != DateTime.MaxValue) paramList.Add(parameter);
 
             parameter = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
             parameter.Value = this.endDate.AddDays(1).Date;
-            paramList.Add(parameter);
+            if (this.endDate != DateTime.MinValue && this.endDate != DateTime.MaxValue) paramList.Add(parameter);
 
 
             DataAccess.CommandStruct cmdDataStruct = new DataAccess.CommandStruct();

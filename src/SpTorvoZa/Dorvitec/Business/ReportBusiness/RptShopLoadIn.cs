@@ -257,7 +257,7 @@ namespace Dorvitec.Business.ReportBusiness
             if(cmdShowField.Contains("零售价") || cmdShowField.Contains("零售额"))
             {
                 PriceHelper pHelper = new PriceHelper(da);
-                pHelper.GetCustomerGoodsRetailPrice(tbCustomerFilterIn, "ID",
+                pHelper.GetCustomerGoodsRetailPrice(tbBillData, "TinShop",
                     tbGoodsFilter, "ID", ref tbCustomerGoodsRetailPrice);
 
                 sb.Length = 0;
