@@ -71,7 +71,7 @@ namespace Dorvitec.Business.ReportBusiness
             //仓库范围
             if (_DsCondition.Tables.Contains("ToutShopFilter"))
             {
-                tbToutShopFilter = Generic.GetWarehouseFilterByRight(da, _DsCondition.Tables["ToutShopFilter"], _UserNo);
+                tbToutShopFilter = Generic.GetCustomerFilterByRight(da, _DsCondition.Tables["ToutShopFilter"], _UserNo);
             }
             //纵向
             DataRow[] drs = _DsCondition.Tables["OtherFilter"].Select("ID = 'IsVertical'");
@@ -437,11 +437,11 @@ namespace Dorvitec.Business.ReportBusiness
             }
             if (!_IsVertical)
             {
-                OutItem.Replace("调出通知单数", "调出通知$合计");
-                OutItem.Replace("实际调出数", "实际调出$合计");
-                OutItem.Replace("实际调出差异数", "实际调出差异$合计");
-                OutItem.Replace("实际调入数", "实际调入$合计");
-                OutItem.Replace("实际调入差异数", "实际调入差异$合计");
+                OutItem = OutItem.Replace("调出通知单数", "调出通知$合计");
+                OutItem = OutItem.Replace("实际调出数", "实际调出$合计");
+                OutItem = OutItem.Replace("实际调出差异数", "实际调出差异$合计");
+                OutItem = OutItem.Replace("实际调入数", "实际调入$合计");
+                OutItem = OutItem.Replace("实际调入差异数", "实际调入差异$合计");
 
             }
 

@@ -339,7 +339,7 @@ namespace Dorvitec.Business.ReportBusiness
 
             sb.AppendFormat(" from  {0}  a \n", CreateTable_Warehouse);
             sb.AppendFormat(" left join {0}  b on a.货号=b.货号 \n", CreateTable_Customer);
-            sb.AppendLine(" inner join goods gd on gd.Goods_No=b.货号 ");
+            sb.AppendLine(" inner join goods gd on gd.Goods_No=a.货号 ");
             sb.AppendLine(" inner join vGoodsColor vg on vg.Goods_No=a.货号 and vg.ColorID=a.颜色编号 ");
 
 

@@ -766,17 +766,17 @@ namespace Dorvitec.Business.ReportBusiness
 
                 sb.AppendLine(!hasBalanceMoney ? "" : ",sum(dif_tmoney) 差额$结算额");
                 strOutItem = sb.ToString();
-                if (strOutItem.Substring(0, 3).Equals("\r\n,"))
+                if (strOutItem.StartsWith(Environment.NewLine + ","))
                 {
-                    strOutItem = strOutItem.Substring(3);
+                    strOutItem = strOutItem.Substring(Environment.NewLine.Length + 1);
                 }
             }
             else
             {
                 #region 竖版
+                strOutItem = tmp;
                 if (hasSize)
                 {
-                    strOutItem = tmp;
                     if (IsVertical)
                     {
                         strOutItem += " ,a.Size 尺码,sum(isnull(差额$合计,0)) as 差额$合计, sum(isnull(收货$合计,0)) as 收货$合计, sum(isnull(发出$合计,0)) as [发出$合计] ";
