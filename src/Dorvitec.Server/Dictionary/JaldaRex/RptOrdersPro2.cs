@@ -132,7 +132,7 @@ namespace Dorvitec.Business.ReportBusiness
         private void CreateTempTable(string tbTempResult)
         {
             sb.Length = 0;
-            sb.AppendLine("select top 0 a.Customer_ID,a.Type, b.Goods_No,c.ColorID,c.Long");
+            sb.AppendLine("select top 0 a.Customer_ID,a.Type, CAST(a.Flag AS INT) AS Flag, b.Goods_No,c.ColorID,c.Long");
 
             sb.AppendLine("," + SizeField.GetSizeFieldWithoutIsNull(intSizeCount, "c.", "订货$"));
             sb.AppendLine(",b.Quantity as 订货$数量,CAST(0 AS DECIMAL(20,4)) as  订货$结算额");
@@ -158,7 +158,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.Length = 0;
             sb.AppendLine("insert into " + tbTempResult);
           
-            sb.AppendLine("(Customer_ID,Type, Goods_No,ColorID,Long");
+            sb.AppendLine("(Customer_ID,Type, Flag, Goods_No,ColorID,Long");
 
             sb.AppendLine("," + SizeField.GetSizeFieldForInsert(intSizeCount, "订货$"));
             sb.AppendLine(",订货$数量,订货$结算额");
@@ -166,7 +166,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("," + SizeField.GetSizeFieldForInsert(intSizeCount, "欠数$"));
             sb.AppendLine(",欠数$数量,欠数$结算额)");
 
-            sb.AppendLine("select a.Customer_ID,a.Type, b.Goods_No,c.ColorID,c.Long");
+            sb.AppendLine("select a.Customer_ID,a.Type, ISNULL(a.Flag, 0) AS Flag, b.Goods_No,c.ColorID,c.Long");
             //订货
             sb.AppendLine("," + SizeField.GetSizeSinglSumField(intSizeCount, "c.", ""));
             sb.AppendFormat(",{0} as Quantity \n", SizeField.GetSizeSumField(intSizeCount, "c."));
@@ -182,7 +182,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("inner join OrderDetail c on b.OrderGoodsID=c.OrderGoodsID");
             sb.AppendLine("WHERE 1 = 1");
             sb.AppendLine(GetOrdersFilterString());
-            sb.AppendLine("group by a.Customer_ID,a.Type, b.Goods_No,c.ColorID,c.Long");
+            sb.AppendLine("group by a.Customer_ID,a.Type, a.Flag, b.Goods_No,c.ColorID,c.Long");
 
             da.ExecuteNonQuery(sb.ToString());
         }
@@ -194,7 +194,7 @@ namespace Dorvitec.Business.ReportBusiness
         {
             sb.Length = 0;
             sb.AppendLine("insert into " + tbTempResult);
-            sb.AppendLine("(Customer_ID,Type,Goods_No,ColorID,Long");
+            sb.AppendLine("(Customer_ID,Type,Flag,Goods_No,ColorID,Long");
 
             
             sb.AppendLine("," + SizeField.GetSizeFieldForInsert(intSizeCount, "出货$"));
@@ -203,7 +203,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("," + SizeField.GetSizeFieldForInsert(intSizeCount, "欠数$"));
             sb.AppendLine(",欠数$数量,欠数$结算额)");
 
-            sb.AppendLine("select a.Customer_ID,a.Mode,b.Goods_No,c.ColorID,c.Long");
+            sb.AppendLine("select a.Customer_ID,a.Mode,ISNULL(d.Flag,0),b.Goods_No,c.ColorID,c.Long");
 
             //出货
             sb.AppendLine("," + SizeField.GetSizeSinglSumField(intSizeCount, "c.", ""));
@@ -218,9 +218,10 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("from Delivery a");
             sb.AppendLine("inner join DeliveryGoods b on a.DeliveryID=b.DeliveryID");
             sb.AppendLine("inner join DeliveryDetail c on b.DeliveryGoodsID=c.DeliveryGoodsID");
+            sb.AppendLine("left  join Orders d on a.OrderID=d.OrderID");
             sb.AppendLine("WHERE 1 = 1");
             sb.AppendLine(GetDeliveryFilterString(tbTempResult));
-            sb.AppendLine("group by a.Customer_ID,a.Mode,b.Goods_No,c.ColorID,c.Long");
+            sb.AppendLine("group by a.Customer_ID,a.Mode,ISNULL(d.Flag,0),b.Goods_No,c.ColorID,c.Long");
 
             da.ExecuteNonQuery(sb.ToString());
 
@@ -450,6 +451,7 @@ namespace Dorvitec.Business.ReportBusiness
                     sb.AppendFormat("欠数$S{0} = 0, ", i.ToString());
                 }
                 sb.AppendLine("欠数$数量 = 0");
+                sb.AppendLine(",欠数$结算额 = 0");
                 sb.AppendLine("WHERE Flag = 1");
                 da.ExecuteNonQuery(sb.ToString());
             }
