@@ -461,7 +461,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
 
             sb.Length = 0;
-            if (IsWarehouseStockCase)
+            if (IsWarehouseStockCase || IsDifferentCountCase)
             {
                 sb.AppendLine("select " + strFrom);
                 sb.AppendLine(SizeField.GetSizeSinglSumField(intSizeCount, "", ""));
@@ -663,7 +663,7 @@ namespace Dorvitec.Business.ReportBusiness
 
             tbTempResult = VerticalResult(tbTempResult);
 
-            if (IsWarehouseStockCase)
+            if (IsWarehouseStockCase || IsDifferentCountCase)
             {
                 da.ExecuteNonQuery(string.Format("ALTER TABLE [{0}] DROP COLUMN Quantity", tbStock));
                 Generic.AlterRowToCol(da, tbStock, tbHorizonStock);
@@ -754,7 +754,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
 
             sb.Length = 0;
-            if (IsWarehouseStockCase)
+            if (IsWarehouseStockCase || IsDifferentCountCase)
             {
                 sb.AppendLine("select " + strFrom);
                 sb.AppendLine("sum(Quantity) as Quantity");
