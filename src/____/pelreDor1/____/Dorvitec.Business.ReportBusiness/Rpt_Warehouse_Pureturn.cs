@@ -222,7 +222,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             if (outItemStr.Contains("#结算额#"))
             {
-                outItemStr = outItemStr.Replace("#结算额#", "sum(" + SizeField.GetSizeAddField(intSizeCount, "c.") + " * b.balancePrice) as 结算额");
+                outItemStr = outItemStr.Replace("#结算额#", "sum(a.Quantity * a.balancePrice) as 结算额");
             }
             string tbWarehouseData = Generic.GetTmpTableName();
             sb.Length = 0;
