@@ -115,6 +115,7 @@ namespace Dorvitec.Business.ReportBusiness
                 sb.AppendLine(@" AND  Company_ID ='" + _CompanyFilter + "'");
             }
             sb.AppendLine(@"     ) ");
+            if (_CompanyFilter != "") sb.AppendLine(@" AND  Company_ID ='" + _CompanyFilter + "'");
 
             DataTable pdata = da.ExecuteQueryDataTable(sb.ToString());
             if (pdata.Rows.Count == 0)
