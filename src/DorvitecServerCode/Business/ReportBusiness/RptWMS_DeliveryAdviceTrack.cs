@@ -181,7 +181,7 @@ namespace Dorvitec.Business.ReportBusiness
             //需要判断是否添加吊牌金额，零售金额，结算金额
             if (_DsCondition != null)
             {
-                foreach (DataRow rowTmp in _DsCondition.Tables["OutItem"].Rows)
+                foreach (DataRow rowTmp in _DsCondition.Tables["OutItem"].Select())
                 {
                     bool lDel = false;
                     string sCol = rowTmp["FieldName"].ToString().Trim();
@@ -433,7 +433,7 @@ namespace Dorvitec.Business.ReportBusiness
             strBud.Length = 0;
 
             //获取订单内容
-            strBud.AppendLine(@" SELECT A.Warehouse_No, A.Warehouse_Na, A.BillType, A.BillTypeName, '' As BilLID, A.DeliveryAdviceID, A.DeliveryAdviceDate, ");
+            strBud.AppendLine(@" SELECT A.Warehouse_No, A.Warehouse_Na, A.BillType, A.BillTypeName, C.BoxNo As BillID, A.DeliveryAdviceID, A.DeliveryAdviceDate, ");
             strBud.AppendLine(@"        A.Manual_ID, A.ReceiveItemID, A.ReceiveItemName, D.Goods_No, G.Goods_Name, CAST(0 AS NUMERIC(18,4)) As DpPrice, ");
             strBud.AppendLine(@"        CAST(0 AS NUMERIC(18,4)) As UnitPrice, CAST(0 AS NUMERIC(18,4)) As BalancePrice, D.ColorID, GC.Color, D.Long" + strBDetail + "," + strSBP1_A + @" As Quantity,");
             strBud.AppendLine(@"        CAST(0 AS NUMERIC(18,4)) As DpAmount, CAST(0 AS NUMERIC(18,4)) As UnitAmount, CAST(0 AS NUMERIC(18,4)) As BalanceAmount");
@@ -755,9 +755,10 @@ namespace Dorvitec.Business.ReportBusiness
             }
             strBud.Append(" END");
             string strCase = strBud.ToString();
+            string strAmount = string.Format("ISNULL(A.DpPrice,0) * ({0}) As DpAmount, ISNULL(A.UnitPrice,0) * ({0}) As UnitAmount, ISNULL(A.BalancePrice,0) * ({0}) As BalanceAmount", strCase);
             strBud.Length = 0;
             strBud.AppendLine(@" SELECT A.Warehouse_No, A.Warehouse_Na, A.BillType, A.BillTypeName, A.DeliveryAdviceID, ");
-            strBud.AppendLine(@"        A.Manual_ID, A.DeliveryAdviceDate, A.ReceiveItemID, ReceiveItemName, A.Goods_No, A.Goods_Name, A.DpAmount, A.UnitAmount, A.BalanceAmount, ");
+            strBud.AppendLine(@"        A.Manual_ID, A.DeliveryAdviceDate, A.ReceiveItemID, ReceiveItemName, A.Goods_No, A.Goods_Name, " + strAmount + ", ");
             strBud.AppendLine(@"        A.ColorID, A.Color, A.Long, GS.[Size], GS.FieldName, " + strCase + " As Quantity");
             strBud.AppendLine(@" INTO " + colTable0);
             strBud.AppendLine(@" FROM [" + deliveryAdviceDetailTable + "] A");
@@ -782,7 +783,7 @@ namespace Dorvitec.Business.ReportBusiness
             string colTable00 = Generic.GetTmpTableName();   //箱单尺码表
             strBud.Length = 0;
             strBud.AppendLine(@" SELECT A.Warehouse_No, A.Warehouse_Na, A.BillType, A.BillTypeName, A.DeliveryAdviceID, ");
-            strBud.AppendLine(@"        A.Manual_ID, A.DeliveryAdviceDate, A.ReceiveItemID, ReceiveItemName, A.Goods_No, A.Goods_Name, A.DpAmount, A.UnitAmount, A.BalanceAmount, ");
+            strBud.AppendLine(@"        A.Manual_ID, A.DeliveryAdviceDate, A.ReceiveItemID, ReceiveItemName, A.Goods_No, A.Goods_Name, " + strAmount + ", ");
             strBud.AppendLine(@"        A.ColorID, A.Color, A.Long, GS.[Size], GS.FieldName, " + strCase + " As Quantity");
             strBud.AppendLine(@" INTO " + colTable00);
             strBud.AppendLine(@" FROM [" + boxDetailTable + "] A");
@@ -810,7 +811,7 @@ namespace Dorvitec.Business.ReportBusiness
             string colTable11 = Generic.GetTmpTableName();
             strBud.Length = 0;
             strBud.AppendLine(@" SELECT A.Warehouse_No, A.Warehouse_Na, A.BillType, A.BillTypeName, A.DeliveryAdviceID, ");
-            strBud.AppendLine(@"        A.Manual_ID, A.DeliveryAdviceDate, A.ReceiveItemID, ReceiveItemName, A.Goods_No, A.Goods_Name, A.DpAmount, A.UnitAmount, A.BalanceAmount, ");
+            strBud.AppendLine(@"        A.Manual_ID, A.DeliveryAdviceDate, A.ReceiveItemID, ReceiveItemName, A.Goods_No, A.Goods_Name, " + strAmount + ", ");
             strBud.AppendLine(@"        A.ColorID, A.Color, A.Long, GS.[Size], GS.FieldName, " + strCase + " As Quantity");
             strBud.AppendLine(@" INTO " + colTable11);
             strBud.AppendLine(@" FROM [" + deliveryDetailTable + "] A");
@@ -837,7 +838,7 @@ namespace Dorvitec.Business.ReportBusiness
             string colTable1111 = Generic.GetTmpTableName();
             strBud.Length = 0;
             strBud.AppendLine(@" SELECT A.Warehouse_No, A.Warehouse_Na, A.BillType, A.BillTypeName, A.DeliveryAdviceID, ");
-            strBud.AppendLine(@"        A.Manual_ID, A.DeliveryAdviceDate, A.ReceiveItemID, ReceiveItemName, A.Goods_No, A.Goods_Name, A.DpAmount, A.UnitAmount, A.BalanceAmount, ");
+            strBud.AppendLine(@"        A.Manual_ID, A.DeliveryAdviceDate, A.ReceiveItemID, ReceiveItemName, A.Goods_No, A.Goods_Name, " + strAmount + ", ");
             strBud.AppendLine(@"        A.ColorID, A.Color, A.Long, GS.[Size], GS.FieldName, " + strCase + " As Quantity");
             strBud.AppendLine(@" INTO " + colTable1111);
             strBud.AppendLine(@" FROM [" + shopTinDetailTable + "] A");
