@@ -393,6 +393,7 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns></returns>
         public string CalcAutoSorting(string scalarTable,string dataTable)
         {
+            if (da == null) InitData();
             StringBuilder sqlTextA = new StringBuilder();
             StringBuilder sqlTextB = new StringBuilder();
             StringBuilder sqlTextC = new StringBuilder();
@@ -529,6 +530,7 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns></returns>
         public string CalcAssignScalarDelivery(string scalarTable,string dataTable)
         {
+            if (da == null) InitData();
             StringBuilder sqlTextA = new StringBuilder();
             StringBuilder sqlTextB = new StringBuilder();
             StringBuilder sqlTextC = new StringBuilder();
@@ -638,8 +640,9 @@ namespace Dorvitec.Business.ReportBusiness
             sqlTextA.AppendLine(" INTO " + tmpDeliveryA);
             sqlTextA.AppendLine(" FROM [" + tmpFinalTable + "] A");
             sqlTextA.AppendLine("      INNER JOIN [" + scalarWarehouse + "] PE ON A.Warehouse_No = PE.Warehouse_No AND A.Customer_ID = PE.Customer_ID AND A.[Mode] = PE.Mode");
-            sqlTextA.AppendLine("      INNER JOIN [" + goodsScalar + "] PE1 ON A.Goods_No = PE1.Goods_No AND A.ColorID = PE1.ColorID");
+            sqlTextA.AppendLine("      INNER JOIN [" + goodsScalar + "] PE1 ON PE.AssignScalarID = PE1.AssignScalarID AND A.Goods_No = PE1.Goods_No AND A.ColorID = PE1.ColorID");
             sqlTextA.AppendLine("             AND A.Long = PE1.Long AND A.[Size] = PE1.[Size] ");
+            sqlTextA.AppendLine(" WHERE Exists( SELECT 1 FROM [" + dataTable + "] WHERE A.Goods_No = Goods_No AND A.ColorID = ColorID AND A.Long = Long AND A.Size = Size )");
             sqlTextA.AppendLine(" GROUP BY PE.AssignScalarID, A.Goods_No, A.ColorID, A.Long, A.Size");
             commandA = da.NewCommand(sqlTextA.ToString(), da.Connection);
             commandA.CommandTimeout = 3000;
@@ -662,6 +665,7 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns></returns>
         public string CalcAssignScalarBalanceData(string scalarTable,string dataTable,string deliveryScalarTable)
         {
+            if (da == null) InitData();
             StringBuilder sqlText = new StringBuilder();
             string scalarTableA = Generic.GetTmpTableName();
             string scalarTableB = Generic.GetTmpTableName();
@@ -709,6 +713,7 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns></returns>
         public string CalcAssignScalarRemainData(string scalarTable, string dataTable,string sortingScalarTable,string deliveryScalarTable)
         {
+            if (da == null) InitData();
             StringBuilder sqlText = new StringBuilder();
             string scalarTableA = Generic.GetTmpTableName();
             string scalarTableB = Generic.GetTmpTableName();
