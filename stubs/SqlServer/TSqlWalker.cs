@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
@@ -201,22 +202,19 @@ namespace SqlServer.StandIn
 
         #region Results
 
-        /// <summary>An empty result with unique column names; one row when all items are aggregates and there is no GROUP BY,
-        /// or when there is no FROM (as SQL Server computes it; the stand-in computes nothing: NULL).</summary>
+        /// <summary>An empty result with unique column names. A SELECT that aggregates without GROUP BY, or has no FROM,
+        /// returns its one row, as over empty tables: COUNT 0, other aggregates NULL, ISNULL/COALESCE their first
+        /// non-NULL argument, literals their value, CAST/CONVERT their operand; the stand-in computes nothing else (NULL).</summary>
         private static DataTable Result(QuerySpecification spec, List<string> names)
         {
             DataTable table = new DataTable();
-            bool aggregate = spec != null && spec.GroupByClause == null && spec.SelectElements.Count > 0;
-            for (int i = 0; aggregate && i < spec.SelectElements.Count; i++)
-            {
-                aggregate = Aggregate(spec.SelectElements[i]) != null;
-            }
-            bool single = aggregate || (spec != null && spec.FromClause == null);
+            bool single = spec != null && spec.SelectElements.Count == names.Count
+                && (spec.FromClause == null || (spec.GroupByClause == null && new AggregateFinder().Find(spec.SelectElements)));
             object[] row = new object[names.Count];
             for (int i = 0; i < names.Count; i++)
             {
-                string function = aggregate ? Aggregate(spec.SelectElements[i]) : null;
-                row[i] = function == "COUNT" ? (object)0 : function == "COUNT_BIG" ? (object)0L : DBNull.Value;
+                SelectScalarExpression scalar = single ? spec.SelectElements[i] as SelectScalarExpression : null;
+                row[i] = (scalar == null ? null : Value(scalar.Expression)) ?? DBNull.Value;
                 string name = names[i];
                 for (int n = 1; name.Length > 0 && table.Columns.Contains(name); n++)
                 {
@@ -231,13 +229,53 @@ namespace SqlServer.StandIn
             return table;
         }
 
-        /// <summary>The upper-case name of a select item that is an aggregate call, else null.</summary>
-        private static string Aggregate(SelectElement element)
+        /// <summary>An expression's value over empty tables, or null where the stand-in does not compute it.</summary>
+        private static object Value(ScalarExpression expression)
         {
-            SelectScalarExpression scalar = element as SelectScalarExpression;
-            FunctionCall call = scalar == null ? null : scalar.Expression as FunctionCall;
-            string name = call == null || call.OverClause != null || call.CallTarget != null ? null : call.FunctionName.Value.ToUpperInvariant();
-            return Array.IndexOf(Aggregates, name) >= 0 ? name : null;
+            FunctionCall call = expression as FunctionCall;
+            string function = call == null || call.OverClause != null || call.CallTarget != null ? null : call.FunctionName.Value.ToUpperInvariant();
+            if (function == "COUNT") return 0;
+            if (function == "COUNT_BIG") return 0L;
+            if (function == "ISNULL" || function == "COALESCE" || expression is CoalesceExpression)
+            {
+                IList<ScalarExpression> arguments = call != null ? call.Parameters : ((CoalesceExpression)expression).Expressions;
+                foreach (ScalarExpression argument in arguments)
+                {
+                    object value = Value(argument);
+                    if (value != null) return value;
+                }
+            }
+            if (expression is IntegerLiteral) return int.Parse(((Literal)expression).Value, CultureInfo.InvariantCulture);
+            if (expression is NumericLiteral) return decimal.Parse(((Literal)expression).Value, CultureInfo.InvariantCulture);
+            if (expression is StringLiteral) return ((Literal)expression).Value;
+            if (expression is ParenthesisExpression) return Value(((ParenthesisExpression)expression).Expression);
+            if (expression is CastCall) return Value(((CastCall)expression).Parameter);
+            if (expression is ConvertCall) return Value(((ConvertCall)expression).Parameter);
+            return null;
+        }
+
+        /// <summary>Finds an aggregate call in select items, outside subqueries.</summary>
+        private sealed class AggregateFinder : TSqlFragmentVisitor
+        {
+            private bool _Found;
+
+            public bool Find(IList<SelectElement> elements)
+            {
+                foreach (SelectElement element in elements)
+                {
+                    element.Accept(this);
+                }
+                return _Found;
+            }
+
+            public override void ExplicitVisit(ScalarSubquery node)
+            {
+            }
+
+            public override void Visit(FunctionCall node)
+            {
+                _Found |= node.OverClause == null && node.CallTarget == null && Array.IndexOf(Aggregates, node.FunctionName.Value.ToUpperInvariant()) >= 0;
+            }
         }
 
         #endregion
