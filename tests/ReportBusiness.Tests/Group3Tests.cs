@@ -302,11 +302,10 @@ namespace ReportBusiness.Tests
         [Fact]
         public void RptPdStockByCustomer_RetailAmountAlone_FetchesTheShopsRetailPrices()
         {
-            // 替代品对无 FROM 的 SELECT(PriceHelper 取服务器日期)返回空结果,报表止于此;此前的取价步骤可核对
             ReportRun run = new ReportRun().OutItem("a.PdStockID", "单号", true).OutItem("SUM(a.Quantity*p.RetailPrice)", "零售额", false)
                 .Filter("CustomerFilter", "C001").Filter("GoodsFilter", "G1001").Other("IsVertical", "false");
 
-            Record.Exception(delegate { run.Calculate("RptPdStockByCustomer"); });
+            run.Calculate("RptPdStockByCustomer");
 
             Has(ReportRun.Received(), "SELECT DISTINCT ID AS [Goods_No] INTO", "SELECT DISTINCT ID AS [Customer_ID] INTO");
         }

@@ -431,13 +431,11 @@ namespace ReportBusiness.Tests
         [Fact]
         public void RptZYZDLSFX_GathersShopMovements_AndRetailPrices_OfTheDates()
         {
-            // 汇总行 select isnull(sum(...),0) ... 在 SQL Server 上总有一行;替代品只为纯聚合项给出一行,
-            // 故 GetResult 读 Rows[0] 处停下:只查此前收到的 T-SQL
             ReportRun run = Others(Out("ct.Customer_Na|*店铺", "a.Goods_No|*货号", "SUM(a.店铺库存)|店铺库存", "MAX(a.现零售价)|零售价", "MIN(b.Tin_Date)|上柜日期",
                 "SUM(a.生意额)/#生意额汇总#|生意额占比").Filter("CustomerFilter", "C01", "C02").Filter("GoodsFilter", "G1", "G2"),
                 "DateBegin=2024-01-01", "DateEnd=2024-01-31");
 
-            Record.Exception(delegate { run.Run("RptZYZDLSFX"); });
+            run.Run("RptZYZDLSFX");
 
             string between = "between '" + Jan1.ToShortDateString() + "' and '" + Jan31.ToShortDateString() + "'";
             Sent("= C02", "= G2", "and a.Tin_Date " + between, "and a.Tout_Date " + between, "and a.Order_Date " + between,

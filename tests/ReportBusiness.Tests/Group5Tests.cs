@@ -462,10 +462,10 @@ namespace ReportBusiness.Tests
                 "@DateEnd = 05/31/2025", "@PostedDateBegin = 05/02/2025", "@PostedDateEnd = 06/01/2025", "@InputDateBegin = 04/30/2025",
                 "@InputDateEnd = 06/02/2025", "@BillID = %ST7%", "@Posted = 1", "@PostUser = %Ann%", "@Operator = %Bob%", "@Flag = 0", "HAVING SUM(S10) <> 0");
 
-            // 不按收货店铺过滤时,零售价取单据中的收货店铺;其后 PriceHelper 读 GETDATE() 的一行,替代品不回行(见报告),只核对到此
+            // 不按收货店铺过滤时,零售价取单据中的收货店铺
             ReportRun price = new ReportRun().OutItem("a.ShopTinID", "收货单号", true).OutItem("SUM(a.Quantity*a.UnitPrice)", "零售额", false)
                 .Filter("GoodsFilter", "G1", "G2").Other("IsVertical", "0").Other("FilterCustomerOut", "0").Other("FilterCustomerIn", "0");
-            Record.Exception(delegate { price.Calculate("RptShopLoadIn"); });
+            price.Calculate("RptShopLoadIn");
             string sql = ReportRun.Received();
             Assert.Contains("SELECT DISTINCT TinShop AS [Customer_ID] INTO", sql);
             Assert.DoesNotContain("where ID=a.TinShop", sql);

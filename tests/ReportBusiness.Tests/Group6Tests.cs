@@ -283,8 +283,7 @@ namespace ReportBusiness.Tests
                 .Filter("GoodsFilter", "G01", "G02")
                 .Other("FilterCustomerOut", "false");
 
-            // 替代品对无 FROM 的 SELECT 也回空结果,PriceHelper 读服务器日期的 Rows[0] 在此止步
-            Record.Exception(delegate { run.Calculate("RptShopLoadOut"); });
+            run.Calculate("RptShopLoadOut");
 
             Has(ReportRun.Received(), "SELECT DISTINCT ToutShop AS [Customer_ID] INTO ##", "= G02");
         }
