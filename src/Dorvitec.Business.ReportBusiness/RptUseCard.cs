@@ -53,11 +53,11 @@ namespace Dorvitec.Business.ReportBusiness
             //------- 权限相关的初始化  -------
             if (_DsCondition.Tables.Contains("CustomerVipFilter"))
             {
-                tbCustomerFilter = Generic.GetCustomerFilterByRight(da, _DsCondition.Tables["CustomerVipFilter"], _UserNo);
+                tbCustomerFilter = Generic.GetCustomerVipFilterByRight(da, _DsCondition.Tables["CustomerVipFilter"], _UserNo);
             }
             else
             {
-                tbCustomerFilter = Generic.GetCustomerFilterByRight(da, null, _UserNo);
+                tbCustomerFilter = Generic.GetCustomerVipFilterByRight(da, null, _UserNo);
             }
             da.ExecuteNonQuery(string.Format("CREATE NONCLUSTERED INDEX [ID] ON [{0}](ID ASC) ON [PRIMARY]", tbCustomerFilter));
 

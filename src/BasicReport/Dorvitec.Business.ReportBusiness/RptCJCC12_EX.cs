@@ -1766,6 +1766,10 @@ namespace Dorvitec.Business.ReportBusiness
                 {
                     DetailSet = GetCheck3Detail(CustomerID, goodsNo, colorID, Long);
                 }
+                else if (detailType == "vn_Check4")
+                {
+                    DetailSet = GetCheck4Detail(CustomerID, goodsNo, colorID, Long);
+                }
                 else if (detailType == "Dealereturn2")
                 {
                     DetailSet = GetDealereturn2Detail(CustomerID, goodsNo, colorID, Long);

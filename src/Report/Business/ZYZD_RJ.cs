@@ -37,11 +37,11 @@ namespace Dorvitec.Business.ReportBusiness
             }
             if (_DsCondition.Tables.Contains("CustomerFilter"))
             {
-                tbCustomerFilter = Generic.GetWarehouseFilterByRight(da, _DsCondition.Tables["CustomerFilter"], _UserNo);
+                tbCustomerFilter = Generic.GetCustomerFilterByRight(da, _DsCondition.Tables["CustomerFilter"], _UserNo);
             }
             else
             {
-                tbCustomerFilter = Generic.GetWarehouseFilterByRight(da, null, _UserNo);
+                tbCustomerFilter = Generic.GetCustomerFilterByRight(da, null, _UserNo);
             }
             da.ExecuteNonQuery(string.Format("CREATE NONCLUSTERED INDEX [ID] ON [{0}](ID ASC) ON [PRIMARY]", tbCustomerFilter));
             //其他条件

@@ -530,6 +530,11 @@ namespace Dorvitec.Business.ReportBusiness
             strSql.AppendLine("       LEFT JOIN vPlan vp on vp.Goods_No=a.Goods_No");
             strSql.AppendLine("       LEFT JOIN DeliveryGoods b  on b.DeliveryID=a.DeliveryID and b.Goods_No=a.Goods_No");
             strSql.AppendLine("       LEFT JOIN Delivery del  on del.DeliveryID=a.DeliveryID  ");
+            if (strItem.Contains("实际成本"))
+            {
+                strSql.AppendLine("       LEFT JOIN [" + tbCost + "] co ON co.Goods_No = A.Goods_No");
+                if (!string.IsNullOrEmpty(strGroup)) strGroup += ", co.CostPrice";
+            }
 
             if (IsVerticalSize)
             {

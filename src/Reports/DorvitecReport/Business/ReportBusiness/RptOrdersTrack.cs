@@ -398,11 +398,11 @@ namespace Dorvitec.Business.ReportBusiness
             }
             if (_DeliveryDateBegin != DateTime.MinValue)
             {
-                condition += string.Format("and a.PostedDate>='{0}' \n", _DeliveryDateBegin.ToString("yyyyMMdd"));
+                condition += string.Format("and b.deliver_date>='{0}' \n", _DeliveryDateBegin.ToString("yyyyMMdd"));
             }
             if (_DeliveryDateEnd != DateTime.MinValue)
             {
-                condition += string.Format("and a.PostedDate<='{0}' \n", _DeliveryDateEnd.ToString("yyyyMMdd"));
+                condition += string.Format("and b.deliver_date<='{0}' \n", _DeliveryDateEnd.ToString("yyyyMMdd"));
             }
 
             string conditionSortingType = "";

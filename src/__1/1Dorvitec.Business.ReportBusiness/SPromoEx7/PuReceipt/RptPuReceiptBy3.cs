@@ -593,6 +593,11 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" left join CustomerAddress ca on ca.Customer_ID=a.Customer_ID and ca.AddressID=a.AddressID");
             sb.AppendLine(" left join PuReceiptGoods b on b.PuReceiptID=a.PuReceiptID and b.Goods_No=a.Goods_No");
             sb.AppendLine(" left join PuReceipt pt" + "  on pt.PureceiptID=a.PureceiptID");
+            if (outItemHelper.OutItem.Contains("实际成本"))
+            {
+                sb.AppendFormat(" LEFT JOIN {0} co ON co.Goods_No = g.Goods_No \n", tbCost);
+                if (fieldGroup.Length > 0) fieldGroup += ",co.CostPrice";
+            }
             #endregion
 
             sb.AppendLine(fieldGroup);
