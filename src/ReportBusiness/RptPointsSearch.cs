@@ -220,7 +220,7 @@ namespace Dorvitec.Business.ReportBusiness
             else
                 da.ExecuteNonQuery("SELECT [VIP] AS VIP INTO " + TmpTableName + " FROM CustomerVip");
 
-            string sP1 = "EXEC   [p_GetVipIntegral] @VipTable = N'" + TmpTableName + "',@EndDate = N'" + DateTime.Parse(EndDate).ToString("yyyy-MM-dd") + "',@DataTable = N'" + strTbLJJiFei + "'";
+            string sP1 = "EXEC   [p_VipGetIntegral] @VipTable = N'" + TmpTableName + "',@EndDate = N'" + DateTime.Parse(EndDate).ToString("yyyy-MM-dd") + "',@DataTable = N'" + strTbLJJiFei + "'";
             da.ExecuteNonQuery(sP1);
         }
 

@@ -146,13 +146,7 @@ namespace Dorvitec.Business.ReportBusiness
         {
             if (da == null)
             {
-                da = new DataAccess();
-                da.ManualConnection = true;
-                da.Connection = da.NewConnection();
-                if (da.Connection.State == ConnectionState.Closed)
-                {
-                    da.Open();
-                }
+                InitData();
             }
 
             DataSet ds = null;
@@ -623,7 +617,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("     Where Posted = 1");
             sb.AppendFormat(" AND Exists (select 1 from {0} where ID=c.Supply_no) \n", tbSupplyFilter);
             sb.AppendLine("     Group By d.Goods_No");
-            sb.AppendLine("    ) d ON a.Purchase_ID = d.Purchase_ID");
+            sb.AppendLine("    ) d ON a.Purchase_ID = d.Purchase_ID AND b.Goods_No = d.Goods_No");
             sb.AppendLine(string.Format("INNER JOIN {0} c ON b.Goods_No = c.ID", tbGoodsFilter));
             sb.AppendLine("WHERE Posted = 1");
             sb.AppendFormat(" AND Exists (select 1 from {0} where ID=a.Supply_no) \n", tbSupplyFilter);
@@ -682,7 +676,7 @@ namespace Dorvitec.Business.ReportBusiness
             _TmpCheck = Generic.GetTmpTableName();
 
             sb.Length = 0;
-            sb.AppendLine("SELECT  b.Goods_No, SUM(Quantity) AS Qty, SUM(Quantity * UnitPrice) AS Amount, SUM(Quantity * UnitPrice) AS RetailAmount, CAST(1 AS BIT) AS IsCheck");
+            sb.AppendLine("SELECT  b.Goods_No, SUM(Quantity) AS Qty, SUM(Quantity * DiscountPrice) AS Amount, SUM(Quantity * UnitPrice) AS RetailAmount, CAST(1 AS BIT) AS IsCheck");
             sb.AppendLine(string.Format("INTO {0}", _TmpCheck));
             sb.AppendLine("FROM [Check] a");
             sb.AppendLine("INNER JOIN CheckGoods b ON a.CheckID = b.CheckID");
@@ -691,7 +685,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendFormat(" AND Exists (select 1 from {0} where ID=a.Customer_ID) \n", tbCustomerFilter);
             sb.AppendLine("GROUP BY Goods_No");
             sb.AppendLine("UNION");
-            sb.AppendLine("SELECT  b.Goods_No, SUM(Quantity) AS Qty, SUM(Quantity * UnitPrice) AS Amount, SUM(Quantity * UnitPrice) AS RetailAmount, CAST(0 AS BIT) AS IsCheck");
+            sb.AppendLine("SELECT  b.Goods_No, SUM(Quantity) AS Qty, SUM(Quantity * DiscountPrice) AS Amount, SUM(Quantity * UnitPrice) AS RetailAmount, CAST(0 AS BIT) AS IsCheck");
             sb.AppendLine("FROM [Checkl] a");
             sb.AppendLine("INNER JOIN ChecklGoods b ON a.CheckID = b.CheckID");
             sb.AppendLine(string.Format("INNER JOIN {0} c ON b.Goods_No = c.ID", tbGoodsFilter));

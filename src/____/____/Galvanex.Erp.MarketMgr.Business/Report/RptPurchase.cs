@@ -438,8 +438,8 @@ namespace Dorvitec.Business.ReportBusiness
                 if (IsVerticalSize)
                 {
                     SelColumns = SelColumns.Replace("#尺码#", "A.Size As 尺码");
-                    GroupItem += ", A.Size, DictSize.DisplayIndex";
-                    OrderItem += ", DictSize.DisplayIndex";
+                    if (!string.IsNullOrEmpty(GroupItem)) GroupItem += ", A.Size, DictSize.DisplayIndex"; else GroupItem = " GROUP BY A.Size, DictSize.DisplayIndex ";
+                    if (!string.IsNullOrEmpty(OrderItem)) OrderItem += ", DictSize.DisplayIndex"; else OrderItem = " ORDER BY DictSize.DisplayIndex ";
                 }
                 else
                 {

@@ -237,7 +237,7 @@ namespace Dorvitec.Business.ReportBusiness
                 string tblUnpivotStock = Generic.GetTmpTableName();
                 string tblUnpivotBest = Generic.GetTmpTableName();
                 Generic.AlterRowToCol(da, tblTmp, tblUnpivotStock);
-                Generic.AlterRowToCol(da, bestTable, tblUnpivotBest);
+                if (!string.IsNullOrEmpty(bestTable)) Generic.AlterRowToCol(da, bestTable, tblUnpivotBest);
 
                 sb.Length = 0;
 
@@ -253,7 +253,7 @@ namespace Dorvitec.Business.ReportBusiness
                 sb.AppendLine(" SELECT Warehouse_No, Goods_No, ColorID, Long, Size, 0 As AQuantity,"
                     + " Quantity AS BQuantity");
                 sb.AppendLine(" FROM " + tblUnpivotBest);
-                da.ExecuteNonQuery(sb.ToString());
+                if (!string.IsNullOrEmpty(bestTable)) da.ExecuteNonQuery(sb.ToString());
 
                 string tbl1 = Generic.GetTmpTableName();
 
@@ -292,7 +292,7 @@ namespace Dorvitec.Business.ReportBusiness
 
                 if (outItem.Contains("尺码"))
                 {
-                    groupItem += ", s.DisplayIndex";
+                    groupItem += string.Format("{0} s.DisplayIndex", string.IsNullOrEmpty(groupItem) ? "" : ",");
                     groupOrder += string.Format("{0} s.DisplayIndex", string.IsNullOrEmpty(groupOrder) ? "" : ",");
                 }
 
@@ -355,7 +355,7 @@ namespace Dorvitec.Business.ReportBusiness
                 sb.AppendLine(JoinFString.Replace("#", "B") + ", " + _SingleSize + " As BQuantity");
                 sb.AppendLine(VarArySize_2.Replace("#", "C") + ", CAST(0 AS INT) AS CQuantity");
                 sb.AppendLine(" FROM " + bestTable);
-                da.ExecuteNonQuery(sb.ToString());
+                if (!string.IsNullOrEmpty(bestTable)) da.ExecuteNonQuery(sb.ToString());
 
                 string tbl2 = Generic.GetTmpTableName();
 
@@ -413,7 +413,7 @@ namespace Dorvitec.Business.ReportBusiness
                 if (outItem.Contains("仓位"))
                     sb.AppendLine(" LEFT JOIN " + TblTmpLocation + " l ON A.Warehouse_No = l.Warehouse_No AND A.Goods_No = l.Goods_No AND A.ColorID = l.ColorID");
 
-                sb.AppendLine(" GROUP BY " + groupItem);
+                if (!string.IsNullOrEmpty(groupItem) || this.IsShowSize) sb.AppendLine(" GROUP BY " + groupItem);
                 if (this.IsShowSize) sb.AppendFormat("{0} G.Size_Class \n", (string.IsNullOrEmpty(groupItem) ? "" : ","));
 
                 sb.AppendLine("  HAVING ISNULL(SUM(AQuantity),0)<>0 OR ISNULL(SUM(BQuantity),0)<>0 OR ISNULL(SUM(CQuantity),0)<>0");
