@@ -508,8 +508,7 @@ namespace ReportBusiness.Tests
             ReportRun run = new ReportRun().OutItem("订金收入$店铺编号", "店铺编号", true).OutItem("SUM(订金收入$金额)", "收入金额", false).Filter("CustomerFilter", "C01", "C02");
             Others(run, "dateBegin", "2024-01-01", "dateEnd", "2024-01-31");
 
-            // 替代品的限制:ISNULL(SUM(...)) 的合计查询不回那一行,报表在 AddTotalCol 读 Rows[0] 处停下;验到那里为止
-            Record.Exception(delegate { run.Calculate("RptDepositBalance"); });
+            run.Calculate("RptDepositBalance");
 
             Has(ReportRun.Received(), "= C02", "select  订金收入$店铺编号 AS [店铺编号], SUM(订金收入$金额) AS [收入金额],订金收入$单号 as 订金收入$单号,订金结转$单号 as 订金结转$单号",
                 "SELECT isnull(sum(订金收入$金额),0) 订金收入", "FULL JOIN", "A.SubScription_Date>='" + new DateTime(2024, 1, 1) + "'", "GROUP BY 订金收入$单号,订金结转$单号,订金收入$手工单号,订金结转$手工单号,订金收入$店铺编号,订金结转$店铺编号");
