@@ -17,8 +17,7 @@ namespace ReportBusiness.Tests
         /// </summary>
         private static ReportRun Holder(ReportRun run, params string[] fields)
         {
-            DataTable dt = run.Table("OutItem", "ParentID", "FieldName", "FieldCaption", "IsAllowAs", "IsGroup");
-            foreach (string field in fields) dt.Rows.Add("1", field, field, "false", "false");
+            foreach (string field in fields) run.OutItem(field, field, false, false);
             return run;
         }
 

@@ -20,8 +20,7 @@ namespace ReportBusiness.Tests
         /// </summary>
         private static ReportRun Mark(ReportRun run, params string[] markers)
         {
-            DataTable dt = run.Table("OutItem", "ParentID", "FieldName", "FieldCaption", "IsAllowAs", "IsGroup");
-            foreach (string marker in markers) dt.Rows.Add("1", marker, marker.Trim('#'), "false", "false");
+            foreach (string marker in markers) run.OutItem(marker, marker.Trim('#'), false, false);
             return run;
         }
 

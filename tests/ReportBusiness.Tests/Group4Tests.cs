@@ -23,12 +23,11 @@ namespace ReportBusiness.Tests
         private static ReportRun Out(params string[] items)
         {
             ReportRun run = new ReportRun();
-            DataTable dt = run.Table("OutItem", "ParentID", "FieldName", "FieldCaption", "IsAllowAs", "IsGroup");
             foreach (string item in items)
             {
                 string[] parts = item.Split('|');
                 string caption = parts.Length > 1 ? parts[1] : parts[0].Trim('#');
-                dt.Rows.Add("1", parts[0], caption.TrimStart('*'), parts.Length > 1 ? "true" : "false", caption.StartsWith("*") ? "true" : "false");
+                run.OutItem(parts[0], caption.TrimStart('*'), caption.StartsWith("*"), parts.Length > 1);
             }
             return run;
         }

@@ -20,8 +20,7 @@ namespace ReportBusiness.Tests
         /// </summary>
         private static ReportRun Tag(ReportRun run, params string[] tags)
         {
-            DataTable dt = run.Table("OutItem", "ParentID", "FieldName", "FieldCaption", "IsAllowAs", "IsGroup");
-            foreach (string tag in tags) dt.Rows.Add("1", tag, tag.Trim('#'), "false", "false");
+            foreach (string tag in tags) run.OutItem(tag, tag.Trim('#'), false, false);
             return run;
         }
 

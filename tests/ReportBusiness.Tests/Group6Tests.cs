@@ -16,8 +16,7 @@ namespace ReportBusiness.Tests
         /// </summary>
         private static ReportRun Raw(ReportRun run, string fieldName)
         {
-            run.Table("OutItem", "ParentID", "FieldName", "FieldCaption", "IsAllowAs", "IsGroup").Rows.Add("1", fieldName, "", "false", "false");
-            return run;
+            return run.OutItem(fieldName, "", false, false);
         }
 
         /// <summary>

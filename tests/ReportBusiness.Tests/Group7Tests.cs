@@ -26,8 +26,7 @@ namespace ReportBusiness.Tests
         /// </summary>
         private static ReportRun Placeholders(ReportRun run, params string[] fieldNames)
         {
-            DataTable dt = run.Table("OutItem", "ParentID", "FieldName", "FieldCaption", "IsAllowAs", "IsGroup");
-            foreach (string fieldName in fieldNames) dt.Rows.Add("1", fieldName, fieldName, "false", "false");
+            foreach (string fieldName in fieldNames) run.OutItem(fieldName, fieldName, false, false);
             return run;
         }
 

@@ -17,8 +17,7 @@ namespace ReportBusiness.Tests
         /// </summary>
         private static ReportRun Tag(ReportRun run, string fieldName, bool isGroup)
         {
-            run.Table("OutItem", "ParentID", "FieldName", "FieldCaption", "IsAllowAs", "IsGroup").Rows.Add("1", fieldName, fieldName, "false", isGroup ? "true" : "false");
-            return run;
+            return run.OutItem(fieldName, fieldName, isGroup, false);
         }
 
         /// <summary>

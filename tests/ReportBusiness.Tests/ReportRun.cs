@@ -35,8 +35,16 @@ namespace ReportBusiness.Tests
         /// </summary>
         public ReportRun OutItem(string fieldName, string fieldCaption, bool isGroup)
         {
+            return OutItem(fieldName, fieldCaption, isGroup, true);
+        }
+
+        /// <summary>
+        /// 输出项;isAllowAs 为 false 时不加 AS,如报表自行替换的 #尺码#、#数量# 等占位项
+        /// </summary>
+        public ReportRun OutItem(string fieldName, string fieldCaption, bool isGroup, bool isAllowAs)
+        {
             DataTable dt = Table("OutItem", "ParentID", "FieldName", "FieldCaption", "IsAllowAs", "IsGroup");
-            dt.Rows.Add("1", fieldName, fieldCaption, "true", isGroup ? "true" : "false");
+            dt.Rows.Add("1", fieldName, fieldCaption, isAllowAs ? "true" : "false", isGroup ? "true" : "false");
             return this;
         }
 
