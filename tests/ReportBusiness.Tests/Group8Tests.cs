@@ -265,7 +265,7 @@ namespace ReportBusiness.Tests
             DataTable dt = (DataTable)Vips().Run("RptVipInteralDetail", "GetSecondDetail", "V01", "2024-01-01", "2024-01-31");
 
             Assert.Equal(new[] { "VIP卡号", "VIP姓名", "单据编号", "日期", "业务类型", "本次积分", "积分余额" }, ReportRun.Columns(dt));
-            Has(ReportRun.Received(), "@Vip = 'V01'", "AND A.VIP_CARD = 'V01'", "AND A.TurnOutCard = 'V01'", "FROM KS2_RetailOrderIntegral a",
+            Has(ReportRun.Received(), "@Vip = 'V01'", "AND A.VIP_CARD = 'V01'", "AND A.TurnOutCard = 'V01'", ",'积分转出',-SUM(TurnInIntegral) 积分转出,0", "FROM KS2_RetailOrderIntegral a",
                 "VALUES('V01',NULL,2,'" + new DateTime(2024, 1, 31).ToShortDateString() + "','期末余额',0,0)");
         }
 

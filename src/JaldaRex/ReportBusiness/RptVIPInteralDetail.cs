@@ -576,7 +576,7 @@ WHERE EXISTS(SELECT ID FROM {1} WHERE ID=a.VIP)
             sb.Length = 0;
             sb.AppendLine("INSERT INTO " + TbReport + " ([VIP卡号],[单据编号],[Flag],[日期],[业务类型],[本次积分],[积分余额])");
             sb.AppendLine("SELECT a.TurnOutCard,a.IntegralTurnCardID,1,a.IntegralTurnCard_Date");
-            sb.AppendLine(",'积分转出',SUM(TurnInIntegral) 积分转出,0");
+            sb.AppendLine(",'积分转出',-SUM(TurnInIntegral) 积分转出,0");
             sb.AppendLine("FROM IntegralTurnCard a");
             sb.AppendLine("WHERE POSTED=1 ");
             sb.AppendLine(string.Format("AND A.TurnOutCard = '{0}'", vip));
