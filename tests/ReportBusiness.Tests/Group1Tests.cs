@@ -13,15 +13,6 @@ namespace ReportBusiness.Tests
         #region 辅助
 
         /// <summary>
-        /// 占位输出项(#尺码#、#数量# ...):不加 AS,由报表自行展开
-        /// </summary>
-        private static ReportRun Holder(ReportRun run, params string[] fields)
-        {
-            foreach (string field in fields) run.OutItem(field, field, false, false);
-            return run;
-        }
-
-        /// <summary>
         /// 单据类报表的通用条件:单据、审核、录入日期,单号,审核,审核人
         /// </summary>
         private static ReportRun Bill(ReportRun run, string billId)
@@ -37,13 +28,8 @@ namespace ReportBusiness.Tests
         /// </summary>
         private static void HasBill(string sql, string billId)
         {
-            Has(sql, "= 03/01/2024 00:00:00", "= 03/31/2024 00:00:00", "= 03/02/2024 00:00:00", "= 04/02/2024 00:00:00",
+            ReportRun.Has(sql, "= 03/01/2024 00:00:00", "= 03/31/2024 00:00:00", "= 03/02/2024 00:00:00", "= 04/02/2024 00:00:00",
                 "= 02/01/2024 00:00:00", "= 02/28/2024 00:00:00", "= %" + billId + "%", "= %Ann%");
-        }
-
-        private static void Has(string sql, params string[] parts)
-        {
-            foreach (string part in parts) Assert.Contains(part, sql);
         }
 
         /// <summary>
@@ -77,7 +63,7 @@ namespace ReportBusiness.Tests
                 .Filter("CustomerFilter", "C001", "C002").Filter("GoodsFilter", "G1001", "G1002")
                 .Other("DateBegin", "2024-03-01").Other("DateEnd", "2024-03-31").Other("Beginning", "1")
                 .Other("AmountNotTax", "true").Other("ChkQua0", "true").Other("IsVertical", isVertical ? "true" : "false");
-            Holder(run, "#尺码#", "#数量#", "#实际成本金额#", "#在途数量#");
+            run.Placeholders("#尺码#", "#数量#", "#实际成本金额#", "#在途数量#");
 
             DataSet ds = run.Calculate("RptCJCC12_EX");
 
@@ -89,7 +75,7 @@ namespace ReportBusiness.Tests
             Assert.Contains("店铺在途$数量", columns);
             Assert.NotNull(ds.Tables["SizeClass"]);
             string sql = ReportRun.Received();
-            Has(sql, "= C001", "= G1002", isVertical ? "sum(Quantity*NotTaxPrice)" : "*b.NotTaxPrice)", "DELETE FROM ",
+            ReportRun.Has(sql, "= C001", "= G1002", isVertical ? "sum(Quantity*NotTaxPrice)" : "*b.NotTaxPrice)", "DELETE FROM ",
                 "a.Tin_Date between '" + ShortDate(3, 1) + "' and '" + ShortDate(3, 31) + "'",
                 "SaveDate='" + ShortDate(2, 29) + "'", "SaveDate='" + ShortDate(3, 31) + "'");
         }
@@ -114,7 +100,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(new[] { "Size_Class", billCaption }, Head(dt, 2));
             Assert.Equal("合计", ReportRun.Columns(dt)[dt.Columns.Count - 1]);
-            Has(ReportRun.Received(), where, ">='" + ShortDate(3, 2) + "'", "<='" + ShortDate(3, 31) + "'",
+            ReportRun.Has(ReportRun.Received(), where, ">='" + ShortDate(3, 2) + "'", "<='" + ShortDate(3, 31) + "'",
                 "= 'C001'", "b.Goods_No = 'G1001'", "c.ColorID = '01'", "c.Long = '30'");
         }
 
@@ -130,7 +116,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(new[] { "店铺编号", "店铺简称", "店铺名称", "30天内", "60天内", "90天内", "120天内", "其他", "合计", "累计回款" },
                 ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= C002", "@EndDate = 06/30/2024 00:00:00", "@BeginDate = 05/31/2024 00:00:00",
+            ReportRun.Has(ReportRun.Received(), "= C002", "@EndDate = 06/30/2024 00:00:00", "@BeginDate = 05/31/2024 00:00:00",
                 "@EndDate = 05/30/2024 00:00:00", "@BeginDate = 03/02/2024 00:00:00", "ORDER BY  Customer.Customer_Name");
         }
 
@@ -146,7 +132,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(new[] { "店铺编号", "货号", "其他$数量", "其他$数量占比", "其他$生意额", "其他$生意额占比", "其他$平均折扣", "合计$数量", "合计$生意额", "合计$平均折扣" },
                 ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= C001", "= G1002", "A.CHECKDATE BETWEEN '2024-03-01' AND '2024-03-31'",
+            ReportRun.Has(ReportRun.Received(), "= C001", "= G1002", "A.CHECKDATE BETWEEN '2024-03-01' AND '2024-03-31'",
                 "A.POSTEDDATE BETWEEN '2024-03-02' AND '2024-04-05'", " AND A.POSTED=1 ", "FROM dbo.[Checkl] A");
         }
 
@@ -161,12 +147,12 @@ namespace ReportBusiness.Tests
                 .Other("BoxNo", "BX").Other("BoxStatus", "1").Other("Manual_ID", "M9").Other("ShelfID", "SH1")
                 .Other("ShelfManual_ID", "SM2").Other("ShelfNo", "SN3").Other("InputDateBegin", "2024-03-01")
                 .Other("InputDateEnd", "2024-03-31").Other("Operator", "Tom").Other("IsVertical", isVertical ? "true" : "false");
-            Holder(run, "#尺码#").OutItem("#尺码合计#", "合计", false);
+            run.Placeholders("#尺码#").OutItem("#尺码合计#", "合计", false);
 
             DataSet ds = run.Calculate("RptBoxes");
 
             Assert.Equal(isVertical ? new[] { "箱号", "货号", "尺码", "合计" } : new[] { "箱号", "货号", "S1" }, Head(ds.Tables["ReportData"], isVertical ? 4 : 3));
-            Has(ReportRun.Received(), "= S02", "= W01", "= %BX%", "@BoxStatus = 1", "= %M9%", "= %SH1%", "= %SM2%", "= %SN3%",
+            ReportRun.Has(ReportRun.Received(), "= S02", "= W01", "= %BX%", "@BoxStatus = 1", "= %M9%", "= %SH1%", "= %SM2%", "= %SN3%",
                 "@InputDateBegin = 03/01/2024 00:00:00", "@InputDateEnd = 04/01/2024 00:00:00", "= %Tom%", "WHERE ID=a.BoxStatus",
                 isVertical ? "EXEC [p_GetColDataFromSize]" : "INNER JOIN BoxDetail b");
         }
@@ -181,7 +167,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptUseCard");
 
             Assert.Equal(new[] { "会员卡号", "次数" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= V002", "AS Vip INTO", "WHERE ID = A.Vip",
+            ReportRun.Has(ReportRun.Received(), "= V002", "AS Vip INTO", "WHERE ID = A.Vip",
                 "A.Input_Date BETWEEN '2024-03-01' AND '2024-03-31'", "AND A.Mode = 2");
         }
 
@@ -196,7 +182,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptConsumptionPre");
 
             Assert.Equal(new[] { "店铺编号", "总销售额", "会员销售额" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= C002", "= V001", "WHERE Customer_ID = 'C001'", "vip1.[ID] = a.VIP_Card",
+            ReportRun.Has(ReportRun.Received(), "= C002", "= V001", "WHERE Customer_ID = 'C001'", "vip1.[ID] = a.VIP_Card",
                 "a.checkdate >= '2024-03-01'  and a.checkdate <= '2024-03-31'", "from [CheckL] a");
         }
 
@@ -213,7 +199,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(new[] { "货号", "颜色", "自营$数量", "自营$生意额", "加盟$数量", "加盟$生意额", "合计$数量", "合计$生意额" },
                 ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= C002", "= G1001", "from [check] a", "from [checkL] a",
+            ReportRun.Has(ReportRun.Received(), "= C002", "= G1001", "from [check] a", "from [checkL] a",
                 "a.CheckDate >= '" + ShortDate(3, 1) + "'", "a.CheckDate <= '" + ShortDate(3, 31) + "'");
         }
 
@@ -226,7 +212,7 @@ namespace ReportBusiness.Tests
                 "C001,C002", "G1001", "01", "30", checkType, "2024-03-01", "2024-03-31");
 
             Assert.Equal(new[] { "核销单号", "店铺编号", "店铺简称", "核销日期", "操作员编号", "操作员姓名", "数量", "生意额" }, ReportRun.Columns(dt));
-            Has(ReportRun.Received(), "VALUES( 'C001' )", "VALUES( 'C002' )", "from [" + checkType + "] a", checkType + "Detail C",
+            ReportRun.Has(ReportRun.Received(), "VALUES( 'C001' )", "VALUES( 'C002' )", "from [" + checkType + "] a", checkType + "Detail C",
                 "a.CheckDate >= '2024-03-01' AND a.CheckDate <= '2024-03-31'", "b.Goods_No = 'G1001'", "c.ColorID = '01'", "c.Long = '30'");
         }
 
@@ -242,7 +228,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(new[] { "仓库编号", "仓库名称", "货号", "货品名称", "颜色编号", "颜色说明", "内长", "尺码", "数量", "吊牌价", "吊牌额", "图片", "__SizeClass__" },
                 ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= W02", "= G1001", "@ProcedureName = p_ReCalcStockByWareHouse", "CAST('S10' AS VARCHAR(5)) as Size",
+            ReportRun.Has(ReportRun.Received(), "= W02", "= G1001", "@ProcedureName = p_ReCalcStockByWareHouse", "CAST('S10' AS VARCHAR(5)) as Size",
                 "having  isnull(sum(t1.Total),0)<>0");
         }
 
@@ -256,7 +242,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptGoodsLabelStatus");
 
             Assert.Equal(new[] { "标签", "状态", "生成日期", "货号" }, Head(ds.Tables[0], 4));
-            Has(ReportRun.Received(), "= G1002", "@InputDateBegin = 03/01/2024 00:00:00", "@InputDateEnd = 03/31/2024 00:00:00",
+            ReportRun.Has(ReportRun.Received(), "= G1002", "@InputDateBegin = 03/01/2024 00:00:00", "@InputDateEnd = 03/31/2024 00:00:00",
                 "@AccBillNo = %AB12%", "@AccBillType = %Delivery%", "AND GB.AccBillType LIKE @AccBillType");
         }
 
@@ -269,11 +255,11 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptZYZDRJ");
 
             Assert.Equal(new[] { "日期", "店铺编号", "店铺简称", "销售数", "零售额", "生意额" }, Head(ds.Tables[0], 6));
-            Has(ReportRun.Received(), "= C002", "BalanceDate>='2024-03-01' and BalanceDate<='2024-03-31 '", "a.tinshop in (select [id] from ");
+            ReportRun.Has(ReportRun.Received(), "= C002", "BalanceDate>='2024-03-01' and BalanceDate<='2024-03-31 '", "a.tinshop in (select [id] from ");
 
             run.Conditions.Tables.Remove("CustomerFilter");
             run.Calculate("RptZYZDRJ");
-            Has(ReportRun.Received(), "SELECT Customer_ID AS ID", "FROM RightCust");
+            ReportRun.Has(ReportRun.Received(), "SELECT Customer_ID AS ID", "FROM RightCust");
         }
 
         [Fact]
@@ -282,7 +268,7 @@ namespace ReportBusiness.Tests
             ReportRun run = Bill(new ReportRun(), "OR12").OutItem("a.OrderID", "订单号", true).OutItem("a.Goods_No", "货号", true)
                 .Filter("GoodsFilter", "G1001", "G1002").Other("IsAgent", "1").Other("Customer_ID", "C001")
                 .Other("Flag", "1").Other("Mode", "A").Other("PriceType", "1,'2'");
-            Holder(run, "#数量#", "#结算额#");
+            run.Placeholders("#数量#", "#结算额#");
 
             DataSet ds = run.Calculate("Rpt_AgentReceiptFollowByBill");
 
@@ -291,7 +277,7 @@ namespace ReportBusiness.Tests
             Assert.NotNull(ds.Tables["SizeClass"]);
             string sql = ReportRun.Received();
             HasBill(sql, "OR12");
-            Has(sql, "= G1002", "@IsAgent = 1", "@Customer_ID = C001", "@Flag = 1", "@Mode = A", "@PriceType0 = 1", "@PriceType1 = 2",
+            ReportRun.Has(sql, "= G1002", "@IsAgent = 1", "@Customer_ID = C001", "@Flag = 1", "@Mode = A", "@PriceType0 = 1", "@PriceType1 = 2",
                 "ISNULL(a.Type, '') IN (@PriceType0, @PriceType1)", "FROM ShopTin a");
         }
 
@@ -308,13 +294,13 @@ namespace ReportBusiness.Tests
                 .Other("OrderDateBegin", "2024-01-05").Other("OrderDateEnd", "2024-01-25")
                 .Other("DeliveryDateBegin", "2024-02-10").Other("DeliveryDateEnd", "2024-02-20")
                 .Other("SortingType", "'期货','补货'").Other("IsVerticalSize", isVertical ? "true" : "false");
-            Holder(run, "#尺码#").OutItem("SUM(t2.Quantity)", "配货$数量", false).OutItem("SUM(t3.Quantity)", "出货$数量", false);
+            run.Placeholders("#尺码#").OutItem("SUM(t2.Quantity)", "配货$数量", false).OutItem("SUM(t3.Quantity)", "出货$数量", false);
 
             DataSet ds = run.Calculate("RptOrdersTrack");
 
             Assert.Equal(isVertical ? new[] { "订货单", "货号", "尺码", "配货$数量", "出货$数量" } : new[] { "订货单", "货号", "订货$S1" },
                 Head(ds.Tables["ReportData"], isVertical ? 5 : 3));
-            Has(ReportRun.Received(), "= C002", "= G1001", "and a.Order_date >='20240105'", "and a.Order_date<='20240125'",
+            ReportRun.Has(ReportRun.Received(), "= C002", "= G1001", "and a.Order_date >='20240105'", "and a.Order_date<='20240125'",
                 "and b.deliver_date>='20240210'", "and b.deliver_date<='20240220'", "and a.[Type] in ('期货','补货')",
                 "left join ShopApplyOutdetail c", isVertical ? "and t1.[Size]=t3.[Size]" : "as [订/出差$S10]");
         }
@@ -330,7 +316,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(billCaption, dt.Columns[0].ColumnName);
             Assert.Equal("数量", dt.Columns[dt.Columns.Count - 1].ColumnName);
-            Has(ReportRun.Received(), from, "'OR001'", "A.Customer_id = 'C001'", "B.Goods_No = 'G1001'");
+            ReportRun.Has(ReportRun.Received(), from, "'OR001'", "A.Customer_id = 'C001'", "B.Goods_No = 'G1001'");
         }
 
         #endregion
@@ -344,7 +330,7 @@ namespace ReportBusiness.Tests
                 .Filter("WarehouseFilter", "W01", "W02").Filter("GoodsFilter", "G1001", "G1002").Filter("SupplyFilter", "S01", "S02")
                 .Other("Flag", "0");
             if (isVertical) run.Other("IsVertical", "true");
-            Holder(run, "#尺码#").OutItem("SUM(a.Quantity)", "数量", false);
+            run.Placeholders("#尺码#").OutItem("SUM(a.Quantity)", "数量", false);
 
             DataSet ds = run.Calculate("RptArrival");
 
@@ -352,7 +338,7 @@ namespace ReportBusiness.Tests
             Assert.Equal("SizeClass", ds.Tables[1].TableName);
             string sql = ReportRun.Received();
             HasBill(sql, "AR12");
-            Has(sql, "= W02", "= S01", "AND a.Esti_Date >= @DateBegin", "@Flag = 0", isVertical ? "HAVING SUM(S10) <> 0" : "ISNULL(c.S10, 0)");
+            ReportRun.Has(sql, "= W02", "= S01", "AND a.Esti_Date >= @DateBegin", "@Flag = 0", isVertical ? "HAVING SUM(S10) <> 0" : "ISNULL(c.S10, 0)");
         }
 
         [Fact]
@@ -364,7 +350,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptCostAdjust");
 
             Assert.Equal(new[] { "调整单号", "调整金额" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= CA2", "@DateBegin = 03/01/2024 00:00:00", "@DateEnd = 03/31/2024 00:00:00", "@posted = 1",
+            ReportRun.Has(ReportRun.Received(), "= CA2", "@DateBegin = 03/01/2024 00:00:00", "@DateEnd = 03/31/2024 00:00:00", "@posted = 1",
                 "where ID=a.CostAccountNo", "GROUP BY  a.CostAdjustID");
         }
 
@@ -379,7 +365,7 @@ namespace ReportBusiness.Tests
                 .Other("postDateEnd", "2024-04-02").Other("inputDateBegin", "2024-02-01").Other("inputDateEnd", "2024-02-28")
                 .Other("billID", "DL12").Other("maker", "Tom").Other("posted", "1").Other("JiZhang", "0")
                 .Other("IsVerticalSize", isVertical ? "1" : "0").Other("chk1", "true").Other("chk3", "true");
-            Holder(run, "#尺码#").OutItem("co.CostPrice", "实际成本价", false).OutItem("SUM(A.Total*co.CostPrice)", "实际成本金额", false);
+            run.Placeholders("#尺码#").OutItem("co.CostPrice", "实际成本价", false).OutItem("SUM(A.Total*co.CostPrice)", "实际成本金额", false);
 
             DataSet ds = run.Calculate("Rpt_Warehouse_Delivery1");
 
@@ -387,7 +373,7 @@ namespace ReportBusiness.Tests
             Assert.Equal(isVertical ? "尺码" : "S1", columns[2]);
             Assert.Contains("实际成本金额", columns);
             Assert.Equal(!isVertical, ds.Tables.Contains("SizeClass"));
-            Has(ReportRun.Received(), "= W02", "= C001", "= G1002", "@DeliveryID = %DL12%", "@Operator = %Tom%",
+            ReportRun.Has(ReportRun.Received(), "= W02", "= C001", "= G1002", "@DeliveryID = %DL12%", "@Operator = %Tom%",
                 "@BeginDate = 03/01/2024 00:00:00", "@EndDate = 04/01/2024 00:00:00", "@EndPostedDate = 04/03/2024 00:00:00",
                 "@BeginInputDate = 02/01/2024 00:00:00", "AND ISNULL(A.Posted,0) = 1", "AND ISNULL(A.JiZhang,0)= 0",
                 "and A.[mode] in ('期货','铺货')", "SaveDate='" + ShortDate(2, 28) + "'", "] co ON co.Goods_No = A.Goods_No",
@@ -402,7 +388,7 @@ namespace ReportBusiness.Tests
             ReportRun run = Bill(new ReportRun(), "PR12").OutItem("a.PuReceiptID", "单号", true).OutItem("a.Goods_No", "货号", true)
                 .Filter("OutWarehouseFilter", "W01", "W02").Filter("GoodsFilter", "G1001", "G1002").Filter("InWarehouseFilter", "W03", "W04")
                 .Other("IsVerticalSize", isVertical ? "1" : "0");
-            Holder(run, "#尺码#", "#数量#", "#实际成本金额#");
+            run.Placeholders("#尺码#", "#数量#", "#实际成本金额#");
 
             DataSet ds = run.Calculate("Rpt_Warehouse_Pureceipt2");
 
@@ -412,7 +398,7 @@ namespace ReportBusiness.Tests
             Assert.Contains("差异数$实际成本金额", columns);
             string sql = ReportRun.Received();
             HasBill(sql, "PR12");
-            Has(sql, "= W01", "= W04", "= G1002", "WHERE ID = a.FmWarehouse_No", "INNER JOIN PuReceiptSSGoods B", "SaveDate='" + ShortDate(2, 28) + "'", "co ON co.Goods_No = g.Goods_No");
+            ReportRun.Has(sql, "= W01", "= W04", "= G1002", "WHERE ID = a.FmWarehouse_No", "INNER JOIN PuReceiptSSGoods B", "SaveDate='" + ShortDate(2, 28) + "'", "co ON co.Goods_No = g.Goods_No");
         }
 
         [Theory]
@@ -423,7 +409,7 @@ namespace ReportBusiness.Tests
             ReportRun run = Bill(new ReportRun(), "PR12").OutItem("a.PuReceiptID", "单号", true).OutItem("a.Goods_No", "货号", true)
                 .Filter("WarehouseFilter", "W01", "W02").Filter("GoodsFilter", "G1001", "G1002").Filter("CustomerFilter", "C001", "C002")
                 .Other("IsSizeVertical", isVertical ? "1" : "0").Other("JiZhang", "1");
-            Holder(run, "#尺码#", "#数量#").OutItem("co.CostPrice", "实际成本价", false);
+            run.Placeholders("#尺码#", "#数量#").OutItem("co.CostPrice", "实际成本价", false);
 
             DataSet ds = run.Calculate("RptPuReceiptBy3");
 
@@ -432,7 +418,7 @@ namespace ReportBusiness.Tests
             Assert.Contains("实际成本价", columns);
             string sql = ReportRun.Received();
             HasBill(sql, "PR12");
-            Has(sql, "= W02", "= C001", "= G1001", "@JiZhang = 1", "SaveDate='" + ShortDate(2, 28) + "'", "co ON co.Goods_No = g.Goods_No",
+            ReportRun.Has(sql, "= W02", "= C001", "= G1001", "@JiZhang = 1", "SaveDate='" + ShortDate(2, 28) + "'", "co ON co.Goods_No = g.Goods_No",
                 isVertical ? "GROUP BY  a.PuReceiptID, a.Goods_No, a.Size,co.CostPrice" : "GROUP BY  a.PuReceiptID, a.Goods_No,co.CostPrice");
         }
 
@@ -444,14 +430,14 @@ namespace ReportBusiness.Tests
             ReportRun run = Bill(new ReportRun(), "BL12").OutItem("a.BalanceID", "损益单号", true).OutItem("a.Goods_No", "货号", true)
                 .Filter("GoodsFilter", "G1001", "G1002").Filter("WarehouseFilter", "W01", "W02")
                 .Other("Operator", "Tom").Other("IsVertical", isVertical ? "true" : "false");
-            Holder(run, "#尺码#").OutItem("SUM(a.Quantity)", "数量", false);
+            run.Placeholders("#尺码#").OutItem("SUM(a.Quantity)", "数量", false);
 
             DataSet ds = run.Calculate("RptWarehouseBalance");
 
             Assert.Equal(isVertical ? new[] { "损益单号", "货号", "尺码", "数量" } : new[] { "损益单号", "货号", "S1" }, Head(ds.Tables["ReportData"], isVertical ? 4 : 3));
             string sql = ReportRun.Received();
             HasBill(sql, "BL12");
-            Has(sql, "= G1002", "= W01", "= %Tom%", "AND a.Balance_Date >= @DateBegin", isVertical ? "vgz.FieldName = a.Size" : "ISNULL(SUM(a.S10),0)");
+            ReportRun.Has(sql, "= G1002", "= W01", "= %Tom%", "AND a.Balance_Date >= @DateBegin", isVertical ? "vgz.FieldName = a.Size" : "ISNULL(SUM(a.S10),0)");
         }
 
         [Theory]
@@ -462,14 +448,14 @@ namespace ReportBusiness.Tests
             ReportRun run = Bill(new ReportRun(), "ST12").OutItem("a.ShopTinID", "收货单号", true).OutItem("ct.Abbrev", "店铺", true)
                 .Filter("CustomerFilter", "C001", "C002").Filter("GoodsFilter", "G1001", "G1002").Filter("WarehouseFilter", "W01", "W02")
                 .Other("Operator", "Tom").Other("Flag", "0").Other("IsVertical", isVertical ? "true" : "false");
-            Holder(run, "#尺码#").OutItem("SUM(a.Quantity*a.BalancePrice)", "结算额", false);
+            run.Placeholders("#尺码#").OutItem("SUM(a.Quantity*a.BalancePrice)", "结算额", false);
 
             DataSet ds = run.Calculate("RptShopTinBy1");
 
             Assert.Equal(isVertical ? new[] { "收货单号", "店铺", "尺码", "结算额" } : new[] { "收货单号", "店铺", "S1" }, Head(ds.Tables["ReportData"], isVertical ? 4 : 3));
             string sql = ReportRun.Received();
             HasBill(sql, "ST12");
-            Has(sql, "= C002", "= G1001", "= W02", "= %Tom%", "@Flag = 0", "where ID=a.FmWarehouse_No", "AND a.Tin_Date >= @DateBegin");
+            ReportRun.Has(sql, "= C002", "= G1001", "= W02", "= %Tom%", "@Flag = 0", "where ID=a.FmWarehouse_No", "AND a.Tin_Date >= @DateBegin");
         }
 
         [Fact]
@@ -481,7 +467,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("Rpt_WarehouseInfo");
 
             Assert.Equal(new[] { "仓库编号", "公司" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= W01", "= W02", "WHERE EXISTS (select 1 from ", "ORDER BY  w.Warehouse_No, e.Company_Name");
+            ReportRun.Has(ReportRun.Received(), "= W01", "= W02", "WHERE EXISTS (select 1 from ", "ORDER BY  w.Warehouse_No, e.Company_Name");
         }
 
         [Fact]
@@ -493,7 +479,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptVipIntegralSaleDetail");
 
             Assert.Equal(new[] { "会员卡号", "单据类型", "积分" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= V002", "AS Vip INTO", "A.CheckDate > '" + new DateTime(2024, 3, 1) + "'",
+            ReportRun.Has(ReportRun.Received(), "= V002", "AS Vip INTO", "A.CheckDate > '" + new DateTime(2024, 3, 1) + "'",
                 "A.RetailOrderDate <= '" + new DateTime(2024, 3, 31) + "'", "FROM [VipIntegralExchange] A");
         }
 
@@ -509,7 +495,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptCustRPrice");
 
             Assert.Equal(new[] { "店铺编号", "货号", "零售价" }, ReportRun.Columns(ds.Tables[0]));
-            Has(ReportRun.Received(), "= C002", "= G1001", "p_ReCalcStockByCustomer", "EXEC p_GetCustomerGoodsRetailPrice",
+            ReportRun.Has(ReportRun.Received(), "= C002", "= G1001", "p_ReCalcStockByCustomer", "EXEC p_GetCustomerGoodsRetailPrice",
                 "where Exists(select 1 from ", "Customer_Id=a.Customer_ID AND Goods_No = g.Goods_No");
         }
 

@@ -15,15 +15,6 @@ namespace ReportBusiness.Tests
     {
         #region 辅助
 
-        /// <summary>
-        /// 标记输出项(#尺码#、#数量#...):不加 AS,不分组
-        /// </summary>
-        private static ReportRun Mark(ReportRun run, params string[] markers)
-        {
-            foreach (string marker in markers) run.OutItem(marker, marker.Trim('#'), false, false);
-            return run;
-        }
-
         private static ReportRun Period(ReportRun run, string beginKey, string endKey)
         {
             return run.Other(beginKey, "2024-01-01").Other(endKey, "2024-01-31");
@@ -62,11 +53,6 @@ namespace ReportBusiness.Tests
             throw new Xunit.Sdk.XunitException("no batch contains " + text);
         }
 
-        private static void ContainsAll(string actual, params string[] expected)
-        {
-            foreach (string text in expected) Assert.Contains(text, actual);
-        }
-
         #endregion
 
         #region RptWJCC_EX 仓库进出存
@@ -82,7 +68,7 @@ namespace ReportBusiness.Tests
         [Fact]
         public void RptWJCC_EX_Horizontal_SizesAndAmountsPerHead_LastDatesTakeMax()
         {
-            ReportRun run = Mark(Wjcc("0"), "#尺码#", "#数量#", "#结算额#", "#入库时间段#", "#发货时间段#");
+            ReportRun run = Wjcc("0").Placeholders("#尺码#", "#数量#", "#结算额#", "#入库时间段#", "#发货时间段#");
 
             DataSet ds = run.Calculate("RptWJCC_EX");
 
@@ -92,7 +78,7 @@ namespace ReportBusiness.Tests
             Assert.Contains("仓库期末库存$数量", cols);
             Assert.DoesNotContain("尺码", cols);
             Assert.NotNull(ds.Tables["SizeClass"]);
-            ContainsAll(ReportRun.Received(), "= W01", "= W02", "= G1001", "= G1002", "b.NotTaxPrice",
+            ReportRun.Has(ReportRun.Received(), "= W01", "= W02", "= G1001", "= G1002", "b.NotTaxPrice",
                 "a.Receipt_Date between '" + D(2) + "' and '" + D(31) + "'",
                 "min(首次入库日期),23) + '--' + convert(varchar,max(末次入库日期),23)",
                 "min(首次出货日期),23) + '--' + convert(varchar,max(末次出货日期),23)");
@@ -101,7 +87,7 @@ namespace ReportBusiness.Tests
         [Fact]
         public void RptWJCC_EX_Vertical_JoinsSizeFieldName_PackSplitSignsAsHorizontal()
         {
-            ReportRun run = Mark(Wjcc("1"), "#尺码#", "#数量#");
+            ReportRun run = Wjcc("1").Placeholders("#尺码#", "#数量#");
 
             DataSet ds = run.Calculate("RptWJCC_EX");
 
@@ -110,8 +96,8 @@ namespace ReportBusiness.Tests
             Assert.Contains("包装拆分$数量", cols);
             Assert.DoesNotContain("包装拆分$S1", cols);
             Assert.Contains("INNER JOIN vGoodsSize GZ ON A.Goods_No = GZ.Goods_No AND A.Size = GZ.FieldName", ReportRun.Received());
-            ContainsAll(Batch("PackDSTGoods"), ",'S1' AS Size \n,SUM(c.S1) AS 包装拆分$数量 \n,-SUM(c.S1) AS 仓库期末库存$数量");
-            ContainsAll(Batch("PackSRCGoods"), ",SUM(c.S1) AS 包装组成$数量 \n,SUM(c.S1) AS 仓库期末库存$数量");
+            ReportRun.Has(Batch("PackDSTGoods"), ",'S1' AS Size \n,SUM(c.S1) AS 包装拆分$数量 \n,-SUM(c.S1) AS 仓库期末库存$数量");
+            ReportRun.Has(Batch("PackSRCGoods"), ",SUM(c.S1) AS 包装组成$数量 \n,SUM(c.S1) AS 仓库期末库存$数量");
         }
 
         [Theory]
@@ -132,7 +118,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(billColumn, ReportRun.Columns(dt)[1]);
             Assert.Contains("合计", ReportRun.Columns(dt));
-            ContainsAll(ReportRun.Received(), where, ">='" + D(2) + "'", "<='" + D(31) + "'",
+            ReportRun.Has(ReportRun.Received(), where, ">='" + D(2) + "'", "<='" + D(31) + "'",
                 "AND a.Warehouse_No = 'W01'", "AND b.Goods_No = 'G1001'", "AND c.ColorID = 'C01'", "AND c.Long = 'L1'");
         }
 
@@ -150,12 +136,12 @@ namespace ReportBusiness.Tests
         [Fact]
         public void RptGSCheck_Horizontal_SizeColumns_CheckTypeAndDates()
         {
-            ReportRun run = Mark(GsCheck("0").OutItem("a.销售类型", "销售类型", true).Filter("CheckTypeFilter", "T1", "T2"), "#尺码#");
+            ReportRun run = GsCheck("0").OutItem("a.销售类型", "销售类型", true).Filter("CheckTypeFilter", "T1", "T2").Placeholders("#尺码#");
 
             DataSet ds = run.Calculate("RptGSCheck");
 
             Assert.Equal(new[] { "单号", "货号", "销售类型", "S1" }, Cols(ds)[0..4]);
-            ContainsAll(ReportRun.Received(), "= C01", "= C02", "= G1001", "= G1002", "AND a.CheckDate >= @DateBegin",
+            ReportRun.Has(ReportRun.Received(), "= C01", "= C02", "= G1001", "= G1002", "AND a.CheckDate >= @DateBegin",
                 P("@DateBegin", new DateTime(2024, 1, 1)), P("@DateEnd", new DateTime(2024, 1, 31)),
                 "UPDATE a SET a.销售类型=b.SaleType", "AND a.销售类型 IN ('T1','T2')");
         }
@@ -163,12 +149,12 @@ namespace ReportBusiness.Tests
         [Fact]
         public void RptGSCheck_Vertical_SizeRowsFromTheProcedure()
         {
-            ReportRun run = Mark(GsCheck("1"), "#尺码#");
+            ReportRun run = GsCheck("1").Placeholders("#尺码#");
 
             DataSet ds = run.Calculate("RptGSCheck");
 
             Assert.Equal(new[] { "单号", "货号", "尺码" }, Cols(ds));
-            ContainsAll(ReportRun.Received(), "p_GetColDataFromSize", "vgz.Size AS 尺码", "GROUP BY  a.CheckID, a.Goods_No, vgz.Size, vgz.DisplayIndex");
+            ReportRun.Has(ReportRun.Received(), "p_GetColDataFromSize", "vgz.Size AS 尺码", "GROUP BY  a.CheckID, a.Goods_No, vgz.Size, vgz.DisplayIndex");
         }
 
         #endregion
@@ -187,7 +173,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptVIPFX");
 
             Assert.Equal(new[] { "会员卡", "数量" }, Cols(ds));
-            ContainsAll(ReportRun.Received(), "= V01", "= V02", "= G1001",
+            ReportRun.Has(ReportRun.Received(), "= V01", "= V02", "= G1001",
                 "isnull(a.Input_Date,'1911-01-01')>='" + new DateTime(2023, 1, 1) + "'",
                 "DatePart(year,BirthDate) >= 1980", "DatePart(year,BirthDate) <= 1990",
                 "DatePart(month,BirthDate) >= 3", "DatePart(month,BirthDate) <= 5",
@@ -201,7 +187,7 @@ namespace ReportBusiness.Tests
         [Fact]
         public void RptPuReceiptBy1_Horizontal_AppliesEachOption()
         {
-            ReportRun run = Mark(new ReportRun().OutItem("a.PuReceiptID", "单号", true).OutItem("s.Supply_Name", "厂商", true), "#尺码#")
+            ReportRun run = new ReportRun().OutItem("a.PuReceiptID", "单号", true).OutItem("s.Supply_Name", "厂商", true).Placeholders("#尺码#")
                 .Filter("WarehouseFilter", "W01", "W02").Filter("GoodsFilter", "G1001", "G1002").Filter("SupplyFilter", "S01", "S02")
                 .Other("BillID", "PR01").Other("Posted", "1").Other("PostUser", "U1").Other("JiZhang", "1").Other("IsAgent", "0")
                 .Other("PostedDateBegin", "2024-01-02").Other("InputDateEnd", "2024-01-29");
@@ -211,7 +197,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(new[] { "单号", "厂商", "S1" }, Cols(ds)[0..3]);
             Assert.Equal("__SizeClass__", Cols(ds)[^1]);
-            ContainsAll(ReportRun.Received(), "= W01", "= G1002", "= S02", "ID = a.Supply_No", "left join Supply s",
+            ReportRun.Has(ReportRun.Received(), "= W01", "= G1002", "= S02", "ID = a.Supply_No", "left join Supply s",
                 P("@PuReceiptID", "%PR01%"), P("@Posted", 1), P("@PostUser", "%U1%"), P("@JiZhang", 1), P("@IsAgent", 0),
                 P("@DateBegin", new DateTime(2024, 1, 1)), P("@PostedDateBegin", new DateTime(2024, 1, 2)), P("@InputDateEnd", new DateTime(2024, 1, 29)));
         }
@@ -219,7 +205,7 @@ namespace ReportBusiness.Tests
         [Fact]
         public void RptPuReceiptBy1_AgentVertical_NoSupplyFilter_SizeRows()
         {
-            ReportRun run = Mark(new ReportRun().OutItem("a.PuReceiptID", "单号", true), "#尺码#").OutItem("bc.BarCode", "条码", true)
+            ReportRun run = new ReportRun().OutItem("a.PuReceiptID", "单号", true).Placeholders("#尺码#").OutItem("bc.BarCode", "条码", true)
                 .Filter("WarehouseFilter", "W01", "W02").Other("BillType", "AgentPuReceiptBy1").Other("IsVerticalSize", "1");
 
             DataSet ds = run.Calculate("RptPuReceiptBy1");
@@ -227,7 +213,7 @@ namespace ReportBusiness.Tests
             Assert.Equal(new[] { "单号", "尺码", "条码" }, Cols(ds));
             Assert.Null(ds.Tables["SizeClass"]);
             string sql = ReportRun.Received();
-            ContainsAll(sql, "= W02", "DROP COLUMN Quantity", "LEFT JOIN Warehouse wd", "GROUP BY  a.PuReceiptID, bc.BarCode, a.Size, DS.DisplayIndex");
+            ReportRun.Has(sql, "= W02", "DROP COLUMN Quantity", "LEFT JOIN Warehouse wd", "GROUP BY  a.PuReceiptID, bc.BarCode, a.Size, DS.DisplayIndex");
             Assert.DoesNotContain("ID = a.Supply_No", sql);
         }
 
@@ -238,7 +224,7 @@ namespace ReportBusiness.Tests
         [Fact]
         public void RptCIOS_Horizontal_StockPerDayOfThePeriod()
         {
-            ReportRun run = Mark(new ReportRun().OutItem("BillDate", "日期", true).OutItem("t1.Goods_No", "货号", true), "#尺码#", "#数量#", "#吊牌额#")
+            ReportRun run = new ReportRun().OutItem("BillDate", "日期", true).OutItem("t1.Goods_No", "货号", true).Placeholders("#尺码#", "#数量#", "#吊牌额#")
                 .Filter("CustomerFilter", "C01", "C02").Filter("GoodsFilter", "G1001", "G1002")
                 .Other("DateBegin", "2024-01-01").Other("DateEnd", "2024-01-03").Other("IsSizeVertical", "0");
 
@@ -247,7 +233,7 @@ namespace ReportBusiness.Tests
             // 每店的列随客户行而来;替代品没有客户行,故只有分组列
             Assert.Equal(new[] { "日期", "货号", "__SizeClass__" }, Cols(ds));
             string sql = ReportRun.Received();
-            ContainsAll(sql, "= C01", "= C02", "= G1001", "a.Tin_Date between '" + D(1) + "' and '" + D(3) + "'",
+            ReportRun.Has(sql, "= C01", "= C02", "= G1001", "a.Tin_Date between '" + D(1) + "' and '" + D(3) + "'",
                 "select '" + D(1) + "',t1.Customer_ID", "select '" + D(3) + "',t1.Customer_ID", "库存吊牌额=库存数量*g.UnitPrice");
             Assert.DoesNotContain("select '" + new DateTime(2024, 1, 4).ToShortDateString() + "'", sql);
         }
@@ -255,13 +241,13 @@ namespace ReportBusiness.Tests
         [Fact]
         public void RptCIOS_Vertical_SizeRowsAtTheEndDate()
         {
-            ReportRun run = Mark(new ReportRun().OutItem("t1.Goods_No", "货号", true), "#尺码#", "#数量#")
+            ReportRun run = new ReportRun().OutItem("t1.Goods_No", "货号", true).Placeholders("#尺码#", "#数量#")
                 .Filter("CustomerFilter", "C01", "C02").Other("DateBegin", "2024-01-01").Other("DateEnd", "2024-01-03").Other("IsSizeVertical", "1");
 
             DataSet ds = run.Calculate("RptCIOS");
 
             Assert.Equal(new[] { "货号", "尺码", "__SizeClass__" }, Cols(ds));
-            ContainsAll(ReportRun.Received(), "select '2024-01-03',t1.Customer_ID", "gm.FieldName = 'S10'", "group by BillDate,Customer_ID,Goods_No,ColorID,Long\r\n,Size".Replace("\r\n", Environment.NewLine));
+            ReportRun.Has(ReportRun.Received(), "select '2024-01-03',t1.Customer_ID", "gm.FieldName = 'S10'", "group by BillDate,Customer_ID,Goods_No,ColorID,Long\r\n,Size".Replace("\r\n", Environment.NewLine));
         }
 
         #endregion
@@ -286,7 +272,7 @@ namespace ReportBusiness.Tests
             string[] cols = Cols(ds);
             Assert.Equal(new[] { "仓库编号", "仓库名称", "额度编号", "额度说明", "货号", "品名", "__SizeClass__", "颜色", "订数$S1" }, cols[0..9]);
             Assert.Contains("建议数$合计", cols);
-            ContainsAll(ReportRun.Received(), P("@Warehouse_No", "W01"), P("@P0", "AS02"), "= G1002", "E.AssignScalarID = AssignScalarID");
+            ReportRun.Has(ReportRun.Received(), P("@Warehouse_No", "W01"), P("@P0", "AS02"), "= G1002", "E.AssignScalarID = AssignScalarID");
         }
 
         [Fact]
@@ -304,8 +290,8 @@ namespace ReportBusiness.Tests
 
             Assert.StartsWith("##", table);
             string sql = Batch("INTO " + table);
-            ContainsAll(sql, "FROM Delivery A", "A.Warehouse_No = @Warehouse_No", "FROM [##Order]", "WHEN GS.FieldName = 'S10' THEN ISNULL(C.S10,0)");
-            ContainsAll(ReportRun.Received(), P("@Warehouse_No", "W01"), "SELECT 1 FROM ##Scalar");
+            ReportRun.Has(sql, "FROM Delivery A", "A.Warehouse_No = @Warehouse_No", "FROM [##Order]", "WHEN GS.FieldName = 'S10' THEN ISNULL(C.S10,0)");
+            ReportRun.Has(ReportRun.Received(), P("@Warehouse_No", "W01"), "SELECT 1 FROM ##Scalar");
         }
 
         [Fact]
@@ -313,8 +299,8 @@ namespace ReportBusiness.Tests
         {
             string table = (string)Scalar("0").Run("RptScalarApply", "CalcAssignScalarBalanceData", "##Scalar", "##Order", "##Delivered");
 
-            ContainsAll(Batch("INTO " + table), "SUM(Quantity) As Quantity", "GROUP BY AssignScalarID, Goods_No, ColorID, Long, Size");
-            ContainsAll(ReportRun.Received(), "SELECT 1 FROM ##Scalar", "FROM [##Order]", "-1 * ISNULL(Quantity,0)\r\n FROM ##Delivered".Replace("\r\n", Environment.NewLine));
+            ReportRun.Has(Batch("INTO " + table), "SUM(Quantity) As Quantity", "GROUP BY AssignScalarID, Goods_No, ColorID, Long, Size");
+            ReportRun.Has(ReportRun.Received(), "SELECT 1 FROM ##Scalar", "FROM [##Order]", "-1 * ISNULL(Quantity,0)\r\n FROM ##Delivered".Replace("\r\n", Environment.NewLine));
         }
 
         #endregion
@@ -331,9 +317,9 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptAgentHPYZ");
 
             Assert.Equal(new[] { "货号", "采购数", "终端到货日期", "总库存" }, Cols(ds));
-            ContainsAll(ReportRun.Received(), "= G1001", "= G1002", "WHERE UserNo = '9001'", "from CStock a");
-            ContainsAll(Batch("(Goods_No,ColorID,Long,采购数,未达数)"), "from Orders a", "and a.ChannelID = ''");
-            ContainsAll(Batch("from [ShopTin] a"), "Min(a.Tin_Date) as 终端到货日期");
+            ReportRun.Has(ReportRun.Received(), "= G1001", "= G1002", "WHERE UserNo = '9001'", "from CStock a");
+            ReportRun.Has(Batch("(Goods_No,ColorID,Long,采购数,未达数)"), "from Orders a", "and a.ChannelID = ''");
+            ReportRun.Has(Batch("from [ShopTin] a"), "Min(a.Tin_Date) as 终端到货日期");
         }
 
         #endregion
@@ -353,7 +339,7 @@ namespace ReportBusiness.Tests
             DataSet ds = Lsxc().Calculate("Rptlsxc");
 
             Assert.Equal(new[] { "小票号", "店铺库存" }, Cols(ds));
-            ContainsAll(ReportRun.Received(), "= C02", "= G1002", "A.CheckDate>='" + D(1) + "' and  A.CheckDate<='" + D(31) + "'", "from  [CheckL] A", "as CustomerStock");
+            ReportRun.Has(ReportRun.Received(), "= C02", "= G1002", "A.CheckDate>='" + D(1) + "' and  A.CheckDate<='" + D(31) + "'", "from  [CheckL] A", "as CustomerStock");
         }
 
         [Fact]
@@ -361,8 +347,8 @@ namespace ReportBusiness.Tests
         {
             string table = (string)Lsxc().Run("Rptlsxc", "GetCustomerStockTable", "##Check");
 
-            ContainsAll(Batch("INTO " + table), "as CustomerStock", "GROUP BY a.Customer_ID,a.Goods_No,a.ColorID");
-            ContainsAll(ReportRun.Received(), "= C01", "= G1001");
+            ReportRun.Has(Batch("INTO " + table), "as CustomerStock", "GROUP BY a.Customer_ID,a.Goods_No,a.ColorID");
+            ReportRun.Has(ReportRun.Received(), "= C01", "= G1001");
         }
 
         #endregion
@@ -378,7 +364,7 @@ namespace ReportBusiness.Tests
 
             // 结果表由 EXEC (@sql) 建成,替代品不知其列
             Assert.Empty(Cols(ds));
-            ContainsAll(ReportRun.Received(), "= C01", "= C02", "a.CheckDate between '" + D(1) + "' and '" + D(31) + "'",
+            ReportRun.Has(ReportRun.Received(), "= C01", "= C02", "a.CheckDate between '" + D(1) + "' and '" + D(31) + "'",
                 "group by DATEPART(HOUR,a.CheckTime),a.Customer_ID", "B.Quantity As 合计$数量", "EXEC (@sql)");
         }
 
@@ -396,7 +382,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(new[] { "店铺编号", "店铺简称", "货号", "货品名称", "颜色编号", "颜色说明", "内长", "尺码", "数量", "吊牌价", "吊牌额", "图片", "__SizeClass__" }, Cols(ds));
             string sql = ReportRun.Received();
-            ContainsAll(sql, "= C02", "= G1002", "p_GetColDataFromSizeNotDelete");
+            ReportRun.Has(sql, "= C02", "= G1002", "p_GetColDataFromSizeNotDelete");
             Assert.DoesNotContain("having  isnull(sum(t1.Total),0)<>0", sql);
         }
 
@@ -413,7 +399,7 @@ namespace ReportBusiness.Tests
             Assert.True(new CostHelper(new DataAccess()).CalCost("##Goods", "ID", new DateTime(2024, 1, 31), ref result));
 
             string sql = ReportRun.Received();
-            ContainsAll(sql, "SELECT DISTINCT ID AS [Goods_No] INTO ", "WHERE SaveDate='" + D(31) + "'",
+            ReportRun.Has(sql, "SELECT DISTINCT ID AS [Goods_No] INTO ", "WHERE SaveDate='" + D(31) + "'",
                 "EXEC p_GetCostPrice  '" + result + "','##", "','','" + D(31) + "'", "ON [dbo].[" + result + "](Goods_No ASC)");
             Assert.False(new CostHelper(new DataAccess()).CalCost("", "ID", DateTime.Today, ref result));
         }
@@ -426,7 +412,7 @@ namespace ReportBusiness.Tests
 
             Assert.True(new CostHelper(new DataAccess()).CalCompanyCost("##Goods", "Goods_No", "C'1", new DateTime(2024, 1, 31), ref result));
 
-            ContainsAll(ReportRun.Received(), "AND Company_ID='C''1'", "EXEC p_GetCompanyCostPrice  '##CompanyCost','##Goods','','C''1','" + D(31) + "'");
+            ReportRun.Has(ReportRun.Received(), "AND Company_ID='C''1'", "EXEC p_GetCompanyCostPrice  '##CompanyCost','##Goods','','C''1','" + D(31) + "'");
             Assert.False(new CostHelper(new DataAccess()).CalCompanyCost("##Goods", "Goods_No", "", DateTime.Today, ref result));
         }
 
@@ -443,7 +429,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(new[] { "标签", "状态", "生成日期", "供应商编号", "供应商简称", "仓库编号", "仓库简称", "店铺编号", "店铺简称" }, ReportRun.Columns(ds.Tables["GoodsLabel"]));
             Assert.Equal(new[] { "单据类型", "单号", "单据日期", "手工单号", "出货单位", "收货单位", "价格类型", "更新时间" }, ReportRun.Columns(ds.Tables["GoodsLabelBill"]));
-            ContainsAll(ReportRun.Received(), "from GoodsLabelBill where LabelNo = 'LB''01'", "where g.LabelNo = 'LB''01'");
+            ReportRun.Has(ReportRun.Received(), "from GoodsLabelBill where LabelNo = 'LB''01'", "where g.LabelNo = 'LB''01'");
         }
 
         #endregion
@@ -460,7 +446,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptChangeCardTrack");
 
             Assert.Equal(new[] { "新卡号", "旧卡号", "积分" }, Cols(ds));
-            ContainsAll(ReportRun.Received(), "= V01", "= V02", "EXEC p_VipGetIntegral", "ti.IntegralAmount AS Integral",
+            ReportRun.Has(ReportRun.Received(), "= V01", "= V02", "EXEC p_VipGetIntegral", "ti.IntegralAmount AS Integral",
                 "ON v.OldVIP=ti.VIP", "WHERE Exists(select 1 from", "v.Input_Date >= '" + new DateTime(2024, 1, 1) + "'");
         }
 
@@ -476,7 +462,7 @@ namespace ReportBusiness.Tests
             // pn_GetCustomerAccount 在 SQL Server 上返回其列;替代品不返回结果,空表建不成临时表
             Assert.Throws<StandInException>(delegate { run.Calculate("RptYSZB"); });
 
-            ContainsAll(ReportRun.Received(), "= C01", "= C02", "WHERE SaveDate = '" + D(1) + "'",
+            ReportRun.Has(ReportRun.Received(), "= C01", "= C02", "WHERE SaveDate = '" + D(1) + "'",
                 "exec pn_GetCustomerAccount @CustomerTable = '##", ", @EndDate = '" + D(1) + "'");
         }
 
@@ -497,7 +483,7 @@ namespace ReportBusiness.Tests
             DataSet ds = ZPrice().Calculate("RptZPrice");
 
             Assert.Equal(new[] { "调价单", "货号" }, Cols(ds));
-            ContainsAll(ReportRun.Received(), "= C02", "= G1002", "and a.Adjust_Date>='2024-01-01'", "and a.Adjust_Date<='2024-01-31'");
+            ReportRun.Has(ReportRun.Received(), "= C02", "= G1002", "and a.Adjust_Date>='2024-01-01'", "and a.Adjust_Date<='2024-01-31'");
         }
 
         [Theory]
@@ -525,7 +511,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptCustomerCategoryPerformanceGuide");
 
             Assert.Equal(new[] { "区域", "店铺编号", "店铺简称", "日期", "月份", "销售金额$目标", "销售金额$实际", "销售金额$达成率", "店铺名称" }, Cols(ds));
-            ContainsAll(ReportRun.Received(), "= C01", "= C02", "AND A.CheckDate >= '" + new DateTime(2024, 1, 1) + "'",
+            ReportRun.Has(ReportRun.Received(), "= C01", "= C02", "AND A.CheckDate >= '" + new DateTime(2024, 1, 1) + "'",
                 "AND A.CheckDate <= '" + new DateTime(2024, 1, 31) + "'", "FROM CustomerCategoryPerformanceGuide A", "GROUP BY  CT.Customer_Na,A.Region");
         }
 
@@ -545,7 +531,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptPrepayChargeCF");
 
             Assert.Equal(new[] { "单号", "厂商" }, Cols(ds));
-            ContainsAll(ReportRun.Received(), "= S01", "= S02", "a.PrepayChargeCF_Date between '" + D(1) + "' and '" + D(31) + "'");
+            ReportRun.Has(ReportRun.Received(), "= S01", "= S02", "a.PrepayChargeCF_Date between '" + D(1) + "' and '" + D(31) + "'");
         }
 
         #endregion
@@ -569,7 +555,7 @@ namespace ReportBusiness.Tests
             Assert.Equal(new[] { "单据类型", "原单号", "预收数$S1" }, cols[0..3]);
             Assert.Equal(new[] { "不合格数$合计", "送检比例", "不合格率" }, cols[^3..]);
             Assert.NotNull(ds.Tables["SizeClass"]);
-            ContainsAll(ReportRun.Received(), "= C01", "= W02", "= S01", "= G1002", "= Q01", "WHERE B.QCID = QCID",
+            ReportRun.Has(ReportRun.Received(), "= C01", "= W02", "= S01", "= G1002", "= Q01", "WHERE B.QCID = QCID",
                 "A.PreReceipt_Date >= '" + D(1) + "' AND A.PreReceipt_Date <= '" + D(31) + "'", "A.QualityCheck_Date >= '" + D(2) + "'",
                 "As OutItemName, A.PreReceiptID, A.PreReceiptNotifyID As OriginalID,",
                 "CAST(W.Warehouse_Na AS VARCHAR(50)) As OutItemName, A.PreReceiptID, A.DeliveryID As OriginalID,",
@@ -583,14 +569,14 @@ namespace ReportBusiness.Tests
         [Fact]
         public void Rpt_CheckProfit_ExpenseColumnsInPlaceOfTheMarker()
         {
-            ReportRun run = Mark(new ReportRun().OutItem("a.Customer_ID", "店铺", true).OutItem("SUM(a.DiscountAmount)", "实收金额", false), "#经营费用#")
+            ReportRun run = new ReportRun().OutItem("a.Customer_ID", "店铺", true).OutItem("SUM(a.DiscountAmount)", "实收金额", false).Placeholders("#经营费用#")
                 .Filter("CustomerFilter", "C01", "C02").Filter("GoodsFilter", "G1001", "G1002").Other("Locale", "zh-CN");
             Period(run, "DateBegin", "DateEnd");
 
             DataSet ds = run.Calculate("Rpt_CheckProfit");
 
             Assert.Equal(new[] { "店铺", "实收金额", "经营费用$合计" }, Cols(ds));
-            ContainsAll(ReportRun.Received(), P("@P0", "C02"), P("@P0", "G1002"), "a.CheckDate  BETWEEN @DateBegin AND @DateEnd",
+            ReportRun.Has(ReportRun.Received(), P("@P0", "C02"), P("@P0", "G1002"), "a.CheckDate  BETWEEN @DateBegin AND @DateEnd",
                 P("@DateBegin", new DateTime(2024, 1, 1)), P("@DateEnd", new DateTime(2024, 1, 31)), "a.Charge_Date  BETWEEN @DateBegin AND @DateEnd");
         }
 
@@ -613,9 +599,9 @@ namespace ReportBusiness.Tests
             string[] cols = Cols(ds);
             Assert.Equal(new[] { "店铺编号", "店铺简称", "店铺名称", "信用额" }, cols[0..4]);
             Assert.Equal(new[] { "零售", "零售费用$合计", "费用$合计", "回款$合计", "调出" }, cols[9..14]);
-            ContainsAll(ReportRun.Received(), "= C01", "= C02", "@EndDate='2024-01-01'", P("@StartDate", new DateTime(2024, 1, 2)),
+            ReportRun.Has(ReportRun.Received(), "= C01", "= C02", "@EndDate='2024-01-01'", P("@StartDate", new DateTime(2024, 1, 2)),
                 P("@EndDate", new DateTime(2024, 1, 31)), "A.SubScription_Date <= '2024-01-31'");
-            ContainsAll(Batch("FROM CreditShortExec"), "SET Credit = ISNULL(Credit,0) + ISNULL(Amount,0)");
+            ReportRun.Has(Batch("FROM CreditShortExec"), "SET Credit = ISNULL(Credit,0) + ISNULL(Amount,0)");
         }
 
         [Fact]
@@ -639,7 +625,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(billColumn, ReportRun.Columns(dt)[0]);
             Assert.Equal("结算额", ReportRun.Columns(dt)[^1]);
-            ContainsAll(ReportRun.Received(), source, filter, "'C''01'");
+            ReportRun.Has(ReportRun.Received(), source, filter, "'C''01'");
         }
 
         #endregion
@@ -660,7 +646,7 @@ namespace ReportBusiness.Tests
             DataSet ds = IntegralSale("V01", "V02").Calculate("RptVipIntegralSale");
 
             Assert.Equal(new[] { "会员卡号", "期末积分" }, Cols(ds));
-            ContainsAll(ReportRun.Received(), P("@P0", "V01"), P("@P0", "V02"), "@EndDate = '" + new DateTime(2023, 12, 31).ToShortDateString() + "'",
+            ReportRun.Has(ReportRun.Received(), P("@P0", "V01"), P("@P0", "V02"), "@EndDate = '" + new DateTime(2023, 12, 31).ToShortDateString() + "'",
                 "@EndDate = '" + D(31) + "'", "A.CheckDate >='" + D(1) + "' AND A.CheckDate <= '" + D(31) + "'", "FROM VIPAddIntegral A");
         }
 
@@ -671,7 +657,7 @@ namespace ReportBusiness.Tests
 
             string sql = ReportRun.Received();
             Assert.DoesNotContain("INNER JOIN  B ON", sql);
-            ContainsAll(sql, "FROM CustomerVIP a", "AND UserNo = '9001'");
+            ReportRun.Has(sql, "FROM CustomerVIP a", "AND UserNo = '9001'");
         }
 
         #endregion
@@ -690,7 +676,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptVipMonthConsume");
 
             Assert.Equal(new[] { "Vip", "会员姓名", "合计$消费数", "合计$消费额", "合计$积分", "当前积分" }, Cols(ds));
-            ContainsAll(ReportRun.Received(), "= V01", "= V02", "DATEPART(MONTH,a.CheckDate)=12", P("@Year", 2024), P("@Value", "C01"), where,
+            ReportRun.Has(ReportRun.Received(), "= V01", "= V02", "DATEPART(MONTH,a.CheckDate)=12", P("@Year", 2024), P("@Value", "C01"), where,
                 "GROUP BY  VIP.Vip_Name,a.Vip", "p_VipGetIntegral");
         }
 

@@ -22,19 +22,9 @@ namespace ReportBusiness.Tests
             return run;
         }
 
-        private static ReportRun Special(ReportRun run, string fieldName)
-        {
-            return Item(run, "1", fieldName, fieldName.Trim('#'), false, false);
-        }
-
         private static string[] Cols(DataSet ds)
         {
             return ReportRun.Columns(ds.Tables["ReportData"]);
-        }
-
-        private static void Has(string sql, params string[] parts)
-        {
-            foreach (string part in parts) Assert.Contains(part, sql);
         }
 
         /// <summary>
@@ -74,7 +64,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("Rpt_CustomerInfo");
 
             Assert.Equal(new[] { "客户编号", "客户简称", "公司" }, Cols(ds));
-            Has(ReportRun.Received(), "= C001", "= C002", "FROM Customer a", "LEFT JOIN Company CP on CP.Company_ID=a.Company_ID",
+            ReportRun.Has(ReportRun.Received(), "= C001", "= C002", "FROM Customer a", "LEFT JOIN Company CP on CP.Company_ID=a.Company_ID",
                 "GROUP BY  a.Customer_ID, a.Abbrev, CP.Company_abv");
         }
 
@@ -82,8 +72,8 @@ namespace ReportBusiness.Tests
         public void RptStockSale_Horizontal_LastDeliveryDateFirst_TakesTheMaximum()
         {
             ReportRun run = new ReportRun();
-            Special(run, "#最后发货日期#").OutItem("A.货号", "货号", true);
-            Special(Special(run, "#销售$数量#"), "#尺码#");
+            run.Placeholders("#最后发货日期#").OutItem("A.货号", "货号", true);
+            run.Placeholders("#销售$数量#", "#尺码#");
             run.Filter("CustomerFilter", "C001", "C002").Filter("WarehouseFilter", "W01", "W02").Filter("GoodsFilter", "G1001", "G1002")
                 .Other("IsVertical", "false").Other("DateBegin", "2024-01-01").Other("DateEnd", "2024-01-31");
 
@@ -91,7 +81,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(Names("最后发货日期", "货号", "销售$数量", "销售$*", "仓库可用$*", "__SizeClass__"), Cols(ds));
             string sql = ReportRun.Received();
-            Has(sql, "= C001", "= W02", "= G1002", "A.CheckDate between '2024-01-01' and '2024-01-31'", "WHERE StockDate = '2024-01-31'",
+            ReportRun.Has(sql, "= C001", "= W02", "= G1002", "A.CheckDate between '2024-01-01' and '2024-01-31'", "WHERE StockDate = '2024-01-31'",
                 "SELECT MAX(T5.MaxDeliveryDate) As 最后发货日期, A.货号 AS [货号]", "DELETE FROM [");
             Assert.DoesNotContain("MIN(T5.MaxDeliveryDate)", sql);
         }
@@ -101,14 +91,14 @@ namespace ReportBusiness.Tests
         {
             ReportRun run = new ReportRun();
             Item(run, "货品资料", "G.Kind", "类别", true, true);
-            Special(run, "#仓库在途$数量#");
+            run.Placeholders("#仓库在途$数量#");
             run.Filter("GoodsFilter", "G1001", "G1002").Other("IsVertical", "true").Other("DateBegin", "2024-01-01").Other("DateEnd", "2024-01-31");
 
             DataSet ds = run.Calculate("RptStockSale");
 
             Assert.Equal(new[] { "类别", "仓库在途$数量", "__SizeClass__" }, Cols(ds));
             string sql = ReportRun.Received();
-            Has(sql, "= G1001", "尺码 VARCHAR(50) NULL", "GROUP BY  G.Kind", "B ON  A.类别 = B.类别");
+            ReportRun.Has(sql, "= G1001", "尺码 VARCHAR(50) NULL", "GROUP BY  G.Kind", "B ON  A.类别 = B.类别");
             Assert.DoesNotContain("B.类别 AND", sql);
         }
 
@@ -123,7 +113,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptWMS_ShelfStock");
 
             Assert.Equal(new[] { "仓库", "货架", "货号", "数量" }, Cols(ds));
-            Has(ReportRun.Received(), "= G1002", "= W02", "@ShelfID = %SH1%", "@ShelfNo = %A-01%", "AND a.ShelfID LIKE @ShelfID",
+            ReportRun.Has(ReportRun.Received(), "= G1002", "= W02", "@ShelfID = %SH1%", "@ShelfNo = %A-01%", "AND a.ShelfID LIKE @ShelfID",
                 "AND ws.ShelfNo LIKE @ShelfNo", "HAVING SUM(a.S10)<>0", "GROUP BY  wt.Warehouse_Name, s.ShelfNo, a.Goods_No");
         }
 
@@ -131,12 +121,12 @@ namespace ReportBusiness.Tests
         public void Rpt_GoodsInfo_WithBarcode_ListsSizesAndBarcodesOfGoodsInputInTheDates()
         {
             ReportRun run = new ReportRun().OutItem("g.Goods_No", "货号", true).OutItem("g.Goods_Name", "品名", true);
-            Special(run, "#条形码#").Filter("GoodsFilter", "G1001", "G1002").Other("DateBegin", "2024-01-01").Other("DateEnd", "2024-01-31");
+            run.Placeholders("#条形码#").Filter("GoodsFilter", "G1001", "G1002").Other("DateBegin", "2024-01-01").Other("DateEnd", "2024-01-31");
 
             DataSet ds = run.Calculate("Rpt_GoodsInfo");
 
             Assert.Equal(new[] { "货号", "品名", "尺码", "条形码" }, Cols(ds));
-            Has(ReportRun.Received(), "= G1002", "@DateBegin = 2024-01-01", "@DateEnd = 2024-01-31", "and g.Input_Date >=@DateBegin",
+            ReportRun.Has(ReportRun.Received(), "= G1002", "@DateBegin = 2024-01-01", "@DateEnd = 2024-01-31", "and g.Input_Date >=@DateBegin",
                 "bc.Size 尺码,bc.BarCode 条形码", "GROUP BY  g.Goods_No, g.Goods_Name" + Environment.NewLine + ",bc.Size,bc.BarCode");
         }
 
@@ -151,7 +141,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptCheckOrder");
 
             Assert.Equal(new[] { "订单号", "状态", "数量" }, ReportRun.Columns(ds.Tables["RptCheckOrder"]));
-            Has(ReportRun.Received(), "= V002", "= C002", "AS ID,[' + @FirstColumnName + '] AS Vip INTO", "where a.Vip_Card=v1.ID)",
+            ReportRun.Has(ReportRun.Received(), "= V002", "= C002", "AS ID,[' + @FirstColumnName + '] AS Vip INTO", "where a.Vip_Card=v1.ID)",
                 "and b.Goods_No='G1001'", "and a.Vip_Card='V001'", "and a.CheckOrderDate>='2024-01-01'", "and a.CheckOrderDate<='2024-01-31'");
         }
 
@@ -163,7 +153,7 @@ namespace ReportBusiness.Tests
             run.Calculate("RptCheckOrder");
 
             string sql = ReportRun.Received();
-            Has(sql, "SELECT Vip AS ID", "FROM CustomerVip a", "where a.Vip_Card=v1.ID)");
+            ReportRun.Has(sql, "SELECT Vip AS ID", "FROM CustomerVip a", "where a.Vip_Card=v1.ID)");
             Assert.DoesNotContain("RightBrand", sql);
         }
 
@@ -177,7 +167,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptSubScription");
 
             Assert.Equal(new[] { "单号", "店铺" }, Cols(ds));
-            Has(ReportRun.Received(), "= C002", "FROM SubScription A", "WHERE A.Posted = 1",
+            ReportRun.Has(ReportRun.Received(), "= C002", "FROM SubScription A", "WHERE A.Posted = 1",
                 "and a.Subscription_Date >='2024-01-01'", "and a.Subscription_Date <='2024-01-31'");
         }
 
@@ -191,7 +181,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(new[] { "员工编号", "姓名", "仓库编号", "仓库名称", "渠道", "厂家来货", "采购退货", "仓库调入", "仓库调出", "装箱",
                 "仓库盘点", "货架盘点", "上架单", "下架单", "合计" }, Cols(ds));
-            Has(ReportRun.Received(), "= U01", "= U02", "= W02", "ON a.Operator = c.ID", "and a.[Receipt_Date ]>= '2024-01-01'",
+            ReportRun.Has(ReportRun.Received(), "= U01", "= U02", "= W02", "ON a.Operator = c.ID", "and a.[Receipt_Date ]>= '2024-01-01'",
                 "and a.[UpDate] <= '2024-01-31 23:59:59'", "w.Warehouse_Na AS 仓库名称,  g.ChannelID AS [渠道]");
         }
 
@@ -203,7 +193,7 @@ namespace ReportBusiness.Tests
             run.Calculate("RptRightPerformance");
 
             string sql = ReportRun.Received();
-            Has(sql, "SELECT UserNo AS ID INTO [##", "] FROM [Right]");
+            ReportRun.Has(sql, "SELECT UserNo AS ID INTO [##", "] FROM [Right]");
             Assert.DoesNotContain("FROM Goods a", sql);
         }
 
@@ -220,7 +210,7 @@ namespace ReportBusiness.Tests
             Assert.Equal(new[] { "类型", "货号", "数量" }, Cols(ds));
             Assert.Equal(new[] { "SizeClass", "FieldName", "Size" }, ReportRun.Columns(ds.Tables["SizeClass"]));
             string sql = ReportRun.Received();
-            Has(sql, "= C002", "= W02", "= G1002", "select '店铺', ct.Abbrev+'('", "select '仓库', w.Warehouse_Na+'('", "GROUP BY  t1.存货单位类型, t1.Goods_No");
+            ReportRun.Has(sql, "= C002", "= W02", "= G1002", "select '店铺', ct.Abbrev+'('", "select '仓库', w.Warehouse_Na+'('", "GROUP BY  t1.存货单位类型, t1.Goods_No");
             Assert.Equal(2, Count(sql, "WHERE StockDate = '2024-01-31'"));
         }
 
@@ -228,7 +218,7 @@ namespace ReportBusiness.Tests
         public void RptZTKCWare_Horizontal_AddsStockInTransitAndCostsBySize()
         {
             ReportRun run = new ReportRun().OutItem("t1.Warehouse_No", "仓库", true);
-            Special(Special(Special(Special(run, "#尺码#"), "#数量#"), "#实际成本金额#"), "#公司成本金额#").OutItem("l.Location", "仓位", true)
+            run.Placeholders("#尺码#", "#数量#", "#实际成本金额#", "#公司成本金额#").OutItem("l.Location", "仓位", true)
                 .Filter("WarehouseFilter", "W01", "W02").Filter("GoodsFilter", "G1001", "G1002")
                 .Other("DateEnd", "2024-01-31").Other("IsVertical", "false").Other("IsShowNoQtyRecord", "0");
 
@@ -237,7 +227,7 @@ namespace ReportBusiness.Tests
             Assert.Equal(Names("仓库", "仓库库存$*", "在途库存$*", "合计库存$*", "仓库库存$数量", "在途库存$数量", "合计库存$数量",
                 "仓库库存$实际成本金额", "在途库存$实际成本金额", "合计库存$实际成本金额", "仓库库存$公司成本金额", "在途库存$公司成本金额",
                 "合计库存$公司成本金额", "仓位", "__SizeClass__"), Cols(ds));
-            Has(ReportRun.Received(), "= W02", "= G1002", "WHERE StockDate = '2024-01-31'", "left join ##", " t3 on t3.Goods_No=t1.Goods_No",
+            ReportRun.Has(ReportRun.Received(), "= W02", "= G1002", "WHERE StockDate = '2024-01-31'", "left join ##", " t3 on t3.Goods_No=t1.Goods_No",
                 " t4 on t4.Goods_No=t1.Goods_No and t4.Company_ID=t1.Company_ID", "FOR XML PATH('')", "isnull((合计库存$S10),0)<>0",
                 "GROUP BY  t1.Warehouse_No, l.Location");
         }
@@ -248,7 +238,7 @@ namespace ReportBusiness.Tests
             DataTable dt = (DataTable)new ReportRun().Run("RptZTKCWare", "GetSecondDetail", "G1001", "W01", "");
 
             Assert.Equal(new[] { "单据类型", "单据编号", "手工单号", "收货方", "出货方", "单据日期", "数量" }, ReportRun.Columns(dt));
-            Has(ReportRun.Received(), "SELECT 'W01' AS Warehouse_No INTO", "SELECT 'G1001' AS Goods_No INTO", "exec p_ReCalcCurrentStockByWarehouseForWay",
+            ReportRun.Has(ReportRun.Received(), "SELECT 'W01' AS Warehouse_No INTO", "SELECT 'G1001' AS Goods_No INTO", "exec p_ReCalcCurrentStockByWarehouseForWay",
                 "where BillName='仓库调出单') c on a.Deliveryid=c.BillId  WHERE b.goods_no='G1001'", "where BillName='店铺退货通知单')");
         }
 
@@ -262,7 +252,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptAbnormalConsumption");
 
             Assert.Equal(new[] { "卡号", "店铺", "消费金额" }, Cols(ds));
-            Has(ReportRun.Received(), "= V002", "on a.VIP_Card = b.ID", "cast(a.amountOfAll/90 as decimal(18,2)) as amountOfDay",
+            ReportRun.Has(ReportRun.Received(), "= V002", "on a.VIP_Card = b.ID", "cast(a.amountOfAll/90 as decimal(18,2)) as amountOfDay",
                 "cast(a.amountOfAll/3 as decimal(18,2)) as amountOfMonth", "and a.countOfDay >= 2", "and a.amountOfDay >= 500",
                 "and a.countOfMonth >= 10", "and a.tokenAmountOfAll >= 100", "GROUP BY  a.VIP_Card, ct.Abbrev");
         }
@@ -277,7 +267,7 @@ namespace ReportBusiness.Tests
             Assert.Equal(new[] { "类型", "单据类型", "单号", "日期", "手工单号", "数量", "采购价", "不含税采购价", "采购金额", "不含税采购金额",
                 "销售额", "成本价", "成本额" }, Cols(ds));
             string sql = ReportRun.Received();
-            Has(sql, "@HCostDate = 2024-01-31", "SELECT '采购入库','厂家来货'", "SELECT '调整','成本调整'", "SELECT '本期',@HCostDate");
+            ReportRun.Has(sql, "@HCostDate = 2024-01-31", "SELECT '采购入库','厂家来货'", "SELECT '调整','成本调整'", "SELECT '本期',@HCostDate");
             Assert.Equal(17, Count(sql, "@Goods_No = G1001"));
             Assert.Equal(16, Count(sql, "@EndDate = 02/01/2024 00:00:00"));
         }
@@ -286,7 +276,7 @@ namespace ReportBusiness.Tests
         public void RptPdStockByCustomer_Vertical_ListsShopStockTakesBySizeWithEveryOption()
         {
             ReportRun run = new ReportRun().OutItem("a.PdStockID", "单号", true).OutItem("ct.Abbrev", "店铺", true);
-            Special(run, "#尺码#").OutItem("SUM(a.Quantity)", "数量", false)
+            run.Placeholders("#尺码#").OutItem("SUM(a.Quantity)", "数量", false)
                 .Filter("CustomerFilter", "C001", "C002").Filter("GoodsFilter", "G1001", "G1002").Other("IsVertical", "true")
                 .Other("DateBegin", "2024-01-01").Other("PostedDateEnd", "2024-01-30").Other("InputDateBegin", "2024-01-03")
                 .Other("BillID", "PD01").Other("Posted", "1").Other("PostUser", "U01").Other("Operator", "U02").Other("Flag", "0");
@@ -294,7 +284,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptPdStockByCustomer");
 
             Assert.Equal(new[] { "单号", "店铺", "尺码", "数量" }, Cols(ds));
-            Has(ReportRun.Received(), "= C002", "= G1002", "CAST('S10' AS VARCHAR(5)) as Size", "AND a.PdStock_Date >= @DateBegin",
+            ReportRun.Has(ReportRun.Received(), "= C002", "= G1002", "CAST('S10' AS VARCHAR(5)) as Size", "AND a.PdStock_Date >= @DateBegin",
                 "AND a.PostedDate <= @PostedDateEnd", "AND a.Input_Date >= @InputDateBegin", "@PdstockID = %PD01%", "@Posted = 1",
                 "@PostUser = %U01%", "@Operator = %U02%", "@Flag = 0", "vgz.Size AS 尺码", "GROUP BY  a.PdStockID, ct.Abbrev, vgz.Size, vgz.DisplayIndex");
         }
@@ -307,7 +297,7 @@ namespace ReportBusiness.Tests
 
             run.Calculate("RptPdStockByCustomer");
 
-            Has(ReportRun.Received(), "SELECT DISTINCT ID AS [Goods_No] INTO", "SELECT DISTINCT ID AS [Customer_ID] INTO");
+            ReportRun.Has(ReportRun.Received(), "SELECT DISTINCT ID AS [Goods_No] INTO", "SELECT DISTINCT ID AS [Customer_ID] INTO");
         }
 
         [Fact]
@@ -321,7 +311,7 @@ namespace ReportBusiness.Tests
             Assert.Equal(new[] { "单据类型", "单号", "日期", "出货方编号", "出货方名称", "收货方编号", "收货方名称", "标签", "货号", "颜色",
                 "颜色说明", "尺码", "数量", "销售价格", "采购价", "品名" }, Cols(ds));
             string sql = ReportRun.Received();
-            Has(sql, "= G1002", "and b.AccBillType='仓库调出单'", "and a.DeliveryID like '%DL3%'", "and b.AccBillType='仓库调入单'",
+            ReportRun.Has(sql, "= G1002", "and b.AccBillType='仓库调出单'", "and a.DeliveryID like '%DL3%'", "and b.AccBillType='仓库调入单'",
                 "and a.PureceiptID like '%PR2%'", "b.AccBillNo=d.PuReceiptId and b.AccBillType='厂家收货单'");
             Assert.Equal(2, Count(sql, "insert into ##"));
         }
@@ -334,7 +324,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("Rpt_ReceivableDetail");
 
             Assert.Equal(new[] { "类型", "核算类型", "日期", "单号", "科目", "数量", "金额", "吊牌金额", "备注", "记账" }, ReportRun.Columns(ds.Tables[0]));
-            Has(ReportRun.Received(), "exec pn_GetCustomerHappenAmount @Customer_ID='C001'", "@EndDate='2024-01-31'",
+            ReportRun.Has(ReportRun.Received(), "exec pn_GetCustomerHappenAmount @Customer_ID='C001'", "@EndDate='2024-01-31'",
                 "WHERE Customer_ID='C001' AND SaveDate='2024-01-01'", "exec pn_GetCustomerAccount @Customer_ID='C001',@EndDate='2024-01-01'",
                 "SELECT 3,'结存','2024-01-31'");
         }
@@ -352,7 +342,7 @@ namespace ReportBusiness.Tests
             Assert.Equal(Names("Size_Class", "单号", "手工单号", "仓库编号", "仓库名称", "店铺编号", "店铺简称", "操作员", "审核人", "录入日期",
                 "单据日期", "审核日期", "货号", "货品名称", "结算价", "结算额", "吊牌价", "吊牌额", "折扣", "颜色编号", "颜色说明", "内长", "*", "数量"),
                 ReportRun.Columns(dt));
-            Has(ReportRun.Received(), from, "Where " + where);
+            ReportRun.Has(ReportRun.Received(), from, "Where " + where);
         }
 
         [Fact]
@@ -365,7 +355,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptVipReCallBar");
 
             Assert.Equal(new[] { "VIP", "姓名", "积分余额", "马上操作" }, Cols(ds));
-            Has(ReportRun.Received(), "= V002", "@Customer_ID = C001", "WHERE Customer_ID = @Customer_ID", "EXEC p_VipGetIntegral",
+            ReportRun.Has(ReportRun.Received(), "= V002", "@Customer_ID = C001", "WHERE Customer_ID = @Customer_ID", "EXEC p_VipGetIntegral",
                 " and C.BirthDate >= '", "and 积分余额 >= 100", "and 积分余额 <= 500", "GROUP BY  C.VipName,RTRIM(卡号)");
         }
 
@@ -373,7 +363,7 @@ namespace ReportBusiness.Tests
         public void RptShopPuRenotice_Horizontal_ListsPurchaseNoticesBySizeWithEveryOption()
         {
             ReportRun run = new ReportRun().OutItem("a.PurenoticeID", "单号", true).OutItem("st.Supply_Na", "供应商", true);
-            Special(run, "#尺码#").OutItem("SUM(a.Quantity)", "数量", false)
+            run.Placeholders("#尺码#").OutItem("SUM(a.Quantity)", "数量", false)
                 .Filter("CustomerFilter", "C001", "C002").Filter("GoodsFilter", "G1001", "G1002").Filter("SupplyFilter", "S01", "S02")
                 .Other("DateEnd", "2024-01-31").Other("PostedDateBegin", "2024-01-02").Other("InputDateEnd", "2024-01-29")
                 .Other("BillID", "PN01").Other("Posted", "1").Other("PostUser", "U01").Other("Flag", "0");
@@ -381,7 +371,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptShopPuRenotice");
 
             Assert.Equal(Names("单号", "供应商", "*", "数量", "__SizeClass__"), Cols(ds));
-            Has(ReportRun.Received(), "= C002", "= G1002", "= S02", "AND a.Esti_Date <= @DateEnd", "AND a.PostedDate >= @PostedDateBegin",
+            ReportRun.Has(ReportRun.Received(), "= C002", "= G1002", "= S02", "AND a.Esti_Date <= @DateEnd", "AND a.PostedDate >= @PostedDateBegin",
                 "AND a.Input_Date <= @InputDateEnd", "@BillID = %PN01%", "@Posted = 1", "@PostUser = %U01%", "@Flag = 0",
                 "GROUP BY  a.PurenoticeID, st.Supply_Na");
         }
@@ -396,7 +386,7 @@ namespace ReportBusiness.Tests
             Assert.Equal(new[] { "仓库编号", "仓库名称", "货号", "货品名称", "颜色编号", "颜色说明", "内长", "尺码", "品牌", "总库存$箱", "总库存$散",
                 "总库存$合", "货架库存$箱", "货架库存$散", "货架库存$合", "自由库存$箱", "自由库存$散", "自由库存$合", "建议未下", "货架可用",
                 "待发$箱", "待发$散", "待发$合", "可用库存$货架", "可用库存$总可用" }, Cols(ds));
-            Has(ReportRun.Received(), "= G1002", "= W02", "FieldName = 'S10'", "ISNULL(m.S10,0) AS UsableStock", "a.Size AS 尺码,  g.Brand AS [品牌]");
+            ReportRun.Has(ReportRun.Received(), "= G1002", "= W02", "FieldName = 'S10'", "ISNULL(m.S10,0) AS UsableStock", "a.Size AS 尺码,  g.Brand AS [品牌]");
         }
 
         [Theory]
@@ -409,7 +399,7 @@ namespace ReportBusiness.Tests
             DataTable dt = (DataTable)new ReportRun().Run("RptWMS_ShelfIntegrateStock", "GetSecondDetail", detailType, "W01", "G1001", "BK", "0", "S3");
 
             Assert.Equal(new[] { "箱号", "手工单号", "数量" }, ReportRun.Columns(dt));
-            Has(ReportRun.Received(), where, ", SUM(ISNULL(S3, 0)) AS 数量",
+            ReportRun.Has(ReportRun.Received(), where, ", SUM(ISNULL(S3, 0)) AS 数量",
                 "AND S3 > 0 AND a.Warehouse_No = 'W01' AND b.Goods_No = 'G1001' AND b.ColorID = 'BK' AND b.Long = '0'");
         }
 
@@ -417,7 +407,7 @@ namespace ReportBusiness.Tests
         public void RptPurchaseDiffProduceByBill_Horizontal_CountsUnpostedReceiptsAsInWarehouse()
         {
             ReportRun run = new ReportRun().OutItem("t1.Purchase_ID", "采购单", true);
-            Special(run, "#数量#")
+            run.Placeholders("#数量#")
                 .Filter("GoodsFilter", "G1001", "G1002").Filter("PurchaseFilter", "P01", "P02").Filter("SupplyFilter", "S01", "S02")
                 .Other("IsVertical", "false").Other("Flag", "1").Other("BeginDate", "2024-01-01").Other("EndDeliverDate", "2024-02-29");
 
@@ -426,7 +416,7 @@ namespace ReportBusiness.Tests
             Assert.Equal(new[] { "采购单", "采购$数量", "到货通知$数量", "通知单欠数$数量", "厂家来货$数量", "渠道采购收货$数量", "采购退货$数量",
                 "渠道采购退货$数量", "净收货$数量", "欠数$数量", "在仓库数$数量", "实际欠数$数量", "__SizeClass__" }, Cols(ds));
             string sql = ReportRun.Received();
-            Has(sql, "= G1002", "= P02", "= S02", "and a.Flag=1", "and a.Purch_Date >= '", "and b.Deliver_Date <= '", ",在仓库数$S10",
+            ReportRun.Has(sql, "= G1002", "= P02", "= S02", "and a.Flag=1", "and a.Purch_Date >= '", "and b.Deliver_Date <= '", ",在仓库数$S10",
                 "where Type=1 and a.Posted=0", "GROUP BY  t1.Purchase_ID");
             Assert.True(sql.IndexOf("a.Posted=0") < sql.IndexOf("from PuReturn a"));
         }
@@ -442,21 +432,21 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(billCaption, dt.Columns[1].ColumnName);
             Assert.Equal("合计", dt.Columns[dt.Columns.Count - 1].ColumnName);
-            Has(ReportRun.Received(), from, " AND a.Supply_No = 'S01' AND b.Goods_No = 'G1001' AND c.ColorID = 'BK' AND c.Long = '0'");
+            ReportRun.Has(ReportRun.Received(), from, " AND a.Supply_No = 'S01' AND b.Goods_No = 'G1001' AND c.ColorID = 'BK' AND c.Long = '0'");
         }
 
         [Fact]
         public void RptSortingAndDeliveryDifference_Vertical_MatchesDeliveryByInnerLength()
         {
             ReportRun run = new ReportRun().OutItem("A.配货单号", "配货单号", true).OutItem("A.内长", "内长", true);
-            Special(run, "#尺码#").Filter("CustomerFilter", "C001", "C002").Filter("WarehouseFilter", "W01", "W02")
+            run.Placeholders("#尺码#").Filter("CustomerFilter", "C001", "C002").Filter("WarehouseFilter", "W01", "W02")
                 .Other("IsVerticalSize", "1").Other("IsComplete", "0").Other("IsShowDiff", "1").Other("Posted", "1")
                 .Other("BillDateBegin", "2024-01-01").Other("PostedDateEnd", "2024-01-30");
 
             DataSet ds = run.Calculate("RptSortingAndDeliveryDifference");
 
             Assert.Equal(new[] { "配货单号", "内长", "尺码", "配货数", "出货数", "配出差" }, Cols(ds));
-            Has(ReportRun.Received(), "= C002", "= W02", "@Posted = 1", "@BillDateBegin = 2024-01-01", "@PostedDateEnd = 2024-01-30",
+            ReportRun.Has(ReportRun.Received(), "= C002", "= W02", "@Posted = 1", "@BillDateBegin = 2024-01-01", "@PostedDateEnd = 2024-01-30",
                 "A.出货审核人,A.货号,A.颜色编号,A.内长,GS.Size AS Size", "A.货号,A.颜色编号,A.内长,GS.Size,GS.DisplayIndex",
                 "LEFT JOIN ##", " B ON A.配货单号=B.配货单号 AND A.货号=B.货号 AND A.颜色编号=B.颜色编号 AND A.内长=B.内长 AND A.Size=B.Size",
                 "GROUP BY  A.配货单号, A.内长,A.Size", "HAVING ISNULL(SUM(A.配货数),0) - ISNULL(SUM(B.出货数),0)<>0");
@@ -473,7 +463,7 @@ namespace ReportBusiness.Tests
             Assert.Equal(new[] { "供应商编号", "供应商名称", "货号", "品名", "采购数", "回货数", "回货比", "退货数", "退货率", "正常回货", "误期回货",
                 "误期占比" }, Cols(ds));
             string sql = ReportRun.Received();
-            Has(sql, "= G1002", "= S02", "and r.Purch_Date>='2024-01-01'", "and r.Purch_Date<='2024-01-31'",
+            ReportRun.Has(sql, "= G1002", "= S02", "and r.Purch_Date>='2024-01-01'", "and r.Purch_Date<='2024-01-31'",
                 "GROUP BY r.Supply_No, s.Supply_Abv, r.Goods_No,g.Goods_Name,   r.Goods_No, g.Goods_Name");
             Assert.Equal(2, Count(sql, "and r.Receipt_Date>='2024-01-01'"));
             Assert.True(sql.IndexOf("WHERE r.Receipt_Date<=d.Deliver_Date") >= 0 && sql.IndexOf("WHERE r.Receipt_Date<=d.Deliver_Date") < sql.IndexOf("WHERE r.Receipt_Date>d.Deliver_Date"));
@@ -483,14 +473,14 @@ namespace ReportBusiness.Tests
         public void RptZTKCCust_Vertical_OrdersBySizeDisplayIndex()
         {
             ReportRun run = new ReportRun().OutItem("t1.Customer_ID", "店铺", true);
-            Special(Special(run, "#尺码#"), "#数量#")
+            run.Placeholders("#尺码#", "#数量#")
                 .Filter("CustomerFilter", "C001", "C002").Filter("GoodsFilter", "G1001", "G1002")
                 .Other("DateEnd", "2024-01-31").Other("IsVertical", "true").Other("IsShowNoQtyRecord", "0");
 
             DataSet ds = run.Calculate("RptZTKCCust");
 
             Assert.Equal(new[] { "店铺", "尺码", "店铺库存$数量", "在途库存$数量", "合计库存$数量", "__SizeClass__" }, Cols(ds));
-            Has(ReportRun.Received(), "= C002", "= G1002", "WHERE StockDate = '2024-01-31'", ",'S10' as Size",
+            ReportRun.Has(ReportRun.Received(), "= C002", "= G1002", "WHERE StockDate = '2024-01-31'", ",'S10' as Size",
                 "WHERE ISNULL(合计库存$数量,0)<>0", "GROUP BY  t1.Customer_ID,vgz.Size, vgz.DisplayIndex",
                 "ORDER BY  t1.Customer_ID, vgz.DisplayIndex");
         }
@@ -501,7 +491,7 @@ namespace ReportBusiness.Tests
             DataTable dt = (DataTable)new ReportRun().Run("RptZTKCCust", "GetSecondDetail", "G1001", "C001");
 
             Assert.Equal(new[] { "单据类型", "单据编号", "手工单号", "收货方", "出货方", "单据日期", "数量" }, ReportRun.Columns(dt));
-            Has(ReportRun.Received(), "SELECT 'C001' AS Customer_Id INTO", "SELECT 'G1001' AS Goods_No INTO", "exec p_ReCalcCurrentStockByCustomerForWay",
+            ReportRun.Has(ReportRun.Received(), "SELECT 'C001' AS Customer_Id INTO", "SELECT 'G1001' AS Goods_No INTO", "exec p_ReCalcCurrentStockByCustomerForWay",
                 "where BillName='店铺调出单') c on a.ShopToutid=c.BillId WHERE b.goods_no= 'G1001'", "where BillName='仓库出货单')");
         }
     }

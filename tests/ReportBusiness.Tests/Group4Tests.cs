@@ -51,7 +51,7 @@ namespace ReportBusiness.Tests
         private static string Sent(params string[] parts)
         {
             string sql = ReportRun.Received();
-            foreach (string part in parts) Assert.Contains(part, sql);
+            ReportRun.Has(sql, parts);
             return sql;
         }
 

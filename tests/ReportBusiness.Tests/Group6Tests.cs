@@ -12,14 +12,6 @@ namespace ReportBusiness.Tests
         #region 帮助方法
 
         /// <summary>
-        /// 不加别名的输出项(#尺码#、#付款方式# 等占位项)
-        /// </summary>
-        private static ReportRun Raw(ReportRun run, string fieldName)
-        {
-            return run.OutItem(fieldName, "", false, false);
-        }
-
-        /// <summary>
         /// 一个单列过滤表,列名由报表决定
         /// </summary>
         private static ReportRun Column(ReportRun run, string tableName, string columnName, params string[] values)
@@ -27,14 +19,6 @@ namespace ReportBusiness.Tests
             DataTable dt = run.Table(tableName, columnName);
             foreach (string value in values) dt.Rows.Add(value);
             return run;
-        }
-
-        /// <summary>
-        /// 替代品收到的 T-SQL 含每一段
-        /// </summary>
-        private static void Has(string sql, params string[] parts)
-        {
-            foreach (string part in parts) Assert.Contains(part, sql);
         }
 
         /// <summary>
@@ -70,7 +54,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptVip");
 
             Assert.Equal(new[] { "卡号", "店铺" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= C01", "= C02",
+            ReportRun.Has(ReportRun.Received(), "= C01", "= C02",
                 " select  a.VIP AS [卡号], ct.Abbrev AS [店铺]",
                 "and a.BegainDate >='2023-03-01'", "and a.BegainDate <='2023-03-31'",
                 "GROUP BY  a.VIP, ct.Abbrev");
@@ -90,7 +74,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(new[] { "仓库编号", "仓库名称", "额度编号", "额度说明", "店铺编号", "店铺简称", "出货方式", "创建日期" },
                 ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= W02", "= C02", "= AS02", "= 直营",
+            ReportRun.Has(ReportRun.Received(), "= W02", "= C02", "= AS02", "= 直营",
                 "WHERE A.Warehouse_No = ID", "WHERE B.Customer_ID = ID", "WHERE B.[Mode] = [Mode]", "WHERE A.AssignScalarID = AssignScalarID");
         }
 
@@ -120,7 +104,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptWMS_BatchGoodsMove");
 
             Assert.Equal(new[] { "货号", "数量" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= G02", "= W02", "SUM(c.S10) Quantity", "c.OldShelfID,c.NewShelfID",
+            ReportRun.Has(ReportRun.Received(), "= G02", "= W02", "SUM(c.S10) Quantity", "c.OldShelfID,c.NewShelfID",
                 "AND a.BatchGoodsMoveDate >= @DateBegin", "@DateBegin = 03/01/2023 00:00:00",
                 "AND a.PostedDate < @PostedDateEnd", "@PostedDateEnd = 04/11/2023 00:00:00",
                 "AND a.BatchGoodsMoveID LIKE @BillID", "@BillID = %BM01%", "@Posted = 1", "@Operator = %u1%",
@@ -135,7 +119,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptWMS_BatchPdStock");
 
             Assert.Equal(new[] { "货号", "数量" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= G02", "= W02", "SUM(c.S10) Quantity", "c.ShelfID,s.Size",
+            ReportRun.Has(ReportRun.Received(), "= G02", "= W02", "SUM(c.S10) Quantity", "c.ShelfID,s.Size",
                 "AND a.BatchPdStockDate <= @DateEnd", "@DateEnd = 03/31/2023 00:00:00",
                 "AND a.BatchPdStockID LIKE @BillID", "@BillID = %BM01%", "@Posted = 1",
                 "FROM [WMS_BatchPdStock] a", "LEFT JOIN WMS_Shelf s ON s.ShelfID = b.ShelfID");
@@ -152,15 +136,15 @@ namespace ReportBusiness.Tests
                 .Other("DateBegin", "2023-03-01")
                 .Other("DateEnd", "2023-03-31")
                 .Other("Flag", "1");
-            Raw(run, "#数量#");
-            Raw(run, "#尺码#");
+            run.Placeholders("#数量#");
+            run.Placeholders("#尺码#");
 
             DataSet ds = run.Calculate("Rpt_MoveOutTrack");
 
             Starts(ds.Tables["ReportData"], "货号", "店铺调出$数量", "店铺调入$数量", "店铺调出$S1");
             Assert.Contains("店铺调入$S10", ReportRun.Columns(ds.Tables["ReportData"]));
             Assert.NotNull(ds.Tables["SizeClass"]);
-            Has(ReportRun.Received(), "= C02", "= C04", "= G02",
+            ReportRun.Has(ReportRun.Received(), "= C02", "= C04", "= G02",
                 "WHERE ID=a.ToutShop", "WHERE ID=a.TinShop", "AND a.Tout_Date >= @DateBegin", "@DateEnd = 03/31/2023 00:00:00",
                 "AND ISNULL(a.Flag, 0) =  @Flag", "FROM ShopTin a", "SUM(ShopTout$S10) [店铺调出$S10]");
         }
@@ -178,7 +162,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptCheckAlipayDetail");
 
             Assert.Equal(new[] { "单号", "金额" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= C02", "and a.CheckDate>='2023-03-01'", "and a.CheckDate<='2023-03-31'",
+            ReportRun.Has(ReportRun.Received(), "= C02", "and a.CheckDate>='2023-03-01'", "and a.CheckDate<='2023-03-31'",
                 "INNER JOIN [CheckAlipay] b ON a.CheckID = b.CheckID", "GROUP BY  a.CheckID");
         }
 
@@ -195,12 +179,12 @@ namespace ReportBusiness.Tests
                 .Other("Posted", "1");
             Column(run, "CustomerVipFilter", "VIP", "V001", "V002");
             Column(run, "BusinessManFilter", "营业员编号", "B01");
-            Raw(run, "#付款方式#");
+            run.Placeholders("#付款方式#");
 
             DataSet ds = run.Calculate("RptVipAddValue");
 
             Assert.Equal(new[] { "单号" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= C02", "= V002", "= B01",
+            ReportRun.Has(ReportRun.Received(), "= C02", "= V002", "= B01",
                 "WHERE A.BuisnessManID = [营业员编号]", "WHERE A.Vip = VIP", "AND A.Manual_ID LIKE '%M01%'", "AND A.Payment LIKE '%P1%'",
                 "AND ISNULL(A.Posted,0) = 1", "AND A.VipAddValue_Date >= '2023-03-01'", "AND A.PostedDate <= '2023-03-31'",
                 "PIVOT (  sum(pm.Amount)", "max(0) as NoField", "LEFT JOIN ##");
@@ -229,7 +213,7 @@ namespace ReportBusiness.Tests
             Starts(ds.Tables["ReportData"], "__SizeClass__", "发生日期", "仓库编号", "仓库名称", "操作类型", "单据类型");
             Assert.Contains("S10", ReportRun.Columns(ds.Tables["ReportData"]));
             Assert.Equal(new[] { "SizeClass", "FieldName", "Size" }, ReportRun.Columns(ds.Tables["SizeClass"]));
-            Has(ReportRun.Received(), "and a.[UpDate]>= '2023-03-01'", "and a.DownDate <= '2023-03-31 23:59:59'",
+            ReportRun.Has(ReportRun.Received(), "and a.[UpDate]>= '2023-03-01'", "and a.DownDate <= '2023-03-31 23:59:59'",
                 "and a.PdStock_Date>= '2023-03-01'", "and w.Warehouse_No = 'W01'", "and d.ShelfNo= 'SH01'", "and b.Goods_No = 'G01'",
                 "N'移库下架' AS N'单据类型'", "Union");
         }
@@ -246,7 +230,7 @@ namespace ReportBusiness.Tests
 
             Starts(ds.Tables["ReportData"], "货号", "品名", "吊牌价", "品牌", "期初$数量", "期初$成本额", "期初$成本单价");
             Assert.Contains("本期结存$成本单价", ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "@CostAccountNo = CA01", "@HCostDate = 2023-03-31",
+            ReportRun.Has(ReportRun.Received(), "@CostAccountNo = CA01", "@HCostDate = 2023-03-31",
                 "AND a.Type=3 AND a.BillType=1 AND c.Mathod IN ('自营','专柜')", "GROUP BY a.Goods_No,g.Goods_Name,g.UnitPrice,期初$成本单价,本期结存$成本单价,  g.Brand");
         }
 
@@ -263,12 +247,12 @@ namespace ReportBusiness.Tests
                 .Other("FilterCustomerOut", "true")
                 .Other("DateBegin", "2023-03-01")
                 .Other("Posted", "1");
-            Raw(run, "#尺码#");
+            run.Placeholders("#尺码#");
 
             DataSet ds = run.Calculate("RptShopLoadOut");
 
             Assert.Equal(new[] { "单号", "尺码" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= C02", "= C04", "= G02", "where ID=a.TinShop", "where ID=a.ToutShop",
+            ReportRun.Has(ReportRun.Received(), "= C02", "= C04", "= G02", "where ID=a.TinShop", "where ID=a.ToutShop",
                 "CAST('S10' AS VARCHAR(5)) as Size", "AND a.Tout_Date >= @DateBegin", "@Posted = 1",
                 "GROUP BY  a.ShopToutID, vgz.Size, vgz.DisplayIndex", "LEFT JOIN vGoodsSize vgz");
         }
@@ -284,7 +268,7 @@ namespace ReportBusiness.Tests
 
             run.Calculate("RptShopLoadOut");
 
-            Has(ReportRun.Received(), "SELECT DISTINCT ToutShop AS [Customer_ID] INTO ##", "= G02");
+            ReportRun.Has(ReportRun.Received(), "SELECT DISTINCT ToutShop AS [Customer_ID] INTO ##", "= G02");
         }
 
         [Fact]
@@ -302,7 +286,7 @@ namespace ReportBusiness.Tests
             Assert.Equal(new[] { "店铺", "日期", "单号", "VIP卡号", "交易号", "货号", "品名", "数量", "生意额", "增提实收金额",
                 "增提面值金额", "礼金券", "积分抵减金额", "提货金额", "销售额" }, ReportRun.Columns(ds.Tables["ReportData"]));
             string sql = ReportRun.Received();
-            Has(sql, "= C02", "WHERE RP.PaymentName IN ('-1','现金','储值卡')", "[ReadRec] = 1",
+            ReportRun.Has(sql, "= C02", "WHERE RP.PaymentName IN ('-1','现金','储值卡')", "[ReadRec] = 1",
                 "AND A.CHECKDATE BETWEEN '" + Short(2023, 3, 1) + "' AND '" + Short(2023, 3, 31) + "'",
                 "SELECT 5,CardID", "FROM DepositCard a", "AND DepositTime >= '" + Short(2023, 3, 1) + " 0:00:00'",
                 "SELECT 4,CARDID", "FROM  DepositCardUse A", "-(ISNULL(提货金额,0))");
@@ -325,7 +309,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptVipBalance");
 
             Assert.Equal(new[] { "卡号", "余额" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= V002", "AND (Customer_ID = 'C01'", "AND A.BegainDate >= '2022-01-01'",
+            ReportRun.Has(ReportRun.Received(), "= V002", "AND (Customer_ID = 'C01'", "AND A.BegainDate >= '2022-01-01'",
                 "and DatePart(year,BirthDate) >= 1980", "and DatePart(month,BirthDate) <= 6",
                 "@EndDate = '" + Short(2023, 3, 1) + "'", "A.VipAddValue_Date>='" + Short(2023, 3, 2) + "'",
                 "b.CheckDate<='" + Short(2023, 3, 31) + " 23:59:59'", "SET [余额]=ISNULL(期初余额,0)");
@@ -337,7 +321,7 @@ namespace ReportBusiness.Tests
             DataTable dt = (DataTable)new ReportRun().Run("RptVipBalance", "GetSecondDetail", "V001", "2023-03-01", "2023-03-31");
 
             Assert.Equal(new[] { "VIP卡号", "VIP姓名", "单据编号", "日期", "业务类型", "本次金额", "充值面额", "余额" }, ReportRun.Columns(dt));
-            Has(ReportRun.Received(), "@Vip = 'V001'", "@EndDate = '" + Short(2023, 3, 1) + "'", "AND A.VIP = 'V001'",
+            ReportRun.Has(ReportRun.Received(), "@Vip = 'V001'", "@EndDate = '" + Short(2023, 3, 1) + "'", "AND A.VIP = 'V001'",
                 "AND A.TurnOutCard = 'V001'", "AND A.TurnInCard = 'V001'", "VALUES('V001',NULL,2,'" + Short(2023, 3, 31) + "','期末余额',0,0)");
         }
 
@@ -361,7 +345,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("VipIntegral");
 
             Starts(ds.Tables[0], "卡号", "上期积分", "本期积分", "积分换购", "积分转入", "积分转出", "零售订单积分", "累计积分", "占比");
-            Has(ReportRun.Received(), "= C02", "= C04", "= 女", "AND a.VIP LIKE '%V00%'", "WHERE Sex=a.Sex",
+            ReportRun.Has(ReportRun.Received(), "= C02", "= C04", "= 女", "AND a.VIP LIKE '%V00%'", "WHERE Sex=a.Sex",
                 "And OriginalCustomer = @Customer_ID", "@Customer_ID = C01", "@InputDateBegin = 2022-01-01",
                 "exec p_VipGetIntegral", "@BeginDate = 2023-03-01", "where ID=Customer_ID", ">=100");
         }
@@ -378,13 +362,13 @@ namespace ReportBusiness.Tests
                 .Other("JiZhang", "1")
                 .Other("BillDateBegin", "2023-03-01")
                 .Other("PostUser", "u1");
-            Raw(run, "#尺码#");
+            run.Placeholders("#尺码#");
 
             DataSet ds = run.Calculate("RptAgentPuReturn");
 
             Assert.Equal(new[] { "单号", "尺码", "__SizeClass__" }, ReportRun.Columns(ds.Tables["ReportData"]));
             Assert.NotNull(ds.Tables["SizeClass"]);
-            Has(ReportRun.Received(), "= G02", "= W02", "and a.IsAgent ='1'", "and a.JiZhang ='1'", "and a.Receipt_Date >='2023-03-01'",
+            ReportRun.Has(ReportRun.Received(), "= G02", "= W02", "and a.IsAgent ='1'", "and a.JiZhang ='1'", "and a.Receipt_Date >='2023-03-01'",
                 "and a.PostUser like '%u1%'", "CAST('S10' AS VARCHAR(5)) as Size", "HAVING SUM(S10) <> 0", "LEFT JOIN vGoodsSize vgz");
         }
 
@@ -399,13 +383,13 @@ namespace ReportBusiness.Tests
                 .Other("IsAgent", "1")
                 .Other("BillDateEnd", "2023-03-31")
                 .Other("BillNo", "PN01");
-            Raw(run, "#尺码#");
+            run.Placeholders("#尺码#");
 
             DataSet ds = run.Calculate("RptAgentPurenotice1");
 
             Starts(ds.Tables["ReportData"], "单号", "S1");
             Assert.Contains("S10", ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= G02", "= W02", "and a.Posted='1'", "and a.Esti_Date <='2023-03-31'", "and a.PurenoticeID like '%PN01%'",
+            ReportRun.Has(ReportRun.Received(), "= G02", "= W02", "and a.Posted='1'", "and a.Esti_Date <='2023-03-31'", "and a.PurenoticeID like '%PN01%'",
                 "FROM Purenotice a", "ISNULL(SUM(a.S10),0) AS 'S10'");
         }
 
@@ -420,7 +404,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(new[] { "客户名称", "客户编号", "客户简称", "固定信用额", "短期信用额", "应追合计", "可发金额", "可用余额", "箱可用余额" },
                 ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= C02", "EXECUTE p_GetCustomerAccount", "LEFT JOIN [CreditShortExec] B",
+            ReportRun.Has(ReportRun.Received(), "= C02", "EXECUTE p_GetCustomerAccount", "LEFT JOIN [CreditShortExec] B",
                 "GROUP BY  CT.Customer_Na,A.Customer_ID,CT.Abbrev,CT.Credit");
         }
 
@@ -441,7 +425,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptSpromoCheckL");
 
             Assert.Equal(new[] { "单号", "促销", "__SizeClass__" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= C02", "= G02", "AND A.CheckDate >= '2023-03-01'", "AND A.PostedDate <= '2023-03-31'",
+            ReportRun.Has(ReportRun.Received(), "= C02", "= G02", "AND A.CheckDate >= '2023-03-01'", "AND A.PostedDate <= '2023-03-31'",
                 "CONVERT(varchar(8),a.CheckTime,108)>='09:30:00'", "AND ISNULL(A.Posted,0) = 1", "AND A.CheckID LIKE '%CK01%'",
                 "FROM [CheckL] a", "LEFT JOIN dbo.SPromoEx sp");
         }
@@ -456,13 +440,13 @@ namespace ReportBusiness.Tests
                 .Other("IsVertical", "true")
                 .Other("DateEnd", "2023-03-31")
                 .Other("BillID", "BL01");
-            Raw(run, "#尺码#");
+            run.Placeholders("#尺码#");
 
             DataSet ds = run.Calculate("RptShopBalance");
 
             Assert.Equal(new[] { "单号", "尺码" }, ReportRun.Columns(ds.Tables["ReportData"]));
             Assert.NotNull(ds.Tables["SizeClass"]);
-            Has(ReportRun.Received(), "= C02", "= G02", "where Type=2", "AND a.Balance_Date <= @DateEnd", "@BillID = %BL01%",
+            ReportRun.Has(ReportRun.Received(), "= C02", "= G02", "where Type=2", "AND a.Balance_Date <= @DateEnd", "@BillID = %BL01%",
                 "CAST('S10' AS VARCHAR(5)) as Size", "GROUP BY  a.BalanceID, vgz.Size, vgz.DisplayIndex");
         }
 
@@ -485,7 +469,7 @@ namespace ReportBusiness.Tests
             Assert.Contains("品牌", ReportRun.Columns(ds.Tables["ReportData"]));
             Assert.Contains("下架差异数$S10", ReportRun.Columns(ds.Tables["ReportData"]));
             Assert.NotNull(ds.Tables["SizeClass"]);
-            Has(ReportRun.Received(), "= W02", "= G02", "AND ISNULL(A.Flag,0) = 1", "AND T.ShelfDownAdviceID LIKE '%SDA01%'",
+            ReportRun.Has(ReportRun.Received(), "= W02", "= G02", "AND ISNULL(A.Flag,0) = 1", "AND T.ShelfDownAdviceID LIKE '%SDA01%'",
                 "AND T.Manual_ID LIKE '%M01%'", "@BeginDate = 03/01/2023 00:00:00", "@EndDate = 04/01/2023 00:00:00",
                 "SUM(ISNULL(CS10,0)) - SUM(ISNULL(AS10,0)) As DS10");
         }
@@ -501,7 +485,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("Rpt_SupplyInfo");
 
             Assert.Equal(new[] { "供应商编号", "公司" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "= S01", "= S02", "where ID=a.Supply_No", "LEFT JOIN Company e on e.Company_ID=a.Company_ID",
+            ReportRun.Has(ReportRun.Received(), "= S01", "= S02", "where ID=a.Supply_No", "LEFT JOIN Company e on e.Company_ID=a.Company_ID",
                 "ORDER BY  a.Supply_No, e.Company_Name");
         }
 
@@ -519,7 +503,7 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(new[] { "单据名称", "差异单号", "手工单号", "单据日期", "收货方编号", "收货方名称", "发货方编号", "发货方名称",
                 "货号", "货品名称", "颜色", "颜色说明", "内长", "尺码", "原数", "实数", "差异数" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            Has(ReportRun.Received(), "a.PureceiptID LIKE '%PR01%'", "AND a.Receipt_Date>='2023-03-01' AND a.Receipt_Date<='2023-03-31'",
+            ReportRun.Has(ReportRun.Received(), "a.PureceiptID LIKE '%PR01%'", "AND a.Receipt_Date>='2023-03-01' AND a.Receipt_Date<='2023-03-31'",
                 "AND a.Warehouse_No LIKE '%W01%' AND a.Supply_No LIKE '%S01%'", "AND d.TinShop LIKE '%W01%' AND d.ToutShop LIKE '%S01%'",
                 "vgz.fieldname='S10'");
         }

@@ -49,6 +49,15 @@ namespace ReportBusiness.Tests
         }
 
         /// <summary>
+        /// 占位输出项(#尺码#、#数量# ...):不加 AS,不分组,由报表自行替换
+        /// </summary>
+        public ReportRun Placeholders(params string[] fieldNames)
+        {
+            foreach (string fieldName in fieldNames) OutItem(fieldName, fieldName.Trim('#'), false, false);
+            return this;
+        }
+
+        /// <summary>
         /// 过滤表(GoodsFilter、CustomerFilter...),一列,每个值一行
         /// </summary>
         public ReportRun Filter(string tableName, params string[] ids)
@@ -64,6 +73,15 @@ namespace ReportBusiness.Tests
         public ReportRun Other(string id, object data)
         {
             Table("OtherFilter", "ID", "Data").Rows.Add(id, Convert.ToString(data, System.Globalization.CultureInfo.InvariantCulture));
+            return this;
+        }
+
+        /// <summary>
+        /// OtherFilter 的多项:ID、Data 成对
+        /// </summary>
+        public ReportRun Others(params string[] idData)
+        {
+            for (int i = 0; i < idData.Length; i += 2) Other(idData[i], idData[i + 1]);
             return this;
         }
 
@@ -107,6 +125,14 @@ namespace ReportBusiness.Tests
                     sb.AppendLine(parameter.Key + " = " + Convert.ToString(parameter.Value, System.Globalization.CultureInfo.InvariantCulture));
             }
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// T-SQL 含每一段
+        /// </summary>
+        public static void Has(string sql, params string[] parts)
+        {
+            foreach (string part in parts) Assert.Contains(part, sql);
         }
 
         /// <summary>
