@@ -803,13 +803,13 @@ namespace Dorvitec.Business.ReportBusiness
             switch (lowerString) 
             { 
                 case "arrival":
-                    resultTable1 = CalculateArrivalByID(ArrivalID);
+                    resultTable1 = CalculateBillByID("Arrival", ArrivalID);
                     break;
                 case "notifybilldetail":
                     resultTable1 = CalculateNotifyBillDetailByID(ArrivalID);
                     break;
                 case "pureceipt":
-                    resultTable1 = CalculatePureceiptByID(ArrivalID);
+                    resultTable1 = CalculateBillByID("Pureceipt", ArrivalID);
                     break;
                 case "sorting":
                     resultTable1 = CalculateSortingByID(ArrivalID);
@@ -868,7 +868,7 @@ namespace Dorvitec.Business.ReportBusiness
             da.ExecuteNonQuery(cs);
             return resultTable1;
         }
-        private string CalculateArrivalByID(string ArrivalID)
+        private string CalculateBillByID(string bill, string ArrivalID)
         {
             StringBuilder sb = new StringBuilder();
             string resultTable1 = Generic.GetTmpTableName();
@@ -879,44 +879,16 @@ namespace Dorvitec.Business.ReportBusiness
             }
             string sizeClass = sb.ToString();
             sb.Length = 0;
-            sb.AppendLine(" SELECT A.ArrivalID As BillID, '' As Customer_ID, '' As Abbrev, B.Goods_No, G.Goods_Name,");
+            sb.AppendLine(" SELECT A." + bill + "ID As BillID, '' As Customer_ID, '' As Abbrev, B.Goods_No, G.Goods_Name,");
             sb.AppendLine("        C.ColorID, GC.Color, C.Long" + sizeClass);
             sb.AppendLine(" INTO " + resultTable1);
-            sb.AppendLine(" FROM Arrival A ");
-            sb.AppendLine("      INNER JOIN ArrivalGoods B ON A.ArrivalID = B.ArrivalID");
-            sb.AppendLine("      INNER JOIN ArrivalDetail C ON B.ArrivalGoodsID = C.ArrivalGoodsID");
+            sb.AppendLine(" FROM " + bill + " A ");
+            sb.AppendLine(string.Format("      INNER JOIN {0}Goods B ON A.{0}ID = B.{0}ID", bill));
+            sb.AppendLine(string.Format("      INNER JOIN {0}Detail C ON B.{0}GoodsID = C.{0}GoodsID", bill));
             sb.AppendLine("      LEFT  JOIN Goods G ON B.Goods_No = G.Goods_No");
             sb.AppendLine("      LEFT  JOIN vGoodsColor GC ON B.Goods_No = GC.Goods_No AND C.ColorID = GC.ColorID");
             sb.AppendLine(" WHERE A.ArrivalID = '" + (ArrivalID ?? string.Empty).Replace("'", "''") + "'");
-            sb.AppendLine(" GROUP BY A.ArrivalID, B.Goods_No, G.Goods_Name, C.ColorID, GC.Color, C.Long");
-
-            DataAccess.CommandStruct cs = new DataAccess.CommandStruct();
-            cs.CommandText = sb.ToString();
-            cs.CommandType = CommandType.Text;
-            da.ExecuteNonQuery(cs);
-            return resultTable1;
-        }
-        private string CalculatePureceiptByID(string ArrivalID)
-        {
-            StringBuilder sb = new StringBuilder();
-            string resultTable1 = Generic.GetTmpTableName();
-            sb.Length = 0;
-            for (int i = 1; i <= intSizeCount; i++)
-            {
-                sb.AppendFormat(", SUM(ISNULL(S{0},0)) As S{0}", i.ToString());
-            }
-            string sizeClass = sb.ToString();
-            sb.Length = 0;
-            sb.AppendLine(" SELECT A.PureceiptID As BillID, '' As Customer_ID, '' As Abbrev, B.Goods_No, G.Goods_Name,");
-            sb.AppendLine("        C.ColorID, GC.Color, C.Long" + sizeClass);
-            sb.AppendLine(" INTO " + resultTable1);
-            sb.AppendLine(" FROM Pureceipt A ");
-            sb.AppendLine("      INNER JOIN PureceiptGoods B ON A.PureceiptID = B.PureceiptID");
-            sb.AppendLine("      INNER JOIN PureceiptDetail C ON B.PureceiptGoodsID = C.PureceiptGoodsID");
-            sb.AppendLine("      LEFT  JOIN Goods G ON B.Goods_No = G.Goods_No");
-            sb.AppendLine("      LEFT  JOIN vGoodsColor GC ON B.Goods_No = GC.Goods_No AND C.ColorID = GC.ColorID");
-            sb.AppendLine(" WHERE A.ArrivalID = '" + (ArrivalID ?? string.Empty).Replace("'", "''") + "'");
-            sb.AppendLine(" GROUP BY A.PureceiptID, B.Goods_No, G.Goods_Name, C.ColorID, GC.Color, C.Long");
+            sb.AppendLine(" GROUP BY A." + bill + "ID, B.Goods_No, G.Goods_Name, C.ColorID, GC.Color, C.Long");
 
             DataAccess.CommandStruct cs = new DataAccess.CommandStruct();
             cs.CommandText = sb.ToString();
