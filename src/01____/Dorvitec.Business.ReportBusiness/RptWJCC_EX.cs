@@ -1452,8 +1452,10 @@ namespace Dorvitec.Business.ReportBusiness
                 _DateEnd = dateEnd;
 
             }
+            bool ownsConnection = false;
             if (da == null)
             {
+                ownsConnection = true;
                 da = new Dorvitec.DB.DataAccess();
                 da.ManualConnection = true;
                 da.Connection = da.NewConnection();
@@ -1464,15 +1466,26 @@ namespace Dorvitec.Business.ReportBusiness
             }
 
             DataSet ds = null;
-            if (detailType == "PuReceipt") ds = GetPuReceipt1Detail(warehouseNo, goodsNo, colorID, Long);//厂家来货
-            else if (detailType == "PuReceipt2") ds = GetPuReceipt2Detail(warehouseNo, goodsNo, colorID, Long);
-            else if (detailType == "PuReceipt31") ds = GetPuReceipt31Detail(warehouseNo, goodsNo, colorID, Long);
-            else if (detailType == "PuReceipt32") ds = GetPuReceipt32Detail(warehouseNo, goodsNo, colorID, Long);
-            else if (detailType == "Delivery") ds = GetDeliveryDetail(warehouseNo, goodsNo, colorID, Long);
-            else if (detailType == "Delivery2") ds = GetDelivery2Detail(warehouseNo, goodsNo, colorID, Long);
-            else if (detailType == "Delivery3") ds = GetDelivery3Detail(warehouseNo, goodsNo, colorID, Long);
-            else if (detailType == "PuReturn") ds = GetPuReturnDetail(warehouseNo, goodsNo, colorID, Long);
-            else if (detailType == "Balance") ds = GetBalanceDetail(warehouseNo, goodsNo, colorID, Long);
+            try
+            {
+                if (detailType == "PuReceipt") ds = GetPuReceipt1Detail(warehouseNo, goodsNo, colorID, Long);//厂家来货
+                else if (detailType == "PuReceipt2") ds = GetPuReceipt2Detail(warehouseNo, goodsNo, colorID, Long);
+                else if (detailType == "PuReceipt31") ds = GetPuReceipt31Detail(warehouseNo, goodsNo, colorID, Long);
+                else if (detailType == "PuReceipt32") ds = GetPuReceipt32Detail(warehouseNo, goodsNo, colorID, Long);
+                else if (detailType == "Delivery") ds = GetDeliveryDetail(warehouseNo, goodsNo, colorID, Long);
+                else if (detailType == "Delivery2") ds = GetDelivery2Detail(warehouseNo, goodsNo, colorID, Long);
+                else if (detailType == "Delivery3") ds = GetDelivery3Detail(warehouseNo, goodsNo, colorID, Long);
+                else if (detailType == "PuReturn") ds = GetPuReturnDetail(warehouseNo, goodsNo, colorID, Long);
+                else if (detailType == "Balance") ds = GetBalanceDetail(warehouseNo, goodsNo, colorID, Long);
+            }
+            finally
+            {
+                if (ownsConnection)
+                {
+                    da.Close();
+                    da.ManualConnection = false;
+                }
+            }
             return ds.Tables[0];
         }
 
