@@ -100,8 +100,20 @@ namespace Dorvitec.Business.ReportBusiness
         public DataSet Calculate()
         {
             DataSet dsReturn = null;
-            InitData();
-            dsReturn = GetResult();
+            try
+            {
+                InitData();
+                dsReturn = GetResult();
+            }
+            finally
+            {
+                if (da != null)
+                {
+                    if (da.Connection != null)
+                        da.Connection.Close();
+                    da = null;
+                }
+            }
             return dsReturn;
         }
 
