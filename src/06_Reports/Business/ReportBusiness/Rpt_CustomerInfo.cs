@@ -93,8 +93,22 @@ namespace Dorvitec.Business.ReportBusiness
         {
             DataSet dsReturn = null;
 
-            InitData();
-            dsReturn = GetResult();
+            try
+            {
+                InitData();
+                dsReturn = GetResult();
+            }
+            finally
+            {
+                if (da != null)
+                {
+                    if (da.Connection != null)
+                    {
+                        da.Connection.Close();
+                    }
+                    da = null;
+                }
+            }
             return dsReturn;
         }
 
