@@ -68,7 +68,7 @@ namespace ReportBusiness.Tests
             ReportRun.Has(ReportRun.Received(), "@P0 = C02", "@P0 = G2", "AND A.CheckDate >= '2024-02-01'", "AND A.CheckDate <= '2024-02-29'",
                 "AND A.PostedDate >= '2024-02-02'", "AND A.PostedDate <= '2024-03-01'", "CONVERT(varchar(8),a.CheckTime,108)>='09:30:00'",
                 "CONVERT(varchar(8),a.CheckTime,108)<='21:00:00'", "AND ISNULL(A.Posted,0) = 1", "A.CheckID LIKE '%CK88%'",
-                "A.PostUser LIKE '%Ann%'", "LEFT JOIN dbo.SPromoEx SPX on SPX.SPromoID = SP.SPromoID");
+                "A.PostUser LIKE '%Ann%'", "LEFT JOIN dbo.SPromoEx SPX on SPX.SPromoID = (SELECT MIN(cs.SPromoID) FROM ");
         }
 
         [Fact]

@@ -161,9 +161,20 @@ namespace Dorvitec.Business.ReportBusiness
 
         public DataSet Calculate()
         {
-            InitData();
+            try
+            {
+                InitData();
 
-            return pssOpenData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                {
+                    da.Connection.Close();
+                    da.Connection.Dispose();
+                }
+            }
 
         }
 
@@ -428,7 +439,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("left join CustomerVip VIP on VIP.VIP=a.VIP_Card");
             sb.AppendLine("LEFT JOIN "+tbSpresult+" SP on SP.Checkid=a.CheckId AND SP.CheckGoodsID=a.CheckGoodsID");
             if (outItem.Contains("生效日期") || outItem.Contains("失效日期"))
-                sb.AppendLine("LEFT JOIN dbo.SPromoEx SPX on SPX.SPromoID = SP.SPromoID");
+                sb.AppendLine("LEFT JOIN dbo.SPromoEx SPX on SPX.SPromoID = (SELECT MIN(cs.SPromoID) FROM " + tbSpStr + " cs WHERE cs.CheckID = a.CheckID AND cs.CheckGoodsID = a.CheckGoodsID)");
             sb.AppendLine(groupItem);
             sb.AppendLine(orderItem);
             da.ExecuteNonQuery( sb.ToString());
