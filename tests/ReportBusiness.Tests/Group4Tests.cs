@@ -85,6 +85,10 @@ namespace ReportBusiness.Tests
             string sql = Sent("= C02", "= G2", "= S01", "= S02", "WHERE ID=cg.BusiManid)",
                 "a.Checkdate<='" + Jan31 + "' AND a.Checkdate>='" + Jan1 + "'", "GROUP BY  bm.BuisnessManID");
             Assert.DoesNotContain("RightCust where UserNo", sql);
+
+            run.Conditions.Tables["OtherFilter"].Select("ID = 'dateEnd'")[0]["Data"] = "";
+            run.Calculate("Rpt_SalesmanAchievement");
+            Sent("a.Checkdate<='" + DateTime.Today + "'");
         }
 
         [Fact]

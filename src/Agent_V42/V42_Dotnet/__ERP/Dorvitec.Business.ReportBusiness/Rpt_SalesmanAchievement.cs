@@ -96,6 +96,7 @@ namespace Dorvitec.Business.ReportBusiness
                 }
             }
 
+            EndDate = System.DateTime.Today;
              // 其他过滤条件
             if (_DsCondition.Tables.Contains("OtherFilter"))
             {
@@ -122,9 +123,17 @@ namespace Dorvitec.Business.ReportBusiness
 
         public DataSet Calculate()
         {
-            InitData();
+            try
+            {
+                InitData();
             
-            return pssOpenData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                    da.Connection.Close();
+            }
            
         }
 
