@@ -104,6 +104,7 @@ namespace ReportBusiness.Tests
             Columns(ds.Tables["ReportData"], "仓库编号", "仓库名称", "额度编号", "额度说明", "店铺编号", "店铺简称", "出货方式", "货号", "尺码",
                 "订货数", "配货未发数", "出货数", "出货欠数", "配货欠数");
             Sent("= AS02", "= C01", "= G2", Param("@Warehouse_No", "W01"), Param("@Warehosue_No", "W01"), "WHERE A.Warehouse_No = @Warehouse_No",
+                "WHERE C.AssignScalarID = AssignScalarID AND A.Customer_ID = Customer_ID AND A.Mode = Mode",
                 "Customer.Abbrev, A.Mode,A.Goods_No, A.Size, DictSize.DisplayIndex", "Customer.Abbrev, A.Mode, A.Goods_No, DictSize.DisplayIndex");
         }
 

@@ -91,10 +91,13 @@ namespace Dorvitec.Business.ReportBusiness
         {
             DataSet result = null;
 
+            try
+            {
             InitData();
 
             StringBuilder sb = new StringBuilder();
             string tableCustomerAssignScalar = CalcCustomerAssignScalar();
+            customerScalarTable = tableCustomerAssignScalar;
             string tableOrder = CalcOrderTable(tableCustomerAssignScalar);
             string tableSorting = CalcSortingTable(tableCustomerAssignScalar, tableOrder);
             string tableDelivery = CalcDeliveryTable(tableCustomerAssignScalar, tableOrder);
@@ -153,6 +156,11 @@ namespace Dorvitec.Business.ReportBusiness
             da.ExecuteNonQuery(sb.ToString());
 
             result = Generic.BuildPageDataTable(da, tableOutPut);
+            }
+            finally
+            {
+                CloseAccess();
+            }
 
             return result;
         }
@@ -178,6 +186,8 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" FROM " + orderTable + " A");
             sb.AppendLine("     INNER JOIN CustomerAssignScalar B ON A.Customer_ID = B.Customer_ID AND A.Mode = B.Mode");
             sb.AppendLine("     INNER JOIN AssignScalar C ON B.AssignScalarID = C.AssignScalarID");
+            sb.AppendLine(" WHERE Exists( SELECT 1 FROM [" + customerScalarTable + "] WHERE C.AssignScalarID = AssignScalarID AND A.Customer_ID = Customer_ID AND A.Mode = Mode ");
+            sb.AppendLine("                 AND A.Goods_No = Goods_No AND A.ColorID = ColorID AND A.Long = Long )");
             da.ExecuteNonQuery(sb.ToString());
 
             sb.Length = 0;
@@ -190,6 +200,8 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("     INNER JOIN CustomerAssignScalar B ON A.Customer_ID = B.Customer_ID AND A.Mode = B.Mode");
             sb.AppendLine("     INNER JOIN AssignScalar C ON B.AssignScalarID = C.AssignScalarID");
             sb.AppendLine("     INNER JOIN Orders O ON A.OrderID = O.OrderID");
+            sb.AppendLine(" WHERE Exists( SELECT 1 FROM [" + customerScalarTable + "] WHERE C.AssignScalarID = AssignScalarID AND A.Customer_ID = Customer_ID AND A.Mode = Mode ");
+            sb.AppendLine("                 AND A.Goods_No = Goods_No AND A.ColorID = ColorID AND A.Long = Long )");
             da.ExecuteNonQuery(sb.ToString());
 
             sb.Length = 0;
@@ -202,6 +214,8 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("     INNER JOIN CustomerAssignScalar B ON A.Customer_ID = B.Customer_ID AND A.Mode = B.Mode");
             sb.AppendLine("     INNER JOIN AssignScalar C ON B.AssignScalarID = C.AssignScalarID");
             sb.AppendLine("     INNER JOIN Orders O ON A.OrderID = O.OrderID");
+            sb.AppendLine(" WHERE Exists( SELECT 1 FROM [" + customerScalarTable + "] WHERE C.AssignScalarID = AssignScalarID AND A.Customer_ID = Customer_ID AND A.Mode = Mode ");
+            sb.AppendLine("                 AND A.Goods_No = Goods_No AND A.ColorID = ColorID AND A.Long = Long )");
             da.ExecuteNonQuery(sb.ToString());
 
             sb.Length = 0;
@@ -397,17 +411,24 @@ namespace Dorvitec.Business.ReportBusiness
         public DataTable GetSecondDetail(int type, string warehouse_no, string assignScalarID, string customer_id, string mode,string orderID ,
             string goods_no, string colorId, string slong, string size)
         {
-            InitAccess();
-
             DataTable cmTable = null;
-            switch (type)
+            try
             {
-                case 1:
-                    cmTable = GetSortingDataSet(warehouse_no, assignScalarID, customer_id, mode, orderID , goods_no, colorId, slong, size);
-                    break;
-                case 2:
-                    cmTable = GetDeliveryDataSet(warehouse_no, assignScalarID, customer_id, mode,orderID , goods_no, colorId, slong, size);
-                    break;
+                InitAccess();
+
+                switch (type)
+                {
+                    case 1:
+                        cmTable = GetSortingDataSet(warehouse_no, assignScalarID, customer_id, mode, orderID , goods_no, colorId, slong, size);
+                        break;
+                    case 2:
+                        cmTable = GetDeliveryDataSet(warehouse_no, assignScalarID, customer_id, mode,orderID , goods_no, colorId, slong, size);
+                        break;
+                }
+            }
+            finally
+            {
+                CloseAccess();
             }
 
             return cmTable;
@@ -531,6 +552,13 @@ namespace Dorvitec.Business.ReportBusiness
         {
             return value == null ? value : value.Replace("'", "''");
         }
+        private void CloseAccess()
+        {
+            if (da != null && da.Connection != null)
+            {
+                da.Connection.Close();
+            }
+        }
         #endregion
 
         #region 变量定义
@@ -539,6 +567,7 @@ namespace Dorvitec.Business.ReportBusiness
         private string goodsTable;
         private string customerTable;
         private string assignScalarTable;
+        private string customerScalarTable;
         private DataSet _DsCondition;
         private string _UserNo;
         #endregion
