@@ -1733,6 +1733,8 @@ namespace Dorvitec.Business.ReportBusiness
             Long = EscapeSqlValue(Long);
 
             DataSet DetailSet = null;
+            try
+            {
                 if (detailType == "ShopTin3")
                 {
                     DetailSet = GetShopTin3Detail(CustomerID, goodsNo, colorID, Long);
@@ -1784,6 +1786,12 @@ namespace Dorvitec.Business.ReportBusiness
                 }
                 
                 return DetailSet.Tables[0];
+            }
+            finally
+            {
+                da.Close();
+                da.ManualConnection = false;
+            }
 
             }
         /// <summary>
