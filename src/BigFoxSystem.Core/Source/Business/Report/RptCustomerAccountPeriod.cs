@@ -17,6 +17,7 @@ namespace Dorvitec.Business.ReportBusiness
         private int intSizeCount;
         private DateTime EndDate;
         private string customerFilterTable;
+        private DataAccess initDa;
         private OutItemHelper outItemHelper;
         private System.Data.DataSet _DsCondition;
         public System.Data.DataSet DsCondition
@@ -56,6 +57,7 @@ namespace Dorvitec.Business.ReportBusiness
                     this.EndDate = Convert.ToDateTime(drA[0]["Data"]);
 
             this.outItemHelper = Generic.GetOutItem(this._DsCondition.Tables["OutItem"]);
+            this.initDa = da;
         }
 
         /// <summary>
@@ -75,6 +77,8 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 da.Open();
             }
+            try
+            {
 
             DateTime BeginDate30 = this.EndDate.AddDays(-30);
             DateTime EndDate30 = this.EndDate;
@@ -205,6 +209,12 @@ namespace Dorvitec.Business.ReportBusiness
 
             // 最后的查询
             result = Generic.BuildPageDataTable(da, outTmpTable);
+            }
+            finally
+            {
+                da.Connection.Close();
+                this.initDa.Connection.Close();
+            }
 
             return result;
         }
