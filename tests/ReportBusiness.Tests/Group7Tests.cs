@@ -73,6 +73,14 @@ namespace ReportBusiness.Tests
         }
 
         [Fact]
+        public void Rpt_ShopReturnBySupply_RunsWithoutOtherFilter()
+        {
+            DataSet ds = new ReportRun().OutItem("a.DealereturnID", "退货单号", true).Calculate("Rpt_ShopReturnBySupply");
+
+            Assert.Equal(new[] { "退货单号" }, ReportRun.Columns(ds.Tables["ReportData"]));
+        }
+
+        [Fact]
         public void RptSPromoRet_SplitsPromotionSalesIntoPeriods_ForTheFilteredShopsGoodsAndTypes()
         {
             ReportRun run = new ReportRun().OutItem("A.SPROMOID", "活动编号", true).Filter("CustomerFilter", "S01", "S02")

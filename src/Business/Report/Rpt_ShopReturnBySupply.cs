@@ -84,7 +84,8 @@ namespace Dorvitec.Business.ReportBusiness
             
             #region "Other Param思路"
 
-            DataRow[] drHorizon = _DsCondition.Tables["OtherFilter"].Select("ID = 'IsVertical'");
+            DataRow[] drHorizon = _DsCondition.Tables.Contains("OtherFilter")
+                ? _DsCondition.Tables["OtherFilter"].Select("ID = 'IsVertical'") : new DataRow[0];
             if (drHorizon.Length > 0)
             {
                 _IsVertical = DataConvert.ToBool(drHorizon[0]["Data"]);
