@@ -147,7 +147,7 @@ namespace ReportBusiness.Tests
             HasColumns(ds.Tables["ReportData"], "货号", "订货$金额", "逻辑欠数$S10", "仓库库存$S1", "仓库可用库存$S10", "逻辑欠数$数量", "仓库可用库存$数量");
             Assert.NotNull(ds.Tables["SizeClass"]);
             Sent("= W02", "= C02", "= G2", "ISNULL(a.Type, '') in ('期货','补货')", "ISNULL(a.Mode, '') in ('期货','补货')",
-                "from Sorting a", "and t2.Goods_No=t1.Goods_No", "GROUP BY  t1.Goods_No");
+                "from Sorting a", "and t2.Goods_No=t1.Goods_No", "GROUP BY  t1.Goods_No", "-b.BalancePrice*c.");
         }
 
         [Fact]

@@ -387,10 +387,10 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("select a.Customer_ID,a.[Mode],b.Goods_No,c.ColorID,c.Long,b.BalancePrice");
             sb.AppendLine("," + SizeField.GetSizeSinglSumField(intSizeCount, "c.", ""));
             sb.AppendFormat(",{0} as Quantity \n", SizeField.GetSizeSumField(intSizeCount, "c."));
-            sb.AppendFormat(",{0} as Amount \n", SizeField.GetSizeSumField(intSizeCount, "b.UnitPrice*c."));
+            sb.AppendFormat(",{0} as Amount \n", SizeField.GetSizeSumField(intSizeCount, "b.BalancePrice*c."));
             sb.AppendLine("," + SizeField.GetSizeSinglSumField(intSizeCount, "-c.", ""));
             sb.AppendFormat(",{0} as Quantity \n", SizeField.GetSizeSumField(intSizeCount, "-c."));
-            sb.AppendFormat(",{0} as Amount \n", SizeField.GetSizeSumField(intSizeCount, "-b.UnitPrice*c."));
+            sb.AppendFormat(",{0} as Amount \n", SizeField.GetSizeSumField(intSizeCount, "-b.BalancePrice*c."));
             sb.AppendLine("from Delivery a");
             sb.AppendLine("inner join DeliveryGoods b on a.DeliveryID=b.DeliveryID");
             sb.AppendLine("inner join DeliveryDetail c on b.DeliveryGoodsID=c.DeliveryGoodsID");
