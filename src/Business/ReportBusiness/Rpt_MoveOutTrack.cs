@@ -99,8 +99,18 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns></returns>
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                {
+                    da.Connection.Dispose();
+                }
+            }
         }
 
         /// <summary>
