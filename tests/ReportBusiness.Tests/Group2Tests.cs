@@ -157,6 +157,16 @@ namespace ReportBusiness.Tests
             ReportRun.Has(ReportRun.Received(), "p_GetColDataFromSize", "vgz.Size AS 尺码", "GROUP BY  a.CheckID, a.Goods_No, vgz.Size, vgz.DisplayIndex");
         }
 
+        [Fact]
+        public void RptGSCheck_EmptyDate_IsIgnored()
+        {
+            new ReportRun().OutItem("a.CheckID", "单号", true).Other("IsVertical", "0").Other("DateBegin", "2024-01-01").Other("DateEnd", "")
+                .Calculate("RptGSCheck");
+
+            ReportRun.Has(ReportRun.Received(), "AND a.CheckDate >= @DateBegin");
+            Assert.DoesNotContain("@DateEnd", ReportRun.Received());
+        }
+
         #endregion
 
         #region RptVIPFX 会员回头率

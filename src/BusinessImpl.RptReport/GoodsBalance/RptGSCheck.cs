@@ -308,6 +308,7 @@ namespace Dorvitec.Business.ReportBusiness
             foreach (DataRow dr in dt.Rows)
             {
                 string data = dr["Data"].ToString();
+                if (data.Trim().Length == 0) continue;
                 switch (dr["ID"].ToString().ToLower())
                 {
                     case "datebegin":
