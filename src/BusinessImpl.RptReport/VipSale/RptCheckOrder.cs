@@ -67,13 +67,20 @@ namespace Dorvitec.Business.ReportBusiness
 
         public DataSet Calculate()
         {
-            InitData();
-            GetCheckOrder();
-            GetGoodsPrice();
-            GetJoin();
-            GetCalculate1();
-            GetBasicData();
-            return GetResult();
+            try
+            {
+                InitData();
+                GetCheckOrder();
+                GetGoodsPrice();
+                GetJoin();
+                GetCalculate1();
+                GetBasicData();
+                return GetResult();
+            }
+            finally
+            {
+                da.Close();
+            }
         }
 
         private void GetCheckOrder()
