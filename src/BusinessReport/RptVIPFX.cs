@@ -101,8 +101,16 @@ namespace Dorvitec.Business.ReportBusiness {
         #endregion
 
         public DataSet Calculate() {
-            InitData();
-            return pssOpenData();
+            try {
+                InitData();
+                return pssOpenData();
+            }
+            finally {
+                if (da != null && da.Connection != null) {
+                    da.Connection.Close();
+                    da.Connection.Dispose();
+                }
+            }
         }
 
         /// <summary>
