@@ -137,6 +137,7 @@ namespace Dorvitec.Business.ReportBusiness {
         /// </summary>
         /// <returns>返回的数据集</returns>
         public DataSet Calculate() {
+            try {
             InitData();
             DataSet returnDs = null;
             StringBuilder sb = new StringBuilder();
@@ -184,6 +185,10 @@ namespace Dorvitec.Business.ReportBusiness {
                 }
             }
             return returnDs;
+            }
+            finally {
+                if (da != null && da.Connection != null) da.Connection.Close();
+            }
         }
 
         private string CreateTemPayMent(string tbPayment) {
