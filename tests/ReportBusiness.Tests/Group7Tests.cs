@@ -94,7 +94,8 @@ namespace ReportBusiness.Tests
             Assert.Equal("合计$生意额", columns[columns.Length - 1]);
             ReportRun.Has(ReportRun.Received(), "= S02", "= G2", "= T2", "A.SPROMO_Date BETWEEN '2024-03-01' AND '2024-03-31'",
                 "C.CHECKDATE BETWEEN '2024-03-01' AND '2024-03-05'", "C.CHECKDATE BETWEEN '2024-03-06' AND '2024-03-10'",
-                "C.CHECKDATE BETWEEN '2024-03-11' AND '3000-12-12'", "AND A.SPROMOID='SP01' AND A.postUser='U1'");
+                "C.CHECKDATE BETWEEN '2024-03-11' AND '3000-12-12'", "AND A.SPROMOID='SP01' AND A.postUser='U1'", "UNION ALL",
+                "B ON A.SPROMOID=B.SPROMOID AND A.CUSTOMER_ID=B.CUSTOMER_ID");
         }
 
         [Fact]

@@ -139,8 +139,15 @@ namespace Dorvitec.Business.ReportBusiness
 
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null) da.Connection.Close();
+            }
         }
 
         #region 主程序
@@ -181,7 +188,7 @@ namespace Dorvitec.Business.ReportBusiness
             string strSPromoType = "-1";
             foreach (DataRow r in dt.Rows)
             {
-                strSPromoType = strSPromoType + "," + r[0].ToString();
+                strSPromoType = strSPromoType + ",'" + r[0].ToString().Replace("'", "''") + "'";
             }
             string sqlTemp = "";
             if (billID.Trim().Length> 0) sqlTemp += " AND A.SPROMOID='" + billID.Trim().Replace("'", "''") + "'";
@@ -209,7 +216,7 @@ namespace Dorvitec.Business.ReportBusiness
                           AND (C.CHECKDATE BETWEEN '{7}' AND '{8}')
                           {5} 
                      GROUP BY A.SPROMOID,c.CUSTOMER_ID
-                    UNION
+                    UNION ALL
                      SELECT A.SPROMOID,c.CUSTOMER_ID
                            ,SUM(ISNULL(D.Quantity,0)) 销售数量
                            ,SUM(ISNULL(D.Quantity,0)*ISNULL(D.DiscountPrice,0)) 生意额
@@ -259,9 +266,9 @@ namespace Dorvitec.Business.ReportBusiness
                 ,SUM(ISNULL(A.生意额,0)) 合计$生意额
                 INTO {0}
                 FROM {1} A
-                LEFT JOIN {2} B ON A.SPROMOID=B.SPROMOID
-                LEFT JOIN {3} C ON A.SPROMOID=C.SPROMOID
-                LEFT JOIN {4} D ON A.SPROMOID=D.SPROMOID
+                LEFT JOIN {2} B ON A.SPROMOID=B.SPROMOID AND A.CUSTOMER_ID=B.CUSTOMER_ID
+                LEFT JOIN {3} C ON A.SPROMOID=C.SPROMOID AND A.CUSTOMER_ID=C.CUSTOMER_ID
+                LEFT JOIN {4} D ON A.SPROMOID=D.SPROMOID AND A.CUSTOMER_ID=D.CUSTOMER_ID
                 INNER JOIN SPROMOEX SP ON SP.SPROMOID=A.SPROMOID
                 LEFT JOIN SPROMOEXTYPE ST ON ST.SPROMOTYPEID=SP.SPROMOTYPEID
                INNER JOIN CUSTOMER CT ON CT.CUSTOMER_ID=A.CUSTOMER_ID
