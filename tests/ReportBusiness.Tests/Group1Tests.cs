@@ -134,6 +134,7 @@ namespace ReportBusiness.Tests
                 ReportRun.Columns(ds.Tables["ReportData"]));
             ReportRun.Has(ReportRun.Received(), "= C001", "= G1002", "A.CHECKDATE BETWEEN '2024-03-01' AND '2024-03-31'",
                 "A.POSTEDDATE BETWEEN '2024-03-02' AND '2024-04-05'", " AND A.POSTED=1 ", "FROM dbo.[Checkl] A");
+            Assert.DoesNotContain("WHERE A.POSTED=1", ReportRun.Received());
         }
 
         [Theory]

@@ -134,8 +134,15 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns></returns>
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null) da.Connection.Close();
+            }
         }
 
         #region 主程序
@@ -175,7 +182,7 @@ SELECT a.CheckID,a.Customer_ID,b.Goods_No,sp.spromoid,sp.spromotypeid
      INNER JOIN dbo.Goods g ON g.Goods_no=b.Goods_No 
      INNER JOIN CheckSPromoEx C ON C.CHECKID=A.CHECKID
      INNER JOIN SPromoEx sp on sp.SPromoID=C.SPromoID
-     WHERE A.POSTED=1
+     WHERE 1=1
       AND EXISTS(SELECT 1 FROM {1} WHERE Customer_ID=A.CUSTOMER_ID)
       AND EXISTS(SELECT 1 FROM {2} WHERE Goods_No=B.GOODS_NO)
       AND A.CHECKDATE BETWEEN '{3}' AND '{4}'
@@ -193,7 +200,7 @@ SELECT a.CheckID,a.Customer_ID,b.Goods_No,sp.spromoid,sp.spromotypeid
       INNER JOIN dbo.Goods g ON g.Goods_no=b.Goods_No 
       INNER JOIN CheckSPromoEx C ON C.CHECKID=A.CHECKID
       INNER JOIN SPromoEx sp on sp.SPromoID=C.SPromoID
-      WHERE A.POSTED=1
+      WHERE 1=1
       AND EXISTS(SELECT 1 FROM {1} WHERE Customer_ID=A.CUSTOMER_ID)
       AND EXISTS(SELECT 1 FROM {2} WHERE Goods_No=B.GOODS_NO)
       AND A.CHECKDATE BETWEEN '{3}' AND '{4}'
