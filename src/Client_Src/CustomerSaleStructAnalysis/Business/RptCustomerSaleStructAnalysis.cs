@@ -20,6 +20,8 @@ namespace Dorvitec.Business.ReportBusiness
 
         private OutItemHelper outItemHelper;
 
+        private DataAccess daFilter;
+
         /// <summary>
         /// 过滤条件
         /// </summary>
@@ -44,12 +46,15 @@ namespace Dorvitec.Business.ReportBusiness
             customerFilterTable = string.Empty;   
 
             DataAccess da = new DataAccess();
+            daFilter = da;
             da.ManualConnection = true;
             da.Connection = da.NewConnection();
             if (da.Connection.State == System.Data.ConnectionState.Closed)
             {
                 da.Open();
             }
+            try
+            {
 
             intSizeCount = Commons.GetSizeCount();
 
@@ -77,6 +82,12 @@ namespace Dorvitec.Business.ReportBusiness
 
             //如何分组,统计哪些数据
             outItemHelper = Generic.GetOutItem(_DsCondition.Tables["OutItem"]);
+            }
+            catch
+            {
+                da.Connection.Close();
+                throw;
+            }
         }
 
         /// <summary>
@@ -113,6 +124,8 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 da.Open();
             }
+            try
+            {
 
             //1.取出数据,应用过滤条件
             string tbCustomerGoods = Generic.GetTmpTableName();
@@ -169,7 +182,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("     LEFT JOIN ");
             sb.AppendLine("   ( SELECT Customer_ID, Goods_No, SUM(Quantity) AS Quantity");
             sb.AppendLine("     FROM " + tbOweGoods + " A");
-            sb.AppendLine("     WHERE Quantity > 0 ");
+            sb.AppendLine("     WHERE 1 = 1 ");
             sb.AppendLine("     GROUP BY Customer_ID, Goods_No");
             sb.AppendLine("    ) B ON A.Customer_ID = B.Customer_ID AND A.Goods_No = B.Goods_No");
             sb.AppendLine();
@@ -221,7 +234,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("     LEFT JOIN ");
             sb.AppendLine("   ( SELECT Customer_ID, Goods_No, SUM(Quantity) AS Quantity");
             sb.AppendLine("     FROM " + tbSaleGoods + " A");
-            sb.AppendLine("     WHERE Quantity > 0 ");
+            sb.AppendLine("     WHERE 1 = 1 ");
             sb.AppendLine("     GROUP BY Customer_ID, Goods_No");
             sb.AppendLine("    ) B ON A.Customer_ID = B.Customer_ID AND A.Goods_No = B.Goods_No");
             sb.AppendLine();
@@ -314,6 +327,12 @@ namespace Dorvitec.Business.ReportBusiness
             da.ExecuteNonQuery(sb.ToString());
 
             ds = Generic.BuildPageDataTable(da, tbDataSum);
+            }
+            finally
+            {
+                da.Connection.Close();
+                daFilter.Connection.Close();
+            }
 
             return ds;
         }
