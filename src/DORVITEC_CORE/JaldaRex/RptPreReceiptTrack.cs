@@ -29,6 +29,8 @@ namespace Dorvitec.Business.ReportBusiness
 
         private OutItemHelper outItemHelper;
 
+        private Dorvitec.DB.DataAccess daFilter;
+
         private DataSet _DsCondition;
         public DataSet DsCondition
         {
@@ -48,12 +50,15 @@ namespace Dorvitec.Business.ReportBusiness
         {
             customerFilterTable = String.Empty;
             Dorvitec.DB.DataAccess da = new Dorvitec.DB.DataAccess();
+            daFilter = da;
             da.ManualConnection = true;
             da.Connection = da.NewConnection();
             if (da.Connection.State == ConnectionState.Closed)
             {
                 da.Open();
             }
+            try
+            {
             intSizeCount = Torvoza.Common.Dal.Commons.GetSizeCount();
             //创建表格
             if (_DsCondition.Tables.Contains("CustomerFilter"))
@@ -110,6 +115,12 @@ namespace Dorvitec.Business.ReportBusiness
                 IsShowSize = (drs[0]["Data"].ToString() == "1" ? true : false);
 
             outItemHelper = Generic.GetOutItem(_DsCondition.Tables["OutItem"]);
+            }
+            catch
+            {
+                da.Connection.Close();
+                throw;
+            }
         }
 
         /// <summary>
@@ -129,6 +140,8 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 da.Open();
             }
+            try
+            {
             StringBuilder sb = new StringBuilder();
 
             String goodsWarehouse = Generic.GetTmpTableName();
@@ -279,6 +292,12 @@ namespace Dorvitec.Business.ReportBusiness
                 dsRet.Tables.Add(dtt.Copy());
             }
             return dsRet;
+            }
+            finally
+            {
+                da.Connection.Close();
+                daFilter.Connection.Close();
+            }
         }
 
         private String GetPreReceiptDataTable(Dorvitec.DB.DataAccess da)
