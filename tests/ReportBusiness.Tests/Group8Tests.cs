@@ -77,6 +77,7 @@ namespace ReportBusiness.Tests
             Assert.Equal(new[] { "会员号", "姓名", "年龄", "等级", "发卡店铺", "最后消费日期", "天数", "累计积分", "升级日期", "生日日期", "地址", "邮箱", "手机", "店铺名称" }, Data(ds));
             ReportRun.Has(ReportRun.Received(), "= V02", "WHERE Customer_ID = 'C01'", "(c.customer_na) as [店铺名称]",
                 "CONVERT(VARCHAR(23),CheckDate,23)>='2024-01-01' AND CONVERT(VARCHAR(23),CheckDate,23)<='2024-01-31'");
+            Assert.DoesNotContain("VipUseGroup = ''", ReportRun.Received());
         }
 
         [Fact]

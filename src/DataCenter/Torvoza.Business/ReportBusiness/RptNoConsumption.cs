@@ -86,7 +86,7 @@ namespace Dorvitec.Business.ReportBusiness
                 sb.AppendLine(" INTO [" + tbVIP + "]");
                 sb.AppendLine(" FROM CustomerVip A");
                 sb.AppendLine(" WHERE Customer_ID = '" + Customer_ID.Replace("'", "''") + "'");
-                sb.AppendLine("    OR EXISTS( SELECT 1 FROM Customer WHERE Customer_ID = A.Customer_ID AND VipUseGroup = '" + (groupID ?? "").Replace("'", "''") + "')");
+                if (!string.IsNullOrEmpty(groupID)) sb.AppendLine("    OR EXISTS( SELECT 1 FROM Customer WHERE Customer_ID = A.Customer_ID AND VipUseGroup = '" + groupID.Replace("'", "''") + "')");
                 da.ExecuteNonQuery(sb.ToString());
                 sb.Length = 0;
                 sb.AppendLine("DELETE FROM  [" + dtCustomerVipFilter + "]");
@@ -102,8 +102,15 @@ namespace Dorvitec.Business.ReportBusiness
         ///</summary>
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null) da.Connection.Close();
+            }
         }
 
         /// <summary>
