@@ -586,7 +586,8 @@ namespace Dorvitec.Business.ReportBusiness
                     {
                         for (int i = 1; i <= intSizeCount; i++)
                         {
-                            sb.AppendFormat(",SUM(case when t1.Customer_ID='{3}' then isnull({1}S{2},0) else 0 end) as [{0}${1}$S{2}] ", Rows["Customer_ID"].ToString().Trim().Replace("]", "]]"), prex, i.ToString(), customerIdLiteral.Trim()); 
+                            sb.AppendFormat((SqlOutItem.Trim().Length > 0 ? "," : " ") + "SUM(case when t1.Customer_ID='{3}' then isnull({1}S{2},0) else 0 end) as [{0}${1}$S{2}] ", Rows["Customer_ID"].ToString().Trim().Replace("]", "]]"), prex, i.ToString(), customerIdLiteral.Trim()); 
+                            SqlOutItem = "XX";
                         }
                     }
                     if (isExistsQuantity)
