@@ -105,8 +105,16 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns></returns>
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                    da.Connection.Close();
+            }
         }
 
         private DataSet pssOpenData()
