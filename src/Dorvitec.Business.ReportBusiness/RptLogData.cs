@@ -109,7 +109,7 @@ namespace Dorvitec.Business.ReportBusiness
 
             if (_DsCondition.Tables.Contains("ModuleFilter")){
                 if (module == ""){
-                    tbModuleFilter = Generic.GetTmpTableName();
+                    tbModuleFilter = null;
                     if (_DsCondition.Tables["ModuleFilter"].Rows.Count != 0)
                         tbModuleFilter = da.DataTableToSqlTmpTable(string.Empty, _DsCondition.Tables["ModuleFilter"]);
                 }
@@ -117,7 +117,7 @@ namespace Dorvitec.Business.ReportBusiness
 
             if (_DsCondition.Tables.Contains("ActionFilter")){
                 if (action == ""){
-                    tbActionFilter = Generic.GetTmpTableName();
+                    tbActionFilter = null;
                     if (_DsCondition.Tables["ActionFilter"].Rows.Count != 0)
                         tbActionFilter = da.DataTableToSqlTmpTable(string.Empty, _DsCondition.Tables["ActionFilter"]);
                 }
@@ -125,7 +125,7 @@ namespace Dorvitec.Business.ReportBusiness
 
             if (_DsCondition.Tables.Contains("SourceFilter")){
                 if (source == ""){
-                    tbSourceFilter = Generic.GetTmpTableName();
+                    tbSourceFilter = null;
                     if (_DsCondition.Tables["SourceFilter"].Rows.Count != 0)
                         tbSourceFilter = da.DataTableToSqlTmpTable(string.Empty, _DsCondition.Tables["SourceFilter"]);
                 }
@@ -133,7 +133,7 @@ namespace Dorvitec.Business.ReportBusiness
 
             if (_DsCondition.Tables.Contains("LocationFilter")){
                 if (location == ""){
-                    tbLocationFilter = Generic.GetTmpTableName();
+                    tbLocationFilter = null;
                     if (_DsCondition.Tables["LocationFilter"].Rows.Count != 0)
                         tbLocationFilter = da.DataTableToSqlTmpTable(string.Empty, _DsCondition.Tables["LocationFilter"]);
                 }

@@ -109,6 +109,10 @@ namespace ReportBusiness.Tests
                 "c on c.Location=L.Location", "d on d.Source=L.Source", "AND L.LogTime >= '" + new DateTime(2024, 4, 1) + "'",
                 "AND L.LogTime <= '" + new DateTime(2024, 4, 30, 23, 59, 59) + "'", "L.PcID like '%PC7%'", "L.PcName like '%FRONT%'",
                 "L.IP like '%10.0.0.%'", "L.LogTypeID like '%2%'", "(L.UserNo = '9001' or r.UserName = '9001')", "L.BillNo like '%CK01%'", "L.Message like '%失败%'");
+
+            run.Conditions.Tables["ModuleFilter"].Rows.Clear();
+            run.Calculate("RptLogData");
+            Assert.DoesNotContain("m on m.Module=L.Module", ReportRun.Received());
         }
 
         [Fact]
