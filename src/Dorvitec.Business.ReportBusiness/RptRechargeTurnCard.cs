@@ -95,6 +95,8 @@ namespace Dorvitec.Business.ReportBusiness
         //获得整完的统计表
         public DataSet Calculate()
         {
+            try
+            {
             InitData();
 
             DataSet myDs = null;
@@ -124,6 +126,11 @@ namespace Dorvitec.Business.ReportBusiness
             da.ExecuteNonQuery(sb.ToString());
             myDs = Generic.BuildPageDataTable(da, tbResult);            
             return myDs;
+            }
+            finally
+            {
+                if (da != null && da.Connection != null) da.Connection.Close();
+            }
         }
 
         public string GetWhereString()
@@ -148,7 +155,7 @@ namespace Dorvitec.Business.ReportBusiness
                 sb.AppendLine(" AND A.PostedDate >= '" + beginPostedDate.ToString("yyyy-MM-dd") + "'");
             
             if (endPostedDate != DateTime.MinValue && endPostedDate != DateTime.MaxValue)
-                sb.AppendLine(" AND A.PostedDate <= '" + endPostedDate.ToString("yyyy-MM-dd") + "'");
+                sb.AppendLine(" AND A.PostedDate < '" + endPostedDate.AddDays(1).ToString("yyyy-MM-dd") + "'");
                 
 
 
