@@ -16,6 +16,7 @@ namespace Dorvitec.Business.ReportBusiness
         private string customerFilterTable = string.Empty; //过滤后客户数据
         private string warehouseFilterTable = string.Empty; //过滤后仓库数据
         private OutItemHelper outItemHelper = null;
+        private DataAccess daFilter;
 
         private string _UserNo;
 
@@ -39,9 +40,12 @@ namespace Dorvitec.Business.ReportBusiness
             intSizeCount = Commons.GetSizeCount();
 
             da = new DataAccess();
+            daFilter = da;
             da.ManualConnection = true;
             da.Connection = da.NewConnection();
             if (da.Connection.State == ConnectionState.Closed) da.Open();
+            try
+            {
 
             if (_DsCondition.Tables.Contains("CustomerFilter"))
             {
@@ -74,6 +78,12 @@ namespace Dorvitec.Business.ReportBusiness
             da.ExecuteNonQuery(string.Format("CREATE NONCLUSTERED INDEX [ID] ON [{0}](ID ASC) ON [PRIMARY]", goodsFilterTable));
 
             outItemHelper = Generic.GetOutItem(_DsCondition.Tables["OutItem"]);
+            }
+            catch
+            {
+                da.Connection.Close();
+                throw;
+            }
         }
 
         //获取一个整套的查询语句
@@ -97,6 +107,8 @@ namespace Dorvitec.Business.ReportBusiness
             da.ManualConnection = true;
             da.Connection = da.NewConnection();
             if (da.Connection.State == ConnectionState.Closed) da.Open();
+            try
+            {
 
 
             string tbResultA = Generic.GetTmpTableName();
@@ -257,6 +269,12 @@ namespace Dorvitec.Business.ReportBusiness
             da.ExecuteNonQuery(sb.ToString());
             myDs = Generic.BuildPageDataTable(da, tbResult);
             return myDs;
+            }
+            finally
+            {
+                da.Connection.Close();
+                daFilter.Connection.Close();
+            }
         }
     }
 }
