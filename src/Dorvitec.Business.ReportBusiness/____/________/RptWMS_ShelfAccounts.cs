@@ -45,7 +45,14 @@ namespace Dorvitec.Business.ReportBusiness
         public DataSet Calculate()
         {
             InitData();
-            return pssOpenData();
+            try
+            {
+                return pssOpenData();
+            }
+            finally
+            {
+                da.Connection.Close();
+            }
         }
 
         private DataSet pssOpenData()
