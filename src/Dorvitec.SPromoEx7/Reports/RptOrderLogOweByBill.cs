@@ -386,6 +386,10 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("inner join SortingGoods b on a.SortingID=b.SortingID");
             sb.AppendLine("inner join SortingDetail c on b.SortingGoodsID=c.SortingGoodsID");
             sb.AppendLine("where a.flag=0 ");
+            if (beginDate != DateTime.MinValue && beginDate != DateTime.MaxValue)
+                sb.AppendLine(" and Exists (select 1 from Orders where OrderID=a.OrderID and Order_Date >= '" + beginDate.ToString("yyyy-MM-dd") + "')");
+            if (endDate != DateTime.MinValue && endDate != DateTime.MaxValue)
+                sb.AppendLine(" and Exists (select 1 from Orders where OrderID=a.OrderID and Order_Date < '" + endDate.AddDays(1).ToString("yyyy-MM-dd") + "')");
             sb.AppendLine("and Not Exists(select 1 from Delivery where ([Type]=1 or [Type]=2) and Posted=1 and SortingID=a.SortingID )");
             sb.AppendLine(condition);
             sb.AppendLine("group by a.OrderID, a.Customer_ID,a.[Type],b.Goods_No,c.ColorID,c.Long,b.Unitprice");
@@ -431,6 +435,10 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("inner join DeliveryGoods b on a.DeliveryID=b.DeliveryID");
             sb.AppendLine("inner join DeliveryDetail c on b.DeliveryGoodsID=c.DeliveryGoodsID");
             sb.AppendLine("where a.Posted=1 and a.Type in (1,2)");
+            if (beginDate != DateTime.MinValue && beginDate != DateTime.MaxValue)
+                sb.AppendLine(" and Exists (select 1 from Orders where OrderID=a.OrderID and Order_Date >= '" + beginDate.ToString("yyyy-MM-dd") + "')");
+            if (endDate != DateTime.MinValue && endDate != DateTime.MaxValue)
+                sb.AppendLine(" and Exists (select 1 from Orders where OrderID=a.OrderID and Order_Date < '" + endDate.AddDays(1).ToString("yyyy-MM-dd") + "')");
             sb.AppendLine(condition);
             sb.AppendLine("group by a.OrderID, a.Customer_ID,a.[Mode],b.Goods_No,c.ColorID,c.Long,b.BalancePrice");
             da.ExecuteNonQuery(sb.ToString());
