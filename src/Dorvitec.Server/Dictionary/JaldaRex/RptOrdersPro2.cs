@@ -336,7 +336,7 @@ namespace Dorvitec.Business.ReportBusiness
                 strOutItem = strOutItem.Replace("#库存欠数差异#", "");
                 strOutItem = strOutItem.Replace(",,", ",");
             }
-            if (strOutItem.Substring(strOutItem.Length - 1, 1) == ",") strOutItem = strOutItem.Remove(strOutItem.Length - 1, 1);
+            if (strOutItem.Length > 0 && strOutItem.Substring(strOutItem.Length - 1, 1) == ",") strOutItem = strOutItem.Remove(strOutItem.Length - 1, 1);
 
 
             if (HavingSize)
@@ -513,12 +513,27 @@ namespace Dorvitec.Business.ReportBusiness
                             sb.AppendLine("     AND 1 = 2");
                             continue;
                         }
-                        sb.AppendLine("     AND ISNULL(a.Type, '') IN (" + szData + ")");
+                        sb.AppendLine("     AND ISNULL(a.Type, '') IN (" + QuoteInList(szData) + ")");
                         continue;
                 }
             }
 
             return sb.ToString();
+        }
+
+        private static string QuoteInList(string szData)
+        {
+            string[] items = szData.Split(',');
+            for (int i = 0; i < items.Length; i++)
+            {
+                string item = items[i].Trim();
+                if (item.Length >= 2 && item[0] == '\'' && item[item.Length - 1] == '\'')
+                {
+                    item = item.Substring(1, item.Length - 2).Replace("''", "'");
+                }
+                items[i] = "'" + item.Replace("'", "''") + "'";
+            }
+            return string.Join(",", items);
         }
 
         private string GetDeliveryFilterString(string tbTempResult)
@@ -548,7 +563,7 @@ namespace Dorvitec.Business.ReportBusiness
                             sb.AppendLine("     AND 1 = 2");
                             continue;
                         }
-                        sb.AppendLine("     AND ISNULL(a.Mode, '') IN (" + szData + ")");
+                        sb.AppendLine("     AND ISNULL(a.Mode, '') IN (" + QuoteInList(szData) + ")");
                         continue;
                     case "deliverydatebegin":
                         sb.AppendFormat("     AND a.Delivery_Date >= '{0}' \n", szData.Replace("'", "''"));
