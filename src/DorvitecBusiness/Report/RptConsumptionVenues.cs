@@ -106,8 +106,15 @@ namespace Dorvitec.Business.ReportBusiness
         /// </summary>
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null) da.Connection.Close();
+            }
         }
 
         /// <summary>
