@@ -353,6 +353,10 @@ namespace Dorvitec.Business.ReportBusiness
                         , custIDFieldName, customerTmpTable, customerTable));
                 _sqlHelper.ExecuteNonQuery(sb.ToString());
 
+                if (string.IsNullOrEmpty(resultTable) == true)
+                {
+                    resultTable = Generic.GetTmpTableName();
+                }
                 sb.Length = 0;
                 sb.AppendLine("EXEC	[p_ReCalcStockByCustomerForWay]");
                 sb.AppendLine("		@DataTable = N'" + resultTable + "',");
@@ -684,6 +688,10 @@ namespace Dorvitec.Business.ReportBusiness
                 sb.AppendLine(string.Format("CREATE CLUSTERED INDEX [I_{0}] ON [{0}] (Warehouse_No ASC)"
                     , wareHouseTmpTable));
 
+                if (string.IsNullOrEmpty(resultTable) == true)
+                {
+                    resultTable = Generic.GetTmpTableName();
+                }
                 sb.AppendLine("EXEC	[p_ReCalcStockByWarehouseForWay]");
                 sb.AppendLine("		@DataTable = N'" + resultTable + "',");
                 sb.AppendLine("		@WarehouseTable = N'" + wareHouseTmpTable + "',");
@@ -874,6 +882,10 @@ namespace Dorvitec.Business.ReportBusiness
                         , custIDFieldName, customerTmpTable, customerTable));
                 _sqlHelper.ExecuteNonQuery(sb.ToString());
 
+                if (string.IsNullOrEmpty(resultTable) == true)
+                {
+                    resultTable = Generic.GetTmpTableName();
+                }
                 sb.Length = 0;
                 sb.AppendLine("EXEC	[p_ReCalcStockByCustomerForWay]");
                 sb.AppendLine("		@DataTable = N'" + resultTable + "',");
