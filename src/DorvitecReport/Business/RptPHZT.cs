@@ -110,6 +110,19 @@ namespace Dorvitec.Business.ReportBusiness
             }
         }
 
+        private static string QuoteList(string list)
+        {
+            StringBuilder r = new StringBuilder();
+            foreach (string item in list.Split(','))
+            {
+                string v = item.Trim();
+                if (v.Length >= 2 && v[0] == '\'' && v[v.Length - 1] == '\'') v = v.Substring(1, v.Length - 2).Replace("''", "'");
+                if (r.Length > 0) r.Append(",");
+                r.Append("'").Append(v.Replace("'", "''")).Append("'");
+            }
+            return r.ToString();
+        }
+
         public DataSet Calculate()
         {
             //初始化数据
@@ -151,7 +164,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             else
             {
-                sb.AppendFormat("   AND a.Type IN ({0}) \n", _SortingType);
+                sb.AppendFormat("   AND a.Type IN ({0}) \n", QuoteList(_SortingType));
             }
             if (_DateBegin != DateTime.MinValue)
             {
@@ -259,7 +272,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             else
             {
-                sb.AppendFormat("   AND [状态] IN ({0}) \n", _Status);
+                sb.AppendFormat("   AND [状态] IN ({0}) \n", QuoteList(_Status));
             }
             da.ExecuteNonQuery(sb.ToString());
             //构建分页用的DataSet
