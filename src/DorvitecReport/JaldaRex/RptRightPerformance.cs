@@ -99,10 +99,20 @@ namespace Dorvitec.Business.ReportBusiness
         public DataSet Calculate()
         {
 
-            InitData();
+            try
+            {
+                InitData();
 
-            //生成结果
-            return pssOpenData();
+                //生成结果
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                {
+                    da.Connection.Dispose();
+                }
+            }
 
         }
 
