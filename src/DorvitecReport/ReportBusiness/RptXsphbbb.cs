@@ -244,6 +244,7 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns>数据集合</returns>
         public DataTable GetSecondDetail(string customerFilterString, string goodsNo, string colorID, string Long, string CheckType, string dateBegin, string dateEnd)
         {
+            bool ownConnection = false;
             if (da == null)
             {
                 da = new DataAccess();
@@ -253,10 +254,23 @@ namespace Dorvitec.Business.ReportBusiness
                 {
                     da.Open();
                 }
+                ownConnection = true;
             }
 
             DataSet oDataSet = null;
-            oDataSet = GetCheckDetail(customerFilterString, goodsNo, colorID, Long, CheckType, dateBegin, dateEnd);
+            try
+            {
+                oDataSet = GetCheckDetail(customerFilterString, goodsNo, colorID, Long, CheckType, dateBegin, dateEnd);
+            }
+            finally
+            {
+                if (ownConnection)
+                {
+                    da.Close();
+                    da.ManualConnection = false;
+                    da = null;
+                }
+            }
 
             return oDataSet.Tables[0];
         }
