@@ -334,7 +334,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" FROM [" + ArrivalTable + "] A, [" + customerTable + "] B");
             sb.AppendLine(" WHERE 1 = 1 ");
             sb.AppendLine("   AND NOT EXISTS( SELECT 1 FROM " + PreAssignTable + " WHERE ArrivalID = A.ArrivalID )");
-            sb.AppendLine("   AND NOT EXISTS( SELECT 1 FROM " + PreAssignTable + " WHERE Customer_ID = B.ID )");
+            sb.AppendLine("   AND B.ID = ( SELECT MIN(C.ID) FROM [" + customerTable + "] C WHERE NOT EXISTS( SELECT 1 FROM " + PreAssignTable + " WHERE Customer_ID = C.ID ) )");
 
             da.ExecuteNonQuery(sb.ToString());
 
@@ -395,7 +395,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" FROM [" + PureceiptTable + "] A, [" + customerTable + "] B");
             sb.AppendLine(" WHERE 1 = 1 ");
             sb.AppendLine("   AND NOT EXISTS( SELECT 1 FROM " + PreAssignTable + " WHERE ArrivalID = A.ArrivalID )");
-            sb.AppendLine("   AND NOT EXISTS( SELECT 1 FROM " + PreAssignTable + " WHERE Customer_ID = B.ID )");
+            sb.AppendLine("   AND B.ID = ( SELECT MIN(C.ID) FROM [" + customerTable + "] C WHERE NOT EXISTS( SELECT 1 FROM " + PreAssignTable + " WHERE Customer_ID = C.ID ) )");
 
             da.ExecuteNonQuery(sb.ToString());
 
@@ -510,6 +510,22 @@ namespace Dorvitec.Business.ReportBusiness
 
             da.ExecuteNonQuery(sb.ToString());
 
+            sb.Length = 0;
+            sb.AppendLine(" INSERT INTO [" + resultTableAll + "]( ArrivalID, Supply_No, Customer_ID, Goods_No, ColorID, Long, [Size], Esti_Date, AQuantity, ");
+            sb.AppendLine("        PreAssignGoods_Date, BQuantity, Receipt_Date, CQuantity, Sorting_Date, DQuantity, Delivery_Date, EQuantity )");
+            sb.AppendLine(" SELECT A.ArrivalID, A.Supply_No, '' As Customer_ID, A.Goods_No, A.ColorID, A.Long, A.[Size]");
+            sb.AppendLine("      , A.Esti_Date , A.Quantity As AQuantity");
+            sb.AppendLine("      , CAST('1900-01-01' AS DATETIME) As PreAssignGoods_Date , CAST(0 AS INT) As BQuantity");
+            sb.AppendLine("      , CAST('1900-01-01' AS DATETIME) As Receipt_Date , CAST(0 AS INT) As CQuantity");
+            sb.AppendLine("      , CAST('1900-01-01' AS DATETIME) As Sorting_Date , CAST(0 AS INT) As DQuantity");
+            sb.AppendLine("      , CAST('1900-01-01' AS DATETIME) As Delivery_Date , CAST(0 AS INT) As EQuantity");
+            sb.AppendLine(" FROM [" + ArrivalTable + "] A, [" + customerTable + "] B");
+            sb.AppendLine(" WHERE 1 = 1 ");
+            sb.AppendLine("   AND NOT EXISTS( SELECT 1 FROM " + PreAssignTable + " WHERE ArrivalID = A.ArrivalID )");
+            sb.AppendLine("   AND B.ID = ( SELECT MIN(C.ID) FROM [" + customerTable + "] C WHERE NOT EXISTS( SELECT 1 FROM " + PreAssignTable + " WHERE Customer_ID = C.ID ) )");
+
+            da.ExecuteNonQuery(sb.ToString());
+
 
             sb.Length = 0;
             sb.AppendLine(" INSERT INTO [" + resultTableAll + "]( ArrivalID, Supply_No, Customer_ID, Goods_No, ColorID, Long, [Size], Esti_Date, AQuantity, ");
@@ -538,6 +554,22 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" WHERE 1 = 1 ");
             sb.AppendLine("   AND Exists( SELECT 1 FROM " + PreAssignTable + " WHERE ArrivalID = A.ArrivalID )");
             sb.AppendLine("   AND Exists( SELECT 1 FROM " + PreAssignTable + " WHERE Customer_ID = B.ID )");
+
+            da.ExecuteNonQuery(sb.ToString());
+
+            sb.Length = 0;
+            sb.AppendLine(" INSERT INTO [" + resultTableAll + "]( ArrivalID, Supply_No, Customer_ID, Goods_No, ColorID, Long, [Size], Esti_Date, AQuantity, ");
+            sb.AppendLine("        PreAssignGoods_Date, BQuantity, Receipt_Date, CQuantity, Sorting_Date, DQuantity, Delivery_Date, EQuantity )");
+            sb.AppendLine(" SELECT ArrivalID, Supply_No, '' As Customer_ID, Goods_No, ColorID, Long, [Size]");
+            sb.AppendLine("      , CAST('1900-01-01' AS DATETIME) As Esti_Date , CAST(0 AS INT) As AQuantity");
+            sb.AppendLine("      , CAST('1900-01-01' AS DATETIME) As PreAssignGoods_Date , CAST(0 AS INT) As BQuantity");
+            sb.AppendLine("      , Receipt_Date , Quantity As CQuantity");
+            sb.AppendLine("      , CAST('1900-01-01' AS DATETIME) As Sorting_Date , CAST(0 AS INT) As DQuantity");
+            sb.AppendLine("      , CAST('1900-01-01' AS DATETIME) As Delivery_Date , CAST(0 AS INT) As EQuantity");
+            sb.AppendLine(" FROM [" + PureceiptTable + "] A, [" + customerTable + "] B");
+            sb.AppendLine(" WHERE 1 = 1 ");
+            sb.AppendLine("   AND NOT EXISTS( SELECT 1 FROM " + PreAssignTable + " WHERE ArrivalID = A.ArrivalID )");
+            sb.AppendLine("   AND B.ID = ( SELECT MIN(C.ID) FROM [" + customerTable + "] C WHERE NOT EXISTS( SELECT 1 FROM " + PreAssignTable + " WHERE Customer_ID = C.ID ) )");
 
             da.ExecuteNonQuery(sb.ToString());
 

@@ -188,6 +188,16 @@ namespace ReportBusiness.Tests
                 "FROM Pureceipt A", "FROM Sorting A", "FROM Delivery A", "INNER JOIN NotifyBillDetail B ON A.ArrivalID = B.BillID");
         }
 
+        [Fact]
+        public void RptPreAssignGoodsTrack_Vertical_KeepsTheArrivalsWithoutPreAssignment()
+        {
+            DataSet ds = PreAssign().Others("SizeVertical", "1").Calculate("RptPreAssignGoodsTrack");
+
+            Assert.Equal("尺码", Data(ds)[10]);
+            ReportRun.Has(ReportRun.Received(), "SELECT A.ArrivalID, A.Supply_No, '' As Customer_ID, A.Goods_No, A.ColorID, A.Long, A.[Size]",
+                "SELECT ArrivalID, Supply_No, '' As Customer_ID, Goods_No, ColorID, Long, [Size]");
+        }
+
         // 已修:arrival、pureceipt 原来不取表(FROM  A);notifybilldetail 的店铺编号取 NotifyBillDetail 的 B.Customer_ID
         [Theory]
         [InlineData("arrival", "FROM Arrival A", "INNER JOIN ArrivalDetail C")]
