@@ -46,18 +46,11 @@ namespace Dorvitec.Business.ReportBusiness
         /// <summary>
         /// 初始化数据
         /// </summary>
-        private void InitData()
+        private void InitData(DataAccess da)
         {
             goodsFilterTable = string.Empty;
             customerFilterTable = string.Empty;
 
-            DataAccess da = new DataAccess();
-            da.ManualConnection = true;
-            da.Connection = da.NewConnection();
-            if (da.Connection.State == ConnectionState.Closed)
-            {
-                da.Open();
-            }
             intSizeCount = Torvoza.Common.Dal.Commons.GetSizeCount();
 
             if (_DsCondition.Tables.Contains("CustomerFilter"))
@@ -93,9 +86,6 @@ namespace Dorvitec.Business.ReportBusiness
         {
             DataSet ds = null;
             StringBuilder sbSql = new StringBuilder();
-            
-            // 初始化数据
-            InitData();
           
             DataAccess da = new DataAccess();
             da.ManualConnection = true;
@@ -104,6 +94,11 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 da.Open();
             }
+
+            try
+            {
+            // 初始化数据
+            InitData(da);
 
             //创建临时表
             string tempTable = Generic.GetTmpTableName();
@@ -203,6 +198,11 @@ namespace Dorvitec.Business.ReportBusiness
             //生成报表
             ds = Generic.BuildPageDataTable(da, tempResultTable);
             return ds;
+            }
+            finally
+            {
+                da.Connection.Close();
+            }
         }
 
         private void UpdateOrderData(DataAccess da, string tempTable, OrderType orderType)
