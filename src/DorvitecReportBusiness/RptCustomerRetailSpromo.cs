@@ -75,7 +75,7 @@ namespace Dorvitec.Business.ReportBusiness
             drs = _DsCondition.Tables["OtherFilter"].Select("ID = 'InStock'");
             if (drs != null && drs.Length > 0)
             {
-                if (Convert.ToBoolean(drs[0]["Data"])) { inStock = true; }
+                if (Convert.ToBoolean(drs[0]["Data"]) && !String.IsNullOrWhiteSpace(customer_id)) { inStock = true; }
             }
 
             if (_DsCondition.Tables.Contains("GoodsFilter"))
@@ -157,6 +157,8 @@ namespace Dorvitec.Business.ReportBusiness
                 }
             }
 
+            da0.Connection.Dispose();
+
             string temp3Table = GetPriceByRetail();
 
             sbSql.Length = 0;
@@ -201,6 +203,7 @@ namespace Dorvitec.Business.ReportBusiness
 
             //生成报表
             ds = Generic.BuildPageDataTable(da, tempResultTable);
+            da.Close();
             return ds;
         }
 

@@ -254,6 +254,15 @@ namespace ReportBusiness.Tests
         }
 
         [Fact]
+        public void RptCustomerRetailSpromo_InStockWithoutShop_PricesTheFilteredGoods()
+        {
+            ReportRun run = new ReportRun().Filter("GoodsFilter", "G1", "G2").Other("Date", "2025-07-15").Other("InStock", "true");
+
+            Assert.Equal("店铺编号,店铺简称,货号,品名,渠道吊牌价,折扣,零售价,零售促销单", Columns(run.Calculate("RptCustomerRetailSpromo")));
+            ReportRun.Has(ReportRun.Received(), "SELECT ID FROM [", "] B ON A.Goods_No = B.ID");
+        }
+
+        [Fact]
         public void SPromoEx7_GetGoodsRetailPrice_AnswersThePromotionAndPriceOfTheShopsGoodsThatDay()
         {
             // 替代品不存行,报表的逐货号循环走不到这里:按其调用者(RptCustomerRetailSpromo)的用法直接调用
