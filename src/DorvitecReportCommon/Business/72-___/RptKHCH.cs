@@ -61,10 +61,25 @@ namespace Dorvitec.Business.ReportBusiness
 
             //其他过滤
             DataRow[] dr = _DsCondition.Tables["OtherFilter"].Select("ID = 'OrderType'");
-            if (dr.Length != 0) orderType = dr[0]["Data"].ToString();
+            if (dr.Length != 0) orderType = ToSqlList(dr[0]["Data"].ToString());
 
             //输出控制，排序
             outItemHelper = Generic.GetOutItem(_DsCondition.Tables["OutItem"]);
+        }
+
+        private static string ToSqlList(string value)
+        {
+            if (value.Trim().Length == 0) return "";
+            string[] parts = value.Split(',');
+            for (int i = 0; i < parts.Length; i++)
+            {
+                string p = parts[i].Trim();
+                int n;
+                if (int.TryParse(p, out n)) { parts[i] = n.ToString(); continue; }
+                if (p.Length >= 2 && p[0] == '\'' && p[p.Length - 1] == '\'') p = p.Substring(1, p.Length - 2).Replace("''", "'");
+                parts[i] = "'" + p.Replace("'", "''") + "'";
+            }
+            return string.Join(",", parts);
         }
 
         public DataSet Calculate()
