@@ -52,7 +52,7 @@ namespace Dorvitec.Business.ReportBusiness
                 tbGoodsFilter = Generic.GetGoodsFilterByRight(da, null, _UserNo);
             da.ExecuteNonQuery(string.Format("CREATE NONCLUSTERED INDEX [ID] ON [{0}](ID ASC) ON [PRIMARY]", tbGoodsFilter));
 
-            DataRow[] rows = _DsCondition.Tables["OtherFilter"].Select("ID = 'IsVertical'");
+            DataRow[] rows = _DsCondition.Tables.Contains("OtherFilter") ? _DsCondition.Tables["OtherFilter"].Select("ID = 'IsVertical'") : new DataRow[0];
             if (rows.Length > 0)
             {
                 _IsVertical = DataConvert.ToBool(rows[0]["Data"]);

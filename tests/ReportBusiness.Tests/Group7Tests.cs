@@ -194,6 +194,16 @@ namespace ReportBusiness.Tests
         }
 
         [Fact]
+        public void RptOrder_WithoutOtherFilter_ListsTheOrderLines()
+        {
+            ReportRun run = new ReportRun().OutItem("a.OrderID", "订单号", true).Placeholders("#尺码#");
+
+            DataSet ds = run.Calculate("RptOrder");
+
+            Assert.Equal(Cols("订单号", Sizes(""), "__SizeClass__"), ReportRun.Columns(ds.Tables["ReportData"]));
+        }
+
+        [Fact]
         public void RptOrder_GetOrderMode_ListsTheModesAfterABlankOne()
         {
             DataSet ds = (DataSet)new ReportRun().Run("RptOrder", "GetOrderMode");
