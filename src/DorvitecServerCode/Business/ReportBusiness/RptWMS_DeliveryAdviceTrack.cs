@@ -227,43 +227,60 @@ namespace Dorvitec.Business.ReportBusiness
             DataSet retDataSet = null;
             StringBuilder strBud = new StringBuilder();
 
-            //赋值各种条件
-            InitData();
+            try
+            {
+                //赋值各种条件
+                InitData();
 
-            //获取发货通知表数据
-            string deliveryAdviceTable = Generic.GetTmpTableName();
-            CalculateDeliveryAdvice(deliveryAdviceTable);
+                //获取发货通知表数据
+                string deliveryAdviceTable = Generic.GetTmpTableName();
+                CalculateDeliveryAdvice(deliveryAdviceTable);
 
-            //获取发货通知单表明细
-            string deliveryAdviceDetailTable = Generic.GetTmpTableName();
-            CalculateDeliveryAdviceDetail(deliveryAdviceDetailTable, deliveryAdviceTable);
+                //获取发货通知单表明细
+                string deliveryAdviceDetailTable = Generic.GetTmpTableName();
+                CalculateDeliveryAdviceDetail(deliveryAdviceDetailTable, deliveryAdviceTable);
 
-            //获取发货箱单明细
-            string boxDetailTable = Generic.GetTmpTableName();
-            CalculateBoxesDetail(boxDetailTable, deliveryAdviceTable);
+                //获取发货箱单明细
+                string boxDetailTable = Generic.GetTmpTableName();
+                CalculateBoxesDetail(boxDetailTable, deliveryAdviceTable);
 
-            //获取配货单表明细
-            string deliveryDetailTable = Generic.GetTmpTableName();
-            CalculateDeliveryDetail(deliveryDetailTable, deliveryAdviceTable);
+                //获取配货单表明细
+                string deliveryDetailTable = Generic.GetTmpTableName();
+                CalculateDeliveryDetail(deliveryDetailTable, deliveryAdviceTable);
 
-            //获取出货单表明细
-            string shopTinDetailTable = Generic.GetTmpTableName();
-            CalculateShopTinDetail(shopTinDetailTable, deliveryAdviceTable);
+                //获取出货单表明细
+                string shopTinDetailTable = Generic.GetTmpTableName();
+                CalculateShopTinDetail(shopTinDetailTable, deliveryAdviceTable);
 
-            //计算数据
-            string sumTable = Generic.GetTmpTableName();
-            if (lSizeVertical)
-                CalculateALLSizeVertical(sumTable, deliveryAdviceDetailTable, boxDetailTable, deliveryDetailTable, shopTinDetailTable);
-            else
-                CalculateALL(sumTable, deliveryAdviceDetailTable, boxDetailTable, deliveryDetailTable, shopTinDetailTable);
+                //计算数据
+                string sumTable = Generic.GetTmpTableName();
+                if (lSizeVertical)
+                    CalculateALLSizeVertical(sumTable, deliveryAdviceDetailTable, boxDetailTable, deliveryDetailTable, shopTinDetailTable);
+                else
+                    CalculateALL(sumTable, deliveryAdviceDetailTable, boxDetailTable, deliveryDetailTable, shopTinDetailTable);
 
-            //返回结果
-            if (lSizeVertical)
-                retDataSet = CalculateResultSizeVertical(sumTable);
-            else
-                retDataSet = CalculateResult(sumTable);
+                //返回结果
+                if (lSizeVertical)
+                    retDataSet = CalculateResultSizeVertical(sumTable);
+                else
+                    retDataSet = CalculateResult(sumTable);
+            }
+            finally
+            {
+                ReleaseConnection();
+            }
 
             return retDataSet;
+        }
+
+        private void ReleaseConnection()
+        {
+            if (da != null)
+            {
+                if (da.Connection != null)
+                    da.Connection.Dispose();
+                da = null;
+            }
         }
 
         //获取发货通知表数据
@@ -1073,6 +1090,8 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns></returns>
         public DataTable GetSecondDetail(string billId, string key, bool IsHaveSize)
         {
+            try
+            {
             //赋值各种条件
             InitData();
 
@@ -1116,6 +1135,11 @@ namespace Dorvitec.Business.ReportBusiness
             retDataTable = GetDetailResult(deliveryAdviceDetailTable, IsHaveSize, key);
 
             return retDataTable;
+            }
+            finally
+            {
+                ReleaseConnection();
+            }
         }
 
         private DataTable GetDetailResult(string resultTable, bool IsHaveSize, string type)
