@@ -288,7 +288,7 @@ namespace ReportBusiness.Tests
                 .Filter("CustomerFilter", "C01", "C02").Filter("GoodsFilter", "G1", "G2").Other("IsShowNoQtyRecord", "0").Other("IsVertical", "False").Other("DateEnd", "2024-11-30");
 
             Assert.Equal("店铺," + Sizes("") + ",实际成本金额,公司成本金额,渠道吊牌价,__SizeClass__", Columns(run.Calculate("RptStockByCustomer")));
-            ReportRun.Has(ReportRun.Received(), "@P0 = C02", "@P0 = G2", "FROM CStock A INNER JOIN CStockDetail B", "EXEC p_GetCostPrice", " t4 on t4.Goods_No=t1.Goods_No and t4.Company_ID=t1.Company_ID",
+            ReportRun.Has(ReportRun.Received(), "@P0 = C02", "@P0 = G2", "WHERE StockDate = '2024-11-30'", "EXEC p_GetCostPrice", " t4 on t4.Goods_No=t1.Goods_No and t4.Company_ID=t1.Company_ID",
                 "left join vGoodsDpPrice vdp on vdp.Goods_No=t1.Goods_No and vdp.Customer_ID=t1.Customer_ID", "having  ( isnull(sum(t1.S1),0)<>0");
 
             run.OutItem("bc.Barcode", "条形码", true);

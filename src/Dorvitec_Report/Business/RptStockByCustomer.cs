@@ -147,17 +147,19 @@ namespace Dorvitec.Business.ReportBusiness
             string tbCStock = Generic.GetTmpTableName();
             string tbCStockOfSize = Generic.GetTmpTableName();
             string SizeSumField = SizeField.GetSizeSinglSumField(intSizeCount, "", "");
+            string tbStock = Generic.GetTmpTableName();
+            new StockHelper(da).ReCalcStockByCustomer(tbGoodsFilter, "Goods_No", tbCustomerFilter, "Customer_ID", EndDate, ref tbStock);
 
             sb.Length = 0;
-            sb.AppendLine("SELECT C.Company_ID, A.Customer_ID, A.Goods_No, B.ColorID, B.Long," + SizeSumField);
-            sb.AppendFormat("   ,{0} as Total \n", SizeField.GetSizeSumField(intSizeCount, "B."));
+            sb.AppendLine("SELECT C.Company_ID, A.Customer_ID, A.Goods_No, A.ColorID, A.Long," + SizeSumField);
+            sb.AppendFormat("   ,{0} as Total \n", SizeField.GetSizeSumField(intSizeCount, "A."));
             sb.AppendLine("INTO " + tbCStock);
-            sb.AppendLine("FROM CStock A INNER JOIN CStockDetail B ON A.StockCode = B.StockCode");
+            sb.AppendLine("FROM " + tbStock + " A");
             sb.AppendLine("             LEFT JOIN Customer C ON A.Customer_ID = C.Customer_ID");
             sb.AppendLine("WHERE EXISTS (SELECT 1 FROM " + tbCustomerFilter + " WHERE Customer_ID = A.Customer_ID)");
             sb.AppendLine("  AND EXISTS (SELECT 1 FROM " + tbGoodsFilter + " WHERE Goods_No = A.Goods_No)");
-            sb.AppendLine("GROUP BY C.Company_ID, A.Customer_ID, A.Goods_No, B.ColorID, B.Long");
-            sb.AppendLine("ORDER BY C.Company_ID, A.Customer_ID, A.Goods_No, B.ColorID, B.Long");
+            sb.AppendLine("GROUP BY C.Company_ID, A.Customer_ID, A.Goods_No, A.ColorID, A.Long");
+            sb.AppendLine("ORDER BY C.Company_ID, A.Customer_ID, A.Goods_No, A.ColorID, A.Long");
             da.ExecuteNonQuery(sb.ToString());
 
             //--是否有横向切换尺码列清单
@@ -208,7 +210,7 @@ namespace Dorvitec.Business.ReportBusiness
         {
             string tbCost = Generic.GetTmpTableName();
             CostHelper costHelper = new CostHelper(da);
-            costHelper.CalCost(GoodsTable, "Goods_No", DateTime.Today, ref tbCost);
+            costHelper.CalCost(GoodsTable, "Goods_No", EndDate, ref tbCost);
             return tbCost;
         }
 
@@ -237,7 +239,7 @@ namespace Dorvitec.Business.ReportBusiness
             foreach (DataRow drGoods in dtbCompany.Rows)
             {
                 sb.Length = 0;
-                costHelper.CalCompanyCost(GoodsTable, "Goods_No", drGoods[0].ToString(), DateTime.Today, ref tbTemp);
+                costHelper.CalCompanyCost(GoodsTable, "Goods_No", drGoods[0].ToString(), EndDate, ref tbTemp);
 
                 sb.AppendLine("insert into " + tbCompanyCost);
                 sb.AppendFormat("select '{0}',Goods_No,CostPrice \n", drGoods[0].ToString().Replace("'", "''"));
@@ -392,7 +394,7 @@ namespace Dorvitec.Business.ReportBusiness
         private OutItemHelper outItemHelper = new OutItemHelper();
 
         private DataAccess da;
-        private DateTime EndDate;
+        private DateTime EndDate = DateTime.Today;
         private int intSizeCount = 0;
         private bool IsVertical = false; //是否横向切换尺码列清单
         private bool isShowNoQtyRecord = false;
