@@ -228,7 +228,8 @@ namespace ReportBusiness.Tests
             Assert.NotNull(ds.Tables["SizeClass"]);
             ReportRun.Has(ReportRun.Received(), "= C02", "= G02", "= W02", "CAST('S10' AS VARCHAR(5)) as Size", "AND a.Return_Date >= @DateBegin",
                 "@DateEnd = 01/31/2024 00:00:00", "AND a.PostedDate >= @PostedDateBegin", "AND a.Input_Date <= @InputDateEnd", "@BillID = %DR4%",
-                "@Posted = 1", "@PostUser = %9003%", "@Operator = %9002%", "@Flag = 0", "GROUP BY  a.DealereturnID, ct.Customer_Na, vgz.Size, vgz.DisplayIndex");
+                "@Posted = 1", "@PostUser = %9003%", "@Operator = %9002%", "@Flag = 0", "GROUP BY  a.DealereturnID, ct.Customer_Na, vgz.Size, vgz.DisplayIndex",
+                "  GROUP BY M.Goods_No\n)");
         }
 
         private static ReportRun Vips()

@@ -240,10 +240,10 @@ namespace Dorvitec.Business.ReportBusiness
             sb.Length = 0;
             sb.AppendLine(";WITH cteCost ");
             sb.AppendLine("AS (");
-            sb.AppendLine("  SELECT M.Goods_No, SUM(ISNULL(M.MachiningPrice,0)) + SUM(ISNULL(M.MaterialPrice,0)) AS CostPrice,M.MachiningPrice,M.MaterialPrice ");
+            sb.AppendLine("  SELECT M.Goods_No, SUM(ISNULL(M.MachiningPrice,0)) + SUM(ISNULL(M.MaterialPrice,0)) AS CostPrice,SUM(M.MachiningPrice) AS MachiningPrice,SUM(M.MaterialPrice) AS MaterialPrice ");
             sb.AppendLine("  FROM [Plan] M ");
             sb.AppendLine("  WHERE EXISTS(SELECT 1 FROM " + tbBillData + " N WHERE M.Goods_No = N.Goods_No )");
-            sb.AppendLine("  GROUP BY M.Goods_No,M.MachiningPrice,M.MaterialPrice");
+            sb.AppendLine("  GROUP BY M.Goods_No");
             sb.AppendLine(")");
             sb.AppendLine(" select " + outItem);
             sb.AppendLine(" into " + tbResult);
