@@ -154,7 +154,7 @@ namespace Dorvitec.Business.ReportBusiness
             sbrSql.AppendLine("select top 0   cast('' as varchar(50)) as 货号,cast('' as varchar(20)) as 颜色编号,");
             for (int i = 0; i < ArrayWarehouseTable.Length; i++) 
             {
-                strWarehouseCol += string.Format(" cast(0 AS INT) as [{0}仓$数量], CAST(0 AS decimal(18, 2)) as [{0}仓$金额],", ArrayWarehouseTable[i]);
+                strWarehouseCol += string.Format(" cast(0 AS INT) as [{0}仓$数量], CAST(0 AS decimal(18, 2)) as [{0}仓$金额],", ArrayWarehouseTable[i].Replace("]", "]]"));
             }    
 
             sbrSql.Append(strWarehouseCol);
@@ -187,7 +187,7 @@ namespace Dorvitec.Business.ReportBusiness
 
             for (int i = 0; i < ArrayCustomerTable.Length; i++)
             {
-                strCustomerCol += string.Format(" CAST(0 AS INT) as [{0}店$数量], CAST(0 AS decimal(18, 2)) as [{0}店$金额],", ArrayCustomerTable[i]);
+                strCustomerCol += string.Format(" CAST(0 AS INT) as [{0}店$数量], CAST(0 AS decimal(18, 2)) as [{0}店$金额],", ArrayCustomerTable[i].Replace("]", "]]"));
             }    
 
             sbrSql.Append(strCustomerCol);
@@ -277,7 +277,7 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 sb.AppendLine(" INSERT INTO " + CreateTabele);
                 sb.AppendLine("        ( 货号,颜色编号, 内长,尺码,吊牌价,品名,\n");//客户
-                sb.AppendFormat(" [{0}仓$数量] ,[{0}仓$金额] ) \n", ArrayWarehouseTable[i]);
+                sb.AppendFormat(" [{0}仓$数量] ,[{0}仓$金额] ) \n", ArrayWarehouseTable[i].Replace("]", "]]"));
                 sb.AppendFormat(" SELECT a.Goods_No ,a.ColorID ,a.Long,GS.Size ,gd.UnitPrice,gd.Goods_Name, \n");
                 sb.Append(" a.数量, a.数量 * gd.UnitPrice as [金额] \n");
                 sb.AppendLine(" FROM [" + tbTempResult + "] a ");
@@ -305,7 +305,7 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 sb.AppendLine(" INSERT INTO " + CreateTabele);
                 sb.AppendLine("        ( 货号 , \n");//客户
-                sb.AppendFormat(" [{0}店$数量] ,[{0}店$金额] ) \n", ArrayCustomerTable[i]);
+                sb.AppendFormat(" [{0}店$数量] ,[{0}店$金额] ) \n", ArrayCustomerTable[i].Replace("]", "]]"));
                 sb.AppendFormat(" SELECT a.Goods_No , \n");
                 sb.Append(" a.数量, a.数量 * gd.UnitPrice as [金额] \n");
                 sb.AppendLine(" FROM [" + tbTempResult + "] a ");
@@ -355,8 +355,8 @@ namespace Dorvitec.Business.ReportBusiness
         /// </summary>
         private string AddItem(string strOutItem)
         {
-            string[] ArrayWarehouseTable = Warehouse_No.Split(',');
-            string[] ArrayCustomerTable= Customer_id.Split(',');
+            string[] ArrayWarehouseTable = Warehouse_No.Replace("]", "]]").Split(',');
+            string[] ArrayCustomerTable= Customer_id.Replace("]", "]]").Split(',');
 
             if (strOutItem.Contains("#仓库合计#"))
             {
@@ -411,13 +411,13 @@ namespace Dorvitec.Business.ReportBusiness
 
                 for (int i = 0; i < ArrayCustomerTable.Length; i++)
                 {
-                    strCustomerAmounts += string.Format(" isnull(b.[{0}店$金额],0) as  '店铺${0}店$金额'  , ", ArrayCustomerTable[i]);
+                    strCustomerAmounts += string.Format(" isnull(b.[{0}店$金额],0) as  [店铺${0}店$金额]  , ", ArrayCustomerTable[i]);
                 }
 
 
                 for (int i = 0; i < ArrayWarehouseTable.Length; i++)
                 {
-                    strWarehouseAmounts += string.Format(" isnull(a.[{0}仓$金额],0)  as  '仓库${0}仓$金额' ", ArrayWarehouseTable[i]);
+                    strWarehouseAmounts += string.Format(" isnull(a.[{0}仓$金额],0)  as  [仓库${0}仓$金额] ", ArrayWarehouseTable[i]);
                     if (i < ArrayWarehouseTable.Length - 1) strWarehouseAmounts += ",";
                 }
 
@@ -431,12 +431,12 @@ namespace Dorvitec.Business.ReportBusiness
 
                 for (int i = 0; i < ArrayCustomerTable.Length; i++)
                 {
-                    strCustomerQtys += string.Format(" isnull(b.[{0}店$数量],0)  as '店铺${0}店$数量' ,", ArrayCustomerTable[i]);
+                    strCustomerQtys += string.Format(" isnull(b.[{0}店$数量],0)  as [店铺${0}店$数量] ,", ArrayCustomerTable[i]);
                 }
 
                 for (int i = 0; i < ArrayWarehouseTable.Length; i++)
                 {
-                    strWarehouseQtys += string.Format(" isnull(a.[{0}仓$数量],0) as '仓库${0}仓$数量' ", ArrayWarehouseTable[i]);
+                    strWarehouseQtys += string.Format(" isnull(a.[{0}仓$数量],0) as [仓库${0}仓$数量] ", ArrayWarehouseTable[i]);
                     if (i < ArrayWarehouseTable.Length - 1) strWarehouseQtys += ",";
                 }
                 strOutItem += strCustomerQtys + strWarehouseQtys;
