@@ -100,8 +100,19 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns></returns>
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                {
+                    da.Connection.Close();
+                }
+                da = null;
+            }
         }
 
         private DataSet pssOpenData()
@@ -484,7 +495,18 @@ namespace Dorvitec.Business.ReportBusiness
                 dsWarehouse = ZipService.Decompress2DataSet(btWarehouse);
             }
 
-            return GetDetail(goods_no, warehouse_no, dsWarehouse);
+            try
+            {
+                return GetDetail(goods_no, warehouse_no, dsWarehouse);
+            }
+            finally
+            {
+                if (da.Connection != null)
+                {
+                    da.Connection.Close();
+                }
+                da = null;
+            }
         }
 
         private static string SqlQuote(string value)
