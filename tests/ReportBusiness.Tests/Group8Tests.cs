@@ -246,7 +246,8 @@ namespace ReportBusiness.Tests
             Assert.Equal(new[] { "卡号", "旧卡号", "姓名", "店铺编号", "店铺简称", "期初积分", "增提积分", "消费积分", "抵减积分", "调整积分", "可用积分",
                 "积分转入", "积分转出", "零售订单积分", "积分余额", "手机" }, Data(ds));
             ReportRun.Has(ReportRun.Received(), "= V02", "And OriginalCustomer = 'C01'", "EXEC p_VipGetIntegral", "@IsUsabeIntegral = 1",
-                "A.VipAddValue_Date >= '" + new DateTime(2024, 1, 1).ToShortDateString() + "'", "FROM IntegralTurnCard a", "GROUP BY 卡号,C.Name,CV.CUSTOMER_ID,CV.ABBREV,C.OldVip\n,  C.Mobiletel");
+                "A.VipAddValue_Date >= '" + new DateTime(2024, 1, 1).ToShortDateString() + "'", "FROM IntegralTurnCard a",
+                "VipAddIntegral_Date >= '" + new DateTime(2024, 1, 1).ToShortDateString() + "'", "IntegralTurnCard_Date >= '" + new DateTime(2024, 1, 1).ToShortDateString() + "'", "GROUP BY 卡号,C.Name,CV.CUSTOMER_ID,CV.ABBREV,C.OldVip\n,  C.Mobiletel");
         }
 
         [Fact]

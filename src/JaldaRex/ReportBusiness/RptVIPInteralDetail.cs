@@ -255,7 +255,7 @@ WHERE POSTED=1
       AND EXISTS(SELECT ID FROM {1} WHERE ID=a.VIP)
       AND VipAddIntegral_Date >= '{2}' AND VipAddIntegral_Date<='{3}' 
  GROUP BY VIP,VipAddIntegralID ,VipAddIntegral_Date
-", TbReport, tbCustomerVipFilter, _DateBegin.AddDays(1).ToShortDateString(), _DateEnd.ToShortDateString() + " 23:59:59");
+", TbReport, tbCustomerVipFilter, _DateBegin.ToShortDateString(), _DateEnd.ToShortDateString() + " 23:59:59");
             da.ExecuteNonQuery(sSql);
             #endregion
             #region 抵减积分
@@ -273,7 +273,7 @@ WHERE A.POSTED=1
       AND EXISTS(SELECT ID FROM {1} WHERE ID=A.VIP_CARD)
       AND A.CheckDate >= '{2}' AND A.CheckDate<='{3}' 
  GROUP BY A.VIP_CARD,A.CHECKID,CheckDate,CUSTOMER_ID
-", TbReport, tbCustomerVipFilter, _DateBegin.AddDays(1).ToShortDateString(), _DateEnd.ToShortDateString() + " 23:59:59");
+", TbReport, tbCustomerVipFilter, _DateBegin.ToShortDateString(), _DateEnd.ToShortDateString() + " 23:59:59");
             da.ExecuteNonQuery(sSql);
             #endregion
 
@@ -291,7 +291,7 @@ WHERE POSTED=1
       AND EXISTS(SELECT ID FROM {1} WHERE ID=a.TurnInCard)
       AND IntegralTurnCard_Date >= '{2}' AND IntegralTurnCard_Date<='{3}' 
  GROUP BY TurnInCard,IntegralTurnCardID ,IntegralTurnCard_Date
-", TbReport, tbCustomerVipFilter, _DateBegin.AddDays(1).ToShortDateString(), _DateEnd.ToShortDateString() + " 23:59:59");
+", TbReport, tbCustomerVipFilter, _DateBegin.ToShortDateString(), _DateEnd.ToShortDateString() + " 23:59:59");
             da.ExecuteNonQuery(sSql);
 
             sSql = string.Format(@"
@@ -306,7 +306,7 @@ WHERE POSTED=1
       AND EXISTS(SELECT ID FROM {1} WHERE ID=a.TurnOutCard)
       AND IntegralTurnCard_Date >= '{2}' AND IntegralTurnCard_Date<='{3}' 
  GROUP BY TurnOutCard,IntegralTurnCardID ,IntegralTurnCard_Date
-", TbReport, tbCustomerVipFilter, _DateBegin.AddDays(1).ToShortDateString(), _DateEnd.ToShortDateString() + " 23:59:59");
+", TbReport, tbCustomerVipFilter, _DateBegin.ToShortDateString(), _DateEnd.ToShortDateString() + " 23:59:59");
             da.ExecuteNonQuery(sSql);
             #endregion
 
@@ -323,7 +323,7 @@ SELECT a.VIP
 WHERE EXISTS(SELECT ID FROM {1} WHERE ID=a.VIP)
       AND InputTime >= '{2}' AND InputTime<='{3}' 
  GROUP BY VIP,BillID ,InputTime
-", TbReport, tbCustomerVipFilter, _DateBegin.AddDays(1).ToShortDateString(), _DateEnd.ToShortDateString() + " 23:59:59");
+", TbReport, tbCustomerVipFilter, _DateBegin.ToShortDateString(), _DateEnd.ToShortDateString() + " 23:59:59");
             da.ExecuteNonQuery(sSql);
             #endregion
             #region 积分余额
@@ -398,17 +398,26 @@ WHERE EXISTS(SELECT ID FROM {1} WHERE ID=a.VIP)
             }
             #region 取数
             string TbReport = Generic.GetTmpTableName();
-            createTmpTable2(TbReport);
-            createQiChu2(TbReport, vip);
-            createZhenTi2(TbReport, vip);
-            createDijian2(TbReport, vip);
-            createXiaoFei2(TbReport, vip);
-            createTiaoZheng2(TbReport, vip);
-            createQiMo2(TbReport, vip);
-            createIntegralTurnCardIn(TbReport, vip);
-            createIntegralTurnCardOut(TbReport, vip);
-            createKS2_RetailOrderIntegral(TbReport, vip);
-            DataTable rstReport = getResult2(TbReport);
+            DataTable rstReport;
+            try
+            {
+                createTmpTable2(TbReport);
+                createQiChu2(TbReport, vip);
+                createZhenTi2(TbReport, vip);
+                createDijian2(TbReport, vip);
+                createXiaoFei2(TbReport, vip);
+                createTiaoZheng2(TbReport, vip);
+                createQiMo2(TbReport, vip);
+                createIntegralTurnCardIn(TbReport, vip);
+                createIntegralTurnCardOut(TbReport, vip);
+                createKS2_RetailOrderIntegral(TbReport, vip);
+                rstReport = getResult2(TbReport);
+            }
+            finally
+            {
+                da.Close();
+                da.ManualConnection = false;
+            }
 
             #endregion
             if (rstReport != null && rstReport.Rows.Count > 1)
