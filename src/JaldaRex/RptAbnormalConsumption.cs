@@ -130,9 +130,9 @@ namespace Dorvitec.Business.ReportBusiness
 
 
             //算出多少月
-            months = GetMonthCount(_DateBegin, _DateEnd);
+            months = Math.Max(GetMonthCount(_DateBegin, _DateEnd), 1);
             //算出多少天
-            days = (_DateEnd - _DateBegin).Days;
+            days = Math.Max((_DateEnd - _DateBegin).Days, 1);
 
             //取得输出项数据
             outItemHelper = Generic.GetOutItem(_DsCondition.Tables["OutItem"]);
@@ -278,8 +278,18 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns></returns>
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                {
+                    da.Connection.Close();
+                }
+            }
         }
         #endregion
 

@@ -258,6 +258,16 @@ namespace ReportBusiness.Tests
         }
 
         [Fact]
+        public void RptAbnormalConsumption_OneDay_DividesByOneDayAndOneMonth()
+        {
+            ReportRun run = new ReportRun().OutItem("a.VIP_Card", "卡号", true).Filter("CustomerVipFilter", "V001", "V002")
+                .Other("dateBegin", "2024-01-15").Other("dateEnd", "2024-01-15");
+
+            Assert.Equal(new[] { "卡号" }, Cols(run.Calculate("RptAbnormalConsumption")));
+            ReportRun.Has(ReportRun.Received(), "cast(a.amountOfAll/1 as decimal(18,2)) as amountOfDay", "cast(a.amountOfAll/1 as decimal(18,2)) as amountOfMonth");
+        }
+
+        [Fact]
         public void RptCostTrack_TracesTheGoodsCostInTheAccountUpToTheCostDate()
         {
             ReportRun run = new ReportRun().Other("CostAccountNo", "CA01").Other("HCostDate", "2024-01-31").Other("Goods_No", "G1001");
