@@ -187,6 +187,12 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendFormat(" AND A.BegainDate >= '{0}'", _DateCardBegin.ToString("yyyy-MM-dd"));
             sb.AppendFormat(" AND A.BegainDate <= '{0}'", _DateCardEnd.ToString("yyyy-MM-dd"));
 
+            if (dtOtherFilter == null)
+            {
+                dtOtherFilter = new DataTable("OtherFilter");
+                dtOtherFilter.Columns.Add("ID");
+                dtOtherFilter.Columns.Add("Data");
+            }
             DataRow[] rows6 = dtOtherFilter.Select("ID = 'YearBegin'");
             if (rows6.Length > 0)
             {
@@ -366,7 +372,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("    INNER JOIN vn_check B ON A.CheckID = B.CheckID ");
             sb.AppendLine("    WHERE B.Posted = 1 ");
             sb.AppendLine("    AND EXISTS(SELECT 1 FROM " + tbCustomerVipFilter + " B WHERE A.Vip = B.ID)");
-            sb.AppendLine("    AND b.CheckDate>='" + _DateBegin.ToShortDateString() + "' and b.CheckDate<='" + _DateEnd.ToShortDateString() + "'");
+            sb.AppendLine("    AND b.CheckDate>='" + _DateBegin.ToShortDateString() + "' and b.CheckDate<='" + _DateEnd.ToShortDateString() + " 23:59:59'");
             sb.AppendLine("    GROUP BY A.Vip");
             sb.AppendLine(")");
             sb.AppendLine("UPDATE A SET A.消费金额 = B.Amount");
@@ -654,6 +660,9 @@ namespace Dorvitec.Business.ReportBusiness
             createQiMo2(tbReport, vip);
 
             DataTable dt= getResult2(tbReport);
+
+            da.Close();
+            da.ManualConnection = false;
 
             if (dt != null && dt.Rows.Count > 0)
             { 

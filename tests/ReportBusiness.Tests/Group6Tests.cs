@@ -312,7 +312,16 @@ namespace ReportBusiness.Tests
             ReportRun.Has(ReportRun.Received(), "= V002", "AND (Customer_ID = 'C01'", "AND A.BegainDate >= '2022-01-01'",
                 "and DatePart(year,BirthDate) >= 1980", "and DatePart(month,BirthDate) <= 6",
                 "@EndDate = '" + Short(2023, 3, 1) + "'", "A.VipAddValue_Date>='" + Short(2023, 3, 2) + "'",
-                "b.CheckDate<='" + Short(2023, 3, 31) + " 23:59:59'", "SET [余额]=ISNULL(期初余额,0)");
+                "b.CheckDate<='" + Short(2023, 3, 31) + " 23:59:59'", "SET [余额]=ISNULL(期初余额,0)",
+                "b.CheckDate>='" + Short(2023, 3, 1) + "' and b.CheckDate<='" + Short(2023, 3, 31) + " 23:59:59'");
+        }
+
+        [Fact]
+        public void RptVipBalance_WithoutOtherFilter_ListsTheBalanceOfTheCards()
+        {
+            ReportRun run = new ReportRun().OutItem("A.卡号", "卡号", true).Filter("CustomerVipFilter", "V001", "V002");
+
+            Assert.Equal(new[] { "卡号" }, ReportRun.Columns(run.Calculate("RptVipBalance").Tables["ReportData"]));
         }
 
         [Fact]
