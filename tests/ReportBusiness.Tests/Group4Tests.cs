@@ -352,7 +352,7 @@ namespace ReportBusiness.Tests
 
             Columns(ds.Tables["ReportData"], "项目", "公司", "日期", "单号", "手工单号", "数量", "单价", "金额");
             Sent("WHERE SaveDate <='" + Jan31 + "'" + Environment.NewLine + " AND  Company_ID ='CO1'" + Environment.NewLine + "     ) " +
-                Environment.NewLine + " AND  Company_ID ='CO1'", "B.Goods_No = 'G1'", "AND w.Company_id= 'CO1'", "a.ChangeDate <= '" + Jan31 + "'",
+                Environment.NewLine + " AND  Company_ID ='CO1'", "B.Goods_No = 'G1'", "AND w.Company_id= 'CO1'", "a.ChangeDate <= '" + Jan31 + "'", "AND b.Goods_No = 'G1'",
                 "','','G1','CO1','2024-01-31'", "( OrderID,公司,项目,单号,单价) VALUES ( '0','CO1','期初','',0 )", "ORDER BY OrderID");
         }
 

@@ -313,6 +313,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("        b.Amount AS 金额");
             sb.AppendLine("FROM    CompanyCostCheckChange a");
             sb.AppendLine("        INNER JOIN CompanyCostCheckChangeDetail b ON a.CostCheckChangeID = b.CostCheckChangeID");
+            sb.AppendLine(@"           AND b.Goods_No = '" + _GoodsNoFilter + "'");
             sb.AppendLine(@"           AND a.ChangeDate > '" + strPreJcDate.Trim() + "'");
             sb.AppendLine(@"           AND a.ChangeDate <= '" + _DateEnd.ToString() + "'");
             if (_CompanyFilter != "")
