@@ -64,6 +64,8 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 da.Open();
             }
+            try
+            {
             sb = new StringBuilder();
             sb.Length = 0;
             sb.AppendLine("select case glb.AccBillType when '盘点单' then '仓库盘点单' else  glb.AccBillType end as 单据类型,glb.AccBillNo as 单号, ");
@@ -292,6 +294,11 @@ namespace Dorvitec.Business.ReportBusiness
             ds.Tables.Add(dtLabel);
             ds.Tables.Add(dtBill);
             return ds;
+            }
+            finally
+            {
+                da.Connection.Close();
+            }
         }
     }
 }
