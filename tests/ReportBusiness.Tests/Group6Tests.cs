@@ -356,7 +356,8 @@ namespace ReportBusiness.Tests
             Starts(ds.Tables[0], "卡号", "上期积分", "本期积分", "积分换购", "积分转入", "积分转出", "零售订单积分", "累计积分", "占比");
             ReportRun.Has(ReportRun.Received(), "= C02", "= C04", "= 女", "AND a.VIP LIKE '%V00%'", "WHERE Sex=a.Sex",
                 "And OriginalCustomer = @Customer_ID", "@Customer_ID = C01", "@InputDateBegin = 2022-01-01",
-                "exec p_VipGetIntegral", "@BeginDate = 2023-03-01", "where ID=Customer_ID", ">=100");
+                "exec p_VipGetIntegral", "@BeginDate = 2023-03-01", "where ID=Customer_ID", ">=100",
+                "left join (select VIP, sum(IntegralAmount) as IntegralAmount from ");
         }
 
         [Fact]

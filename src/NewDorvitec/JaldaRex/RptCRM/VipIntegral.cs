@@ -255,7 +255,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" LEFT JOIN CUSTOMER CV2 ON a.OriginalCustomer=CV2.CUSTOMER_ID");
             
             sb.AppendFormat("left join {0} t1 on t1.VIP=a.VIP \n",tbBeginIntegral);
-            sb.AppendFormat("left join {0} t2 on t2.VIP=a.VIP \n",tbIntegral);
+            sb.AppendFormat("left join (select VIP, sum(IntegralAmount) as IntegralAmount from {0} group by VIP) t2 on t2.VIP=a.VIP \n",tbIntegral);
             sb.AppendFormat("left join {0} t3 on t3.VIP=a.VIP \n",tbIntegralExchange);
             sb.AppendFormat("left join {0} t4 on t4.VIP=a.VIP \n",tbIntegralTurnCardIn);
             sb.AppendFormat("left join {0} t5 on t5.VIP=a.VIP \n",tbIntegralTurnCardOut);
