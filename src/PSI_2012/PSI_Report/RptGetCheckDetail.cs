@@ -31,9 +31,16 @@ namespace Dorvitec.Business.ReportBusiness
         {
             DataSet dsResult = null;
 
-            InitData();
+            try
+            {
+                InitData();
 
-            dsResult = GetResult();
+                dsResult = GetResult();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null) da.Connection.Close();
+            }
 
             return dsResult;
         }
