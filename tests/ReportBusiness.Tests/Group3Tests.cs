@@ -322,7 +322,7 @@ namespace ReportBusiness.Tests
                 "颜色说明", "尺码", "数量", "销售价格", "采购价", "品名" }, Cols(ds));
             string sql = ReportRun.Received();
             ReportRun.Has(sql, "= G1002", "and b.AccBillType='仓库调出单'", "and a.DeliveryID like '%DL3%'", "and b.AccBillType='仓库调入单'",
-                "and a.PureceiptID like '%PR2%'", "b.AccBillNo=d.PuReceiptId and b.AccBillType='厂家收货单'");
+                "and a.PureceiptID like '%PR2%'", "where b.LabelNo=a.LabelNo and b.AccBillType='厂家收货单'");
             Assert.Equal(2, Count(sql, "insert into ##"));
         }
 

@@ -243,8 +243,15 @@ namespace Dorvitec.Business.ReportBusiness
 
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null) da.Connection.Dispose();
+            }
         }
 
         private DataSet pssOpenData()
@@ -805,10 +812,11 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" Update a set");
             sb.AppendLine(" a.Price=case when isnull(e.UnitPrice,0)<>0 then e.UnitPrice else f.WholeSalePrice end");
             sb.AppendLine(" from " + tbTempTable + " a");
-            sb.AppendLine(" inner join GoodsLabelBill b on a.LabelNo=b.LabelNo ");
-            sb.AppendLine(" inner join GoodsLabel c on b.LabelNo=c.LabelNo");
-            sb.AppendLine(" left join PuReceipt d on b.AccBillNo=d.PuReceiptId and b.AccBillType='厂家收货单'");
-            sb.AppendLine(" left join PuReceiptGoods e on d.PuReceiptId=e.PuReceiptId and e.Goods_No=c.Goods_No ");
+            sb.AppendLine(" inner join GoodsLabel c on a.LabelNo=c.LabelNo");
+            sb.AppendLine(" outer apply (select top 1 pg.UnitPrice from GoodsLabelBill b");
+            sb.AppendLine("   inner join PuReceipt d on b.AccBillNo=d.PuReceiptId");
+            sb.AppendLine("   inner join PuReceiptGoods pg on d.PuReceiptId=pg.PuReceiptId and pg.Goods_No=c.Goods_No");
+            sb.AppendLine("   where b.LabelNo=a.LabelNo and b.AccBillType='厂家收货单' and isnull(pg.UnitPrice,0)<>0) e");
             sb.AppendLine(" inner join goods f on c.Goods_No=f.Goods_No");
             da.ExecuteNonQuery(sb.ToString());
         }
