@@ -51,8 +51,18 @@ namespace Dorvitec.Business.ReportBusiness
         {
             DataSet resultDs = null;
             
-            InitData();
+            try
+            {
+                InitData();
                 resultDs = GetResult();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                {
+                    da.Connection.Close();
+                }
+            }
             return resultDs;
         }
 
