@@ -280,6 +280,15 @@ namespace ReportBusiness.Tests
         }
 
         [Fact]
+        public void RptWMS_ShelfUsableStock_WithoutWarehouse_TakesTheShelfStockOfAllWarehouses()
+        {
+            ReportRun run = new ReportRun().OutItem("Goods.Brand", "品牌", false).Filter("GoodsFilter", "G01", "G02").Other("Warehouse_No", "");
+
+            Assert.Equal("可用库存", Data(run.Calculate("RptWMS_ShelfUsableStock"))[14]);
+            Assert.DoesNotContain("C.Warehouse_No = ''", ReportRun.Received());
+        }
+
+        [Fact]
         public void RptWMS_ShelfUsableStock_GetSecondDetail_ListsTheOccupyingDownAdvices()
         {
             DataTable dt = (DataTable)Shelves().Run("RptWMS_ShelfUsableStock", "GetSecondDetail", "W01", "G01", "BK", "70", "M", "SH1");

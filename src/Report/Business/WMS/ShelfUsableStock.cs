@@ -149,7 +149,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" FROM WMS_ShelfStockDetail A");
             sb.AppendLine("     INNER JOIN WMS_Shelf B ON A.ShelfID = B.ShelfID");
             sb.AppendLine("     INNER JOIN WMS_GoodsStorageAreas C ON B.GoodsStorageAreasID = C.GoodsStorageAreasID");
-            sb.AppendLine(" WHERE C.Warehouse_No = '" + SqlEscape(warehouse_no) + "'");
+            sb.AppendLine(String.IsNullOrEmpty(warehouse_no) ? " WHERE 1 = 1" : " WHERE C.Warehouse_No = '" + SqlEscape(warehouse_no) + "'");
             if (!String.IsNullOrEmpty(goodsTable))
                 sb.AppendLine(" AND Exists( SELECT 1 FROM [" + goodsTable + "] WHERE A.Goods_No = ID )");
             if (!String.IsNullOrEmpty(shelfTable))
