@@ -256,7 +256,8 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptZYZDRJ");
 
             Assert.Equal(new[] { "日期", "店铺编号", "店铺简称", "销售数", "零售额", "生意额" }, Head(ds.Tables[0], 6));
-            ReportRun.Has(ReportRun.Received(), "= C002", "BalanceDate>='2024-03-01' and BalanceDate<='2024-03-31 '", "a.tinshop in (select [id] from ");
+            ReportRun.Has(ReportRun.Received(), "= C002", "BalanceDate>='2024-03-01' and BalanceDate<='2024-03-31 '", "a.tinshop in (select [id] from ",
+                "r.ddate=convert(char(10),a.tin_date,120) and r.customer_id=a.tinshop", "r.ddate=convert(char(10),a.pdstock_date,120) and r.customer_id=a.customer_id");
 
             run.Conditions.Tables.Remove("CustomerFilter");
             run.Calculate("RptZYZDRJ");

@@ -60,8 +60,18 @@ namespace Dorvitec.Business.ReportBusiness
 
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                {
+                    da.Connection.Close();
+                }
+            }
         }
 
 
@@ -157,7 +167,7 @@ namespace Dorvitec.Business.ReportBusiness
                 +" from [shoptin] a left join shoptingoods b on a.shoptinid=b.shoptinid "
                 +" where a.tinshop in (select [id] from "+tbCustomerFilter+") and a.posted=1 and a.type=1 and a.tin_date>='"+_DateBegin.ToString("yyyy-MM-dd")
                 +"' and a.tin_date<='"+_DateEnd.ToString("yyyy-MM-dd")
-                +"' and convert(char(10),tin_date,120) not in (select ddate from "+strTbResult+")"
+                +"' and not exists (select 1 from "+strTbResult+" r where r.ddate=convert(char(10),a.tin_date,120) and r.customer_id=a.tinshop)"
                 +" group by convert(char(10),a.tin_date,120),a.tinshop";
             da.ExecuteNonQuery(sql);
 
@@ -186,7 +196,7 @@ namespace Dorvitec.Business.ReportBusiness
                 +" sum(b.quantity) from [dealereturn] a left join dealereturngoods b on a.dealereturnid=b.dealereturnid"
                 +" where a.customer_id in (select [id] from "+tbCustomerFilter
                 +") and a.posted=1 and a.return_date>='"+_DateBegin.ToString("yyyy-MM-dd")+"' and a.return_date<='"+_DateEnd.ToString("yyyy-MM-dd")
-                +"' and convert(char(10),return_date,120) not in (select ddate from "+strTbResult+")"
+                +"' and not exists (select 1 from "+strTbResult+" r where r.ddate=convert(char(10),a.return_date,120) and r.customer_id=a.customer_id)"
                 +" group by convert(char(10),a.return_date,120),a.customer_id";
             da.ExecuteNonQuery(sql);
 
@@ -214,7 +224,7 @@ namespace Dorvitec.Business.ReportBusiness
                 +" sum(b.quantity) from [shoptout] a left join shoptoutgoods b on a.shoptoutid=b.shoptoutid"
                 +" where a.toutshop in (select [id] from "+tbCustomerFilter
                 +") and a.posted=1 and a.tout_date>='"+_DateBegin.ToString("yyyy-MM-dd")+"' and a.tout_date<='"+_DateEnd.ToString("yyyy-MM-dd")
-                +"' and convert(char(10),tout_date,120) not in (select ddate from "+strTbResult+")"
+                +"' and not exists (select 1 from "+strTbResult+" r where r.ddate=convert(char(10),a.tout_date,120) and r.customer_id=a.toutshop)"
                 +" group by convert(char(10),a.tout_date,120),a.toutshop";
             da.ExecuteNonQuery(sql);
 
@@ -240,7 +250,7 @@ namespace Dorvitec.Business.ReportBusiness
                 +" sum(b.quantity) from [shoptin] a left join shoptingoods b on a.shoptinid=b.shoptinid"
                 +" where a.tinshop in (select [id] from "+tbCustomerFilter
                 +") and a.posted=1 and a.type=2 and a.tin_date>='"+_DateBegin.ToString("yyyy-MM-dd")+"' and a.tin_date<='"+_DateEnd.ToString("yyyy-MM-dd")
-                +"' and convert(char(10),tin_date,120) not in (select ddate from "+strTbResult+")"
+                +"' and not exists (select 1 from "+strTbResult+" r where r.ddate=convert(char(10),a.tin_date,120) and r.customer_id=a.tinshop)"
                 +" group by convert(char(10),a.tin_date,120),a.tinshop";
             da.ExecuteNonQuery(sql);
 
@@ -266,7 +276,7 @@ namespace Dorvitec.Business.ReportBusiness
                 +" sum(b.quantity),count(a.balanceid) from [balance] a left join balancegoods b on a.balanceid=b.balanceid"
                 +" where a.customer_id in (select [id] from "+tbCustomerFilter
                 +") and a.posted=1 and a.type=2 and a.balance_date>='"+_DateBegin.ToString("yyyy-MM-dd")+"' and a.balance_date<='"+_DateEnd.ToString("yyyy-MM-dd")
-                +"' and convert(char(10),balance_date,120) not in (select ddate from "+strTbResult+")"
+                +"' and not exists (select 1 from "+strTbResult+" r where r.ddate=convert(char(10),a.balance_date,120) and r.customer_id=a.customer_id)"
                 +" group by convert(char(10),a.balance_date,120),a.customer_id";
             da.ExecuteNonQuery(sql);
 
@@ -294,7 +304,7 @@ namespace Dorvitec.Business.ReportBusiness
                 +" sum(b.quantity),count(a.pdstockid) from [pdstock] a left join pdstockgoods b on a.pdstockid=b.pdstockid"
                 +" where a.customer_id in (select [id] from "+tbCustomerFilter
                 +") and a.posted=1 and a.type=2 and a.pdstock_date>='"+_DateBegin.ToString("yyyy-MM-dd")+"' and a.pdstock_date<='"+_DateEnd.ToString("yyyy-MM-dd")
-                +"' and convert(char(10),pdstock_date,120) not in (select ddate from "+strTbResult+")"
+                +"' and not exists (select 1 from "+strTbResult+" r where r.ddate=convert(char(10),a.pdstock_date,120) and r.customer_id=a.customer_id)"
                 +" group by convert(char(10),a.pdstock_date,120),a.customer_id";
             da.ExecuteNonQuery(sql);
 
