@@ -332,7 +332,8 @@ namespace ReportBusiness.Tests
             Assert.Equal(Cols("通知单号", vertical ? new[] { "退货通知$尺码" } : Sizes("退货通知$"), Sizes("退货$"), Sizes("收退货$"), "退货通知$数量", "退货$数量", "收退货$数量"),
                 ReportRun.Columns(ds.Tables["ReportData"]));
             string sql = ReportRun.Received();
-            ReportRun.Has(sql, "= S02", "= W02", "= G2", "AND a.Esti_Date >= @DateBegin", "@BillID = %RN01%", "SUM(b.S10) Dealereturn$S10", "SUM(c.S10) Pureceipt$S10");
+            ReportRun.Has(sql, "= S02", "= W02", "= G2", "AND a.Esti_Date >= @DateBegin", "@BillID = %RN01%",
+                vertical ? "SUM(CASE WHEN a.Size='S10' THEN b.S10 END) Dealereturn$S10" : "SUM(b.S10) Dealereturn$S10", vertical ? "SUM(CASE WHEN a.Size='S10' THEN c.S10 END) Pureceipt$S10" : "SUM(c.S10) Pureceipt$S10");
             Assert.DoesNotContain("SUM(b.S1) Pureceipt$S1", sql);
         }
 

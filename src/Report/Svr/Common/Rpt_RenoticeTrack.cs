@@ -166,8 +166,8 @@ namespace Dorvitec.Business.ReportBusiness
 
                 colsSizeSum.AppendFormat(",SUM(S{0}) S{0}", i);  //源表按尺码汇总
                 colsName4.AppendFormat(",SUM(a.S{0}) Renotice$S{0}", i);
-                colsName5.AppendFormat(",SUM(b.S{0}) Dealereturn$S{0}", i);
-                colsName6.AppendFormat(",SUM(c.S{0}) Pureceipt$S{0}", i);
+                colsName5.AppendFormat(IsSizeVertical ? ",SUM(CASE WHEN a.Size='S{0}' THEN b.S{0} END) Dealereturn$S{0}" : ",SUM(b.S{0}) Dealereturn$S{0}", i);
+                colsName6.AppendFormat(IsSizeVertical ? ",SUM(CASE WHEN a.Size='S{0}' THEN c.S{0} END) Pureceipt$S{0}" : ",SUM(c.S{0}) Pureceipt$S{0}", i);
                 colsName1.AppendFormat(",SUM(Renotice$S{0}) [退货通知$S{0}]", i);
                 colsName2.AppendFormat(",SUM(Dealereturn$S{0}) [退货$S{0}]", i);
                 colsName3.AppendFormat(",SUM(Pureceipt$S{0}) [收退货$S{0}]", i);
