@@ -98,12 +98,26 @@ namespace Dorvitec.Business.ReportBusiness
         {
             DataSet result = null;
 
-            InitData();
-            
-            GetBillData();
+            try
+            {
+                InitData();
 
-            GetCategoryHorz();
-            result = GetResult();
+                GetBillData();
+
+                GetCategoryHorz();
+                result = GetResult();
+            }
+            finally
+            {
+                if (da != null)
+                {
+                    if (da.Connection != null)
+                    {
+                        da.Connection.Close();
+                    }
+                    da = null;
+                }
+            }
 
             return result;
         }
@@ -229,9 +243,9 @@ namespace Dorvitec.Business.ReportBusiness
                 SB.AppendLine(String.Format("INSERT {0} (A.Customer_ID,A.Date,A.Year,A.Month,A.Day,A.Category, [类别销售${1}$目标] , [类别销售${1}$实际] , [类别销售${1}$达成率])", _CategoryTargetHorzTableTable, Category));
                 SB.AppendLine(" SELECT A.Customer_ID,A.Date,A.Year,A.Month,A.Day ,A.Category, C.Quantity ,D.实际 ,CASE WHEN ISNULL(SUM(C.Quantity), 0) = 0 THEN 0 ELSE CAST(SUM(D.实际) * 1.0 / SUM(C.Quantity) AS NUMERIC(30, 2)) END  ");
                 SB.AppendLine(String.Format("FROM {0} A", _CategoryListTable));
-                SB.AppendLine(String.Format(" LEFT  JOIN {0} C ON C.Customer_ID=A.Customer_ID AND C.Month=A.Month AND C.Day=A.Day AND C.Category=A.Category  ", _CategoryTargetTable));
-                SB.AppendLine(String.Format(" LEFT  JOIN {0} D ON D.Customer_ID=A.Customer_ID AND D.Month=A.Month AND D.Day=A.Day AND D.Category=A.Category ", _CheckTableCategory));
-                SB.AppendLine(String.Format("WHERE A.Category = '{0}' AND A.Customer_ID='{1}' AND A.Month='{2}'  AND A.Day='{3}' \n", Category.Replace("'", "''"), row["Customer_ID"].ToString().Replace("'", "''"), row["Month"].ToString(), row["Day"].ToString()));
+                SB.AppendLine(String.Format(" LEFT  JOIN {0} C ON C.Customer_ID=A.Customer_ID AND C.Year=A.Year AND C.Month=A.Month AND C.Day=A.Day AND C.Category=A.Category  ", _CategoryTargetTable));
+                SB.AppendLine(String.Format(" LEFT  JOIN {0} D ON D.Customer_ID=A.Customer_ID AND D.Year=A.Year AND D.Month=A.Month AND D.Day=A.Day AND D.Category=A.Category ", _CheckTableCategory));
+                SB.AppendLine(String.Format("WHERE A.Category = '{0}' AND A.Customer_ID='{1}' AND A.Year='{4}' AND A.Month='{2}'  AND A.Day='{3}' \n", Category.Replace("'", "''"), row["Customer_ID"].ToString().Replace("'", "''"), row["Month"].ToString(), row["Day"].ToString(), row["Year"].ToString()));
                 SB.AppendLine(" GROUP BY A.Customer_ID,A.Date,A.Year,A.Month,A.Day ,A.Category,C.Quantity ,D.实际 "); 
             }
 
@@ -281,16 +295,16 @@ namespace Dorvitec.Business.ReportBusiness
             string str = "";
             for (int i = 6; i < HorzField.Columns.Count; i++)
             {
-                str += string.Format(" ,SUM(C.{0}) AS {0} ", HorzField.Columns[i].ColumnName);
+                str += string.Format(" ,SUM(C.[{0}]) AS [{0}] ", HorzField.Columns[i].ColumnName);
             }
             SB.AppendFormat(str);
 
             SB.AppendFormat(" INTO " + _ResultTable);
 
             SB.AppendFormat(" From {0} AS D ", _TmpCustomerList);
-            SB.AppendFormat(" LEFT  JOIN {0} A ON D.Customer_ID=A.Customer_ID AND D.Month=A.Month AND D.Day=A.Day ", _CheckTable);
-            SB.AppendFormat(" LEFT  JOIN {0} B ON D.Customer_ID=B.Customer_ID AND D.Month=B.Month AND D.Day=B.Day ", _CustomerTargetTable);
-            SB.AppendFormat(" LEFT  JOIN {0} C ON D.Customer_ID=C.Customer_ID AND D.Month=C.Month AND D.Day=C.Day ", _CategoryTargetHorzTableTable);
+            SB.AppendFormat(" LEFT  JOIN {0} A ON D.Customer_ID=A.Customer_ID AND YEAR(D.Date)=A.Year AND D.Month=A.Month AND D.Day=A.Day ", _CheckTable);
+            SB.AppendFormat(" LEFT  JOIN {0} B ON D.Customer_ID=B.Customer_ID AND YEAR(D.Date)=B.Year AND D.Month=B.Month AND D.Day=B.Day ", _CustomerTargetTable);
+            SB.AppendFormat(" LEFT  JOIN {0} C ON D.Customer_ID=C.Customer_ID AND YEAR(D.Date)=C.Year AND D.Month=C.Month AND D.Day=C.Day ", _CategoryTargetHorzTableTable);
             SB.AppendLine("       LEFT JOIN Customer CT ON D.Customer_ID = CT.Customer_ID");
             SB.AppendLine(" Group BY CT.Region,D.Customer_ID,CT.Abbrev,D.Date,D.Month,D.Day,A.实际");
             SB.AppendLine(" Order BY CT.Region,D.Customer_ID,CT.Abbrev,D.Date,D.Month,D.Day,A.实际");
@@ -307,8 +321,8 @@ namespace Dorvitec.Business.ReportBusiness
             string sumStr = "";
             for (int i = 6; i < HorzField.Columns.Count; i++)
             {
-                fStr += string.Format(" ,SUM(A.{0}) AS {0} ", HorzField.Columns[i].ColumnName);
-                sumStr += string.Format(" ,{0} ", HorzField.Columns[i].ColumnName);
+                fStr += string.Format(" ,SUM(A.[{0}]) AS [{0}] ", HorzField.Columns[i].ColumnName);
+                sumStr += string.Format(" ,[{0}] ", HorzField.Columns[i].ColumnName);
             }
             SB.AppendFormat(fStr);
             if (outItemHelper.OutItem.Length > 0)
