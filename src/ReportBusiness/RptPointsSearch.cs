@@ -114,8 +114,18 @@ namespace Dorvitec.Business.ReportBusiness
 
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                {
+                    da.Connection.Close();
+                }
+            }
         }
         #endregion
         #region 方法
@@ -220,7 +230,8 @@ namespace Dorvitec.Business.ReportBusiness
             else
                 da.ExecuteNonQuery("SELECT [VIP] AS VIP INTO " + TmpTableName + " FROM CustomerVip");
 
-            string sP1 = "EXEC   [p_VipGetIntegral] @VipTable = N'" + TmpTableName + "',@EndDate = N'" + DateTime.Parse(EndDate).ToString("yyyy-MM-dd") + "',@DataTable = N'" + strTbLJJiFei + "'";
+            DateTime dEndDate = string.IsNullOrEmpty(EndDate) ? DateTime.Today : DateTime.Parse(EndDate);
+            string sP1 = "EXEC   [p_VipGetIntegral] @VipTable = N'" + TmpTableName + "',@EndDate = N'" + dEndDate.ToString("yyyy-MM-dd") + "',@DataTable = N'" + strTbLJJiFei + "'";
             da.ExecuteNonQuery(sP1);
         }
 

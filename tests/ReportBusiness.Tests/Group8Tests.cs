@@ -329,6 +329,16 @@ namespace ReportBusiness.Tests
                 "CONVERT(VARCHAR(20),A.SaveDate,23)<'2024-01-31'");
         }
 
+        [Fact]
+        public void RptPointsSearch_WithAnEmptyEndDate_TakesThePointsUpToToday()
+        {
+            ReportRun run = new ReportRun().OutItem("C.Customer_Na", "店铺名称", false).Other("dateEnd", "");
+
+            run.Calculate("RptPointsSearch");
+
+            ReportRun.Has(ReportRun.Received(), "@EndDate = N'" + DateTime.Today.ToString("yyyy-MM-dd") + "'");
+        }
+
         private static ReportRun Analysis()
         {
             return new ReportRun().OutItem("g.Brand", "品牌", true).Filter("GoodsFilter", "G01", "G02").Filter("WarehouseFilter", "W01", "W02")
