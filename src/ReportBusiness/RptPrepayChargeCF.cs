@@ -87,8 +87,18 @@ namespace Dorvitec.Business.ReportBusiness
         #region Public Method
         public DataSet Calculate()
         {
-            this.InitData();
-            return pssOpenData();
+            try
+            {
+                this.InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da.Connection != null)
+                {
+                    da.Connection.Close();
+                }
+            }
         }
         #endregion
         #region 方法
