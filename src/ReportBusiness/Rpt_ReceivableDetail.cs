@@ -284,7 +284,10 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" FROM " + tableName + " A ");
             sb.AppendLine(" GROUP BY a.BillID,a.Manual_ID,a.Warehouse_No,a.Customer_id,a.Warehouse_No,a.Warehouse_Na,a.Customer_id,a.Abbrev,a.Operator");
             sb.AppendLine(" ,a.PostUser,a.Input_Date,a.BillDate ,a.PostedDate,a.Goods_No,a.Goods_name,a.ColorID,a.BalancePrice,a.UnitPrice,a.Discount,a.Size_Class,A.Color,A.Long");
-            return da.ExecuteQueryDataTable(sb.ToString());
+            DataTable dtResult = da.ExecuteQueryDataTable(sb.ToString());
+            da.Close();
+            da.ManualConnection = false;
+            return dtResult;
         }
         #endregion
     }
