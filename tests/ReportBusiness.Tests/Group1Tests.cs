@@ -280,7 +280,7 @@ namespace ReportBusiness.Tests
             string sql = ReportRun.Received();
             HasBill(sql, "OR12");
             ReportRun.Has(sql, "= G1002", "@IsAgent = 1", "@Customer_ID = C001", "@Flag = 1", "@Mode = A", "@PriceType0 = 1", "@PriceType1 = 2",
-                "ISNULL(a.Type, '') IN (@PriceType0, @PriceType1)", "FROM ShopTin a");
+                "ISNULL(a.Type, '') IN (@PriceType0, @PriceType1)", "FROM ShopTin a", "WHERE OrderID = a.OrderID) \n     AND EXISTS (SELECT 1 FROM [");
         }
 
         #region RptOrdersTrack 订单跟踪

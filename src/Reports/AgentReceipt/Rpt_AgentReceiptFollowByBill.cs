@@ -220,6 +220,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("     INNER JOIN DeliveryDetail c ON b.DeliveryGoodsID = c.DeliveryGoodsID");
             sb.AppendLine("WHERE a.Posted = 1 AND a.Type IN (1, 2)");
             sb.AppendFormat("     AND EXISTS (SELECT 1 FROM {0} WHERE OrderID = a.OrderID) \n", tbTempResult);
+            sb.AppendFormat("     AND EXISTS (SELECT 1 FROM [{0}] WHERE ID = b.Goods_No) \n", tbGoodsFilter);
             sb.AppendLine("GROUP BY a.OrderID,  b.Goods_No, c.ColorID, c.Long");
             da.ExecuteNonQuery(sb.ToString());
         }
@@ -250,6 +251,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("     INNER JOIN PuReceiptDetail c ON b.PuReceiptGoodsID = c.PuReceiptGoodsID");
             sb.AppendLine("WHERE a.Posted = 1 AND a.Type = 1");
             sb.AppendFormat("     AND EXISTS (SELECT 1 FROM {0} WHERE OrderID = a.OrderID) \n", tbTempResult);
+            sb.AppendFormat("     AND EXISTS (SELECT 1 FROM [{0}] WHERE ID = b.Goods_No) \n", tbGoodsFilter);
             sb.AppendLine("GROUP BY a.OrderID, b.Goods_No, c.ColorID, c.Long");
             da.ExecuteNonQuery(sb.ToString());
         }
@@ -282,6 +284,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("     INNER JOIN ShopTinDetail c ON b.ShopTinGoodsID = c.ShopTinGoodsID");
             sb.AppendLine("WHERE a.Posted = 1 AND a.Type = 3");
             sb.AppendFormat("     AND EXISTS (SELECT 1 FROM {0} WHERE OrderID = a.OrderID) \n", tbTempResult);
+            sb.AppendFormat("     AND EXISTS (SELECT 1 FROM [{0}] WHERE ID = b.Goods_No) \n", tbGoodsFilter);
             sb.AppendLine("GROUP BY a.OrderID,  b.Goods_No, c.ColorID, c.Long");
             da.ExecuteNonQuery(sb.ToString());
         }
