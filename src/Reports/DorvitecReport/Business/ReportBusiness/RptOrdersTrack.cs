@@ -142,8 +142,15 @@ namespace Dorvitec.Business.ReportBusiness
         //计算
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null) da.Connection.Close();
+            }
         }
         #endregion
 
@@ -406,7 +413,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
 
             string conditionSortingType = "";
-            if (_SortingType.Length > 0)
+            if (_SortingType.Length > 0 && IsValueList(_SortingType))
             {
                 conditionSortingType = "and a.[Type] in (" + _SortingType + ") \n";
                 condition += conditionSortingType;
@@ -439,6 +446,17 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("into " + tbOrderID);
             sb.AppendLine("from " + tbOrders);
             da.ExecuteNonQuery(sb.ToString());
+        }
+
+        private static bool IsValueList(string value)
+        {
+            foreach (string part in value.Split(','))
+            {
+                string item = part.Trim();
+                int n;
+                if (!int.TryParse(item, out n) && !(item.Length > 1 && item[0] == '\'' && item.IndexOf('\'', 1) == item.Length - 1)) return false;
+            }
+            return true;
         }
 
         private static string SqlEscape(string value)
@@ -571,7 +589,14 @@ namespace Dorvitec.Business.ReportBusiness
             }
 
 
-            return da.ExecuteQueryDataTable(sb.ToString());
+            try
+            {
+                return da.ExecuteQueryDataTable(sb.ToString());
+            }
+            finally
+            {
+                da.Connection.Close();
+            }
 
         }
     }
