@@ -30,8 +30,15 @@ namespace Dorvitec.Business.ReportBusiness
         }
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null) { da.Connection.Close(); }
+            }
         }
         #region ********<<Common Logic>>****************
         #region ***<< Private Declaration>>*****
