@@ -134,8 +134,15 @@ namespace Dorvitec.Business.ReportBusiness
         /// </summary>
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null) da.Connection.Close();
+            }
         }
 
         /// <summary>
@@ -461,6 +468,7 @@ namespace Dorvitec.Business.ReportBusiness
 
         private void DropTempTable()
         {
+            sb.Length = 0;
             sb.Append(string.Format(" EXEC p_DropTable {0} ", _TmpBox));
             sb.Append(string.Format(" EXEC p_DropTable {0} ", _TmpDelivery));
             sb.Append(string.Format(" EXEC p_DropTable {0} ", _TmpDeliveryAdvice));
@@ -468,6 +476,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.Append(string.Format(" EXEC p_DropTable {0} ", _TmpBoxCount));
             sb.Append(string.Format(" EXEC p_DropTable {0} ", _TmpShelfDownAdvice));
             sb.Append(string.Format(" EXEC p_DropTable {0} ", _TmpSorting));
+            da.ExecuteNonQuery(sb.ToString());
         }
 
         private DataSet _DsCondition;
