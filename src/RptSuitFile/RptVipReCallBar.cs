@@ -132,12 +132,12 @@ namespace Dorvitec.Business.ReportBusiness
             drs = _DsCondition.Tables["OtherFilter"].Select("ID = 'IntegralBegin'");
             if (drs.Length > 0)
             {
-                strIntegralFilter += " and 积分余额 >= " + Convert.ToDecimal(drs[0]["Data"]).ToString();
+                strIntegralFilter += " and (SELECT SUM(B.积分余额) FROM {0} B WHERE B.卡号 = A.卡号) >= " + Convert.ToDecimal(drs[0]["Data"]).ToString();
             }
             drs = _DsCondition.Tables["OtherFilter"].Select("ID = 'IntegralEnd'");
             if (drs.Length > 0)
             {
-                strIntegralFilter += " and 积分余额 <= " + Convert.ToDecimal(drs[0]["Data"]).ToString();
+                strIntegralFilter += " and (SELECT SUM(B.积分余额) FROM {0} B WHERE B.卡号 = A.卡号) <= " + Convert.ToDecimal(drs[0]["Data"]).ToString();
             }
 
             if (!string.IsNullOrEmpty(customer_ID))
@@ -229,7 +229,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.Length = 0;
             sb.AppendLine("EXEC p_VipGetIntegral ");
             sb.AppendLine(string.Format("    @VipTable = '{0}', -- varchar(50)", tbVip));
-            sb.AppendLine(string.Format("    @EndDate = '{0}', -- varchar(10)", _DateBegin.ToShortDateString()));
+            sb.AppendLine(string.Format("    @EndDate = '{0}', -- varchar(10)", _DateBegin.AddDays(-1).ToShortDateString()));
             sb.AppendLine(string.Format("    @DataTable = '{0}' -- varchar(50)", tbVipAmount));
             da.ExecuteNonQuery(sb.ToString());
 
@@ -305,7 +305,7 @@ WHERE POSTED=1
       AND VipAddIntegral_Date >= '{2}' AND VipAddIntegral_Date<='{3}' 
  GROUP BY VIP,VipAddIntegralID ,VipAddIntegral_Date
 "
-                                     , TbReport, tbCustomerVipFilter, _DateBegin.AddDays(1).ToShortDateString(), _DateEnd.ToShortDateString() + " 23:59:59");
+                                     , TbReport, tbCustomerVipFilter, _DateBegin.ToShortDateString(), _DateEnd.ToShortDateString() + " 23:59:59");
 
             da.ExecuteNonQuery(strMessage);
 
@@ -327,7 +327,7 @@ WHERE A.POSTED=1
       AND A.CheckDate >= '{2}' AND A.CheckDate<='{3}' 
  GROUP BY A.VIP_CARD,A.CHECKID,CheckDate,CUSTOMER_ID
 "
-                                     , TbReport, tbCustomerVipFilter, _DateBegin.AddDays(1).ToShortDateString(), _DateEnd.ToShortDateString() + " 23:59:59");
+                                     , TbReport, tbCustomerVipFilter, _DateBegin.ToShortDateString(), _DateEnd.ToShortDateString() + " 23:59:59");
             da.ExecuteNonQuery(strMessage);
 
             #endregion
@@ -357,7 +357,7 @@ WHERE A.POSTED=1
             sbResult.AppendLine(" ) as R2 on R1.VIP = R2.VIP and R1.Call_Date = R2.MaxDate) as R on R.VIP = A.卡号");
             sbResult.AppendLine(" where 1=1 ");
             sbResult.AppendLine(strBrithDateFilter);
-            sbResult.AppendLine(strIntegralFilter);
+            sbResult.AppendLine(string.Format(strIntegralFilter ?? "", TbReport));
             if (outItemHelper.GroupItem.Trim() == "")
             {
                  sbResult.AppendLine("group by RTRIM(卡号),R.CallID");

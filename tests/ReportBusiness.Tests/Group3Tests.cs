@@ -366,7 +366,8 @@ namespace ReportBusiness.Tests
 
             Assert.Equal(new[] { "VIP", "姓名", "积分余额", "马上操作" }, Cols(ds));
             ReportRun.Has(ReportRun.Received(), "= V002", "@Customer_ID = C001", "WHERE Customer_ID = @Customer_ID", "EXEC p_VipGetIntegral",
-                " and C.BirthDate >= '", "and 积分余额 >= 100", "and 积分余额 <= 500", "GROUP BY  C.VipName,RTRIM(卡号)");
+                " and C.BirthDate >= '", "WHERE B.卡号 = A.卡号) >= 100", "WHERE B.卡号 = A.卡号) <= 500", "GROUP BY  C.VipName,RTRIM(卡号)",
+                "@EndDate = '" + new DateTime(2023, 12, 31).ToShortDateString() + "'", "VipAddIntegral_Date >= '" + new DateTime(2024, 1, 1).ToShortDateString() + "'");
         }
 
         [Fact]
