@@ -56,8 +56,18 @@ namespace Dorvitec.Business.ReportBusiness
 
         public DataSet Calculate()
         {
-            this.InitData();
-            return pssOpenData();
+            try
+            {
+                this.InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                {
+                    da.Connection.Close();
+                }
+            }
         }
 
         private DataSet pssOpenData()
