@@ -199,8 +199,18 @@ namespace Dorvitec.Business.ReportBusiness
 
         public DataTable Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                {
+                    da.Connection.Dispose();
+                }
+            }
         }
 
         private void CreateTempTable()
