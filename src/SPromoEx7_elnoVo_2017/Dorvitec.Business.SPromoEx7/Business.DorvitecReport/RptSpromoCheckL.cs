@@ -175,9 +175,19 @@ namespace Dorvitec.Business.ReportBusiness
         /// </summary>
         public DataSet Calculate()
         {
-            InitData();
+            try
+            {
+                InitData();
 
-            return pssOpenData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                {
+                    da.Connection.Close();
+                }
+            }
         }
 
         /// <summary>
