@@ -268,6 +268,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("LEFT JOIN DictColor e On a.ColorID = e.ColorID");
 
             DataSet dataRead = da.ExecuteQueryDataSet(sb.ToString());
+            da.ExecuteNonQuery(string.Format(" EXEC p_DropTable {0} ", tmp));
 
             return dataRead;
         }
@@ -402,6 +403,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("LEFT JOIN DictColor e On A.ColorID = e.ColorID");
             sb.AppendLine(string.Format("WHERE a.Goods_No = '{0}'", goods_No));
             DataSet dataReturn = da.ExecuteQueryDataSet(sb.ToString());
+            da.ExecuteNonQuery(string.Format(" EXEC p_DropTable {0} ", stockTmpTable));
 
             return dataReturn;
         }
@@ -427,6 +429,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("LEFT JOIN DictColor e On A.ColorID = e.ColorID");
             sb.AppendLine(string.Format("WHERE a.Goods_No = '{0}'", goods_No));
             DataSet dataReturn = da.ExecuteQueryDataSet(sb.ToString());
+            da.ExecuteNonQuery(string.Format(" EXEC p_DropTable {0} ", stockTmpTable));
 
             return dataReturn;
         }
@@ -821,6 +824,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.Append(string.Format(" EXEC p_DropTable {0} ", _TmpWarehouseStock));
             sb.Append(string.Format(" EXEC p_DropTable {0} ", _TmpWareReturn));
             sb.Append(string.Format(" EXEC p_DropTable {0} ", _TmpPuReturn));
+            da.ExecuteNonQuery(sb.ToString());
         }
     }
 }
