@@ -286,6 +286,8 @@ namespace Dorvitec.Business.ReportBusiness
             sbSql.AppendLine(" FROM [" + tempResultTable + "] A ");
             sbSql.AppendLine("      INNER JOIN [" + tempPreReceiptTable + "] B ON A.PreReceiptID  = B.PreReceiptID AND A.Goods_No = B.Goods_No");
             sbSql.AppendLine("          AND A.ColorID = B.ColorID AND A.Long = B.Long ");
+            sbSql.AppendLine(" WHERE NOT EXISTS( SELECT 1 FROM [" + tempResultTable + "] X WHERE X.PreReceiptID = A.PreReceiptID AND X.Goods_No = A.Goods_No AND X.ColorID = A.ColorID AND X.Long = A.Long");
+            sbSql.AppendLine("          AND ( X.QualityCheckID < A.QualityCheckID OR ( X.QualityCheckID = A.QualityCheckID AND X.QCID < A.QCID ) ) )");
 
             da.ExecuteNonQuery(sbSql.ToString());
 
@@ -301,6 +303,8 @@ namespace Dorvitec.Business.ReportBusiness
         {
             DataSet ds = null;
 
+            try
+            {
             InitData();
 
             StringBuilder sbSql = new StringBuilder();
@@ -409,6 +413,11 @@ namespace Dorvitec.Business.ReportBusiness
             #endregion
 
             return ds;
+            }
+            finally
+            {
+                if (da != null && da.Connection != null) da.Connection.Dispose();
+            }
         }
 
         /// <summary>
