@@ -64,8 +64,19 @@ namespace Dorvitec.Business.ReportBusiness
         {
             DataSet ds = null;
 
-            InitData();
-            ds = GetResult();
+            try
+            {
+                InitData();
+                ds = GetResult();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                {
+                    da.Connection.Dispose();
+                }
+                da = null;
+            }
             return ds;
         }
 
