@@ -397,7 +397,8 @@ namespace ReportBusiness.Tests
             Assert.Equal(new[] { "仓库编号", "仓库名称", "货号", "货品名称", "颜色编号", "颜色说明", "内长", "尺码", "品牌", "总库存$箱", "总库存$散",
                 "总库存$合", "货架库存$箱", "货架库存$散", "货架库存$合", "自由库存$箱", "自由库存$散", "自由库存$合", "建议未下", "货架可用",
                 "待发$箱", "待发$散", "待发$合", "可用库存$货架", "可用库存$总可用" }, Cols(ds));
-            ReportRun.Has(ReportRun.Received(), "= G1002", "= W02", "FieldName = 'S10'", "ISNULL(m.S10,0) AS UsableStock", "a.Size AS 尺码,  g.Brand AS [品牌]");
+            ReportRun.Has(ReportRun.Received(), "= G1002", "= W02", "FieldName = 'S10'", "ISNULL(m.S10,0) AS UsableStock", "a.Size AS 尺码,  g.Brand AS [品牌]",
+                "OR (d.S10 <> 0 AND d.S10 IS NOT NULL)", "OR (m.S10 <> 0 AND m.S10 IS NOT NULL)");
         }
 
         [Theory]

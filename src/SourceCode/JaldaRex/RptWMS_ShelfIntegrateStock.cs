@@ -449,8 +449,9 @@ namespace Dorvitec.Business.ReportBusiness
                 sb.AppendLine(string.Format("Left Join {0} l On l.Goods_No = a.Goods_No And l.ColorID = a.ColorID AND l.Long = a.Long AND a.Warehouse_No = l.Warehouse_No", _TmpShelfDownCommittedTotal));
                 sb.AppendLine(string.Format("Left Join {0} m On m.Goods_No = a.Goods_No And m.ColorID = a.ColorID AND m.Long = a.Long AND a.Warehouse_No = m.Warehouse_No", _TmpWarehouseUsableStock));
                 sb.AppendLine(string.Format("WHERE (b.S{0} <> 0 AND b.S{0} IS NOT NULL) OR (c.S{0} <> 0 AND c.S{0} IS NOT NULL)", i));
-                sb.AppendLine(string.Format("AND (d.S{0} <> 0 AND d.S{0} IS NOT NULL) OR (e.S{0} <> 0 AND e.S{0} IS NOT NULL)", i));
-                sb.AppendLine(string.Format("AND (f.S{0} <> 0 AND f.S{0} IS NOT NULL) OR (h.S{0} <> 0 AND h.S{0} IS NOT NULL) \n", i));
+                sb.AppendLine(string.Format("OR (d.S{0} <> 0 AND d.S{0} IS NOT NULL) OR (e.S{0} <> 0 AND e.S{0} IS NOT NULL)", i));
+                sb.AppendLine(string.Format("OR (f.S{0} <> 0 AND f.S{0} IS NOT NULL) OR (h.S{0} <> 0 AND h.S{0} IS NOT NULL)", i));
+                sb.AppendLine(string.Format("OR (l.S{0} <> 0 AND l.S{0} IS NOT NULL) OR (m.S{0} <> 0 AND m.S{0} IS NOT NULL) \n", i));
             }
             da.ExecuteNonQuery(sb.ToString());
         }
