@@ -280,8 +280,23 @@ namespace Dorvitec.Business.ReportBusiness
         {
             DataSet ds = null;
 
-            InitData();
-            ds = CalcDeliveryData();
+            try
+            {
+                InitData();
+                ds = CalcDeliveryData();
+            }
+            finally
+            {
+                if (da != null)
+                {
+                    if (da.Connection != null)
+                    {
+                        da.Connection.Close();
+                        da.Connection.Dispose();
+                    }
+                    da = null;
+                }
+            }
 
             return ds;
         }
