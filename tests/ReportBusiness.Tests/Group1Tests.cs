@@ -406,6 +406,21 @@ namespace ReportBusiness.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
+        public void Rpt_Warehouse_Pureceipt2_WithoutGroupItems_AddsTheCostToAGroupByOnly(bool isVertical)
+        {
+            ReportRun run = new ReportRun().Other("IsVerticalSize", isVertical ? "1" : "0").Placeholders("#尺码#", "#实际成本金额#");
+
+            DataSet ds = run.Calculate("Rpt_Warehouse_Pureceipt2");
+
+            Assert.Contains("差异数$实际成本金额", ReportRun.Columns(ds.Tables["ReportData"]));
+            string sql = ReportRun.Received();
+            if (isVertical) ReportRun.Has(sql, "GROUP BY a.Size\n,co.CostPrice");
+            else Assert.DoesNotContain(",co.CostPrice", sql);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
         public void RptPuReceiptBy3_JoinsTheActualCostLikeItsSibling(bool isVertical)
         {
             ReportRun run = Bill(new ReportRun(), "PR12").OutItem("a.PuReceiptID", "单号", true).OutItem("a.Goods_No", "货号", true)

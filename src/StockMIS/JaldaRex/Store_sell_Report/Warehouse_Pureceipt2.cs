@@ -352,13 +352,15 @@ namespace Dorvitec.Business.ReportBusiness {
             if (_IsSizeVertical) {//尺码竖排
                 strOutItem = strOutItem.Replace("#尺码#", "a.Size AS 尺码");
                 if (string.IsNullOrEmpty(strGroupBy)) {
+                    strGroupBy = "GROUP BY a.Size";
                     if (strOutItem.Contains("结算金额") || strOutItem.Contains("结算价")) {
-                        strGroupBy = "GROUP BY a.Size,a.原单数$BalancePrice,a.实收数$BalancePrice";
+                        strGroupBy += ",a.原单数$BalancePrice,a.实收数$BalancePrice";
                     }
                     strOrderBy = "ORDER BY a.Size";
                 } else {
+                    strGroupBy += ", a.Size";
                     if (strOutItem.Contains("结算金额") || strOutItem.Contains("结算价")) {
-                        strGroupBy += ", a.Size,a.原单数$BalancePrice,a.实收数$BalancePrice";
+                        strGroupBy += ",a.原单数$BalancePrice,a.实收数$BalancePrice";
                     }
                     strOrderBy += ", a.Size";
                 }
@@ -442,7 +444,7 @@ namespace Dorvitec.Business.ReportBusiness {
             }
 
             sb.AppendLine(strGroupBy);
-            if (outItemHelper.OutItem.Contains("实际成本")) {
+            if (outItemHelper.OutItem.Contains("实际成本") && !string.IsNullOrEmpty(strGroupBy)) {
                 sb.AppendLine(",co.CostPrice");
             }
             sb.AppendLine(strOrderBy);
