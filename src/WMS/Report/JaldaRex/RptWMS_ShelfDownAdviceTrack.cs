@@ -445,7 +445,7 @@ namespace Dorvitec.Business.ReportBusiness
             sbSql.Length = 0;
             sbSql.AppendLine(@" SELECT A.Warehouse_No As 仓库编号, Warehouse.Warehouse_Na As 仓库名称, A.ShelfDownAdviceID As 下架建议单号, ");
             sbSql.AppendLine(@"        A.ShelfDownAdviceDate As 建议日期, A.Goods_No As 货号, Goods.Goods_Name As 品名, ");
-            sbSql.AppendLine(@"        A.ColorID As 颜色编号, GC.Color As 颜色说明, A.Long As 内长, A.StorageAreasNo As 库位编号, ");
+            sbSql.AppendLine(@"        A.ColorID As 颜色编号, GC.Color As 颜色说明, A.Long As 内长, A.[Size] As 尺码, A.StorageAreasNo As 库位编号, ");
             sbSql.AppendLine(@"        A.StorageAreasName As 库位说明, A.ShelfID As 货架内部编号, WSH.ShelfNo As 货架编号, WSH.ShelfName As 货架名称" + strOutItem + @",");
             sbSql.AppendLine(@"        AQuantity As 下架建议数$数量,");
             sbSql.AppendLine(@"        BQuantity As PDA分配数$数量,");
