@@ -91,6 +91,8 @@ namespace Dorvitec.Business.ReportBusiness
             da.Connection = da.NewConnection();
             if (da.Connection.State == ConnectionState.Closed)
                 da.Open();
+            try
+            {
             //生成过渡表(供透过程序生成表头时使用)
             string strTableName = Generic.GetTmpTableName();
             strSql.Length = 0;
@@ -208,6 +210,11 @@ namespace Dorvitec.Business.ReportBusiness
             //生成报表
             dtReport = Generic.BuildPageDataTable(da, strTableName1);
             return dtReport;
+            }
+            finally
+            {
+                da.Connection.Close();
+            }
         }
         /// <summary>
         /// 查询具体出货,退货,零售,调出,调入信息
@@ -225,6 +232,8 @@ namespace Dorvitec.Business.ReportBusiness
             DataTable dtView = new DataTable();
             if (da.Connection.State == ConnectionState.Closed)
                 da.Open();
+            try
+            {
 
             //转义SQL字符串中的单引号
             Customer_ID = EscapeSqlText(Customer_ID);
@@ -255,6 +264,11 @@ namespace Dorvitec.Business.ReportBusiness
                 dtView = GetShopTinDetail(da, Customer_ID, deBegin, deEnd);
             }
             return dtView;
+            }
+            finally
+            {
+                da.Connection.Close();
+            }
         }
 
         /// <summary>
