@@ -247,8 +247,20 @@ namespace Dorvitec.Business.ReportBusiness
         public DataSet Calculate()
         {
             DataSet dsResult = null;
-            this.InitData();
-            dsResult = CalcDeliveryData();
+            try
+            {
+                this.InitData();
+                dsResult = CalcDeliveryData();
+            }
+            finally
+            {
+                if (da != null)
+                {
+                    if (da.Connection != null)
+                        da.Connection.Dispose();
+                    da = null;
+                }
+            }
             return dsResult;
         }
 
