@@ -462,7 +462,7 @@ namespace ReportBusiness.Tests
 
             HasColumns(ds.Tables["ReportData"], "厂商", "货号", sizeColumn, "结算额", "__SizeClass__");
             string sql = Sent("= W02", "= G2", "= P02", "sum(a.Quantity * a.balancePrice) as 结算额", sizePart,
-                "a.receipt_date>='" + Jan1.ToShortDateString() + "'", "a.Input_Date<='" + new DateTime(2024, 3, 31).ToShortDateString() + "'",
+                "a.receipt_date>='" + Jan1.ToShortDateString() + "'", "a.Input_Date<'" + new DateTime(2024, 4, 1).ToShortDateString() + "'",
                 "a.Pureturnid ='PR1'", "a.operator ='li'", "a.posted =1", "a.JiZhang = 1");
             Assert.DoesNotContain("b.balancePrice) as 结算额", sql);
         }

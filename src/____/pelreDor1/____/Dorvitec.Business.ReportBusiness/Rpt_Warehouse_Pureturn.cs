@@ -25,9 +25,19 @@ namespace Dorvitec.Business.ReportBusiness
         }
         public DataSet Calculate()
         {
-            InitData();
-            GetBillData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                GetBillData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                {
+                    da.Connection.Close();
+                }
+            }
         }
         private static string SqlEscape(string value)
         {
@@ -91,7 +101,7 @@ namespace Dorvitec.Business.ReportBusiness
                 rows = tbOtherFilter.Select("ID = 'postDateEnd'");
                 if (rows.Length > 0)
                 {
-                    _otherFilter += string.Format(" and a.postedDate<='{0}'", ConvertService.ConvertToDateTime(rows[0]["Data"]).ToShortDateString());
+                    _otherFilter += string.Format(" and a.postedDate<'{0}'", ConvertService.ConvertToDateTime(rows[0]["Data"]).AddDays(1).ToShortDateString());
                 }
                 rows = tbOtherFilter.Select("ID = 'inputDateBegin'");
                 if (rows.Length > 0)
@@ -101,7 +111,7 @@ namespace Dorvitec.Business.ReportBusiness
                 rows = tbOtherFilter.Select("ID = 'inputDateEnd'");
                 if (rows.Length > 0)
                 {
-                    _otherFilter += string.Format(" and a.Input_Date<='{0}'", ConvertService.ConvertToDateTime(rows[0]["Data"]).ToShortDateString());
+                    _otherFilter += string.Format(" and a.Input_Date<'{0}'", ConvertService.ConvertToDateTime(rows[0]["Data"]).AddDays(1).ToShortDateString());
                 }
                 rows = tbOtherFilter.Select("ID = 'billID'");
                 if (rows.Length > 0)
