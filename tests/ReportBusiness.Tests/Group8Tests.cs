@@ -448,7 +448,8 @@ namespace ReportBusiness.Tests
             Assert.Equal(new[] { "券号", "状态", "生意额" }, Data(ds));
             ReportRun.Has(ReportRun.Received(), "= C02", "= C04", "= V02", "FROM TokenCoil a", "FROM DiscountTicket a", "INNER JOIN ", "vip on a.VIP =vip.ID",
                 "@TokenCoilID = T1", "@TokenCoilIDEnd = T9", "AND a.Posted = 1 AND a.Depose = 0", "a.TakeEffectDt >= '" + new DateTime(2024, 1, 1) + "'",
-                "b.CheckDate <= '" + new DateTime(2024, 2, 29) + "'", "GROUP BY  a.TokenCoilID, a.状态");
+                "b.CheckDate <= '" + new DateTime(2024, 2, 29) + "'", "GROUP BY  a.TokenCoilID, a.状态",
+                "max(b.DiscountPrice) as DiscountPrice");
         }
 
         [Fact]

@@ -425,12 +425,12 @@ namespace Dorvitec.Business.ReportBusiness
         void GetPriceAmount()
         {
             sb.Length = 0;
-            sb.AppendLine(" SELECT sum(isnull(b.Pre_DiscountPrice,0) * b.Quantity) as Pre_DiscountPriceAmout,b.DiscountPrice,a.CheckID,a.CheckDate,a.VIP_Card ,sum(b.DiscountPrice*b.Quantity) as 生意额 ");
+            sb.AppendLine(" SELECT sum(isnull(b.Pre_DiscountPrice,0) * b.Quantity) as Pre_DiscountPriceAmout,max(b.DiscountPrice) as DiscountPrice,a.CheckID,a.CheckDate,a.VIP_Card ,sum(b.DiscountPrice*b.Quantity) as 生意额 ");
             sb.AppendLine(" INTO " + tbTmpTable + " from vn_Check a ");
             sb.AppendLine(" inner join vn_CheckGoods b on a.CheckID=b.CheckID ");
             sb.AppendLine(" where a.Posted=1 ");
             sb.AppendLine(" and Exists(select 1 from " + tbTmpBillData + " where CheckID=a.CheckID )  ");
-            sb.AppendLine(" group by a.CheckID,a.CheckDate,a.VIP_Card,b.DiscountPrice");
+            sb.AppendLine(" group by a.CheckID,a.CheckDate,a.VIP_Card");
 
             da.ExecuteNonQuery(sb.ToString());
         }
