@@ -457,6 +457,14 @@ namespace ReportBusiness.Tests
             ReportRun.Has(sql, "= G1002", "= W01", "= %Tom%", "AND a.Balance_Date >= @DateBegin", isVertical ? "vgz.FieldName = a.Size" : "ISNULL(SUM(a.S10),0)");
         }
 
+        [Fact]
+        public void RptWarehouseBalance_RunsWithoutOtherFilters()
+        {
+            ReportRun run = new ReportRun().OutItem("a.BalanceID", "损益单号", true).Filter("WarehouseFilter", "W01", "W02");
+
+            Assert.Equal(new[] { "损益单号" }, Head(run.Calculate("RptWarehouseBalance").Tables["ReportData"], 1));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]

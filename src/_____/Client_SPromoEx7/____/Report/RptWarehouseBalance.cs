@@ -54,9 +54,12 @@ namespace Dorvitec.Business.ReportBusiness
             else
                 tbWarehouseFilter = Generic.GetWarehouseFilterByRight(da, null, _UserNo);
 
-            DataRow[] rows = _DsCondition.Tables["OtherFilter"].Select("ID = 'IsVertical'");
-            if (rows.Length > 0)
-                _IsVertical = DataConvert.ToBool(rows[0]["Data"]);
+            if (_DsCondition.Tables.Contains("OtherFilter"))
+            {
+                DataRow[] rows = _DsCondition.Tables["OtherFilter"].Select("ID = 'IsVertical'");
+                if (rows.Length > 0)
+                    _IsVertical = DataConvert.ToBool(rows[0]["Data"]);
+            }
 
             outItemHelper = Generic.GetOutItem(_DsCondition.Tables["OutItem"]);
         }
