@@ -115,8 +115,24 @@ namespace Dorvitec.Business.ReportBusiness
         #region 调用入口
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                ReleaseConnection();
+            }
+        }
+
+        private void ReleaseConnection()
+        {
+            if (da != null && da.Connection != null)
+            {
+                da.Connection.Dispose();
+            }
+            da = null;
         }
         #endregion
 
@@ -715,6 +731,8 @@ namespace Dorvitec.Business.ReportBusiness
                 }
             }
             DataSet dsDate = null;
+            try
+            {
 
            
             if (detailType == "Purchase")
@@ -726,6 +744,11 @@ namespace Dorvitec.Business.ReportBusiness
             else if (detailType == "PuReturn")
                 dsDate = GetPuReturnDetail(SupplyID, goodsNo, colorID, Long);
             return dsDate.Tables[0];
+            }
+            finally
+            {
+                ReleaseConnection();
+            }
         }
 
         private static string SqlEscape(string value)
