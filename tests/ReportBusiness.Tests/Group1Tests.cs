@@ -484,6 +484,14 @@ namespace ReportBusiness.Tests
         }
 
         [Fact]
+        public void RptShopTinBy1_RunsWithoutOtherFilters()
+        {
+            ReportRun run = new ReportRun().OutItem("a.ShopTinID", "收货单号", true).Filter("CustomerFilter", "C001", "C002");
+
+            Assert.Equal(new[] { "收货单号" }, Head(run.Calculate("RptShopTinBy1").Tables["ReportData"], 1));
+        }
+
+        [Fact]
         public void Rpt_WarehouseInfo_ListsTheFilteredWarehouses()
         {
             ReportRun run = new ReportRun().OutItem("w.Warehouse_No", "仓库编号", true).OutItem("e.Company_Name", "公司", true)

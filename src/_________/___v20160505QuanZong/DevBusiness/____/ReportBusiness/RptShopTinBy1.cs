@@ -69,7 +69,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
 
             DataRow[] drs;
-            drs = _DsCondition.Tables["OtherFilter"].Select("ID = 'IsVertical'");
+            drs = _DsCondition.Tables.Contains("OtherFilter") ? _DsCondition.Tables["OtherFilter"].Select("ID = 'IsVertical'") : new DataRow[0];
             if (drs.Length != 0)
             {
                 _IsVertical = DataConvert.ToBool(drs[0]["Data"]);
