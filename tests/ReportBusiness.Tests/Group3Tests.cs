@@ -460,8 +460,20 @@ namespace ReportBusiness.Tests
             Assert.Equal(new[] { "配货单号", "内长", "尺码", "配货数", "出货数", "配出差" }, Cols(ds));
             ReportRun.Has(ReportRun.Received(), "= C002", "= W02", "@Posted = 1", "@BillDateBegin = 2024-01-01", "@PostedDateEnd = 2024-01-30",
                 "A.出货审核人,A.货号,A.颜色编号,A.内长,GS.Size AS Size", "A.货号,A.颜色编号,A.内长,GS.Size,GS.DisplayIndex",
-                "LEFT JOIN ##", " B ON A.配货单号=B.配货单号 AND A.货号=B.货号 AND A.颜色编号=B.颜色编号 AND A.内长=B.内长 AND A.Size=B.Size",
+                "LEFT JOIN (SELECT 配货单号,MAX(出货单) AS 出货单", "GROUP BY 配货单号,货号,颜色编号,内长,Size,DisplayIndex) B ON A.配货单号=B.配货单号 AND A.货号=B.货号 AND A.颜色编号=B.颜色编号 AND A.内长=B.内长 AND A.Size=B.Size",
                 "GROUP BY  A.配货单号, A.内长,A.Size", "HAVING ISNULL(SUM(A.配货数),0) - ISNULL(SUM(B.出货数),0)<>0");
+        }
+
+        [Fact]
+        public void RptSortingAndDeliveryDifference_SumsTheDeliveriesOfEachSorting_BeforeTheJoin()
+        {
+            ReportRun run = new ReportRun().OutItem("a.配货单号", "配货单号", true).OutItem("b.出货单", "出货单", true);
+            run.Placeholders("#尺码#").Other("IsVerticalSize", "0");
+
+            run.Calculate("RptSortingAndDeliveryDifference");
+
+            ReportRun.Has(ReportRun.Received(), "left join (select 配货单号,max(出货单) as 出货单",
+                "sum(出货数$合计) as 出货数$合计 from ##", "group by 配货单号,货号,颜色编号,内长) b on a.配货单号=b.配货单号");
         }
 
         [Fact]

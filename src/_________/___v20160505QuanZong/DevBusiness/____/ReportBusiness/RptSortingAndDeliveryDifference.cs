@@ -247,12 +247,13 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(", isnull(sum(a.配货数$合计),0)-isnull(sum(b.出货数$合计),0) as  配出差$合计");
             sb.AppendLine(" Into " + tableOneName);
             sb.AppendFormat("from {0} a \n", tbSorting);
+            string deliverySrc = string.Format("(select 配货单号,max(出货单) as 出货单,max(出货日期) as 出货日期,max(出货审核日期) as 出货审核日期,max(出货人) as 出货人,max(出货审核人) as 出货审核人,货号,颜色编号,内长,{0},sum(出货数$合计) as 出货数$合计 from {1} group by 配货单号,货号,颜色编号,内长)", SizeField.GetSizeSinglSumField(intSizeCount, "出货数$", "出货数$"), tbDelivery);
             if(IsComplete){
-                sb.AppendFormat("inner join {0} b on a.配货单号=b.配货单号 and a.货号=b.货号 and a.颜色编号=b.颜色编号 and a.内长=b.内长  \n", tbDelivery);
+                sb.AppendFormat("inner join {0} b on a.配货单号=b.配货单号 and a.货号=b.货号 and a.颜色编号=b.颜色编号 and a.内长=b.内长  \n", deliverySrc);
             }
             else
             {
-                sb.AppendFormat("left join {0} b on a.配货单号=b.配货单号 and a.货号=b.货号 and a.颜色编号=b.颜色编号 and a.内长=b.内长  \n", tbDelivery);
+                sb.AppendFormat("left join {0} b on a.配货单号=b.配货单号 and a.货号=b.货号 and a.颜色编号=b.颜色编号 and a.内长=b.内长  \n", deliverySrc);
             }
             sb.AppendLine("inner join Goods g on g.Goods_No=a.货号");
             sb.AppendLine("inner join vGoodsColor vg on vg.Goods_No=a.货号 and vg.ColorID=a.颜色编号");
@@ -326,13 +327,14 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(",SUM(ISNULL(A.配货数,0)) 配货数,SUM(ISNULL(B.出货数,0)) 出货数,SUM(ISNULL(A.配货数,0))-SUM(ISNULL(B.出货数,0)) 配出差");
             sb.AppendLine("INTO " + tableSumName);
             sb.AppendFormat("FROM {0} A \n", tbSotingSorted);
+            string deliverySortedSrc = string.Format("(SELECT 配货单号,MAX(出货单) AS 出货单,MAX(出货日期) AS 出货日期,MAX(出货审核日期) AS 出货审核日期,MAX(出货人) AS 出货人,MAX(出货审核人) AS 出货审核人,货号,颜色编号,内长,Size,DisplayIndex,SUM(ISNULL(出货数,0)) AS 出货数 FROM {0} GROUP BY 配货单号,货号,颜色编号,内长,Size,DisplayIndex)", tbDeliverySorted);
             if (IsComplete)
             {
-                sb.AppendFormat("INNER JOIN {0} B ON A.配货单号=B.配货单号 AND A.货号=B.货号 AND A.颜色编号=B.颜色编号 AND A.内长=B.内长 AND A.Size=B.Size AND A.DisplayIndex=B.DisplayIndex \n", tbDeliverySorted);
+                sb.AppendFormat("INNER JOIN {0} B ON A.配货单号=B.配货单号 AND A.货号=B.货号 AND A.颜色编号=B.颜色编号 AND A.内长=B.内长 AND A.Size=B.Size AND A.DisplayIndex=B.DisplayIndex \n", deliverySortedSrc);
             }
             else
             {
-                sb.AppendFormat("LEFT JOIN {0} B ON A.配货单号=B.配货单号 AND A.货号=B.货号 AND A.颜色编号=B.颜色编号 AND A.内长=B.内长 AND A.Size=B.Size AND A.DisplayIndex=B.DisplayIndex \n", tbDeliverySorted);
+                sb.AppendFormat("LEFT JOIN {0} B ON A.配货单号=B.配货单号 AND A.货号=B.货号 AND A.颜色编号=B.颜色编号 AND A.内长=B.内长 AND A.Size=B.Size AND A.DisplayIndex=B.DisplayIndex \n", deliverySortedSrc);
             }
             sb.AppendLine("INNER JOIN Goods G ON G.GOODS_NO=A.货号");
             sb.AppendLine("INNER JOIN vGoodsColor VG ON VG.Goods_No=A.货号 and VG.ColorID=A.颜色编号");
