@@ -72,8 +72,22 @@ namespace Dorvitec.Business.ReportBusiness
         public DataSet Calculate()
         {
             DataSet ds = null;
-            InitData();
-            ds = GetResult();
+            try
+            {
+                InitData();
+                ds = GetResult();
+            }
+            finally
+            {
+                if (da != null)
+                {
+                    if (da.Connection != null)
+                    {
+                        da.Connection.Close();
+                    }
+                    da = null;
+                }
+            }
             return ds;
         }
 
