@@ -74,10 +74,20 @@ namespace Dorvitec.Business.ReportBusiness
         // 计算
         public DataSet Calculate()
         {
-            // 该 Class 需要的 变量初始化
-            InitData();
-            // 开始打开数据
-            return pssOpenData();
+            try
+            {
+                // 该 Class 需要的 变量初始化
+                InitData();
+                // 开始打开数据
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                {
+                    da.Connection.Close();
+                }
+            }
         }
 
         // 打开数据
