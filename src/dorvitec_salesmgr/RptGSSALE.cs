@@ -918,7 +918,7 @@ namespace Dorvitec.Business.ReportBusiness
             da.ExecuteNonQuery(sb.ToString());
 
             sb.Clear();
-            sb.AppendLine("UPDATE A SET A.按店铺性质合计$加盟代理 = ISNULL(批发出货$结算额,0) - ISNULL(收批发退货$结算额,0)");
+            sb.AppendLine("UPDATE A SET A.按店铺性质合计$加盟代理 = ISNULL(批发出货$结算额,0) - ISNULL(收批发退货$结算额,0)+ISNULL(调入$结算额,0) - ISNULL(调出$结算额,0)");
             sb.AppendFormat(" FROM {0} A ", tbVeticalResult);
             da.ExecuteNonQuery(sb.ToString());
 
