@@ -514,7 +514,14 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" inner join (select * from " + tbBillInfo + "  where BillName='仓库出货单') c on a.deliveryid=c.BillId  WHERE b.goods_no='" + SqlText(goods_no) + "'");
             sb.AppendLine(" group by a.deliveryid,a.manual_id,a.customer_id,a.warehouse_no,a.delivery_date ");
 
-            return da.ExecuteQueryDataTable(sb.ToString());
+            DataTable tbDetail = da.ExecuteQueryDataTable(sb.ToString());
+            da.ExecuteNonQuery("EXEC P_DropTable " + tbCStock);
+            da.ExecuteNonQuery("EXEC P_DropTable " + tbGoods);
+            da.ExecuteNonQuery("EXEC P_DropTable " + tbCustomer);
+            da.ExecuteNonQuery("EXEC P_DropTable " + tbBillInfo);
+            da.Close();
+            da.ManualConnection = false;
+            return tbDetail;
 
         }
 
