@@ -72,9 +72,17 @@ namespace Dorvitec.Business.ReportBusiness
 
         public DataSet Calculate()
         {
-            InitData();
+            try
+            {
+                InitData();
 
-            return pssOpenData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                    da.Connection.Close();
+            }
         }
 
         private DataSet pssOpenData()
