@@ -512,7 +512,7 @@ namespace ReportBusiness.Tests
             DataSet ds = run.Calculate("RptVipIntegralSaleDetail");
 
             Assert.Equal(new[] { "会员卡号", "单据类型", "积分" }, ReportRun.Columns(ds.Tables["ReportData"]));
-            ReportRun.Has(ReportRun.Received(), "= V002", "AS Vip INTO", "A.CheckDate > '" + new DateTime(2024, 3, 1) + "'",
+            ReportRun.Has(ReportRun.Received(), "= V002", "AS Vip INTO", "A.CheckDate >= '" + new DateTime(2024, 3, 1) + "'",
                 "A.RetailOrderDate <= '" + new DateTime(2024, 3, 31) + "'", "FROM [VipIntegralExchange] A");
         }
 

@@ -131,7 +131,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" INNER JOIN [vn_CheckGoods] B ON A.CheckID = B.CheckID");
             sb.AppendLine("WHERE 1 = 1");
             sb.AppendLine(string.Format(" AND EXISTS(SELECT * FROM [{0}] Z WHERE A.Vip_Card = Z.ID)", customerVipTable));
-            sb.AppendLine(string.Format(" AND A.CheckDate > '{0}'", this.beginDate));
+            sb.AppendLine(string.Format(" AND A.CheckDate >= '{0}'", this.beginDate));
             sb.AppendLine(string.Format(" AND A.CheckDate <= '{0}'", this.endDate));
             sb.AppendLine(" GROUP BY A.CheckID,A.Manual_ID,A.Customer_ID,A.IntegralAmount,A.[Vip_Card]");
             da.ExecuteNonQuery(sb.ToString());
@@ -143,7 +143,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" FROM [VipAddIntegral] A ");
             sb.AppendLine("WHERE 1 = 1");
             sb.AppendLine(string.Format(" AND EXISTS(SELECT * FROM [{0}] Z WHERE A.Vip = Z.ID)", customerVipTable));
-            sb.AppendLine(string.Format(" AND A.VipAddIntegral_Date > '{0}'", this.beginDate));
+            sb.AppendLine(string.Format(" AND A.VipAddIntegral_Date >= '{0}'", this.beginDate));
             sb.AppendLine(string.Format(" AND A.VipAddIntegral_Date <= '{0}'", this.endDate));
             sb.AppendLine(" GROUP BY A.Vip,A.VipAddIntegralID,A.Manual_ID,A.Integral");
             da.ExecuteNonQuery(sb.ToString());
@@ -155,7 +155,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" FROM [VipIntegralExchange] A ");
             sb.AppendLine("WHERE 1 = 1");
             sb.AppendLine(string.Format(" AND EXISTS(SELECT * FROM [{0}] Z WHERE A.Vip = Z.ID)", customerVipTable));
-            sb.AppendLine(string.Format(" AND A.ExChangeDate > '{0}'", this.beginDate));
+            sb.AppendLine(string.Format(" AND A.ExChangeDate >= '{0}'", this.beginDate));
             sb.AppendLine(string.Format(" AND A.ExChangeDate <= '{0}'", this.endDate));
             da.ExecuteNonQuery(sb.ToString());
 
@@ -167,7 +167,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" INNER JOIN [CheckCounteractIntegral] B ON A.CheckID = B.CheckID");
             sb.AppendLine("WHERE 1 = 1");
             sb.AppendLine(string.Format(" AND EXISTS(SELECT * FROM [{0}] Z WHERE A.Vip_Card = Z.ID)", customerVipTable));
-            sb.AppendLine(string.Format(" AND A.CheckDate > '{0}'", this.beginDate));
+            sb.AppendLine(string.Format(" AND A.CheckDate >= '{0}'", this.beginDate));
             sb.AppendLine(string.Format(" AND A.CheckDate <= '{0}'", this.endDate));
             sb.AppendLine(" GROUP BY A.CheckID,A.Manual_ID,A.Customer_ID,B.Integral,A.[Vip_Card]");
             da.ExecuteNonQuery(sb.ToString());
@@ -181,7 +181,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" INNER JOIN KS2_RetailOrderIntegral b on b.RetailOrderID=a.RetailOrderID ");
             sb.AppendLine("WHERE 1 = 1");
             sb.AppendLine(string.Format(" AND EXISTS(SELECT * FROM [{0}] Z WHERE b.Vip = Z.ID)", customerVipTable));
-            sb.AppendLine(string.Format(" AND A.RetailOrderDate > '{0}'", this.beginDate));
+            sb.AppendLine(string.Format(" AND A.RetailOrderDate >= '{0}'", this.beginDate));
             sb.AppendLine(string.Format(" AND A.RetailOrderDate <= '{0}'", this.endDate));
             sb.AppendLine(" GROUP BY b.Vip,A.RetailOrderID,a.Manual_ID,c.Customer_ID");
             da.ExecuteNonQuery(sb.ToString());
