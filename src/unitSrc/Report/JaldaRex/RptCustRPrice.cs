@@ -92,7 +92,16 @@ namespace Dorvitec.Business.ReportBusiness
         public DataSet Calculate()
         {
             InitData();
-            return pssOpenData();
+            try
+            {
+                return pssOpenData();
+            }
+            finally
+            {
+                da.Connection.Close();
+                da.ManualConnection = false;
+                da = null;
+            }
 
         }
 
@@ -250,7 +259,16 @@ namespace Dorvitec.Business.ReportBusiness
 
             DataSet ds = null;
 
-            ds = GetDetail(szID, Type1, Type2);
+            try
+            {
+                ds = GetDetail(szID, Type1, Type2);
+            }
+            finally
+            {
+                this.da.Connection.Close();
+                this.da.ManualConnection = false;
+                this.da = null;
+            }
             
             return ds.Tables[0];
         }
