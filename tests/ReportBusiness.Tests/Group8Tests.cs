@@ -523,5 +523,16 @@ namespace ReportBusiness.Tests
             ReportRun.Has(ReportRun.Received(), "= C02", "select  订金收入$店铺编号 AS [店铺编号], SUM(订金收入$金额) AS [收入金额],订金收入$单号 as 订金收入$单号,订金结转$单号 as 订金结转$单号",
                 "SELECT isnull(sum(订金收入$金额),0) 订金收入", "FULL JOIN", "A.SubScription_Date>='" + new DateTime(2024, 1, 1) + "'", "GROUP BY 订金收入$单号,订金结转$单号,订金收入$手工单号,订金结转$手工单号,订金收入$店铺编号,订金结转$店铺编号");
         }
+
+        [Fact]
+        public void RptDepositBalance_WithNoOutItems_ListsTheBillNumbers()
+        {
+            ReportRun run = new ReportRun().Others("dateBegin", "2024-01-01", "dateEnd", "2024-01-31");
+            run.Table("OutItem", "ParentID", "FieldName", "FieldCaption", "IsAllowAs", "IsGroup");
+
+            run.Calculate("RptDepositBalance");
+
+            ReportRun.Has(ReportRun.Received(), "select 订金收入$单号 as 订金收入$单号,订金结转$单号 as 订金结转$单号,订金收入$手工单号 as 订金收入$手工单号");
+        }
     }
 }

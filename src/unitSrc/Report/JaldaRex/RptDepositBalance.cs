@@ -92,8 +92,18 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns>订金余额表</returns>
         public DataSet Calculate()
         {
-            InitData();
-            return pssOpenData();
+            try
+            {
+                InitData();
+                return pssOpenData();
+            }
+            finally
+            {
+                if (da != null && da.Connection != null)
+                {
+                    da.Connection.Close();
+                }
+            }
 
         }
 
@@ -184,7 +194,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             else
             {
-                strOutItem = strOutItem.Substring(1);
+                strOutItem = "订金收入$单号 as 订金收入$单号,订金结转$单号 as 订金结转$单号,订金收入$手工单号 as 订金收入$手工单号,订金结转$手工单号 as 订金结转$手工单号";
             }
             sb.AppendLine("select " + strOutItem + " ");
             sb.AppendLine("from " + tbResult);
