@@ -44,7 +44,7 @@ namespace ReportHost
         public static void RegisterProviders()
         {
             DbProviderFactories.RegisterFactory("System.Data.SqlClient", SqlClientFactory.Instance);
-            DbProviderFactories.RegisterFactory("SqlServer.StandIn", StandInProviderFactory.Instance);
+            DbProviderFactories.RegisterFactory(StandInProviderFactory.InvariantName, StandInProviderFactory.Instance);
         }
 
         /// <summary>

@@ -117,10 +117,7 @@ namespace Dorvitec.DB
 
         public IDbCommand NewCommand(string commandText, IDbConnection connection)
         {
-            CommandStruct cs = new CommandStruct();
-            cs.CommandText = commandText;
-            cs.CommandType = CommandType.Text;
-            return NewCommand(cs, connection);
+            return NewCommand(TextCommand(commandText), connection);
         }
 
         /// <summary>

@@ -62,7 +62,7 @@ namespace SqlServer.StandIn
                 {
                     bool size = sizeProcedure && sizeCount != null && parameter.ParameterName.TrimStart('@').Equals("sizeCount", StringComparison.OrdinalIgnoreCase);
                     bool text = parameter.DbType == DbType.String || parameter.DbType == DbType.AnsiString || parameter.DbType == DbType.StringFixedLength || parameter.DbType == DbType.AnsiStringFixedLength;
-                    parameter.Value = !size ? DBNull.Value : text ? (object)sizeCount.Trim() : int.Parse(sizeCount, CultureInfo.InvariantCulture);
+                    parameter.Value = !size ? DBNull.Value : text ? sizeCount.Trim() : int.Parse(sizeCount, CultureInfo.InvariantCulture);
                 }
             }
             return results;

@@ -158,7 +158,7 @@ namespace SqlServer.StandIn
         /// <summary>Adds the tables of a FROM item, in order, as (alias or name, columns).</summary>
         private static void AddSources(TableReference reference, Dictionary<string, List<string>> ctes, List<KeyValuePair<string, List<string>>> sources)
         {
-            List<string> columns = null;
+            List<string> columns;
             if (reference is JoinTableReference join)
             {
                 AddSources(join.FirstTableReference, ctes, sources);
