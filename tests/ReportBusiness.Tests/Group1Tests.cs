@@ -5,7 +5,7 @@ using Xunit;
 namespace ReportBusiness.Tests
 {
     /// <summary>
-    /// 第 1 组报表(issue 4):每个报表与下钻经 ReportHost 的路径运行,
+    /// 第 1 组报表:每个报表与下钻经 ReportHost 的路径运行,
     /// 检查返回的列(输出项标题)与条件值到达替代品收到的 T-SQL
     /// </summary>
     public class Group1Tests

@@ -357,9 +357,9 @@ namespace ReportBusiness.Tests
         }
 
         [Theory]
-        [InlineData("1", "尺码", "GROUP BY  a.ApplyOutID, a.Goods_No,a.Size")]
-        [InlineData("0", "S10", "GROUP BY  a.ApplyOutID, a.Goods_No")]
-        public void RptApplyOut_ListsTransferRequests_OfTheWarehouses(string isVertical, string sizeColumn, string group)
+        [InlineData("1", "GROUP BY  a.ApplyOutID, a.Goods_No,a.Size")]
+        [InlineData("0", "GROUP BY  a.ApplyOutID, a.Goods_No")]
+        public void RptApplyOut_ListsTransferRequests_OfTheWarehouses(string isVertical, string group)
         {
             ReportRun run = Others(Out("a.ApplyOutID|*单号", "a.Goods_No|*货号", "#尺码#", "SUM(a.Quantity)|数量")
                 .Filter("WarehouseFilter", "W01", "W02").Filter("GoodsFilter", "G1", "G2"),
