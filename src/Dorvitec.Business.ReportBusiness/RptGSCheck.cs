@@ -79,7 +79,7 @@ namespace Dorvitec.Business.ReportBusiness
                 EndDate = System.DateTime.Today;
             }
 
-            //0.4.SWBJ100501销售类型
+            //销售类型
 
             if (_DsCondition.Tables.Contains("CheckTypeFilter"))
             {
@@ -330,13 +330,12 @@ namespace Dorvitec.Business.ReportBusiness
         }
 
         private DateTime EndDate;
-        //0.4.SWBJ100501销售类型
+        //销售类型
         private string checkTypeWhere;
         private string tbCustomerFilter;
         private string tbGoodsFilter;
         private DataAccess da;
 
-        /* 0.3.SWBJ091204 - Start*/
         private void UpdateCheckType(string tbBillData)
         {
             StringBuilder sb = new StringBuilder();
@@ -356,7 +355,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendFormat("UPDATE {0} SET 销售类型='正常销售' ", tbBillData);
             sb.AppendLine("WHERE 销售类型='正常' OR 销售类型 IS NULL OR 销售类型 = ''");
             da.ExecuteNonQuery(sb.ToString());
-        } /* 0.3.SWBJ091204 - End*/
+        }
 
     }
 }

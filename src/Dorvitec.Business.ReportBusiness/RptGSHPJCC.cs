@@ -118,7 +118,7 @@ namespace Dorvitec.Business.ReportBusiness
 
             //公司
             DataRow[] drsFilter = _DsCondition.Tables["OtherFilter"].Select("ID = 'CompanyID'");
-            companyID = Convert.ToString(drsFilter[0]["Data"].ToString());
+            companyID = drsFilter[0]["Data"].ToString();
             companyID = companyID.Replace("'", "''");
 
             //销售单日期范围

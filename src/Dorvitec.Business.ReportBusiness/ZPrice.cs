@@ -265,9 +265,9 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" AND EXISTS(SELECT ID FROM " + dtGoodsTable + " Gd WHERE c.goods_no =Gd.ID)");
 
             if (!string.IsNullOrEmpty(BeginDate))
-                sb.AppendLine(" and a.Adjust_Date>='" + SqlEscape(BeginDate.ToString()) + "'");
+                sb.AppendLine(" and a.Adjust_Date>='" + SqlEscape(BeginDate) + "'");
             if (!string.IsNullOrEmpty(EndDate))
-                sb.AppendLine(" and a.Adjust_Date<='" + SqlEscape(EndDate.ToString()) + "'");
+                sb.AppendLine(" and a.Adjust_Date<='" + SqlEscape(EndDate) + "'");
 
             da.ExecuteNonQuery(sb.ToString());
 
