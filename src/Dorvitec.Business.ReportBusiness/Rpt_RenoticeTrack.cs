@@ -174,7 +174,7 @@ namespace Dorvitec.Business.ReportBusiness
 
             }
 
-            string tbName = "##" + Guid.NewGuid().ToString("N");    //存放退货通知单数据的表
+            string tbRenotice = "##" + Guid.NewGuid().ToString("N");    //存放退货通知单数据的表
 
             //从退货通知单取数据存入临时表
             if (IsSizeVertical) //尺码竖排时每个尺码一行
@@ -188,14 +188,14 @@ namespace Dorvitec.Business.ReportBusiness
                 {
                     if (intSize > 1)
                     {
-                        sb.AppendLine("insert into " + tbName);     //从第二个尺码起插入临时表
+                        sb.AppendLine("insert into " + tbRenotice);     //从第二个尺码起插入临时表
                     }
                     sb.AppendLine("SELECT a.RenoticeID,a.Customer_ID,a.Warehouse_No,b.Goods_No,b.UnitPrice,b.BalancePrice,c.ColorID,c.Long");
                     sb.AppendFormat(", CAST('S{0}' AS VARCHAR(5)) as Size \n", intSize.ToString());
                     sb.AppendFormat(", SUM(S{0}) as Quantity \n", intSize.ToString());
                     if (intSize == 1)
                     {
-                        sb.AppendLine("into " + tbName);        //第一个尺码时建立临时表
+                        sb.AppendLine("into " + tbRenotice);        //第一个尺码时建立临时表
                     }
                     sb.AppendLine("FROM Renotice a ");
                     sb.AppendLine("INNER JOIN RenoticeGoods b ON a.RenoticeID=b.RenoticeID");
@@ -222,8 +222,8 @@ namespace Dorvitec.Business.ReportBusiness
                 da.ExecuteNonQuery(sb.ToString());
                 List<IDataParameter> lstPs = new List<IDataParameter>();
                 string strFilter = GetOtherFilterString(ref lstPs);    //其他条件
-                string pubTxt;
-                pubTxt = @"SELECT a.RenoticeID,a.Customer_ID,a.Warehouse_No,b.Goods_No,b.UnitPrice,b.BalancePrice,c.ColorID,c.Long{2}
+                string renoticeTxt;
+                renoticeTxt = @"SELECT a.RenoticeID,a.Customer_ID,a.Warehouse_No,b.Goods_No,b.UnitPrice,b.BalancePrice,c.ColorID,c.Long{2}
                     INTO [{0}]
                     FROM Renotice a
                         INNER JOIN RenoticeGoods b ON a.RenoticeID=b.RenoticeID
@@ -231,11 +231,11 @@ namespace Dorvitec.Business.ReportBusiness
                     WHERE a.Posted=1 {3} {4} {5} {6}
                     GROUP BY a.RenoticeID,a.Customer_ID,a.Warehouse_No,b.Goods_No,b.UnitPrice,b.BalancePrice,c.ColorID,c.Long
                 ";
-                pubTxt = string.Format(pubTxt, tbName, colsRenotice, colsSizeSum, string.Format(" AND EXISTS(SELECT 0 FROM [{0}] WHERE ID=a.Customer_ID) ", tbCustomerFilter), string.Format(" AND EXISTS(SELECT 0 FROM [{0}] WHERE ID=a.Warehouse_No) ", tbWarehouseFilter), string.Format(" AND EXISTS(SELECT 0 FROM [{0}] WHERE ID=b.Goods_No) ", tbGoodsFilter), strFilter);
+                renoticeTxt = string.Format(renoticeTxt, tbRenotice, colsRenotice, colsSizeSum, string.Format(" AND EXISTS(SELECT 0 FROM [{0}] WHERE ID=a.Customer_ID) ", tbCustomerFilter), string.Format(" AND EXISTS(SELECT 0 FROM [{0}] WHERE ID=a.Warehouse_No) ", tbWarehouseFilter), string.Format(" AND EXISTS(SELECT 0 FROM [{0}] WHERE ID=b.Goods_No) ", tbGoodsFilter), strFilter);
 
                 DataAccess.CommandStruct csPub;
                 csPub = new DataAccess.CommandStruct();
-                csPub.CommandText = pubTxt;
+                csPub.CommandText = renoticeTxt;
                 csPub.CommandType = CommandType.Text;
                 csPub.Parameters = lstPs.ToArray();
                 da.ExecuteNonQuery(csPub);
@@ -245,7 +245,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("--获取收退货单数据");
             da.ExecuteNonQuery(sb.ToString());
 
-            string tbNameIs_2 = "##" + Guid.NewGuid().ToString("N");   //存放退货单数据的表
+            string tbReturn = "##" + Guid.NewGuid().ToString("N");   //存放退货单数据的表
             string returnTxt = @" 
                     SELECT a.DealereturnID,a.Customer_ID,a.Warehouse_No,a.RenoticeID,b.Goods_No,b.UnitPrice,b.BalancePrice,c.ColorID,c.Long{0}
                     INTO [{1}] {2}
@@ -256,19 +256,19 @@ namespace Dorvitec.Business.ReportBusiness
                         {3} {4}
                     GROUP BY a.DealereturnID,a.Customer_ID,a.Warehouse_No,a.RenoticeID,b.Goods_No,b.UnitPrice,b.BalancePrice,c.ColorID,c.Long
                 ";
-            returnTxt = string.Format(returnTxt, colsSizeSum, tbNameIs_2, string.Empty, string.Format(" AND EXISTS(SELECT * FROM [{0}] z WHERE a.RenoticeID = z.RenoticeID)", tbName), string.Format(" AND EXISTS(SELECT * FROM [{0}] g WHERE b.Goods_No = g.ID)", tbGoodsFilter));
+            returnTxt = string.Format(returnTxt, colsSizeSum, tbReturn, string.Empty, string.Format(" AND EXISTS(SELECT * FROM [{0}] z WHERE a.RenoticeID = z.RenoticeID)", tbRenotice), string.Format(" AND EXISTS(SELECT * FROM [{0}] g WHERE b.Goods_No = g.ID)", tbGoodsFilter));
 
-            DataAccess.CommandStruct csIs_2;
-            csIs_2 = new DataAccess.CommandStruct();
-            csIs_2.CommandText = returnTxt;
-            csIs_2.CommandType = CommandType.Text;
-            da.ExecuteNonQuery(csIs_2);
+            DataAccess.CommandStruct csReturn;
+            csReturn = new DataAccess.CommandStruct();
+            csReturn.CommandText = returnTxt;
+            csReturn.CommandType = CommandType.Text;
+            da.ExecuteNonQuery(csReturn);
 
             sb.Length = 0;
             sb.AppendLine("--获取收退货数");
             da.ExecuteNonQuery(sb.ToString());
 
-            string tbNameIs_3 = "##" + Guid.NewGuid().ToString("N");   //存放收退货单数据的表
+            string tbReceipt = "##" + Guid.NewGuid().ToString("N");   //存放收退货单数据的表
             string receiptTxt = @" 
                         SELECT a.PureceiptID, a.Customer_ID, a.Warehouse_No, a.DealereturnID,a.RenoticeID, b.Goods_No, b.UnitPrice, b.BalancePrice, c.ColorID, c.Long{0}
                         INTO [{1}] {2}
@@ -279,25 +279,25 @@ namespace Dorvitec.Business.ReportBusiness
                         {3} 
                         GROUP BY a.PureceiptID,a.Customer_ID,a.Warehouse_No,a.DealereturnID,a.RenoticeID, b.Goods_No,b.UnitPrice,b.BalancePrice,c.ColorID,c.Long
                 ";
-            receiptTxt = string.Format(receiptTxt, colsSizeSum, tbNameIs_3, string.Empty, string.Format(" AND EXISTS(SELECT * FROM [{0}] g WHERE b.Goods_No = g.ID)", tbGoodsFilter));
+            receiptTxt = string.Format(receiptTxt, colsSizeSum, tbReceipt, string.Empty, string.Format(" AND EXISTS(SELECT * FROM [{0}] g WHERE b.Goods_No = g.ID)", tbGoodsFilter));
 
-            DataAccess.CommandStruct csIs_3;
-            csIs_3 = new DataAccess.CommandStruct();
-            csIs_3.CommandText = receiptTxt;
-            csIs_3.CommandType = CommandType.Text;
-            da.ExecuteNonQuery(csIs_3);
+            DataAccess.CommandStruct csReceipt;
+            csReceipt = new DataAccess.CommandStruct();
+            csReceipt.CommandText = receiptTxt;
+            csReceipt.CommandType = CommandType.Text;
+            da.ExecuteNonQuery(csReceipt);
 
 
             sb.AppendLine("--返回最终结果");
             da.ExecuteNonQuery(sb.ToString());
-            string lsTable2 = "";
-            string tbNameIHLO = "##" + Guid.NewGuid().ToString("N"); //存放三种单据关联后数据的表
+            string joinTxt = "";
+            string tbJoined = "##" + Guid.NewGuid().ToString("N"); //存放三种单据关联后数据的表
 
             if (IsSizeVertical)
             {
 
                 sb.Length = 0;
-                lsTable2 = @"SELECT a.RenoticeID,a.Customer_ID,a.Warehouse_No,a.Goods_No,a.UnitPrice,a.BalancePrice,a.ColorID,a.Long,a.Size,a.Quantity
+                joinTxt = @"SELECT a.RenoticeID,a.Customer_ID,a.Warehouse_No,a.Goods_No,a.UnitPrice,a.BalancePrice,a.ColorID,a.Long,a.Size,a.Quantity
                     ,b.DealereturnID,b.UnitPrice In2UnitPrice,b.BalancePrice In2BalancePrice{1}
                     ,c.PureceiptID, c.UnitPrice In3UnitPrice, c.BalancePrice In3BalancePrice{2}
                     INTO [{3}]
@@ -313,7 +313,7 @@ namespace Dorvitec.Business.ReportBusiness
             else
             {
                 sb.Length = 0;
-                lsTable2 = @"SELECT a.RenoticeID,a.Customer_ID,a.Warehouse_No,a.Goods_No,a.UnitPrice,a.BalancePrice,a.ColorID,a.Long{0}
+                joinTxt = @"SELECT a.RenoticeID,a.Customer_ID,a.Warehouse_No,a.Goods_No,a.UnitPrice,a.BalancePrice,a.ColorID,a.Long{0}
                     ,b.DealereturnID,b.UnitPrice In2UnitPrice,b.BalancePrice In2BalancePrice{1}
                     ,c.PureceiptID, c.UnitPrice In3UnitPrice, c.BalancePrice In3BalancePrice{2}
                     INTO [{3}]
@@ -326,8 +326,8 @@ namespace Dorvitec.Business.ReportBusiness
 
                 ";
             }
-            lsTable2 = string.Format(lsTable2, colsName4, colsName5, colsName6, tbNameIHLO, tbName, tbNameIs_2, tbNameIs_3);
-            da.ExecuteNonQuery(lsTable2);
+            joinTxt = string.Format(joinTxt, colsName4, colsName5, colsName6, tbJoined, tbRenotice, tbReturn, tbReceipt);
+            da.ExecuteNonQuery(joinTxt);
 
             //判断是否导出备注
             if (outItemHelper.OutItem.Contains("#备注#"))
@@ -388,7 +388,7 @@ namespace Dorvitec.Business.ReportBusiness
             sqlpubaaf.Length = 0;
             sqlpubaaf.AppendLine(" SELECT " + sqlpub2);
             sqlpubaaf.AppendLine(" INTO " + tableName);
-            sqlpubaaf.AppendLine(" FROM [" + tbNameIHLO + "] a");
+            sqlpubaaf.AppendLine(" FROM [" + tbJoined + "] a");
             sqlpubaaf.AppendLine("     LEFT JOIN Renotice os ON a.RenoticeID = os.RenoticeID");
             sqlpubaaf.AppendLine("     LEFT JOIN Dealereturn iis ON a.DealereturnID = iis.DealereturnID");
             sqlpubaaf.AppendLine("     LEFT JOIN Pureceipt pt ON a.PureceiptID = pt.PureceiptID");
