@@ -343,7 +343,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
 
             //取最终查询
-            string sqlpub2 = string.Empty;
+            string selectList = string.Empty;
             if (IsSizeVertical)
             {
 
@@ -356,21 +356,21 @@ namespace Dorvitec.Business.ReportBusiness
                     outItemHelper.GroupItem = "GROUP BY vgz.Size";
                 }
 
-                string sqlpubd_addfghj = "Quantity";
-                string colsName1_addfghj = "vgz.Size AS [退货通知$尺码]";
-                sqlpub2 = outItemHelper.OutItem.Replace("#尺码#", colsName1_addfghj + colsName2 + colsName3).Replace("#数量#", string.Format("SUM({0}) [退货通知$数量],SUM({1}) [退货$数量],SUM({2}) [收退货$数量]", sqlpubd_addfghj, sSql2, sSql3))
-                    .Replace("#吊牌额#", string.Format("SUM(g.UnitPrice*({0})) [退货通知$吊牌额],SUM(g.UnitPrice*({1})) [退货$吊牌额],SUM(g.UnitPrice*({2})) [收退货$吊牌额] ", sqlpubd_addfghj, sSql2, sSql3))
-                    .Replace("#零售额#", string.Format("SUM(a.UnitPrice*({0})) [退货通知$零售额]", sqlpubd_addfghj))
+                string quantityColumn = "Quantity";
+                string sizeColumn = "vgz.Size AS [退货通知$尺码]";
+                selectList = outItemHelper.OutItem.Replace("#尺码#", sizeColumn + colsName2 + colsName3).Replace("#数量#", string.Format("SUM({0}) [退货通知$数量],SUM({1}) [退货$数量],SUM({2}) [收退货$数量]", quantityColumn, sSql2, sSql3))
+                    .Replace("#吊牌额#", string.Format("SUM(g.UnitPrice*({0})) [退货通知$吊牌额],SUM(g.UnitPrice*({1})) [退货$吊牌额],SUM(g.UnitPrice*({2})) [收退货$吊牌额] ", quantityColumn, sSql2, sSql3))
+                    .Replace("#零售额#", string.Format("SUM(a.UnitPrice*({0})) [退货通知$零售额]", quantityColumn))
                     .Replace("#退货单零售额#", string.Format("SUM(a.In2UnitPrice*({0})) [退货$零售额]", sSql2))
                     .Replace("#收退货零售额#", string.Format("SUM(a.In3UnitPrice*({0})) [收退货$零售额]", sSql3))
-                    .Replace("#结算额#", string.Format("SUM(a.BalancePrice*({0})) [退货通知$结算额]", sqlpubd_addfghj))
+                    .Replace("#结算额#", string.Format("SUM(a.BalancePrice*({0})) [退货通知$结算额]", quantityColumn))
                     .Replace("#退货单结算额#", string.Format("SUM(a.In2BalancePrice*({0})) [退货$结算额]", sSql2))
                     .Replace("#收退货结算额#", string.Format("SUM(a.In3BalancePrice*({0})) [收退货$结算额]", sSql3))
                     .Replace("#备注#", "cast(os.Remark as varchar(4000)) as [备注]") ;
             }
             else
             {
-                sqlpub2 = outItemHelper.OutItem.Replace("#尺码#", colsName1.Remove(0, 1).ToString() + colsName2.ToString() + colsName3.ToString())
+                selectList = outItemHelper.OutItem.Replace("#尺码#", colsName1.Remove(0, 1).ToString() + colsName2.ToString() + colsName3.ToString())
                     .Replace("#数量#", string.Format("SUM({0}) [退货通知$数量],SUM({1}) [退货$数量],SUM({2}) [收退货$数量]", sSql1, sSql2, sSql3))
                     .Replace("#吊牌额#", string.Format("SUM(g.UnitPrice*({0})) [退货通知$吊牌额],SUM(g.UnitPrice*({1})) [退货$吊牌额],SUM(g.UnitPrice*({2})) [收退货$吊牌额] ", sSql1, sSql2, sSql3))
                     .Replace("#零售额#", string.Format("SUM(a.UnitPrice*({0})) [退货通知$零售额]", sSql1))
@@ -382,30 +382,30 @@ namespace Dorvitec.Business.ReportBusiness
                     .Replace("#备注#", "cast(os.Remark as varchar(4000)) as [备注]");
             }
 
-            StringBuilder sqlpubaaf = new StringBuilder();
+            StringBuilder sbResult = new StringBuilder();
             string tableName = Generic.GetTmpTableName();   //结果临时表名
             da.ExecuteNonQuery("-- 重新查询结果表");
-            sqlpubaaf.Length = 0;
-            sqlpubaaf.AppendLine(" SELECT " + sqlpub2);
-            sqlpubaaf.AppendLine(" INTO " + tableName);
-            sqlpubaaf.AppendLine(" FROM [" + tbJoined + "] a");
-            sqlpubaaf.AppendLine("     LEFT JOIN Renotice os ON a.RenoticeID = os.RenoticeID");
-            sqlpubaaf.AppendLine("     LEFT JOIN Dealereturn iis ON a.DealereturnID = iis.DealereturnID");
-            sqlpubaaf.AppendLine("     LEFT JOIN Pureceipt pt ON a.PureceiptID = pt.PureceiptID");
-            sqlpubaaf.AppendLine("     LEFT JOIN Goods g ON a.Goods_No=g.Goods_No");
-            sqlpubaaf.AppendLine("     LEFT JOIN vGoodsColor vgc ON a.Goods_No=vgc.Goods_No AND a.ColorID=vgc.ColorID");
-            sqlpubaaf.AppendLine("     LEFT JOIN Customer ct ON a.Customer_ID=ct.Customer_ID");
-            sqlpubaaf.AppendLine("     LEFT JOIN Warehouse w ON a.Warehouse_No=w.Warehouse_No");
-            sqlpubaaf.AppendLine("     LEFT JOIN [Right] ro ON os.Operator=ro.UserNo");
-            sqlpubaaf.AppendLine("     LEFT JOIN [Right] rp ON os.Postuser=rp.UserNo");
+            sbResult.Length = 0;
+            sbResult.AppendLine(" SELECT " + selectList);
+            sbResult.AppendLine(" INTO " + tableName);
+            sbResult.AppendLine(" FROM [" + tbJoined + "] a");
+            sbResult.AppendLine("     LEFT JOIN Renotice os ON a.RenoticeID = os.RenoticeID");
+            sbResult.AppendLine("     LEFT JOIN Dealereturn iis ON a.DealereturnID = iis.DealereturnID");
+            sbResult.AppendLine("     LEFT JOIN Pureceipt pt ON a.PureceiptID = pt.PureceiptID");
+            sbResult.AppendLine("     LEFT JOIN Goods g ON a.Goods_No=g.Goods_No");
+            sbResult.AppendLine("     LEFT JOIN vGoodsColor vgc ON a.Goods_No=vgc.Goods_No AND a.ColorID=vgc.ColorID");
+            sbResult.AppendLine("     LEFT JOIN Customer ct ON a.Customer_ID=ct.Customer_ID");
+            sbResult.AppendLine("     LEFT JOIN Warehouse w ON a.Warehouse_No=w.Warehouse_No");
+            sbResult.AppendLine("     LEFT JOIN [Right] ro ON os.Operator=ro.UserNo");
+            sbResult.AppendLine("     LEFT JOIN [Right] rp ON os.Postuser=rp.UserNo");
             if (IsSizeVertical)
             {
-                sqlpubaaf.AppendLine(" LEFT JOIN vGoodsSize vgz ON vgz.Goods_No = a.Goods_No AND vgz.FieldName = a.Size");
+                sbResult.AppendLine(" LEFT JOIN vGoodsSize vgz ON vgz.Goods_No = a.Goods_No AND vgz.FieldName = a.Size");
             }
-            sqlpubaaf.AppendLine(outItemHelper.GroupItem);
-            sqlpubaaf.AppendLine(outItemHelper.OrderItem);
+            sbResult.AppendLine(outItemHelper.GroupItem);
+            sbResult.AppendLine(outItemHelper.OrderItem);
 
-            da.ExecuteNonQuery(sqlpubaaf.ToString());
+            da.ExecuteNonQuery(sbResult.ToString());
 
             DataSet ds = Generic.BuildPageDataTable(da, tableName);
             DataTable dsSize = Generic.GetSizeTable(da, tbGoodsFilter);   //取尺码资料
