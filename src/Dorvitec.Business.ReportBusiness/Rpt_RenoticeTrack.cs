@@ -408,10 +408,10 @@ namespace Dorvitec.Business.ReportBusiness
             da.ExecuteNonQuery(sbResult.ToString());
 
             DataSet ds = Generic.BuildPageDataTable(da, tableName);
-            DataTable dsSize = Generic.GetSizeTable(da, tbGoodsFilter);   //取尺码资料
-            if (dsSize.DataSet != null) dsSize.DataSet.Tables.Remove(dsSize);
-            dsSize.TableName = "SizeClass";
-            ds.Tables.Add(dsSize);
+            DataTable dtSize = Generic.GetSizeTable(da, tbGoodsFilter);   //取尺码资料
+            if (dtSize.DataSet != null) dtSize.DataSet.Tables.Remove(dtSize);
+            dtSize.TableName = "SizeClass";
+            ds.Tables.Add(dtSize);
 
             return ds;    //第一个表为结果，其后为尺码资料
         }
