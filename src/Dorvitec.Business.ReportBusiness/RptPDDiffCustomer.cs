@@ -271,11 +271,11 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("FROM Customer a ");
             sb.AppendFormat("WHERE EXISTS (SELECT 1 FROM [{0}] WHERE ID = a.Customer_ID) \n", tbCustomerFilter);    // 写在左边是为利用索引
             sb.AppendFormat("   AND ISNULL(Company_ID, '') <> ''");
-            DataTable cpys = da.ExecuteQueryDataTable(sb.ToString());
+            DataTable dtCompany = da.ExecuteQueryDataTable(sb.ToString());
 
             CostHelper c = new CostHelper(da);
 
-            foreach (DataRow r in cpys.Rows)
+            foreach (DataRow r in dtCompany.Rows)
             {
                 c.CalCompanyCost(tbGoodsFilter, "ID", r["Company_ID"].ToString(), _DateEnd, ref tmpCostTableName);
                 sb.Length = 0;
