@@ -107,7 +107,7 @@ namespace Dorvitec.Business.ReportBusiness
             GetShopTin();
             DataTable dt = GetResult();
             //获取尺吗组
-            DataTable dit = Generic.GetSizeTable(da, tbGoodsFilter);
+            DataTable dtSizeClass = Generic.GetSizeTable(da, tbGoodsFilter);
 
             da.Close();
             da.ManualConnection = false;
@@ -124,7 +124,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
 
             _ds.Tables[0].TableName = "ReportData";
-            _ds.Tables.Add(dit.Copy());
+            _ds.Tables.Add(dtSizeClass.Copy());
             _ds.Tables[1].TableName = "SizeClass";
 
             _ds.AcceptChanges();
