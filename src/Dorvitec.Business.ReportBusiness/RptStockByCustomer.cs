@@ -166,9 +166,9 @@ namespace Dorvitec.Business.ReportBusiness
             if (IsVertical)
             {
 
-                string aritemptable = Generic.GetTmpTableName();
+                string tbCStockCol = Generic.GetTmpTableName();
 
-                Generic.AlterRowToColEx(da, tbCStock, aritemptable);
+                Generic.AlterRowToColEx(da, tbCStock, tbCStockCol);
 
                 da.ExecuteNonQuery("p_DropTable " + tbCStock);
 
@@ -176,12 +176,12 @@ namespace Dorvitec.Business.ReportBusiness
                 sb.Length = 0;
                 sb.AppendLine("SELECT Company_ID, Customer_ID, Goods_No, ColorID, Long, Size, SUM(Quantity) AS Total");
                 sb.AppendLine("INTO " + tbCStock);
-                sb.AppendLine("FROM " + aritemptable);
+                sb.AppendLine("FROM " + tbCStockCol);
                 sb.AppendLine("GROUP BY Company_ID, Customer_ID, Goods_No, ColorID, Long, Size");
                 sb.AppendLine("ORDER BY Company_ID, Customer_ID, Goods_No, ColorID, Long, Size");
                 da.ExecuteNonQuery(sb.ToString());
 
-                da.ExecuteNonQuery("p_DropTable " + aritemptable);
+                da.ExecuteNonQuery("p_DropTable " + tbCStockCol);
             }
 
             sb.Length = 0;
