@@ -370,10 +370,10 @@ namespace Dorvitec.Business.ReportBusiness
 			
             if (this._IsVertical)
             {
-                string bctbName2 = Generic.GetBarcodeTable2(da, tbBillData);
+                string tbBarcode = Generic.GetBarcodeTable2(da, tbBillData);
                 sb.AppendLine(" LEFT JOIN vGoodsSize vgz ON vgz.Goods_No = a.Goods_No AND vgz.FieldName = a.Size");
                 sb.AppendLine(string.Format("LEFT JOIN {0} bc ON a.Goods_No = bc.Goods_No AND a.ColorID = bc.ColorID AND a.[Long] = bc.[Long] AND vgz.Size = bc.Size "
-                    , bctbName2));
+                    , tbBarcode));
             }
             sb.AppendLine(groupItem);
             sb.AppendLine(orderItem);
