@@ -551,12 +551,12 @@ namespace Dorvitec.Business.ReportBusiness
             // 结算额
             if (resultSql.Contains("#结算额#"))
             {
-                string caclasField = "";
-                caclasField += "sum(t1.采购$结算额) as 采购$结算额";                
-                caclasField += ",sum(t1.厂家来货$结算额) as 厂家来货$结算额,sum(t1.采购退货$结算额) as 采购退货$结算额";
-                caclasField += ",sum(t1.净收货$结算额) as 净收货$结算额,sum(t1.采购$结算额)-sum(t1.净收货$结算额) as 欠数$结算额";
-                caclasField += ",sum(t1.渠道采购收货$结算额) as 渠道采购收货$结算额,sum(t1.渠道采购退货$结算额) as 渠道采购退货$结算额";
-                resultSql = resultSql.Replace("#结算额#", caclasField);
+                string balanceAmountField = "";
+                balanceAmountField += "sum(t1.采购$结算额) as 采购$结算额";                
+                balanceAmountField += ",sum(t1.厂家来货$结算额) as 厂家来货$结算额,sum(t1.采购退货$结算额) as 采购退货$结算额";
+                balanceAmountField += ",sum(t1.净收货$结算额) as 净收货$结算额,sum(t1.采购$结算额)-sum(t1.净收货$结算额) as 欠数$结算额";
+                balanceAmountField += ",sum(t1.渠道采购收货$结算额) as 渠道采购收货$结算额,sum(t1.渠道采购退货$结算额) as 渠道采购退货$结算额";
+                resultSql = resultSql.Replace("#结算额#", balanceAmountField);
             }            
 
             if (resultSql.Contains("采购价"))
