@@ -268,13 +268,13 @@ namespace Dorvitec.Business.ReportBusiness
 
         private DataSet GetResult(string tbTempResult)
         {
-            string zone;
+            string selectList;
             string fielditem;
             string fieldnum;
             string fieldprice;
             string fieldamount;
 
-            zone = outItemHelper.OutItem;
+            selectList = outItemHelper.OutItem;
 
             fielditem = "";
             fielditem += string.Format("{0} \n", SizeField.GetSizeSinglSumField(intSizeCount, "a.订货$", "订货$"));
@@ -295,14 +295,14 @@ namespace Dorvitec.Business.ReportBusiness
             fieldamount += "Sum(a.订货$结算额) as 订货$结算额,Sum(a.出货$结算额) as 出货$结算额";
             fieldamount += ",Sum(a.收退货$结算额) as 收退货$结算额,Sum(a.净出货$结算额) as 净出货$结算额";
 
-            zone = zone.Replace("#尺码#", fielditem);
-            zone = zone.Replace("#数量#", fieldnum);
-            zone = zone.Replace("#吊牌额#", fieldprice);
-            zone = zone.Replace("#结算额#", fieldamount);
+            selectList = selectList.Replace("#尺码#", fielditem);
+            selectList = selectList.Replace("#数量#", fieldnum);
+            selectList = selectList.Replace("#吊牌额#", fieldprice);
+            selectList = selectList.Replace("#结算额#", fieldamount);
 
             string tbTempPageResult = Generic.GetTmpTableName();
             sb.Length = 0;
-            sb.AppendLine("select " + zone);
+            sb.AppendLine("select " + selectList);
             sb.AppendLine(" , MIN(g.Size_Class) AS __SizeClass__");
             sb.AppendLine(" into " + tbTempPageResult);
             sb.AppendFormat(" from {0} a \n", tbTempResult);
