@@ -159,68 +159,68 @@ namespace Dorvitec.Business.ReportBusiness
         private DataSet GetResult(string tbCheck)
         {
             string tbMain = Generic.GetTmpTableName();
-            string sreplace = outItemHelper.OutItem;
+            string outItem = outItemHelper.OutItem;
             #region 替换字段
-            sreplace = sreplace.Replace("#渠道吊牌额#", "");
-            sreplace = sreplace.Replace(" ,,", ",");
-            sreplace = sreplace.Replace("#吊牌额#", "");
-            sreplace = sreplace.Replace(", ,", ",");
-            sreplace = sreplace.Replace("#生意额#", "");
-            sreplace = sreplace.Replace(", ,", ",");
-            sreplace = sreplace.Replace("#数量#", "");
-            sreplace = sreplace.Replace(", ,", ",");
-            sreplace = sreplace.Replace("#零售额#", "");
-            sreplace = sreplace.Replace(", ,", ",");
+            outItem = outItem.Replace("#渠道吊牌额#", "");
+            outItem = outItem.Replace(" ,,", ",");
+            outItem = outItem.Replace("#吊牌额#", "");
+            outItem = outItem.Replace(", ,", ",");
+            outItem = outItem.Replace("#生意额#", "");
+            outItem = outItem.Replace(", ,", ",");
+            outItem = outItem.Replace("#数量#", "");
+            outItem = outItem.Replace(", ,", ",");
+            outItem = outItem.Replace("#零售额#", "");
+            outItem = outItem.Replace(", ,", ",");
             #endregion
-            sreplace = sreplace.Trim();
-            if (sreplace == ",")
+            outItem = outItem.Trim();
+            if (outItem == ",")
             {
-                sreplace = "";
+                outItem = "";
             }
-            if (sreplace.Length > 0)
+            if (outItem.Length > 0)
             {
-                if (sreplace[sreplace.Length - 1] == ',') sreplace = sreplace.Remove(sreplace.Length - 1);
-                if (sreplace[0] != ',')
+                if (outItem[outItem.Length - 1] == ',') outItem = outItem.Remove(outItem.Length - 1);
+                if (outItem[0] != ',')
                 {
-                    sreplace = ", " + sreplace;
+                    outItem = ", " + outItem;
                 }
             }
             sb.Length = 0;
             sb.AppendLine("declare @s varchar(max)");
             sb.AppendLine("set @s=''");
             sb.AppendLine("Select @s=@s");
-            string sall = "";
+            string totalColumns = "";
             if (isHasQuantity)
             {
                 sb.AppendLine("+','+quotename(checkdate+'$数量')+'=sum(case when [checkdate]='+quotename(checkdate,'''')+' then Quantity else 0 end) '+char(13)");
-                sall += ",sum(ISNULL(Quantity,0)) 合计$数量";
+                totalColumns += ",sum(ISNULL(Quantity,0)) 合计$数量";
             }
             if (isHasDiscountAmount)
             {
                 sb.AppendLine("+','+quotename(checkdate+'$生意额')+'=sum(case when [checkdate]='+quotename(checkdate,'''')+' then DisCountAmount else 0 end)' +char(13) ");
-                sall += ",sum(ISNULL(DisCountAmount,0)) 合计$生意额";
+                totalColumns += ",sum(ISNULL(DisCountAmount,0)) 合计$生意额";
             }
             if (isHasUnitAmount)
             {
                 sb.AppendLine("+','+quotename(checkdate+'$零售额')+'=sum(case when [checkdate]='+quotename(checkdate,'''')+' then UnitAmount else 0 end) '+char(13)");
-                sall += ",sum(ISNULL(UnitAmount,0)) 合计$零售额";
+                totalColumns += ",sum(ISNULL(UnitAmount,0)) 合计$零售额";
             }
             if (isHasDpAmount)
             {
             sb.AppendLine("+','+quotename(checkdate+'$吊牌额')+'=sum(case when [checkdate]='+quotename(checkdate,'''')+' then DpAmount else 0 end)' +char(13)");
-                sall += ",sum(ISNULL(DpAmount,0)) 合计$吊牌额";
+                totalColumns += ",sum(ISNULL(DpAmount,0)) 合计$吊牌额";
             }
             if (isHasQdDpAmount)
             {
             sb.AppendLine("+','+quotename(checkdate+'$渠道吊牌额')+'=sum(case when [checkdate]='+quotename(checkdate,'''')+' then QdDpAmount else 0 end)' +char(13) ");
-                sall += ",sum(ISNULL(QdDpAmount,0)) 合计$渠道吊牌额";
+                totalColumns += ",sum(ISNULL(QdDpAmount,0)) 合计$渠道吊牌额";
             }
 
             sb.AppendLine("+''");
             sb.AppendFormat("from {0} group by checkdate \n", tbCheck);
             sb.AppendLine(" order by checkdate");
 
-            sb.AppendFormat("exec('select '''' as [catchCol] {0} '+@s+' {1} ", sreplace.Replace("ISNULL(g.Category2,'')", "ISNULL(g.Category2,'''')"), sall);
+            sb.AppendFormat("exec('select '''' as [catchCol] {0} '+@s+' {1} ", outItem.Replace("ISNULL(g.Category2,'')", "ISNULL(g.Category2,'''')"), totalColumns);
             sb.AppendFormat("into {0} ", tbMain);
             sb.AppendFormat("from {0} a ", tbCheck);
             sb.AppendLine("inner join Customer ct on ct.Customer_ID=a.Customer_ID ");
