@@ -1313,8 +1313,8 @@ namespace Dorvitec.Business.ReportBusiness
                 sb.AppendLine("having  " + whereItem);
             }
 
-            bool HasVary = outItemHelper.OutItem.Contains("店铺核销$生意额");
-            if (HasVary) sb.AppendLine(" OR ISNULL(sum(t1.店铺核销$生意额), 0) <> 0 ");
+            bool bHasShopCheckDiscountAmount = outItemHelper.OutItem.Contains("店铺核销$生意额");
+            if (bHasShopCheckDiscountAmount) sb.AppendLine(" OR ISNULL(sum(t1.店铺核销$生意额), 0) <> 0 ");
 
             string orderByItem = outItemHelper.OrderItem;
             if (IsVertical)
