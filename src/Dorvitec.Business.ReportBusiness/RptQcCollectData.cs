@@ -341,16 +341,16 @@ namespace Dorvitec.Business.ReportBusiness
                 }
             }
             #region 添加设置项
-            string isShowRate1 = string.Empty;
-            string isShowRate2 = string.Empty;
+            string checkRateColumn = string.Empty;
+            string badRateColumn = string.Empty;
             if (IsShowCheckRate)
             {
-                isShowRate1 = " , CAST( CASE WHEN SUM(AQuantity) = 0 THEN 0 ELSE CAST(SUM(BQuantity) AS NUMERIC(15,2)) / CAST(SUM(AQuantity) AS NUMERIC(15,2)) END As Numeric(15,2)) AS 送检比例";
+                checkRateColumn = " , CAST( CASE WHEN SUM(AQuantity) = 0 THEN 0 ELSE CAST(SUM(BQuantity) AS NUMERIC(15,2)) / CAST(SUM(AQuantity) AS NUMERIC(15,2)) END As Numeric(15,2)) AS 送检比例";
             }
 
             if (IsShowBadRate)
             {
-                isShowRate2 = ", CAST( CASE WHEN SUM(BQuantity) = 0 THEN 0 ELSE CAST(SUM(CQuantity) AS NUMERIC(15,2)) / CAST(SUM(BQuantity) AS NUMERIC(15,2)) END As Numeric(15,2)) AS 不合格率";
+                badRateColumn = ", CAST( CASE WHEN SUM(BQuantity) = 0 THEN 0 ELSE CAST(SUM(CQuantity) AS NUMERIC(15,2)) / CAST(SUM(BQuantity) AS NUMERIC(15,2)) END As Numeric(15,2)) AS 不合格率";
             }
             #endregion
 
@@ -370,7 +370,7 @@ namespace Dorvitec.Business.ReportBusiness
             sbSql.AppendLine(" SELECT " + outItem);
             sbSql.AppendLine("        " + showSize1 + ", SUM(AQuantity) AS 预收数$合计");
             sbSql.AppendLine("        " + showSize2 + ", SUM(BQuantity) AS 送检数$合计");
-            sbSql.AppendLine("        " + showSize3 + ", SUM(CQuantity) AS 不合格数$合计" + isShowRate1 + isShowRate2);
+            sbSql.AppendLine("        " + showSize3 + ", SUM(CQuantity) AS 不合格数$合计" + checkRateColumn + badRateColumn);
             sbSql.AppendLine(" INTO " + resultDataTable);
             sbSql.AppendLine(" FROM " + lastTmpTable + " A ");
             sbSql.AppendLine("       LEFT  JOIN QcSetting D ON A.QCID = D.QCID");
