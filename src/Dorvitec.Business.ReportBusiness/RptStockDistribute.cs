@@ -266,7 +266,7 @@ namespace Dorvitec.Business.ReportBusiness
         /// 仓库行转列 客户大于26个表自定义(差额)的行列转换变现方法
         /// </summary>
         /// <param name="tbTempResult">行转列结果</param>
-        private void RowStrollColumn_Warehouse(string tbTempResult, string CreateTabele)
+        private void RowStrollColumn_Warehouse(string tbTempResult, string tbTarget)
         {
 
             sb.Length = 0;
@@ -275,7 +275,7 @@ namespace Dorvitec.Business.ReportBusiness
 
             for (int i = 0; i < ArrayWarehouseTable.Length; i++)
             {
-                sb.AppendLine(" INSERT INTO " + CreateTabele);
+                sb.AppendLine(" INSERT INTO " + tbTarget);
                 sb.AppendLine("        ( 货号,颜色编号, 内长,尺码,吊牌价,品名,\n");//客户
                 sb.AppendFormat(" [{0}仓$数量] ,[{0}仓$金额] ) \n", ArrayWarehouseTable[i].Replace("]", "]]"));
                 sb.AppendFormat(" SELECT a.Goods_No ,a.ColorID ,a.Long,GS.Size ,gd.UnitPrice,gd.Goods_Name, \n");
@@ -294,7 +294,7 @@ namespace Dorvitec.Business.ReportBusiness
         /// 客户行转列 客户大于26个表自定义(差额)的行列转换变现方法
         /// </summary>
         /// <param name="tbTempResult">行转列结果</param>
-        private void RowStrollColumn_Customer(string tbTempResult,string CreateTabele)
+        private void RowStrollColumn_Customer(string tbTempResult,string tbTarget)
         {
 
             sb.Length = 0;
@@ -303,7 +303,7 @@ namespace Dorvitec.Business.ReportBusiness
 
             for (int i = 0; i < ArrayCustomerTable.Length; i++)
             {
-                sb.AppendLine(" INSERT INTO " + CreateTabele);
+                sb.AppendLine(" INSERT INTO " + tbTarget);
                 sb.AppendLine("        ( 货号 , \n");//客户
                 sb.AppendFormat(" [{0}店$数量] ,[{0}店$金额] ) \n", ArrayCustomerTable[i].Replace("]", "]]"));
                 sb.AppendFormat(" SELECT a.Goods_No , \n");
