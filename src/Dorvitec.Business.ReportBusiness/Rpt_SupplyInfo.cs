@@ -94,12 +94,12 @@ namespace Dorvitec.Business.ReportBusiness
         // 取得结果集
         private DataSet GetResult()
         {
-            string tmpStyle = Generic.GetTmpTableName();
+            string tbSupply = Generic.GetTmpTableName();
             SB.Length = 0;
             SB.AppendLine(" SELECT a.Supply_No,a.Supply_Abv,a.Supply_Na,a.Address ,a.Tele1 ,a.Tele2 ,a.Zipcode ,a.Fax ,a.KeyMan ,a.E_mail");
             SB.AppendLine(",a.Bank,a.Accounts,a.AccountsName,a.WebAddress,a.Status,a.Remark,a.Recipients,a.Region,a.[Group],a.Province");
             SB.AppendLine(",a.City,a.Sort,a.TaxRate,a.ProcessUser,a.Payment,a.xingzhi,a.Company_ID");
-            SB.AppendFormat(" INTO {0}", tmpStyle);
+            SB.AppendFormat(" INTO {0}", tbSupply);
             SB.AppendLine(" FROM Supply a ");
             SB.AppendLine(" Where 1=1 ");
             //供应商 过滤条件
@@ -110,7 +110,7 @@ namespace Dorvitec.Business.ReportBusiness
             SB.Length = 0;
             SB.AppendFormat(" SELECT " + outItemHelper.OutItem);
             SB.AppendLine(" INTO " + tbTemp);
-            SB.AppendFormat(" FROM {0} a ", tmpStyle);
+            SB.AppendFormat(" FROM {0} a ", tbSupply);
             SB.AppendLine(" LEFT JOIN Company e on e.Company_ID=a.Company_ID");
             SB.AppendLine(outItemHelper.GroupItem);
             SB.AppendLine(outItemHelper.OrderItem);
