@@ -91,7 +91,7 @@ namespace Dorvitec.Business.ReportBusiness
 
         private string GetWhereString(string pre)
         {
-            string sb = "";
+            string strWhere = "";
             DataRow[] dr = null;
 
             //过滤仓库编号
@@ -100,11 +100,11 @@ namespace Dorvitec.Business.ReportBusiness
                 dr = _DsCondition.Tables["OtherFilter"].Select("ID = 'Warehouse_No'");
                 if (dr.Length > 0)
                 {
-                    sb += string.Format("AND {1}.Warehouse_No = '{0}'   \n", SqlText(dr[0]["Data"].ToString()), pre);
+                    strWhere += string.Format("AND {1}.Warehouse_No = '{0}'   \n", SqlText(dr[0]["Data"].ToString()), pre);
                 }
             }
 
-            return sb;
+            return strWhere;
         }
 
         private DataSet pssOpenData()
