@@ -301,7 +301,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("from Warehouse a");
             sb.AppendFormat("where Exists(select 1 from {0} where ID=a.Warehouse_No) \n", tbWarehouseFilter);
             sb.AppendLine("and isnull(Company_ID,'')<>''");
-            DataTable dsCompany = da.ExecuteQueryDataTable(sb.ToString());
+            DataTable dtCompany = da.ExecuteQueryDataTable(sb.ToString());
 
             sb.Length = 0;
             sb.AppendLine("select top 0 c.Company_ID,vp.Goods_No,vp.CostPrice");
@@ -310,9 +310,9 @@ namespace Dorvitec.Business.ReportBusiness
             da.ExecuteNonQuery(sb.ToString());
 
             CostHelper costHelper = new CostHelper(da);
-            foreach (DataRow drr in dsCompany.Rows)
+            foreach (DataRow drCompany in dtCompany.Rows)
             {
-                Generic.GetCompanyCostPrice(da, tbCompanyCost, _DateEnd, drr["Company_ID"].ToString(), tbGoodsFilter, "ID");
+                Generic.GetCompanyCostPrice(da, tbCompanyCost, _DateEnd, drCompany["Company_ID"].ToString(), tbGoodsFilter, "ID");
             }
         }
 
