@@ -81,7 +81,7 @@ namespace Dorvitec.Business.ReportBusiness
         //计算报表输出数据集
         public DataSet Calculate()
         {
-            DataSet dtReport = null; //返回报表
+            DataSet dsReport = null; //返回报表
             StringBuilder strSql = new StringBuilder();
 
             //初始化条件参数
@@ -208,8 +208,8 @@ namespace Dorvitec.Business.ReportBusiness
             da.ExecuteNonQuery(strSql.ToString());
 
             //生成报表
-            dtReport = Generic.BuildPageDataTable(da, strTableName1);
-            return dtReport;
+            dsReport = Generic.BuildPageDataTable(da, strTableName1);
+            return dsReport;
             }
             finally
             {
