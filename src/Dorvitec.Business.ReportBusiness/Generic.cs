@@ -214,11 +214,11 @@ namespace Dorvitec.Business.ReportBusiness
             int totalRecordCount = DataConvert.ToInt(da.ExecuteScalar(cmdRecords));
             if (totalRecordCount <= singlePageRecordCount)
             {
-                DataTable ddd = da.ExecuteQueryDataTable(string.Format("SELECT * FROM [{0}]", EscapeSqlIdentifier(tempTable)));
-                if (ddd.DataSet != null) ddd.DataSet.Tables.Remove(ddd);
-                ddd.TableName = "ReportData";
+                DataTable reportData = da.ExecuteQueryDataTable(string.Format("SELECT * FROM [{0}]", EscapeSqlIdentifier(tempTable)));
+                if (reportData.DataSet != null) reportData.DataSet.Tables.Remove(reportData);
+                reportData.TableName = "ReportData";
                 dataSet = new DataSet();
-                dataSet.Tables.Add(ddd);
+                dataSet.Tables.Add(reportData);
             }
             else
             {
