@@ -485,12 +485,12 @@ namespace Dorvitec.Business.ReportBusiness
             string tmpName = GetTmpTableName();
             StringBuilder cmdSQL = new StringBuilder();
 
-            bool isDataTableEmpty = false;
+            bool hasFilterRows = false;
             if (dtCustomerVip != null)
             {
                 if (dtCustomerVip.Rows.Count > 0)
                 {
-                    isDataTableEmpty = true;
+                    hasFilterRows = true;
                     string tmpTestCustomerTable = da.DataTableToSqlTmpTable(string.Empty, dtCustomerVip);
 
                     cmdSQL.Length = 0;
@@ -501,7 +501,7 @@ namespace Dorvitec.Business.ReportBusiness
                 }
             }
 
-            if (!isDataTableEmpty)
+            if (!hasFilterRows)
             {
                 cmdSQL.Length = 0;
                 cmdSQL.AppendLine("SELECT Vip AS ID  ");
@@ -784,12 +784,12 @@ namespace Dorvitec.Business.ReportBusiness
             string tmpName = GetTmpTableName();
             StringBuilder cmdSQL = new StringBuilder();
 
-            bool isDataTableEmpty = false;
+            bool hasFilterRows = false;
             if (dtCompany != null)
             {
                 if (dtCompany.Rows.Count > 0)
                 {
-                    isDataTableEmpty = true;
+                    hasFilterRows = true;
                     string tmpTestCustomerTable = da.DataTableToSqlTmpTable(string.Empty, dtCompany);
 
                     cmdSQL.Length = 0;
@@ -799,7 +799,7 @@ namespace Dorvitec.Business.ReportBusiness
                     cmdSQL.AppendFormat("EXEC ('SELECT [' + @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpTestCustomerTable, tmpName);
                 }
             }
-            if (!isDataTableEmpty)
+            if (!hasFilterRows)
             {
                 cmdSQL.Length = 0;
                 cmdSQL.AppendLine("SELECT Company_ID AS ID  ");
@@ -822,12 +822,12 @@ namespace Dorvitec.Business.ReportBusiness
             string tmpName = GetTmpTableName();
             StringBuilder cmdSQL = new StringBuilder();
 
-            bool isDataTableEmpty = false;
+            bool hasFilterRows = false;
             if (dtCustomer != null)
             {
                 if (dtCustomer.Rows.Count > 0)
                 {
-                    isDataTableEmpty = true;
+                    hasFilterRows = true;
                     string tmpTestCustomerTable = da.DataTableToSqlTmpTable(string.Empty, dtCustomer);
 
                     cmdSQL.Length = 0;
@@ -837,7 +837,7 @@ namespace Dorvitec.Business.ReportBusiness
                     cmdSQL.AppendFormat("EXEC ('SELECT [' + @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpTestCustomerTable, tmpName);
                 }
             }
-            if (!isDataTableEmpty)
+            if (!hasFilterRows)
             {
                 cmdSQL.Length = 0;
                 cmdSQL.AppendLine("SELECT Customer_ID AS ID  ");
@@ -861,12 +861,12 @@ namespace Dorvitec.Business.ReportBusiness
             string tmpName = GetTmpTableName();
             StringBuilder cmdSQL = new StringBuilder();
 
-            bool isDataTableEmpty = false;
+            bool hasFilterRows = false;
             if (dtGoods != null)
             {
                 if (dtGoods.Rows.Count > 0)
                 {
-                    isDataTableEmpty = true;
+                    hasFilterRows = true;
                     string tmpTestGoodsTable = da.DataTableToSqlTmpTable(string.Empty, dtGoods);
 
                     cmdSQL.Length = 0;
@@ -876,7 +876,7 @@ namespace Dorvitec.Business.ReportBusiness
                     cmdSQL.AppendFormat("EXEC ('SELECT ['+ @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpTestGoodsTable, tmpName);
                 }
             }
-            if (!isDataTableEmpty)
+            if (!hasFilterRows)
             {
                 cmdSQL.Length = 0;
                 cmdSQL.AppendLine("SELECT Goods_No AS ID  ");
@@ -899,12 +899,12 @@ namespace Dorvitec.Business.ReportBusiness
             string tmpName = GetTmpTableName();
             StringBuilder cmdSQL = new StringBuilder();
 
-            bool isDataTableEmpty = false;
+            bool hasFilterRows = false;
             if (dtPurchase != null)
             {
                 if (dtPurchase.Rows.Count > 0)
                 {
-                    isDataTableEmpty = true;
+                    hasFilterRows = true;
                     string tmpTestGoodsTable = da.DataTableToSqlTmpTable(string.Empty, dtPurchase);
 
                     cmdSQL.Length = 0;
@@ -914,7 +914,7 @@ namespace Dorvitec.Business.ReportBusiness
                     cmdSQL.AppendFormat("EXEC ('SELECT ['+ @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpTestGoodsTable, tmpName);
                 }
             }
-            if (!isDataTableEmpty)
+            if (!hasFilterRows)
             {
                 cmdSQL.Length = 0;
                 cmdSQL.AppendLine("SELECT Purchase_ID AS ID  ");
@@ -936,12 +936,12 @@ namespace Dorvitec.Business.ReportBusiness
             string tmpName = GetTmpTableName();
             StringBuilder cmdSQL = new StringBuilder();
 
-            bool isDataTableEmpty = false;
+            bool hasFilterRows = false;
             if (dtCostAccounts != null)
             {
                 if (dtCostAccounts.Rows.Count > 0)
                 {
-                    isDataTableEmpty = true;
+                    hasFilterRows = true;
                     string tmpTestGoodsTable = da.DataTableToSqlTmpTable(string.Empty, dtCostAccounts);
 
                     cmdSQL.Length = 0;
@@ -951,7 +951,7 @@ namespace Dorvitec.Business.ReportBusiness
                     cmdSQL.AppendFormat("EXEC ('SELECT ['+ @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpTestGoodsTable, tmpName);
                 }
             }
-            if (!isDataTableEmpty)
+            if (!hasFilterRows)
             {
                 cmdSQL.Length = 0;
                 cmdSQL.AppendLine("SELECT CostAccountNo AS ID  ");
@@ -973,12 +973,12 @@ namespace Dorvitec.Business.ReportBusiness
             string tmpName = GetTmpTableName();
             StringBuilder cmdSQL = new StringBuilder();
 
-            bool isDataTableEmpty = false;
+            bool hasFilterRows = false;
             if (dtWarehouse != null)
             {
                 if (dtWarehouse.Rows.Count > 0)
                 {
-                    isDataTableEmpty = true;
+                    hasFilterRows = true;
                     string tmpTestGoodsTable = da.DataTableToSqlTmpTable(string.Empty, dtWarehouse);
 
                     cmdSQL.Length = 0;
@@ -988,7 +988,7 @@ namespace Dorvitec.Business.ReportBusiness
                     cmdSQL.AppendFormat("EXEC ('SELECT ['+ @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpTestGoodsTable, tmpName);
                 }
             }
-            if (!isDataTableEmpty)
+            if (!hasFilterRows)
             {
                 cmdSQL.Length = 0;
                 cmdSQL.AppendLine("SELECT Warehouse_No AS ID  ");
@@ -1012,12 +1012,12 @@ namespace Dorvitec.Business.ReportBusiness
             string tmpName = GetTmpTableName();
             StringBuilder cmdSQL = new StringBuilder();
 
-            bool isDataTableEmpty = false;
+            bool hasFilterRows = false;
             if (dtSupply != null)
             {
                 if (dtSupply.Rows.Count > 0)
                 {
-                    isDataTableEmpty = true;
+                    hasFilterRows = true;
                     string tmpTestGoodsTable = da.DataTableToSqlTmpTable(string.Empty, dtSupply);
 
                     cmdSQL.Length = 0;
@@ -1027,7 +1027,7 @@ namespace Dorvitec.Business.ReportBusiness
                     cmdSQL.AppendFormat("EXEC ('SELECT ['+ @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpTestGoodsTable, tmpName);
                 }
             }
-            if (!isDataTableEmpty)
+            if (!hasFilterRows)
             {
                 cmdSQL.Length = 0;
                 cmdSQL.AppendLine("SELECT Supply_No AS ID  ");
