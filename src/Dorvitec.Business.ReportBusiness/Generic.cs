@@ -491,13 +491,13 @@ namespace Dorvitec.Business.ReportBusiness
                 if (dtCustomerVip.Rows.Count > 0)
                 {
                     hasFilterRows = true;
-                    string tmpTestCustomerTable = da.DataTableToSqlTmpTable(string.Empty, dtCustomerVip);
+                    string tmpFilter = da.DataTableToSqlTmpTable(string.Empty, dtCustomerVip);
 
                     cmdSQL.Length = 0;
                     cmdSQL.AppendLine("DECLARE @FirstColumnName VARCHAR(50)");
-                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpTestCustomerTable);
+                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpFilter);
                     cmdSQL.AppendLine("    @FirstColumnName = @FirstColumnName OUTPUT");
-                    cmdSQL.AppendFormat("EXEC ('SELECT [' + @FirstColumnName + '] AS ID,[' + @FirstColumnName + '] AS Vip INTO [{1}] FROM [{0}]') \n", tmpTestCustomerTable, tmpName);
+                    cmdSQL.AppendFormat("EXEC ('SELECT [' + @FirstColumnName + '] AS ID,[' + @FirstColumnName + '] AS Vip INTO [{1}] FROM [{0}]') \n", tmpFilter, tmpName);
                 }
             }
 
@@ -790,13 +790,13 @@ namespace Dorvitec.Business.ReportBusiness
                 if (dtCompany.Rows.Count > 0)
                 {
                     hasFilterRows = true;
-                    string tmpTestCustomerTable = da.DataTableToSqlTmpTable(string.Empty, dtCompany);
+                    string tmpFilter = da.DataTableToSqlTmpTable(string.Empty, dtCompany);
 
                     cmdSQL.Length = 0;
                     cmdSQL.AppendLine("DECLARE @FirstColumnName VARCHAR(50)");
-                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpTestCustomerTable);
+                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpFilter);
                     cmdSQL.AppendLine("    @FirstColumnName = @FirstColumnName OUTPUT");
-                    cmdSQL.AppendFormat("EXEC ('SELECT [' + @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpTestCustomerTable, tmpName);
+                    cmdSQL.AppendFormat("EXEC ('SELECT [' + @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpFilter, tmpName);
                 }
             }
             if (!hasFilterRows)
@@ -828,13 +828,13 @@ namespace Dorvitec.Business.ReportBusiness
                 if (dtCustomer.Rows.Count > 0)
                 {
                     hasFilterRows = true;
-                    string tmpTestCustomerTable = da.DataTableToSqlTmpTable(string.Empty, dtCustomer);
+                    string tmpFilter = da.DataTableToSqlTmpTable(string.Empty, dtCustomer);
 
                     cmdSQL.Length = 0;
                     cmdSQL.AppendLine("DECLARE @FirstColumnName VARCHAR(50)");
-                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpTestCustomerTable);
+                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpFilter);
                     cmdSQL.AppendLine("    @FirstColumnName = @FirstColumnName OUTPUT");
-                    cmdSQL.AppendFormat("EXEC ('SELECT [' + @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpTestCustomerTable, tmpName);
+                    cmdSQL.AppendFormat("EXEC ('SELECT [' + @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpFilter, tmpName);
                 }
             }
             if (!hasFilterRows)
@@ -867,13 +867,13 @@ namespace Dorvitec.Business.ReportBusiness
                 if (dtGoods.Rows.Count > 0)
                 {
                     hasFilterRows = true;
-                    string tmpTestGoodsTable = da.DataTableToSqlTmpTable(string.Empty, dtGoods);
+                    string tmpFilter = da.DataTableToSqlTmpTable(string.Empty, dtGoods);
 
                     cmdSQL.Length = 0;
                     cmdSQL.AppendLine("DECLARE @FirstColumnName VARCHAR(50)");
-                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpTestGoodsTable);
+                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpFilter);
                     cmdSQL.AppendLine("    @FirstColumnName = @FirstColumnName OUTPUT");
-                    cmdSQL.AppendFormat("EXEC ('SELECT ['+ @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpTestGoodsTable, tmpName);
+                    cmdSQL.AppendFormat("EXEC ('SELECT ['+ @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpFilter, tmpName);
                 }
             }
             if (!hasFilterRows)
@@ -905,13 +905,13 @@ namespace Dorvitec.Business.ReportBusiness
                 if (dtPurchase.Rows.Count > 0)
                 {
                     hasFilterRows = true;
-                    string tmpTestGoodsTable = da.DataTableToSqlTmpTable(string.Empty, dtPurchase);
+                    string tmpFilter = da.DataTableToSqlTmpTable(string.Empty, dtPurchase);
 
                     cmdSQL.Length = 0;
                     cmdSQL.AppendLine("DECLARE @FirstColumnName VARCHAR(50)");
-                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpTestGoodsTable);
+                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpFilter);
                     cmdSQL.AppendLine("    @FirstColumnName = @FirstColumnName OUTPUT");
-                    cmdSQL.AppendFormat("EXEC ('SELECT ['+ @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpTestGoodsTable, tmpName);
+                    cmdSQL.AppendFormat("EXEC ('SELECT ['+ @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpFilter, tmpName);
                 }
             }
             if (!hasFilterRows)
@@ -942,13 +942,13 @@ namespace Dorvitec.Business.ReportBusiness
                 if (dtCostAccounts.Rows.Count > 0)
                 {
                     hasFilterRows = true;
-                    string tmpTestGoodsTable = da.DataTableToSqlTmpTable(string.Empty, dtCostAccounts);
+                    string tmpFilter = da.DataTableToSqlTmpTable(string.Empty, dtCostAccounts);
 
                     cmdSQL.Length = 0;
                     cmdSQL.AppendLine("DECLARE @FirstColumnName VARCHAR(50)");
-                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpTestGoodsTable);
+                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpFilter);
                     cmdSQL.AppendLine("    @FirstColumnName = @FirstColumnName OUTPUT");
-                    cmdSQL.AppendFormat("EXEC ('SELECT ['+ @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpTestGoodsTable, tmpName);
+                    cmdSQL.AppendFormat("EXEC ('SELECT ['+ @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpFilter, tmpName);
                 }
             }
             if (!hasFilterRows)
@@ -979,13 +979,13 @@ namespace Dorvitec.Business.ReportBusiness
                 if (dtWarehouse.Rows.Count > 0)
                 {
                     hasFilterRows = true;
-                    string tmpTestGoodsTable = da.DataTableToSqlTmpTable(string.Empty, dtWarehouse);
+                    string tmpFilter = da.DataTableToSqlTmpTable(string.Empty, dtWarehouse);
 
                     cmdSQL.Length = 0;
                     cmdSQL.AppendLine("DECLARE @FirstColumnName VARCHAR(50)");
-                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpTestGoodsTable);
+                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpFilter);
                     cmdSQL.AppendLine("    @FirstColumnName = @FirstColumnName OUTPUT");
-                    cmdSQL.AppendFormat("EXEC ('SELECT ['+ @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpTestGoodsTable, tmpName);
+                    cmdSQL.AppendFormat("EXEC ('SELECT ['+ @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpFilter, tmpName);
                 }
             }
             if (!hasFilterRows)
@@ -1018,13 +1018,13 @@ namespace Dorvitec.Business.ReportBusiness
                 if (dtSupply.Rows.Count > 0)
                 {
                     hasFilterRows = true;
-                    string tmpTestGoodsTable = da.DataTableToSqlTmpTable(string.Empty, dtSupply);
+                    string tmpFilter = da.DataTableToSqlTmpTable(string.Empty, dtSupply);
 
                     cmdSQL.Length = 0;
                     cmdSQL.AppendLine("DECLARE @FirstColumnName VARCHAR(50)");
-                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpTestGoodsTable);
+                    cmdSQL.AppendFormat("EXEC [pn_GetFirstFiledWithTempTable] @TableName = '{0}', \n", tmpFilter);
                     cmdSQL.AppendLine("    @FirstColumnName = @FirstColumnName OUTPUT");
-                    cmdSQL.AppendFormat("EXEC ('SELECT ['+ @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpTestGoodsTable, tmpName);
+                    cmdSQL.AppendFormat("EXEC ('SELECT ['+ @FirstColumnName + '] AS ID INTO [{1}] FROM [{0}]') \n", tmpFilter, tmpName);
                 }
             }
             if (!hasFilterRows)
