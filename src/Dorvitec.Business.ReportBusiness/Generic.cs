@@ -1245,7 +1245,7 @@ namespace Dorvitec.Business.ReportBusiness
                                         if (item_AmountColumn.AmountCol == item.ToString())
                                         {
                                             if (DataConvert.ToInt(dr[item_AmountColumn.QuantityCol]) != 0)
-                                                newr[item.ToString()] = Convert.ToDecimal(Convert.ToDecimal(DataConvert.ToDecimal(dr[item_AmountColumn.AmountCol] == DBNull.Value ? 0 : dr[item_AmountColumn.AmountCol]) / DataConvert.ToDecimal(dr[item_AmountColumn.QuantityCol] == DBNull.Value ? 0 : dr[item_AmountColumn.QuantityCol]) * DataConvert.ToDecimal(dr[item_AmountColumn.SizeColPrev + "S" + i.ToString()] == DBNull.Value ? 0 : dr[item_AmountColumn.SizeColPrev + "S" + i.ToString()])).ToString(".00"));
+                                                newr[item.ToString()] = Convert.ToDecimal((DataConvert.ToDecimal(dr[item_AmountColumn.AmountCol] == DBNull.Value ? 0 : dr[item_AmountColumn.AmountCol]) / DataConvert.ToDecimal(dr[item_AmountColumn.QuantityCol] == DBNull.Value ? 0 : dr[item_AmountColumn.QuantityCol]) * DataConvert.ToDecimal(dr[item_AmountColumn.SizeColPrev + "S" + i.ToString()] == DBNull.Value ? 0 : dr[item_AmountColumn.SizeColPrev + "S" + i.ToString()])).ToString(".00"));
                                             else
                                                 newr[item.ToString()] = 0;
                                         }
