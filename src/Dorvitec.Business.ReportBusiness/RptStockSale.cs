@@ -941,10 +941,10 @@ namespace Dorvitec.Business.ReportBusiness
             }
             if (_IsVertical)
             {
-                string tabg2 = Generic.GetTmpTableName();
+                string tbGoodsSize = Generic.GetTmpTableName();
                 da.ExecuteNonQuery(string.Format("select a.[货号] Goods_No,a.[颜色编号] ColorId,a.[内长] Long,a.[尺码] Size into [{0}] from [{1}] a Group by a.[货号],a.[颜色编号],a.[内长],a.[尺码]"
-                                                     , tabg2, dataTable));
-                string tbcore5_pushtrade_b_item = Generic.GetBarcodeTable(da, tabg2);
+                                                     , tbGoodsSize, dataTable));
+                string tbcore5_pushtrade_b_item = Generic.GetBarcodeTable(da, tbGoodsSize);
                 sb.AppendLine(" LEFT JOIN [" + tbcore5_pushtrade_b_item + "] bar on bar.Goods_No=a.[货号] and a.[颜色编号]=bar.ColorId and a.[内长]=bar.Long and a.[尺码] =bar.Size");
             }
             if (_IsVertical && outItemHelper.OutItem.Contains("#尺码#"))
@@ -1051,10 +1051,10 @@ namespace Dorvitec.Business.ReportBusiness
                 sb.AppendLine("     LEFT JOIN vGoodsColor GC ON A.货号 = GC.Goods_No and A.颜色编号 = GC.ColorID");
                 if (_IsVertical)
                 {
-                    string tabg = Generic.GetTmpTableName();
+                    string tbGoodsSize = Generic.GetTmpTableName();
                     da.ExecuteNonQuery(string.Format("select a.[货号] Goods_No,a.[颜色编号] ColorId,a.[内长] Long,a.[尺码] Size into [{0}] from [{1}] a Group by a.[货号],a.[颜色编号],a.[内长],a.[尺码]"
-                                                         , tabg, dataTable));
-                    string tbgoodscolorsize = Generic.GetBarcodeTable(da, tabg);
+                                                         , tbGoodsSize, dataTable));
+                    string tbgoodscolorsize = Generic.GetBarcodeTable(da, tbGoodsSize);
                     sb.AppendLine(" LEFT JOIN [" + tbgoodscolorsize + "] bar on bar.Goods_No=a.[货号] and a.[颜色编号]=bar.ColorId and a.[内长]=bar.Long and a.[尺码] =bar.Size");
                 }
                 sb.AppendLine(groupSQL);
@@ -1117,10 +1117,10 @@ namespace Dorvitec.Business.ReportBusiness
                         sb.AppendLine("     LEFT JOIN vGoodsColor GC ON A.货号 = GC.Goods_No and A.颜色编号 = GC.ColorID");
                         if (_IsVertical)
                         {
-                            string tabg1 = Generic.GetTmpTableName();
+                            string tbGoodsSize = Generic.GetTmpTableName();
                             da.ExecuteNonQuery(string.Format("select a.[货号] Goods_No,a.[颜色编号] ColorId,a.[内长] Long,a.[尺码] Size into [{0}] from [{1}] a Group by a.[货号],a.[颜色编号],a.[内长],a.[尺码]"
-                                                                 , tabg1, tbStock));
-                            string tbgoodscolorsize1 = Generic.GetBarcodeTable(da, tabg1);
+                                                                 , tbGoodsSize, tbStock));
+                            string tbgoodscolorsize1 = Generic.GetBarcodeTable(da, tbGoodsSize);
                             sb.AppendLine(" LEFT JOIN [" + tbgoodscolorsize1 + "] bar on bar.Goods_No=a.[货号] and a.[颜色编号]=bar.ColorId and a.[内长]=bar.Long and a.[尺码] =bar.Size");
                         }
                         sb.AppendLine(groupSQL1);
@@ -1278,10 +1278,10 @@ namespace Dorvitec.Business.ReportBusiness
 
                 if (_IsVertical)
                 {
-                    string tabg2 = Generic.GetTmpTableName();
+                    string tbGoodsSize = Generic.GetTmpTableName();
                     da.ExecuteNonQuery(string.Format("select a.[货号] Goods_No,a.[颜色编号] ColorId,a.[内长] Long,a.[尺码] Size into [{0}] from [{1}] a Group by a.[货号],a.[颜色编号],a.[内长],a.[尺码]"
-                                                         , tabg2, dataTable));
-                    string tbcore5_pushtrade_b_item = Generic.GetBarcodeTable(da, tabg2);
+                                                         , tbGoodsSize, dataTable));
+                    string tbcore5_pushtrade_b_item = Generic.GetBarcodeTable(da, tbGoodsSize);
                     sb.AppendLine(" LEFT JOIN [" + tbcore5_pushtrade_b_item + "] bar on bar.Goods_No=a.[货号] and a.[颜色编号]=bar.ColorId and a.[内长]=bar.Long and a.[尺码] =bar.Size");
                 }
                 sb.AppendLine(groupSQL1);
