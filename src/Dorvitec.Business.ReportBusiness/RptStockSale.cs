@@ -944,8 +944,8 @@ namespace Dorvitec.Business.ReportBusiness
                 string tbGoodsSize = Generic.GetTmpTableName();
                 da.ExecuteNonQuery(string.Format("select a.[货号] Goods_No,a.[颜色编号] ColorId,a.[内长] Long,a.[尺码] Size into [{0}] from [{1}] a Group by a.[货号],a.[颜色编号],a.[内长],a.[尺码]"
                                                      , tbGoodsSize, dataTable));
-                string tbcore5_pushtrade_b_item = Generic.GetBarcodeTable(da, tbGoodsSize);
-                sb.AppendLine(" LEFT JOIN [" + tbcore5_pushtrade_b_item + "] bar on bar.Goods_No=a.[货号] and a.[颜色编号]=bar.ColorId and a.[内长]=bar.Long and a.[尺码] =bar.Size");
+                string tbBarcode = Generic.GetBarcodeTable(da, tbGoodsSize);
+                sb.AppendLine(" LEFT JOIN [" + tbBarcode + "] bar on bar.Goods_No=a.[货号] and a.[颜色编号]=bar.ColorId and a.[内长]=bar.Long and a.[尺码] =bar.Size");
             }
             if (_IsVertical && outItemHelper.OutItem.Contains("#尺码#"))
             {
@@ -1281,8 +1281,8 @@ namespace Dorvitec.Business.ReportBusiness
                     string tbGoodsSize = Generic.GetTmpTableName();
                     da.ExecuteNonQuery(string.Format("select a.[货号] Goods_No,a.[颜色编号] ColorId,a.[内长] Long,a.[尺码] Size into [{0}] from [{1}] a Group by a.[货号],a.[颜色编号],a.[内长],a.[尺码]"
                                                          , tbGoodsSize, dataTable));
-                    string tbcore5_pushtrade_b_item = Generic.GetBarcodeTable(da, tbGoodsSize);
-                    sb.AppendLine(" LEFT JOIN [" + tbcore5_pushtrade_b_item + "] bar on bar.Goods_No=a.[货号] and a.[颜色编号]=bar.ColorId and a.[内长]=bar.Long and a.[尺码] =bar.Size");
+                    string tbBarcode = Generic.GetBarcodeTable(da, tbGoodsSize);
+                    sb.AppendLine(" LEFT JOIN [" + tbBarcode + "] bar on bar.Goods_No=a.[货号] and a.[颜色编号]=bar.ColorId and a.[内长]=bar.Long and a.[尺码] =bar.Size");
                 }
                 sb.AppendLine(groupSQL1);
                 da.ExecuteNonQuery(sb.ToString());
