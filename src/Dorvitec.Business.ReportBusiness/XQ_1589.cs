@@ -76,18 +76,18 @@ namespace Dorvitec.Business.ReportBusiness
             tmpTable = Generic.GetTmpTableName();
             sb = new StringBuilder();
 
-            Step1();
-            Step2();
-            Step3();
-            Step4();
-            Step5();
-            DataSet ds = Step6();
+            CreateTempTable();
+            InsertShortTermCredit();
+            InsertReceivableBalance();
+            InsertUnshippedAmount();
+            InsertYesterdayAmount();
+            DataSet ds = BuildResult();
 
             return ds;
         }
 
         /* 建立临时表 */
-        private void Step1()
+        private void CreateTempTable()
         {
             sb.Length = 0;
             sb.AppendLine("SELECT Customer_ID,CAST(0.0000 AS NUMERIC(24,4)) Amount,CAST(0.0000 AS NUMERIC(24,4)) CurrentAmount");
@@ -101,7 +101,7 @@ namespace Dorvitec.Business.ReportBusiness
         }
 
         /* 计算借方信用余额 */
-        private void Step2()
+        private void InsertShortTermCredit()
         {
             sb.Length = 0;
             sb.AppendLine(string.Format(insertstr, "Amount"));
@@ -111,7 +111,7 @@ namespace Dorvitec.Business.ReportBusiness
         }
 
         /* 取应收余额 */
-        private void Step3()
+        private void InsertReceivableBalance()
         {
             string tbData = Generic.GetTmpTableName();
             string tbCustomerTable = Generic.GetTmpTableName();
@@ -139,7 +139,7 @@ namespace Dorvitec.Business.ReportBusiness
         }
 
         /* 销售单未出库金额 */
-        private void Step4()
+        private void InsertUnshippedAmount()
         {
             sb.Length = 0;
             sb.AppendLine(string.Format(insertstr, "Amount1"));
@@ -159,7 +159,7 @@ namespace Dorvitec.Business.ReportBusiness
         }
 
         /* 昨日金额 */
-        private void Step5()
+        private void InsertYesterdayAmount()
         {
             sb.Length = 0;
             sb.AppendLine(string.Format(insertstr, "Amount2"));
@@ -173,7 +173,7 @@ namespace Dorvitec.Business.ReportBusiness
         }
 
 
-        private DataSet Step6()
+        private DataSet BuildResult()
         {
             string outItem = outItemHelper.OutItem == "" ? "" : outItemHelper.OutItem + ",";
             string groupItem = outItemHelper.GroupItem == "" ? "" : outItemHelper.GroupItem + ",";
