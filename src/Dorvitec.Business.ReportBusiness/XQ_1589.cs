@@ -19,7 +19,7 @@ namespace Dorvitec.Business.ReportBusiness
         private string tbGoodsFilter;
         private DataAccess da;
         private string tmpTable = "";
-        private string insertstr;
+        private string insertTemplate;
 
         public DataSet DsCondition
         {
@@ -97,14 +97,14 @@ namespace Dorvitec.Business.ReportBusiness
             da.ExecuteNonQuery(sb.ToString());
 
     
-            insertstr = "INSERT INTO [" + tmpTable + "] (Customer_ID,{0})";
+            insertTemplate = "INSERT INTO [" + tmpTable + "] (Customer_ID,{0})";
         }
 
         /* 计算借方信用余额 */
         private void InsertShortTermCredit()
         {
             sb.Length = 0;
-            sb.AppendLine(string.Format(insertstr, "Amount"));
+            sb.AppendLine(string.Format(insertTemplate, "Amount"));
             sb.AppendLine("Select DISTINCT A.[ID],Amount");
             sb.AppendLine("FROM [" + tbCustomerFilter + "] A LEFT JOIN [CreditShortExec] B ON A.[ID] = B.Customer_ID");
             da.ExecuteNonQuery(sb.ToString());
@@ -128,7 +128,7 @@ namespace Dorvitec.Business.ReportBusiness
             da.ExecuteNonQuery(sb.ToString());
 
             sb.Length = 0;
-            sb.AppendLine(string.Format(insertstr, "CurrentAmount"));
+            sb.AppendLine(string.Format(insertTemplate, "CurrentAmount"));
             sb.AppendLine("SELECT Customer_ID,SUM(YsAmount)");
             sb.AppendLine("FROM [" + tbData + "]");
             sb.AppendLine("GROUP BY Customer_ID");
@@ -142,7 +142,7 @@ namespace Dorvitec.Business.ReportBusiness
         private void InsertUnshippedAmount()
         {
             sb.Length = 0;
-            sb.AppendLine(string.Format(insertstr, "Amount1"));
+            sb.AppendLine(string.Format(insertTemplate, "Amount1"));
             sb.AppendLine("SELECT Customer_ID,B.UnitPrice * B.Quantity AS Amount");
             sb.AppendLine("FROM Sorting A INNER JOIN SortingGoods B ON A.SortingID = B.SortingID");
             sb.AppendLine("               INNER JOIN [" + tbCustomerFilter + "] TMP ON A.Customer_ID = TMP.[ID]");
@@ -162,7 +162,7 @@ namespace Dorvitec.Business.ReportBusiness
         private void InsertYesterdayAmount()
         {
             sb.Length = 0;
-            sb.AppendLine(string.Format(insertstr, "Amount2"));
+            sb.AppendLine(string.Format(insertTemplate, "Amount2"));
             sb.AppendLine("SELECT A.Customer_ID,SUM(B.UnitPrice * B.Quantity) AS Amount");
             sb.AppendLine("FROM [Delivery] A INNER JOIN [DeliveryGoods] B ON A.DeliveryID = B.DeliveryID");
             sb.AppendLine("                  INNER JOIN [" + tbCustomerFilter + "] TMP1 ON A.Customer_ID = TMP1.[ID]");
