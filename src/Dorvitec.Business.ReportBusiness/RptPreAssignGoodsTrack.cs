@@ -677,23 +677,23 @@ namespace Dorvitec.Business.ReportBusiness
             //日期
             if (BeginDate != DateTime.MaxValue && BeginDate != DateTime.MinValue) sb.AppendLine(" AND A.Esti_Date >= @BeginDate");
             if (EndDate != DateTime.MaxValue && EndDate != DateTime.MinValue) sb.AppendLine(" AND A.Esti_Date < @EndDate");
-            List<IDataParameter> ll = new List<IDataParameter>();
+            List<IDataParameter> parameters = new List<IDataParameter>();
             if (BeginDate != DateTime.MaxValue && BeginDate != DateTime.MinValue)
             {
                 IDataParameter prm = da.AddParameter("@BeginDate", DataAccess.DataType.DateTime);
                 prm.Value = BeginDate.Date;
-                ll.Add(prm);
+                parameters.Add(prm);
             }
             if (EndDate != DateTime.MaxValue && EndDate != DateTime.MinValue)
             {
                 IDataParameter prm = da.AddParameter("@EndDate", DataAccess.DataType.DateTime);
                 prm.Value = EndDate.AddDays(1).Date;
-                ll.Add(prm);
+                parameters.Add(prm);
             }
             DataAccess.CommandStruct cs = new DataAccess.CommandStruct();
             cs.CommandText = sb.ToString();
             cs.CommandType = CommandType.Text;
-            cs.Parameters = ll.ToArray();
+            cs.Parameters = parameters.ToArray();
             da.ExecuteNonQuery(cs);
             return ArrivalTable;
         }
