@@ -647,10 +647,10 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 sb.AppendFormat(", ISNULL(S{0},0) As S{0}", i.ToString());
             }
-            string sizeClass = sb.ToString();
+            string sizeColumns = sb.ToString();
             sb.Length = 0;
             sb.AppendLine(" SELECT A.ArrivalID, A.Supply_No, A.Esti_Date, B.Goods_No, ");
-            sb.AppendLine("        C.ColorID, C.Long" + sizeClass);
+            sb.AppendLine("        C.ColorID, C.Long" + sizeColumns);
             sb.AppendLine(" INTO " + ArrivalTable);
             sb.AppendLine(" FROM Arrival A ");
             sb.AppendLine("      INNER JOIN ArrivalGoods B ON A.ArrivalID = B.ArrivalID");
@@ -710,10 +710,10 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 sb.AppendFormat(", ISNULL(S{0},0) As S{0}", i.ToString());
             }
-            string sizeClass = sb.ToString();
+            string sizeColumns = sb.ToString();
             sb.Length = 0;
             sb.AppendLine(" SELECT A.ArrivalID, A.Supply_No, A.PreAssignGoods_Date, B.Customer_ID, B.Goods_No, ");
-            sb.AppendLine("        B.ColorID, B.Long" + sizeClass);
+            sb.AppendLine("        B.ColorID, B.Long" + sizeColumns);
             sb.AppendLine(" INTO " + NotifyBillDetailTable);
             sb.AppendLine(" FROM Arrival A ");
             sb.AppendLine("      INNER JOIN NotifyBillDetail B ON A.ArrivalID = B.BillID");
@@ -740,10 +740,10 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 sb.AppendFormat(", ISNULL(S{0},0) As S{0}", i.ToString());
             }
-            string sizeClass = sb.ToString();
+            string sizeColumns = sb.ToString();
             sb.Length = 0;
             sb.AppendLine(" SELECT A.ArrivalID, A.Supply_No, A.Receipt_Date, B.Goods_No, ");
-            sb.AppendLine("        C.ColorID, C.Long" + sizeClass);
+            sb.AppendLine("        C.ColorID, C.Long" + sizeColumns);
             sb.AppendLine(" INTO " + PureceiptTable);
             sb.AppendLine(" FROM Pureceipt A ");
             sb.AppendLine("      INNER JOIN Arrival AL ON A.ArrivalID = AL.ArrivalID");
@@ -770,10 +770,10 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 sb.AppendFormat(", ISNULL(S{0},0) As S{0}", i.ToString());
             }
-            string sizeClass = sb.ToString();
+            string sizeColumns = sb.ToString();
             sb.Length = 0;
             sb.AppendLine(" SELECT P.ArrivalID, P.Supply_No, A.Customer_ID, A.Sorting_Date, B.Goods_No, ");
-            sb.AppendLine("        C.ColorID, C.Long" + sizeClass);
+            sb.AppendLine("        C.ColorID, C.Long" + sizeColumns);
             sb.AppendLine(" INTO " + SortingTable);
             sb.AppendLine(" FROM Sorting A ");
             sb.AppendLine("      INNER JOIN Pureceipt P ON A.PureceiptID = P.PureceiptID");
@@ -801,10 +801,10 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 sb.AppendFormat(", ISNULL(S{0},0) As S{0}", i.ToString());
             }
-            string sizeClass = sb.ToString();
+            string sizeColumns = sb.ToString();
             sb.Length = 0;
             sb.AppendLine(" SELECT P.ArrivalID, P.Supply_No, A.Customer_ID, A.Delivery_Date, B.Goods_No, ");
-            sb.AppendLine("        C.ColorID, C.Long" + sizeClass);
+            sb.AppendLine("        C.ColorID, C.Long" + sizeColumns);
             sb.AppendLine(" INTO " + DeliveryTable);
             sb.AppendLine(" FROM Delivery A ");
             sb.AppendLine("      INNER JOIN Sorting S ON A.SortingID = S.SortingID");
@@ -881,10 +881,10 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 sb.AppendFormat(", SUM(ISNULL(S{0},0)) As S{0}", i.ToString());
             }
-            string sizeClass = sb.ToString();
+            string sizeColumns = sb.ToString();
             sb.Length = 0;
             sb.AppendLine(" SELECT A.ArrivalID As BillID, B.Customer_ID, CT.Abbrev, B.Goods_No, G.Goods_Name,");
-            sb.AppendLine("        B.ColorID, GC.Color, B.Long" + sizeClass);
+            sb.AppendLine("        B.ColorID, GC.Color, B.Long" + sizeColumns);
             sb.AppendLine(" INTO " + resultTable1);
             sb.AppendLine(" FROM Arrival A ");
             sb.AppendLine("      INNER JOIN NotifyBillDetail B ON A.ArrivalID = B.BillID");
@@ -909,10 +909,10 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 sb.AppendFormat(", SUM(ISNULL(S{0},0)) As S{0}", i.ToString());
             }
-            string sizeClass = sb.ToString();
+            string sizeColumns = sb.ToString();
             sb.Length = 0;
             sb.AppendLine(" SELECT A." + bill + "ID As BillID, '' As Customer_ID, '' As Abbrev, B.Goods_No, G.Goods_Name,");
-            sb.AppendLine("        C.ColorID, GC.Color, C.Long" + sizeClass);
+            sb.AppendLine("        C.ColorID, GC.Color, C.Long" + sizeColumns);
             sb.AppendLine(" INTO " + resultTable1);
             sb.AppendLine(" FROM " + bill + " A ");
             sb.AppendLine(string.Format("      INNER JOIN {0}Goods B ON A.{0}ID = B.{0}ID", bill));
@@ -937,10 +937,10 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 sb.AppendFormat(", SUM(ISNULL(S{0},0)) As S{0}", i.ToString());
             }
-            string sizeClass = sb.ToString();
+            string sizeColumns = sb.ToString();
             sb.Length = 0;
             sb.AppendLine(" SELECT A.SortingID As BillID, A.Customer_ID, CT.Abbrev, B.Goods_No, G.Goods_Name,");
-            sb.AppendLine("        C.ColorID, GC.Color, C.Long" + sizeClass);
+            sb.AppendLine("        C.ColorID, GC.Color, C.Long" + sizeColumns);
             sb.AppendLine(" INTO " + resultTable1);
             sb.AppendLine(" FROM Sorting A ");
             sb.AppendLine("      INNER JOIN Pureceipt P ON A.PureceiptID = P.PureceiptID");
@@ -967,10 +967,10 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 sb.AppendFormat(", SUM(ISNULL(S{0},0)) As S{0}", i.ToString());
             }
-            string sizeClass = sb.ToString();
+            string sizeColumns = sb.ToString();
             sb.Length = 0;
             sb.AppendLine(" SELECT A.DeliveryID As BillID, A.Customer_ID, CT.Abbrev, B.Goods_No, G.Goods_Name, ");
-            sb.AppendLine("        C.ColorID, GC.Color, C.Long" + sizeClass);
+            sb.AppendLine("        C.ColorID, GC.Color, C.Long" + sizeColumns);
             sb.AppendLine(" INTO " + resultTable1);
             sb.AppendLine(" FROM Delivery A ");
             sb.AppendLine("      INNER JOIN Sorting S ON A.SortingID = S.SortingID");
