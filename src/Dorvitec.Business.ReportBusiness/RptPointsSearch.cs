@@ -91,12 +91,12 @@ namespace Dorvitec.Business.ReportBusiness
             }
             if (string.IsNullOrEmpty(Customer_ID) == false)
             {
-               string tmpControl= Generic.GetTmpTableName();
+               string tbShopVips= Generic.GetTmpTableName();
 
                 string strCompanyCustomer = ConvertService.ConvertToString(Generic.GetScaleData(da, "Customer", "Customer_ID", Customer_ID, "VipUseGroup"));
                 sb.Length = 0;
                 sb.AppendLine(" SELECT Vip ");
-                sb.AppendLine(" INTO [" + tmpControl + "]");
+                sb.AppendLine(" INTO [" + tbShopVips + "]");
                 sb.AppendLine(" FROM CustomerVip A");
                 sb.AppendLine(" WHERE Customer_ID = '" + Customer_ID.Replace("'", "''") + "'");
                 sb.AppendLine("    OR EXISTS( SELECT 1 FROM Customer WHERE Customer_ID = A.Customer_ID AND VipUseGroup = '" + (strCompanyCustomer ?? "").Replace("'", "''") + "')");
@@ -104,7 +104,7 @@ namespace Dorvitec.Business.ReportBusiness
 
                 sb.Length = 0;
                 sb.AppendLine("DELETE FROM  ["+this.dtCustomerVipFilter+"]");
-                sb.AppendLine("WHERE NOT EXISTS( SELECT 1 FROM ["+tmpControl+"] A WHERE A.VIP = ID)");
+                sb.AppendLine("WHERE NOT EXISTS( SELECT 1 FROM ["+tbShopVips+"] A WHERE A.VIP = ID)");
                 da.ExecuteNonQuery(sb.ToString());
 
             }
