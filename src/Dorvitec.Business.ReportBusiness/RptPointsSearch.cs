@@ -93,13 +93,13 @@ namespace Dorvitec.Business.ReportBusiness
             {
                string tbShopVips= Generic.GetTmpTableName();
 
-                string strCompanyCustomer = ConvertService.ConvertToString(Generic.GetScaleData(da, "Customer", "Customer_ID", Customer_ID, "VipUseGroup"));
+                string strVipUseGroup = ConvertService.ConvertToString(Generic.GetScaleData(da, "Customer", "Customer_ID", Customer_ID, "VipUseGroup"));
                 sb.Length = 0;
                 sb.AppendLine(" SELECT Vip ");
                 sb.AppendLine(" INTO [" + tbShopVips + "]");
                 sb.AppendLine(" FROM CustomerVip A");
                 sb.AppendLine(" WHERE Customer_ID = '" + Customer_ID.Replace("'", "''") + "'");
-                sb.AppendLine("    OR EXISTS( SELECT 1 FROM Customer WHERE Customer_ID = A.Customer_ID AND VipUseGroup = '" + (strCompanyCustomer ?? "").Replace("'", "''") + "')");
+                sb.AppendLine("    OR EXISTS( SELECT 1 FROM Customer WHERE Customer_ID = A.Customer_ID AND VipUseGroup = '" + (strVipUseGroup ?? "").Replace("'", "''") + "')");
                 da.ExecuteNonQuery(sb.ToString());
 
                 sb.Length = 0;
