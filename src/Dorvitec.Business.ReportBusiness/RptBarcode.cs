@@ -83,9 +83,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(outItemHelper.OrderItem.Replace("a.[Size]", "gs.DisplayIndex"));
             da.ExecuteNonQuery(sb.ToString());
 
-            DataSet dtTable = Generic.BuildPageDataTable(da, tmpTableName);
-
-            return dtTable;
+            return Generic.BuildPageDataTable(da, tmpTableName);
         }
     }
 }
