@@ -90,9 +90,7 @@ namespace Dorvitec.Business.ReportBusiness
             cs.CommandType = CommandType.Text;
             da.ExecuteNonQuery(cs);
 
-            DataSet dtTable = Generic.BuildPageDataTable(da, tmpTableName);
-
-            return dtTable;
+            return Generic.BuildPageDataTable(da, tmpTableName);
         }
 
         private string GetOtherFilterString(ref List<IDataParameter> lstPs)
