@@ -189,8 +189,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(strOrderBy);
             da.ExecuteNonQuery(sb.ToString());
 
-            DataSet dtResult = Generic.BuildPageDataTable(da, tbResult);
-            return dtResult;
+            return Generic.BuildPageDataTable(da, tbResult);
         }
 
     }
