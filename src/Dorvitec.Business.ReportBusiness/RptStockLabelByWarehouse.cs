@@ -199,8 +199,7 @@ namespace Dorvitec.Business.ReportBusiness
             da.ExecuteNonQuery(sb.ToString());
 
        
-                DataSet dtResult = Generic.BuildPageDataTable(da, tbTransform);
-                return dtResult;
+                return Generic.BuildPageDataTable(da, tbTransform);
          
 
 
