@@ -98,7 +98,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                da.Connection.Close();
+                da.Close();
                 da.ManualConnection = false;
                 da = null;
             }
@@ -265,7 +265,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                this.da.Connection.Close();
+                this.da.Close();
                 this.da.ManualConnection = false;
                 this.da = null;
             }

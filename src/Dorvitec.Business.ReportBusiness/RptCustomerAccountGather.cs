@@ -213,7 +213,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                da.Connection.Close();
+                da.Close();
             }
         }
         /// <summary>
@@ -267,7 +267,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                da.Connection.Close();
+                da.Close();
             }
         }
 

@@ -212,8 +212,8 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                da.Connection.Close();
-                this.initDa.Connection.Close();
+                da.Close();
+                this.initDa.Close();
             }
 
             return result;

@@ -111,10 +111,7 @@ namespace Dorvitec.Business.ReportBusiness
             {
                 if (da != null)
                 {
-                    if (da.Connection != null)
-                    {
-                        da.Connection.Close();
-                    }
+                    da.Close();
                     da = null;
                 }
             }

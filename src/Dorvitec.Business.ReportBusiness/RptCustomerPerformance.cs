@@ -201,7 +201,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                da.Connection.Close();
+                da.Close();
             }
         }
 

@@ -85,7 +85,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             catch
             {
-                da.Connection.Close();
+                da.Close();
                 throw;
             }
         }
@@ -330,8 +330,8 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                da.Connection.Close();
-                daFilter.Connection.Close();
+                da.Close();
+                daFilter.Close();
             }
 
             return ds;

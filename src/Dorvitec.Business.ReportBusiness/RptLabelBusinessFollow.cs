@@ -297,7 +297,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                da.Connection.Close();
+                da.Close();
             }
         }
     }

@@ -149,7 +149,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                if (da != null && da.Connection != null) da.Connection.Close();
+                if (da != null) da.Close();
             }
         }
         #endregion
@@ -595,7 +595,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                da.Connection.Close();
+                da.Close();
             }
 
         }

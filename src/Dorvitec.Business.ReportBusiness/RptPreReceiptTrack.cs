@@ -118,7 +118,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             catch
             {
-                da.Connection.Close();
+                da.Close();
                 throw;
             }
         }
@@ -295,8 +295,8 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                da.Connection.Close();
-                daFilter.Connection.Close();
+                da.Close();
+                daFilter.Close();
             }
         }
 

@@ -94,10 +94,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                if (da.Connection != null && da.Connection.State != System.Data.ConnectionState.Closed)
-                {
-                    da.Connection.Close();
-                }
+                da.Close();
             }
         }
         #endregion

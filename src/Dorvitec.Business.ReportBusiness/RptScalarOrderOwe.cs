@@ -554,10 +554,7 @@ namespace Dorvitec.Business.ReportBusiness
         }
         private void CloseAccess()
         {
-            if (da != null && da.Connection != null)
-            {
-                da.Connection.Close();
-            }
+            if (da != null) da.Close();
         }
         #endregion
 

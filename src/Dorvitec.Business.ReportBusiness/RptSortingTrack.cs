@@ -141,7 +141,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                if (da != null && da.Connection != null) da.Connection.Close();
+                if (da != null) da.Close();
             }
         }
 

@@ -81,7 +81,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             catch
             {
-                da.Connection.Close();
+                da.Close();
                 throw;
             }
         }
@@ -272,8 +272,8 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                da.Connection.Close();
-                daFilter.Connection.Close();
+                da.Close();
+                daFilter.Close();
             }
         }
     }

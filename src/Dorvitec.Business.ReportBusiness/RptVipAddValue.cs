@@ -187,7 +187,7 @@ namespace Dorvitec.Business.ReportBusiness {
             return returnDs;
             }
             finally {
-                if (da != null && da.Connection != null) da.Connection.Close();
+                if (da != null) da.Close();
             }
         }
 

@@ -107,10 +107,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                if (da != null && da.Connection != null)
-                {
-                    da.Connection.Close();
-                }
+                if (da != null) da.Close();
                 da = null;
             }
         }
@@ -501,10 +498,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                if (da.Connection != null)
-                {
-                    da.Connection.Close();
-                }
+                da.Close();
                 da = null;
             }
         }

@@ -33,10 +33,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             finally
             {
-                if (da != null && da.Connection != null)
-                {
-                    da.Connection.Close();
-                }
+                if (da != null) da.Close();
             }
         }
         private static string SqlEscape(string value)
