@@ -17,7 +17,7 @@ namespace Dorvitec.Business.ReportBusiness
         private int intSizeCount;
         private DateTime EndDate;
         private string customerFilterTable;
-        private DataAccess initDa;
+        private DataAccess daFilter;
         private OutItemHelper outItemHelper;
         private System.Data.DataSet _DsCondition;
         public System.Data.DataSet DsCondition
@@ -57,7 +57,7 @@ namespace Dorvitec.Business.ReportBusiness
                     this.EndDate = Convert.ToDateTime(drA[0]["Data"]);
 
             this.outItemHelper = Generic.GetOutItem(this._DsCondition.Tables["OutItem"]);
-            this.initDa = da;
+            this.daFilter = da;
         }
 
         /// <summary>
@@ -213,7 +213,7 @@ namespace Dorvitec.Business.ReportBusiness
             finally
             {
                 da.Close();
-                this.initDa.Close();
+                this.daFilter.Close();
             }
 
             return result;
