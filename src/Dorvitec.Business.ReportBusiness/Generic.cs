@@ -445,6 +445,24 @@ namespace Dorvitec.Business.ReportBusiness
         }
 
         /// <summary>
+        /// 将逗号分隔的取值列表整理为 SQL 字符串常量列表:去掉每项外层的一对单引号,再以单引号括起并转义
+        /// </summary>
+        public static string QuoteInList(string szData)
+        {
+            string[] items = szData.Split(',');
+            for (int i = 0; i < items.Length; i++)
+            {
+                string item = items[i].Trim();
+                if (item.Length >= 2 && item[0] == '\'' && item[item.Length - 1] == '\'')
+                {
+                    item = item.Substring(1, item.Length - 2).Replace("''", "'");
+                }
+                items[i] = "'" + item.Replace("'", "''") + "'";
+            }
+            return string.Join(",", items);
+        }
+
+        /// <summary>
         /// 获取系统中存在的尺码最大数量
         /// </summary>
         /// <returns></returns>

@@ -513,27 +513,12 @@ namespace Dorvitec.Business.ReportBusiness
                             sb.AppendLine("     AND 1 = 2");
                             continue;
                         }
-                        sb.AppendLine("     AND ISNULL(a.Type, '') IN (" + QuoteInList(szData) + ")");
+                        sb.AppendLine("     AND ISNULL(a.Type, '') IN (" + Generic.QuoteInList(szData) + ")");
                         continue;
                 }
             }
 
             return sb.ToString();
-        }
-
-        private static string QuoteInList(string szData)
-        {
-            string[] items = szData.Split(',');
-            for (int i = 0; i < items.Length; i++)
-            {
-                string item = items[i].Trim();
-                if (item.Length >= 2 && item[0] == '\'' && item[item.Length - 1] == '\'')
-                {
-                    item = item.Substring(1, item.Length - 2).Replace("''", "'");
-                }
-                items[i] = "'" + item.Replace("'", "''") + "'";
-            }
-            return string.Join(",", items);
         }
 
         private string GetDeliveryFilterString(string tbTempResult)
@@ -563,7 +548,7 @@ namespace Dorvitec.Business.ReportBusiness
                             sb.AppendLine("     AND 1 = 2");
                             continue;
                         }
-                        sb.AppendLine("     AND ISNULL(a.Mode, '') IN (" + QuoteInList(szData) + ")");
+                        sb.AppendLine("     AND ISNULL(a.Mode, '') IN (" + Generic.QuoteInList(szData) + ")");
                         continue;
                     case "deliverydatebegin":
                         sb.AppendFormat("     AND a.Delivery_Date >= '{0}' \n", szData.Replace("'", "''"));

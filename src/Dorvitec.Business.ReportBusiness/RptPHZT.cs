@@ -110,19 +110,6 @@ namespace Dorvitec.Business.ReportBusiness
             }
         }
 
-        private static string QuoteList(string list)
-        {
-            StringBuilder r = new StringBuilder();
-            foreach (string item in list.Split(','))
-            {
-                string v = item.Trim();
-                if (v.Length >= 2 && v[0] == '\'' && v[v.Length - 1] == '\'') v = v.Substring(1, v.Length - 2).Replace("''", "'");
-                if (r.Length > 0) r.Append(",");
-                r.Append("'").Append(v.Replace("'", "''")).Append("'");
-            }
-            return r.ToString();
-        }
-
         public DataSet Calculate()
         {
             //初始化数据
@@ -164,7 +151,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             else
             {
-                sb.AppendFormat("   AND a.Type IN ({0}) \n", QuoteList(_SortingType));
+                sb.AppendFormat("   AND a.Type IN ({0}) \n", Generic.QuoteInList(_SortingType));
             }
             if (_DateBegin != DateTime.MinValue)
             {
@@ -272,7 +259,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             else
             {
-                sb.AppendFormat("   AND [状态] IN ({0}) \n", QuoteList(_Status));
+                sb.AppendFormat("   AND [状态] IN ({0}) \n", Generic.QuoteInList(_Status));
             }
             da.ExecuteNonQuery(sb.ToString());
             //构建分页用的DataSet
