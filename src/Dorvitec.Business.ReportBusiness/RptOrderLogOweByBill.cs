@@ -315,7 +315,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             else
             {
-                condition += "    and ISNULL(a.Type, '') in (" + _OrderType + ") \n";
+                condition += "    and ISNULL(a.Type, '') in (" + Generic.QuoteInList(_OrderType) + ") \n";
             }
             if (!string.IsNullOrEmpty(tbOrderFilter))
                 condition += string.Format(" and Exists (select 1 from [{0}] where OrderID=a.OrderID) \n", tbOrderFilter);
@@ -363,7 +363,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             else
             {
-                condition += "    and ISNULL(a.Type, '') in (" + _OrderType + ") \n";
+                condition += "    and ISNULL(a.Type, '') in (" + Generic.QuoteInList(_OrderType) + ") \n";
             }
             if (!string.IsNullOrEmpty(tbOrderFilter))
                 condition += string.Format(" and Exists (select 1 from [{0}] where OrderID=a.OrderID) \n", tbOrderFilter);
@@ -412,7 +412,7 @@ namespace Dorvitec.Business.ReportBusiness
             }
             else
             {
-                condition += "    and ISNULL(a.Mode, '') in (" + _OrderType + ") \n";
+                condition += "    and ISNULL(a.Mode, '') in (" + Generic.QuoteInList(_OrderType) + ") \n";
             }
             if (!string.IsNullOrEmpty(tbOrderFilter))
                 condition += string.Format(" and Exists (select 1 from [{0}] where OrderID=a.OrderID) \n", tbOrderFilter);
