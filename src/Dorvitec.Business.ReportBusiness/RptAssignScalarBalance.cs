@@ -79,8 +79,16 @@ namespace Dorvitec.Business.ReportBusiness
 
         public DataSet Calculate()
         {
-            InitData();     //数据初始化准备
-            return pssOpenData();
+            try
+            {
+                InitData();     //数据初始化准备
+                return pssOpenData();
+            }
+            finally
+            {
+                da.Close();
+                da = null;
+            }
         }
 
         //SQL字符串值转义
@@ -135,6 +143,8 @@ namespace Dorvitec.Business.ReportBusiness
             }
 
             DataSet ds = null;
+            try
+            {
             if (detailType == "GetSortingDetail")
             {
                 ds = GetSortingDetail(assignScalarID, warehouseNo, goodsNo, colorID, goodsLong, sizeFieldName);
@@ -142,6 +152,12 @@ namespace Dorvitec.Business.ReportBusiness
             else if (detailType == "GetDeliveryDetail")
             {
                 ds = GetDeliveryDetail(assignScalarID, warehouseNo, goodsNo, colorID, goodsLong, sizeFieldName);
+            }
+            }
+            finally
+            {
+                da.Close();
+                da = null;
             }
 
             return ds.Tables[0];
@@ -174,7 +190,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(string.Format("INTO {0}", _TmpScalarData));
             sb.AppendLine("FROM AssignScalarList a");
             sb.AppendLine(string.Format("INNER JOIN {0} c ON a.Goods_No = c.ID", tbGoodsFilter));
-            sb.AppendLine(string.Format("INNER JOIN {0} d ON a.AssignScalarID = d.ID", tbAssignScalarFilter));
+            if (!string.IsNullOrEmpty(tbAssignScalarFilter)) sb.AppendLine(string.Format("INNER JOIN {0} d ON a.AssignScalarID = d.ID", tbAssignScalarFilter));
             sb.AppendLine("INNER JOIN AssignScalar b1 ON a.AssignScalarID = b1.AssignScalarID");
             sb.AppendLine(GetWhereString("b1"));
             sb.AppendLine("INNER JOIN ChannelOptions ch ON b1.Warehouse_No=ch.ChannelID");
@@ -226,7 +242,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("AND a.Customer_ID = ca.Customer_ID AND a.[Type] = ca.Mode");
 
             sb.AppendLine(string.Format("INNER JOIN {0} c ON b.Goods_No = c.ID", tbGoodsFilter));
-            sb.AppendLine(string.Format("INNER JOIN {0} d ON sa.AssignScalarID = d.ID", tbAssignScalarFilter));
+            if (!string.IsNullOrEmpty(tbAssignScalarFilter)) sb.AppendLine(string.Format("INNER JOIN {0} d ON sa.AssignScalarID = d.ID", tbAssignScalarFilter));
             sb.AppendLine("WHERE 1 = 1 ");
             //查询条件，根据传入参数动态生成SQL
             sb.AppendLine(GetWhereString("a"));
@@ -278,7 +294,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("AND a.Customer_ID = ca.Customer_ID AND a.[Mode] = ca.Mode");
 
             sb.AppendLine(string.Format("INNER JOIN {0} c ON b.Goods_No = c.ID", tbGoodsFilter));
-            sb.AppendLine(string.Format("INNER JOIN {0} d ON sa.AssignScalarID = d.ID", tbAssignScalarFilter));
+            if (!string.IsNullOrEmpty(tbAssignScalarFilter)) sb.AppendLine(string.Format("INNER JOIN {0} d ON sa.AssignScalarID = d.ID", tbAssignScalarFilter));
             sb.AppendLine("WHERE 1 = 1 AND Posted = 1 AND (Type=1 OR Type=2)");
             //查询条件，根据传入参数动态生成SQL
             sb.AppendLine(GetWhereString("a"));
@@ -500,6 +516,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("INNER JOIN SortingGoods b ON a.SortingID = b.SortingID");
             sb.AppendLine("INNER JOIN SortingDetail de ON b.SortingGoodsID = de.SortingGoodsID");
             sb.AppendLine("INNER JOIN AssignScalar sa ON a.Warehouse_No = sa.Warehouse_No");
+            sb.AppendLine("INNER JOIN CustomerAssignScalar ca ON sa.AssignScalarID = ca.AssignScalarID AND a.Customer_ID = ca.Customer_ID AND a.[Type] = ca.Mode");
             sb.AppendLine("INNER JOIN Warehouse w ON a.Warehouse_No = w.Warehouse_No");
             sb.AppendLine("WHERE 1 = 1 AND Posted = 1");
             sb.AppendLine(string.Format("AND sa.AssignScalarID='{0}' AND a.Warehouse_No = '{1}' AND b.Goods_No = '{2}'", SqlText(assignScalarID), SqlText(warehouseNo), SqlText(goodsNo)));
@@ -533,6 +550,7 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("INNER JOIN DeliveryGoods b ON a.DeliveryID = b.DeliveryID");
             sb.AppendLine("INNER JOIN DeliveryDetail de ON b.DeliveryGoodsID = de.DeliveryGoodsID");
             sb.AppendLine("INNER JOIN AssignScalar sa ON a.Warehouse_No = sa.Warehouse_No");
+            sb.AppendLine("INNER JOIN CustomerAssignScalar ca ON sa.AssignScalarID = ca.AssignScalarID AND a.Customer_ID = ca.Customer_ID AND a.[Mode] = ca.Mode");
             sb.AppendLine("INNER JOIN Warehouse w ON a.Warehouse_No = w.Warehouse_No");
             sb.AppendLine("WHERE 1 = 1 AND Posted = 1 AND (Type=1 OR Type=2)");
             sb.AppendLine(string.Format("AND sa.AssignScalarID='{0}' AND a.Warehouse_No = '{1}' AND b.Goods_No = '{2}'", SqlText(assignScalarID), SqlText(warehouseNo), SqlText(goodsNo)));

@@ -338,6 +338,11 @@ namespace ReportBusiness.Tests
 
             Assert.Equal("仓库编号,仓库名称,额度编号,额度说明,货号,货品名称,颜色,订单号,分配数,配货未发货数,发货数,额度库存,额度可用库存", Columns(ds));
             ReportRun.Has(ReportRun.Received(), "@P0 = G2", "@P0 = AS2", "AND b1.Warehouse_No = 'W01'", "AND a.Warehouse_No = 'W01'", ",de.ColorID", "AND Da.ColorID = a.ColorID", ",a.OrderID");
+
+            // 没有额度过滤表时不按额度过滤
+            run.Conditions.Tables.Remove("AssignScalarFilter");
+            Assert.Equal("仓库编号,仓库名称,额度编号,额度说明,货号,货品名称,颜色,订单号,分配数,配货未发货数,发货数,额度库存,额度可用库存", Columns(run.Calculate("RptAssignScalarBalance")));
+            Assert.DoesNotContain("= d.ID", ReportRun.Received());
         }
 
         [Fact]
@@ -348,12 +353,12 @@ namespace ReportBusiness.Tests
             DataTable sorting = (DataTable)run.Run("RptAssignScalarBalance", "GetSecondDetail", "GetSortingDetail", "AS1", "W01", "G1", "BLK", "01", "S3");
             Assert.Equal("配货单号,仓库编号,仓库简称,手工单号,配货日期", string.Join(",", ReportRun.Columns(sorting)));
             ReportRun.Has(ReportRun.Received(), "FROM Sorting a", "AND sa.AssignScalarID='AS1' AND a.Warehouse_No = 'W01' AND b.Goods_No = 'G1'",
-                "AND de.ColorID='BLK'AND de.Long='01'AND de.[S3] > 0", "AND NOT Exists( SELECT 1 FROM Delivery");
+                "AND de.ColorID='BLK'AND de.Long='01'AND de.[S3] > 0", "AND NOT Exists( SELECT 1 FROM Delivery", "AND a.Customer_ID = ca.Customer_ID AND a.[Type] = ca.Mode");
 
             DataTable delivery = (DataTable)run.Run("RptAssignScalarBalance", "GetSecondDetail", "GetDeliveryDetail", "AS1", "W01", "G1", "BLK", "", "");
             Assert.Equal("出货单号,仓库编号,仓库简称,手工单号,配货日期", string.Join(",", ReportRun.Columns(delivery)));
             string sql = ReportRun.Received();
-            ReportRun.Has(sql, "FROM Delivery a", "(Type=1 OR Type=2)", "AND de.ColorID='BLK'");
+            ReportRun.Has(sql, "FROM Delivery a", "(Type=1 OR Type=2)", "AND de.ColorID='BLK'", "AND a.Customer_ID = ca.Customer_ID AND a.[Mode] = ca.Mode");
             Assert.DoesNotContain("de.Long", sql);
         }
 
