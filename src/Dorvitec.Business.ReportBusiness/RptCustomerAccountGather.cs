@@ -17,6 +17,7 @@ namespace Dorvitec.Business.ReportBusiness
         bool isShowPayAndCha = false;//是否显示出来费用回款明细
 
         string customerFilterTable; //客户条件
+        DataAccess daFilter;        //客户条件所在的连接
         OutItemHelper outItemHelper;
         DataTable dtPayMent = null;//回款类别
         DataTable dtCharge = null;//费用类别
@@ -38,10 +39,13 @@ namespace Dorvitec.Business.ReportBusiness
         {
             customerFilterTable = string.Empty;
             DataAccess da = new DataAccess();
+            daFilter = da;
             da.ManualConnection = true;
             da.Connection = da.NewConnection();
             if (da.Connection.State == ConnectionState.Closed)
                 da.Open();
+            try
+            {
 
             intSizeCount = Commons.GetSizeCount();
             if (_DsCondition.Tables.Contains("CustomerFilter"))
@@ -76,6 +80,12 @@ namespace Dorvitec.Business.ReportBusiness
             }
             //自由选择项
             outItemHelper = Generic.GetOutItem(_DsCondition.Tables["OutItem"]);
+            }
+            catch
+            {
+                da.Close();
+                throw;
+            }
         }
 
         //计算报表输出数据集
@@ -214,6 +224,7 @@ namespace Dorvitec.Business.ReportBusiness
             finally
             {
                 da.Close();
+                daFilter.Close();
             }
         }
         /// <summary>

@@ -120,6 +120,8 @@ namespace Dorvitec.Business.ReportBusiness
         public DataSet Calculate()
         {
             DataSet resultSet = null;
+            try
+            {
             InitData();
             StringBuilder sb = new StringBuilder();
             //预分完成通知单据ID
@@ -159,6 +161,12 @@ namespace Dorvitec.Business.ReportBusiness
                 string TmpResultTable = CalculateResult(NotifyBillDetailTable, PreAssignTable, PureceiptTable, SortingTable, DeliveryTable);
 
                 resultSet = GetResult(TmpResultTable);
+            }
+            }
+            finally
+            {
+                da.Close();
+                da = null;
             }
 
             return resultSet;
@@ -828,8 +836,10 @@ namespace Dorvitec.Business.ReportBusiness
         /// <param name="detailType">单据类型</param>
         public DataTable GetSecondDetail(string ArrivalID, string detailType)
         {
-            InitDataAccess();
             DataTable resultTable = null;
+            try
+            {
+            InitDataAccess();
             string resultTable1 = string.Empty;
             string lowerString = detailType.ToLower().Trim();
             switch (lowerString) 
@@ -869,6 +879,12 @@ namespace Dorvitec.Business.ReportBusiness
             sb1.AppendLine(" FROM " + resultTable1 + " A");
             sb1.AppendLine("      LEFT JOIN Goods G ON A.Goods_No = G.Goods_No");
             resultTable = da.ExecuteQueryDataTable(sb1.ToString());
+            }
+            finally
+            {
+                da.Close();
+                da = null;
+            }
          
             return resultTable;
         }

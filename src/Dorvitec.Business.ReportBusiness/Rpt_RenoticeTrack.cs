@@ -130,8 +130,15 @@ namespace Dorvitec.Business.ReportBusiness
         /// <returns></returns>
         public DataSet Calculate()
         {
-            InitData();
-            return this.pssOpenData();
+            try
+            {
+                InitData();
+                return this.pssOpenData();
+            }
+            finally
+            {
+                da.Close();
+            }
         }
         #endregion
 
