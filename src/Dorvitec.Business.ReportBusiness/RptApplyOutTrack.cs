@@ -251,6 +251,8 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("                   FROM " + dataTable);
             sb.AppendLine("                   WHERE A.ApplyOutID = ApplyOutID AND A.Goods_No = Goods_No");
             sb.AppendLine("                   AND A.ColorID = ColorID AND A.Long = Long AND A.Size = Size )");
+            sb.AppendLine("    OR EXISTS( SELECT 1 FROM " + deliveryTable + " WHERE A.ApplyOutID = ApplyOutID AND A.Goods_No = Goods_No");
+            sb.AppendLine("                   AND A.ColorID = ColorID AND A.Long = Long AND A.Size = Size AND DeliveryID < A.DeliveryID )");
             da.ExecuteNonQuery(sb.ToString());
 
             // 更新单据信息
@@ -259,6 +261,8 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" FROM " + dataTable + " A");
             sb.AppendLine("       INNER JOIN " + deliveryTable + " B ON A.ApplyOutID = B.ApplyOutID AND A.Goods_No = B.Goods_No ");
             sb.AppendLine("          AND A.ColorID = B.ColorID AND A.Long = B.Long AND A.Size = B.Size");
+            sb.AppendLine("          AND A.DeliveryID = '' AND NOT EXISTS( SELECT 1 FROM " + deliveryTable + " WHERE B.ApplyOutID = ApplyOutID AND B.Goods_No = Goods_No");
+            sb.AppendLine("          AND B.ColorID = ColorID AND B.Long = Long AND B.Size = Size AND DeliveryID < B.DeliveryID )");
             da.ExecuteNonQuery(sb.ToString());
 
             sb.Length = 0;
@@ -279,6 +283,8 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine("                   FROM " + dataTable);
             sb.AppendLine("                   WHERE A.DeliveryID = DeliveryID AND A.Goods_No = Goods_No");
             sb.AppendLine("                   AND A.ColorID = ColorID AND A.Long = Long AND A.Size = Size )");
+            sb.AppendLine("    OR EXISTS( SELECT 1 FROM " + pureceiptTable + " WHERE A.DeliveryID = DeliveryID AND A.Goods_No = Goods_No");
+            sb.AppendLine("                   AND A.ColorID = ColorID AND A.Long = Long AND A.Size = Size AND PureceiptID < A.PureceiptID )");
             da.ExecuteNonQuery(sb.ToString());
 
             // 更新单据信息
@@ -287,6 +293,8 @@ namespace Dorvitec.Business.ReportBusiness
             sb.AppendLine(" FROM " + dataTable + " A");
             sb.AppendLine("       INNER JOIN " + pureceiptTable + " B ON A.DeliveryID = B.DeliveryID AND A.Goods_No = B.Goods_No ");
             sb.AppendLine("          AND A.ColorID = B.ColorID AND A.Long = B.Long AND A.Size = B.Size");
+            sb.AppendLine("          AND A.PureceiptID = '' AND NOT EXISTS( SELECT 1 FROM " + pureceiptTable + " WHERE B.DeliveryID = DeliveryID AND B.Goods_No = Goods_No");
+            sb.AppendLine("          AND B.ColorID = ColorID AND B.Long = Long AND B.Size = Size AND PureceiptID < B.PureceiptID )");
             da.ExecuteNonQuery(sb.ToString());
 
             sb.Length = 0;

@@ -422,7 +422,8 @@ namespace ReportBusiness.Tests
                 "调出通知单$备注", "仓库调出单$单号", "仓库调出单$日期", "仓库调出单$数量", "仓库调出单$备注", "仓库调入单$单号", "仓库调入单$日期", "仓库调入单$数量",
                 "仓库调入单$备注", "收货差异数" }, ReportRun.Columns(ds.Tables["ReportData"]));
             ReportRun.Has(ReportRun.Received(), "= G2", "= W02", "= W04", "AND Esti_Date >= @BeginDate", "@BeginDate = 01/01/2024 00:00:00",
-                "@EndDate = 02/01/2024 00:00:00", "WHERE A.TOutWarehouse_No = ID", "WHERE A.TInWarehouse_No = ID", "A.Size, S.DisplayIndex", "A.Color, S.DisplayIndex");
+                "@EndDate = 02/01/2024 00:00:00", "WHERE A.TOutWarehouse_No = ID", "WHERE A.TInWarehouse_No = ID", "A.Size, S.DisplayIndex", "A.Color, S.DisplayIndex",
+                "AND DeliveryID < A.DeliveryID )", "AND A.DeliveryID = '' AND NOT EXISTS", "AND PureceiptID < A.PureceiptID )", "AND A.PureceiptID = '' AND NOT EXISTS");
         }
 
         [Fact]
