@@ -224,7 +224,7 @@ namespace Dorvitec.Business.ReportBusiness
             da.ExecuteNonQuery(sb.ToString());
 
             da.ExecuteNonQuery("update " + tbMain + " set 状态='完成' where 完成='完成'");
-            da.ExecuteNonQuery("update " + tbMain + " set 状态='未完成' where 完成='未完成'");
+            da.ExecuteNonQuery("update " + tbMain + " set 状态='未完成' where 完成='未完成' and isnull(出货单号,'')<>''");
 
             //将未审核未出货并且超交货期的单据状态设置成关注,并且还没有其它状态
             sb.Length = 0;

@@ -236,6 +236,7 @@ namespace ReportBusiness.Tests
             Assert.StartsWith("配货单号,配货手工单号,仓库编号,仓库名称,客户编号,客户简称,方式,配货日期,审核日期,审核时间,制单人,审核人,完成,备注,订货单号,状态,出货单号", Columns(ds));
             string sql = ReportRun.Received();
             ReportRun.Has(sql, "@P0 = W02", "@P0 = C02", "@P0 = G2", "AND a.Type IN ('期货','补货')", "AND [状态] IN ('未审核','关注')",
+                "set 状态='未完成' where 完成='未完成' and isnull(出货单号,'')<>''",
                 "AND a.Sorting_Date >= '" + new DateTime(2024, 10, 1).ToShortDateString() + "'", "AND a.Sorting_Date <= '" + new DateTime(2024, 10, 31).ToShortDateString() + "'");
             Assert.DoesNotContain("DELETE FROM", sql);
         }
