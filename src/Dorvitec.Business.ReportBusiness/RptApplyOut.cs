@@ -158,6 +158,8 @@ namespace Dorvitec.Business.ReportBusiness
                 sb.AppendLine("inner join Warehouse wo on wo.Warehouse_No=a.ToutWarehouse_no");
                 sb.AppendLine("inner join Warehouse wi on wi.Warehouse_No=a.TinWarehouse_no");
                 sb.AppendLine("left join vPlan vp on vp.Goods_No=a.Goods_No");
+                if (!string.IsNullOrEmpty(tbCost))
+                    sb.AppendLine("left join " + tbCost + " co on co.Goods_No=a.Goods_No");
                 sb.AppendLine(strGroup);
                 sb.AppendLine(strOrder);
 
@@ -206,6 +208,8 @@ namespace Dorvitec.Business.ReportBusiness
                 sb.AppendLine("inner join Warehouse wo on wo.Warehouse_No=a.ToutWarehouse_no");
                 sb.AppendLine("inner join Warehouse wi on wi.Warehouse_No=a.TinWarehouse_no");
                 sb.AppendLine("left join vPlan vp on vp.Goods_No=a.Goods_No");
+                if (!string.IsNullOrEmpty(tbCost))
+                    sb.AppendLine("left join " + tbCost + " co on co.Goods_No=a.Goods_No");
                 if (this._IsSizeVertical)
                 {
                     //竖排尺码时关联条码表，以输出正确的条码编码

@@ -361,18 +361,18 @@ namespace ReportBusiness.Tests
         [InlineData("0", "GROUP BY  a.ApplyOutID, a.Goods_No")]
         public void RptApplyOut_ListsTransferRequests_OfTheWarehouses(string isVertical, string group)
         {
-            ReportRun run = Others(Out("a.ApplyOutID|*单号", "a.Goods_No|*货号", "#尺码#", "SUM(a.Quantity)|数量")
+            ReportRun run = Others(Out("a.ApplyOutID|*单号", "a.Goods_No|*货号", "#尺码#", "SUM(a.Quantity)|数量", "MAX(co.CostPrice)|实际成本价")
                 .Filter("WarehouseFilter", "W01", "W02").Filter("GoodsFilter", "G1", "G2"),
                 "IsVerticalSize=" + isVertical, "DateBegin=2024-01-01", "DateEnd=2024-01-31", "PostedDateBegin=2024-02-01",
                 "BillID=AO1", "Posted=1", "Flag=0", "PostUser=wang");
 
             DataSet ds = run.Calculate("RptApplyOut");
 
-            Columns(ds.Tables["ReportData"], isVertical == "1" ? new[] { "单号", "货号", "尺码", "数量", "__SizeClass__" }
-                : new[] { "单号", "货号", "S1", "S2", "S3", "S4", "S5", "S6", "S7", "S8", "S9", "S10", "数量", "__SizeClass__" });
+            Columns(ds.Tables["ReportData"], isVertical == "1" ? new[] { "单号", "货号", "尺码", "数量", "实际成本价", "__SizeClass__" }
+                : new[] { "单号", "货号", "S1", "S2", "S3", "S4", "S5", "S6", "S7", "S8", "S9", "S10", "数量", "实际成本价", "__SizeClass__" });
             Assert.NotNull(ds.Tables["SizeClass"]);
             Sent("= W02", "= G2", "where ID=a.ToutWarehouse_no", Param("@DateEnd", Jan31), Param("@PuReceiptID", "%AO1%"), Param("@Flag", 0),
-                Param("@PostUser", "%wang%"), group);
+                Param("@PostUser", "%wang%"), group, " co on co.Goods_No=a.Goods_No");
         }
 
         [Fact]
