@@ -337,8 +337,21 @@ namespace Dorvitec.Business.ReportBusiness
             strOutItem = strOutItem.Replace(", #总计#", string.Empty);
             sb.Append(" select  " + strOutItem);
 
-            sb.AppendFormat(" from  {0}  a \n", CreateTable_Warehouse);
-            sb.AppendFormat(" left join {0}  b on a.货号=b.货号 \n", CreateTable_Customer);
+            //各仓库、各店铺的行先按货品合并为一行,再关联
+            string[] ArrayWarehouseTable = Warehouse_No.Replace("]", "]]").Split(',');
+            string[] ArrayCustomerTable = Customer_id.Replace("]", "]]").Split(',');
+            string strWarehouseSum = "";
+            string strCustomerSum = "";
+            for (int i = 0; i < ArrayWarehouseTable.Length; i++)
+            {
+                strWarehouseSum += string.Format(", SUM([{0}仓$数量]) as [{0}仓$数量], SUM([{0}仓$金额]) as [{0}仓$金额]", ArrayWarehouseTable[i]);
+            }
+            for (int i = 0; i < ArrayCustomerTable.Length; i++)
+            {
+                strCustomerSum += string.Format(", SUM([{0}店$数量]) as [{0}店$数量], SUM([{0}店$金额]) as [{0}店$金额]", ArrayCustomerTable[i]);
+            }
+            sb.AppendFormat(" from  (select 货号,颜色编号,内长,尺码,吊牌价,品名{1} from {0} group by 货号,颜色编号,内长,尺码,吊牌价,品名)  a \n", CreateTable_Warehouse, strWarehouseSum);
+            sb.AppendFormat(" left join (select 货号{1} from {0} group by 货号)  b on a.货号=b.货号 \n", CreateTable_Customer, strCustomerSum);
             sb.AppendLine(" inner join goods gd on gd.Goods_No=a.货号 ");
             sb.AppendLine(" inner join vGoodsColor vg on vg.Goods_No=a.货号 and vg.ColorID=a.颜色编号 ");
 

@@ -226,7 +226,8 @@ namespace ReportBusiness.Tests
                 "总计$金额", "总计$数量" }, ReportRun.Columns(ds.Tables["ReportData"]));
             string sql = ReportRun.Received();
             ReportRun.Has(sql, "= W02", "= S02", "= G2", "as [W02仓$数量]", "as [S02店$数量]", "where Warehouse_No = 'W02'", "where a.Customer_ID = 'S02'",
-                "inner join goods gd on gd.Goods_No=a.货号");
+                "inner join goods gd on gd.Goods_No=a.货号", "SUM([W02仓$数量]) as [W02仓$数量]", "group by 货号,颜色编号,内长,尺码,吊牌价,品名)  a",
+                "SUM([S02店$金额]) as [S02店$金额] from", "group by 货号)  b on a.货号=b.货号");
         }
 
         [Fact]
