@@ -556,7 +556,7 @@ namespace Dorvitec.Business.ReportBusiness
             sbSql.AppendLine(" INTO " + tempCheckTable);
             sbSql.AppendLine(" FROM QualityCheck A");
             sbSql.AppendLine("      INNER JOIN QualityCheckList B ON A.QualityCheckID = B.QualityCheckID");
-            sbSql.AppendLine("      INNER JOIN vGoodsSize GS ON B.Goods_No = GS.Goods_No");
+            sbSql.AppendLine("      INNER JOIN vGoodsSize GS ON B.Goods_No = GS.Goods_No AND B.Size = GS.Size");
             sbSql.AppendLine(" WHERE Exists( SELECT 1 FROM " + tempPreReceiptDataTable + " WHERE A.PreReceiptID = PreReceiptID ) " + strWhere);
             if (!string.IsNullOrEmpty(qcCodeFilterTable)) sbSql.AppendLine("   AND Exists( SELECT 1 FROM " + qcCodeFilterTable + " WHERE B.QCID = QCID)");
 
@@ -567,7 +567,7 @@ namespace Dorvitec.Business.ReportBusiness
             sbSql.AppendLine(" INTO " + tempBadTable);
             sbSql.AppendLine(" FROM QualityCheck A");
             sbSql.AppendLine("      INNER JOIN QualityCheckList B ON A.QualityCheckID = B.QualityCheckID");
-            sbSql.AppendLine("      INNER JOIN vGoodsSize GS ON B.Goods_No = GS.Goods_No");
+            sbSql.AppendLine("      INNER JOIN vGoodsSize GS ON B.Goods_No = GS.Goods_No AND B.Size = GS.Size");
             sbSql.AppendLine(" WHERE Exists( SELECT 1 FROM " + tempPreReceiptDataTable + " WHERE A.PreReceiptID = PreReceiptID ) " + strWhere);
             if (!string.IsNullOrEmpty(qcCodeFilterTable)) sbSql.AppendLine("   AND Exists( SELECT 1 FROM " + qcCodeFilterTable + " WHERE B.QCID = QCID)");
             sbSql.AppendLine(" GROUP BY A.QualityCheckID, A.PreReceiptID, B.Goods_No, B.ColorID, B.Long, B.QCID");

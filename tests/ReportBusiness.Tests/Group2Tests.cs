@@ -569,7 +569,8 @@ namespace ReportBusiness.Tests
                 "A.PreReceipt_Date >= '" + D(1) + "' AND A.PreReceipt_Date <= '" + D(31) + "'", "A.QualityCheck_Date >= '" + D(2) + "'",
                 "As OutItemName, A.PreReceiptID, A.PreReceiptNotifyID As OriginalID,",
                 "CAST(W.Warehouse_Na AS VARCHAR(50)) As OutItemName, A.PreReceiptID, A.DeliveryID As OriginalID,",
-                "CAST(Cust.Abbrev AS VARCHAR(50)) As OutItemName, A.PreReceiptID, A.DealereturnID As OriginalID,");
+                "CAST(Cust.Abbrev AS VARCHAR(50)) As OutItemName, A.PreReceiptID, A.DealereturnID As OriginalID,",
+                "INNER JOIN vGoodsSize GS ON B.Goods_No = GS.Goods_No AND B.Size = GS.Size");
         }
 
         #endregion
